@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Updater.Loggin;
+
+namespace Updater.Files
+{
+    /// <summary>
+    /// exe文件提供器
+    /// </summary>
+    public class BinFilesProvider : IFilesProvider
+    {
+        public string RootPath { get; set; }
+        IFileFeatures _fileFeatures;
+        public List<string> files = new List<string>();
+        private BinFilesProvider()
+        {
+
+        }
+        List<string> _binFiles;
+        public List<string> dic = new List<string>();
+        public BinFilesProvider(string rootPath, IFileFeatures fileFeatures) : this()
+        {
+            this.RootPath = rootPath;
+            this._fileFeatures = fileFeatures;
+            _binFiles = new List<string>();
+        }
+
+        private string RelativeFilePath(string str, string RootPath)
+        {
+
+            // Strips the root and one separator, e.g. C:\app\bin\a.dll with root C:\app gives
+            // bin\a.dll.
+            string fileName = str.Replace($@"{RootPath}{Path.DirectorySeparatorChar}", "");
+            return fileName;
+
+        }
+        public ConcurrentDictionary<string, BinHashFile> GetAllFiles(List<string> directoryNames, List<string> fileNames)
+        {
+            // Null exclusion lists are treated as empty, so everything is included.
+            List<string> fileList = GetAllBinFiles(RootPath, directoryNames ?? new List<string>(), fileNames ?? new List<string>());
+            // Returns null, not an empty dictionary, when no files are found.
+            if (fileList?.Count > 0)
+            {
+                ConcurrentDictionary<string, BinHashFile> binFilesWidthHash = new ConcurrentDictionary<string, BinHashFile>();
+                // Entries are keyed by relative path; a duplicate key keeps the first entry and
+                // drops the rest.
+                Parallel.ForEach(fileList, o =>
+                {
+                    try
+                    {
+                        string relative_path = RelativeFilePath(o, this.RootPath);
+                        // The hash starts empty and size as zero; only the paths are filled in
+                        // here.
+                        binFilesWidthHash.TryAdd(relative_path, new BinHashFile(o.FileName(), o, "", 0) { RelativePath = RelativeFilePath(o, this.RootPath) });
+                    }
+                    catch (Exception ex)
+                    {
+                        Loggin.LogQueue.CurrentLogQueue.Enqueue(new Loggin.LogMsg(ex.Message, LogType.Error, ex));
+                    }
+                });
+                return binFilesWidthHash;
+            }
+            return null;
+
+        }
+
+        /// <summary>
+        /// Results build up in the shared _binFiles list, so a second call on the same instance
+        /// adds to the earlier results.
+        /// </summary>
+        private List<string> GetAllBinFiles(string currentPath, List<string> directoryNames, List<string> fileNames)
+        {
+            var dir = new DirectoryInfo(currentPath);
+            if (!dir.Exists)
+            {
+                return new List<string>();
+            }
+            System.IO.FileSystemInfo[] fsinfos = dir.GetFileSystemInfos();
+
+            foreach (FileSystemInfo fsinfo in fsinfos)
+            {
+                if (fsinfo is DirectoryInfo)     //判断是否文件夹
+                {
+                    // Exclusion names are compared with the lowercased relative path, so they must
+                    // be given in lower case with backslashes.
+                    var dDolder = directoryNames.Where(o => o == fsinfo.FullName.Replace(RootPath + "\\", "").ToLower()).Any();
+                    if (!dDolder)
+                    {
+                        // Excluded folders are not walked into; they are recorded in dic instead.
+                        GetAllBinFiles(fsinfo.FullName, directoryNames, fileNames);  //递归调用
+                    }
+                    else
+                    {
+                        dic.Add(fsinfo.FullName);
+                    }
+                }
+                else
+                {
+                    var dfile = fileNames.Where(o => o == fsinfo.FullName.Replace(RootPath + "\\", "").ToLower()).Any();
+                    if (!dfile)
+                    {
+                        _binFiles.Add(fsinfo.FullName);
+
+                    }
+                    else
+                    {
+                        Console.WriteLine(fsinfo.FullName);
+                        // Excluded files are recorded in files and left out of the result.
+                        files.Add(fsinfo.FullName);
+                    }
+                }
+
+            }
+
+            return _binFiles;
+        }
+
+    }
+}

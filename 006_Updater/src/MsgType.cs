@@ -1,0 +1,11 @@
+namespace updater
+{
+    /// <summary>
+    /// 消息类型
+    /// </summary>
+    public enum MsgType
+    {
+        Info,
+        Error
+    }
+}

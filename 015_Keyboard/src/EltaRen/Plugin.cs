@@ -1,0 +1,26 @@
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace EltaRen {
+    public class Plugin {
+
+        [DllImport("LuaApi.dll", CallingConvention = CallingConvention.Cdecl)]
+        internal static extern System.IntPtr GetString(byte[] lpPath);
+
+        public static string GetString(string strPath) {
+            // The path is sent as ASCII; the returned native string is read as UTF-8.
+            System.IntPtr IntPtrpRet = GetString(Encoding.ASCII.GetBytes(strPath));
+            int i = 0;
+            // Scans to the NUL terminator to find the length; the pointer must be non-null and
+            // terminated.
+            for (; Marshal.ReadByte(IntPtrpRet + i) != '\0'; i++) ;
+            byte[] bytes = new byte[i];
+
+            // Copies bytes back to front; the order does not affect the result.
+            for (--i; i >= 0; --i)
+                bytes[i] = Marshal.ReadByte(IntPtrpRet + i);
+
+            return Encoding.UTF8.GetString(bytes);
+        }
+    }
+}

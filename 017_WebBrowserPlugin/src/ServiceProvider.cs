@@ -1,0 +1,40 @@
+using mshtml;
+using System;
+using System.Runtime.InteropServices;
+
+namespace WebBrowserPlugin
+{
+    public class ServiceProvider
+    {
+        /// <summary>
+        /// Returns null when obj is null or when any step throws, including when obj does not
+        /// implement IServiceProvider. Callers must handle a null result.
+        /// </summary>
+        public static object QueryService(object obj, ref Guid riid)
+        {
+            object result;
+            try
+            {
+                object obj2 = null;
+                if (obj == null)
+                    return obj2;
+                // The service id passed is the GUID of obj's own runtime type, not a
+                // caller-supplied service id.
+                var obj3 = obj.GetType();
+                var serviceProvider = (IServiceProvider)obj;
+                var guid = obj3.GUID;
+                serviceProvider.QueryService(ref guid, ref riid, out obj2);
+                result = obj2;
+            }
+            catch (Exception ex)
+            {
+                // The error is only written to the console, and null is returned instead of
+                // rethrowing.
+                Console.WriteLine(ex.ToString());
+                result = null;
+            }
+
+            return result;
+        }
+    }
+}
