@@ -142,7 +142,7 @@ namespace UBUnlockInstaller
             Wow64DisableWow64FsRedirection(ref ptr);
             // Provider libraries are taken from beside the running executable: the file itself on
             // 32-bit Windows, the x64 subfolder on 64-bit.
-            string strExePath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string strExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
             var system32dir = Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\System32";
             if (isInstall)
             {
@@ -220,7 +220,7 @@ namespace UBUnlockInstaller
                     // Saved login data lives under the all-users Documents folder in
                     // EltaRen\AutoLogin, and the whole tree is removed.
                     string apploginPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
-                        string.Format(@"EltaRen\AutoLogin"));
+                        "EltaRen", "AutoLogin");
                     if (System.IO.Directory.Exists(apploginPath))
                     {
                         System.IO.Directory.Delete(apploginPath, true);

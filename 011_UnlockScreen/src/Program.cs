@@ -39,17 +39,17 @@ namespace UnlockScreen
 				if (args[i] == "-u")
 				{
 					i++;
-					user = args[i++];
+					user = args[i];
 				}
 				else if (args[i] == "-p")
 				{
 					i++;
-					password = args[i++];
+					password = args[i];
 				}
 				else if (args[i] == "-t")
 				{
 					i++;
-					delayTimeMilliseconds = int.Parse(args[i++]);
+					delayTimeMilliseconds = int.Parse(args[i]);
 				}
 				else
 				{
@@ -64,7 +64,7 @@ namespace UnlockScreen
 				return;
 			}
 
-			string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), string.Format("EltaRen\\AutoLogin"));
+			string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "EltaRen", "AutoLogin");
 			if (!Directory.Exists(folderPath))
 			{
 				Directory.CreateDirectory(folderPath);
@@ -128,7 +128,7 @@ namespace UnlockScreen
 			uint sessionId = WTSGetActiveConsoleSessionId();
 			return System.IO.Path.Combine(
 				Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments),
-				string.Format("EltaRen\\AutoLogin\\{0}-Info.json", (int)sessionId));
+				"EltaRen", "AutoLogin", string.Format("{0}-Info.json", (int)sessionId));
 		}
 
 		private static void performCtrlAltDel()
