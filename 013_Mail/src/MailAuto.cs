@@ -138,10 +138,10 @@ namespace Mail
             }
 
             MimeMessage objMimeMessage = new MimeMessage();
-            MailboxAddress objMemberFrom = new MailboxAddress(strUid);
+            MailboxAddress objMemberFrom = MailboxAddress.Parse(strUid);
             objMimeMessage.From.Add(objMemberFrom);
 
-            MailboxAddress objMemberTo = new MailboxAddress(strTo);
+            MailboxAddress objMemberTo = MailboxAddress.Parse(strTo);
             objMimeMessage.To.Add(objMemberTo);
 
             objMimeMessage.Subject = strTitle;
