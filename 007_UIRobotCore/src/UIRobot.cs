@@ -856,7 +856,7 @@ namespace UIRobotCore
                                                     Common.MouseActionType iType,
                                                     OptionalArgs optArgs)
             {
-                if (optArgs.sSimulate == Common.SimulateType.inject)
+                if (optArgs.sSimulate == Common.SimulateModel.Simulate)
                 {
                     User32.SetCursorPos(cx, cy);
 
@@ -953,7 +953,7 @@ namespace UIRobotCore
                         int cy,
                         OptionalArgs optArgs)
             {
-                if (optArgs.sSimulate == Common.SimulateType.inject)
+                if (optArgs.sSimulate == Common.SimulateModel.Simulate)
                 {
                     int nx = (int)(cx * 65535.0 / (User32.GetSystemMetrics(User32.SM_CXSCREEN) - 1) + 0.99);
                     int ny = (int)(cy * 65535.0 / (User32.GetSystemMetrics(User32.SM_CYSCREEN) - 1) + 0.99);
@@ -984,7 +984,7 @@ namespace UIRobotCore
                 Random rnd = new Random();
 
                 char[] ch = sText.ToCharArray();
-                if (optArgs.sSimulate == Common.SimulateType.inject)
+                if (optArgs.sSimulate == Common.SimulateModel.Simulate)
                 {
                     foreach (char c in ch)
                     {
@@ -1101,7 +1101,7 @@ namespace UIRobotCore
                     keyUpList.Add(analogError[1]);
                 }
 
-                if (optArgs.sSimulate == Common.SimulateType.inject)
+                if (optArgs.sSimulate == Common.SimulateModel.Simulate)
                 {
                     if (keyDownList.Count > 0)
                     {
