@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("desktop")]
     public class UIRobotCoreTests
     {
         /// <summary>Asks ServerPlugins' encryptor behaviour, on a loopback websocket, to encrypt the text.</summary>
@@ -46,6 +47,47 @@ namespace Tests
             string secret = Encrypt("text for one field", (JObject)selector.DeepClone());
             Assert.Equal("text for one field", robot.GetStringFromSecText(selector.ToString(), secret));
             Assert.NotEqual("text for one field", SafeDecrypt(robot, null, secret));
+        }
+
+        [Fact]
+        public void FindElementPicksTheNamedControlAmongLookAlikes()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+
+            var cancel = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Button\",\"title\":\"Cancel\"}]}", 1000);
+            Assert.Equal(103, cancel.GetValidHandle());
+            Assert.Equal(100, cancel.GetMainHandle());
+
+            // Control by UI Automation: its automation id as selectors carry it, encrypted.
+            var edit = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}],\"ctrl\":[{\"cid\":50004,\"aid\":\"" + Encrypt("edit1") + "\"}]}", 1000);
+            Assert.Equal("hello world", edit.UiElementGetValue());
+
+            Assert.False(robot.UiElementExists("{\"wnd\":[{\"app\":\"calc\",\"cls\":\"Notepad\",\"title\":\"Untitled - Notepad\"}]}"));
+            Assert.Null(robot.FindElement("not a selector", 0));
+        }
+
+        [Fact]
+        public void ElementValueCheckAndClickReachTheDesktop()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+            var edit = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Edit\"}]}", 1000);
+            edit.UiElementSetValue("new text");
+            Assert.Equal("new text", edit.UiElementGetValue());
+            Assert.Equal("{\"x\":2,\"y\":30,\"width\":790,\"height\":400}", edit.UiElementGetRect("root"));
+
+            var wrap = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Button\",\"title\":\"Wrap\"}]}", 1000);
+            Assert.False(wrap.UiElementGetCheck());
+            wrap.UiElementSetCheck(true);
+            Assert.True(wrap.UiElementGetCheck());
+
+            var cancel = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Button\",\"title\":\"Cancel\"}]}", 1000);
+            cancel.MouseAction("left", "click", 1000, "{\"iDelayBefore\":0,\"iDelayAfter\":0}");
+            var events = StandInDesktop.EventLines();
+            Assert.Contains("user32.SetCursorPos 160 575", events);
+            Assert.Contains(events, e => e.StartsWith("user32.SendInput mouse") && e.Contains(" 0x2 "));
+            Assert.Contains(events, e => e.StartsWith("user32.SendInput mouse") && e.Contains(" 0x4 "));
         }
 
         static string SafeDecrypt(UIRobotCore.UIRobot robot, string selector, string secret)

@@ -7,6 +7,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <sys/stat.h>
 
 #define DESK_MAX 512
 #define DESK_TEXT 256
@@ -32,12 +33,21 @@ static void desk_field(char **p, char *out, size_t size)
     if (**p == '\t') (*p)++;
 }
 
+/* Read again whenever the file named, or its modification time, changed (the managed stand-ins write to it). */
 static void desk_load(void)
 {
-    if (desk_count >= 0) return;
-    desk_count = 0;
+    static char loaded_path[1024];
+    static struct timespec loaded_time;
     const char *path = getenv("STUB_DESKTOP");
-    FILE *f = path ? fopen(path, "r") : NULL;
+    struct stat st;
+    int have = path && stat(path, &st) == 0;
+    if (desk_count >= 0 && have && !strcmp(loaded_path, path)
+        && st.st_mtim.tv_sec == loaded_time.tv_sec && st.st_mtim.tv_nsec == loaded_time.tv_nsec) return;
+    if (desk_count >= 0 && !have && !loaded_path[0]) return;
+    snprintf(loaded_path, sizeof loaded_path, "%s", have ? path : "");
+    if (have) loaded_time = st.st_mtim;
+    desk_count = 0;
+    FILE *f = have ? fopen(path, "r") : NULL;
     if (!f) return;
     char line[2048], num[32];
     while (desk_count < DESK_MAX && fgets(line, sizeof line, f)) {
