@@ -90,6 +90,37 @@ namespace Tests
             Assert.Contains(events, e => e.StartsWith("user32.SendInput mouse") && e.Contains(" 0x4 "));
         }
 
+        const string NoDelay = "{\"iDelayBefore\":0,\"iDelayAfter\":0}";
+
+        [Fact]
+        public void GlobalMouseMovesClicksDragsAndWheels()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+            robot.MouseMove(300, 400, false, NoDelay);
+            Assert.Equal("{\"x\":300,\"y\":400}", robot.MouseGetPos());
+            robot.MouseMove(-100, 50, true, NoDelay);
+            Assert.Equal("{\"x\":200,\"y\":450}", robot.MouseGetPos());
+
+            robot.MouseWheel(2, "[\"Ctrl\"]", NoDelay);
+            robot.MouseDrag(10, 20, 30, 40, "left", null, NoDelay);
+            Assert.Equal(new[] {
+                "user32.SendInput key 17 17 0x0", "user32.mouse_event 0x800 0 0 120", "user32.mouse_event 0x800 0 0 120", "user32.SendInput key 17 17 0x2",
+                "user32.SetCursorPos 10 20", "user32.mouse_event 0x2 0 0 0", "user32.mouse_event 0x8001 1025 2430 0", "user32.mouse_event 0x4 0 0 0",
+            }, Array.FindAll(StandInDesktop.EventLines(), e => !e.StartsWith("user32.mouse_event 0x8001 ") || e.Contains(" 1025 ")));
+        }
+
+        [Fact]
+        public void GlobalKeyboardPressesWithModifiersAndInputsText()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+            robot.KeyboardPress(65, "press", "[\"Ctrl\",\"Shift\"]", NoDelay);
+            robot.KeyboardInput("Ab", NoDelay);
+            Assert.Equal(new[] { "17 0x0", "16 0x0", "65 0x0", "65 0x2", "17 0x2", "16 0x2", "16 0x0", "65 0x0", "65 0x2", "16 0x2", "66 0x0", "66 0x2" },
+                Array.ConvertAll(StandInDesktop.EventLines(), e => e.Substring(e.LastIndexOf(' ', e.Length - 5) + 1)));
+        }
+
         static string SafeDecrypt(UIRobotCore.UIRobot robot, string selector, string secret)
         {
             try { return robot.GetStringFromSecText(selector, secret); }
