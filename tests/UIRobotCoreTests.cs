@@ -63,6 +63,10 @@ namespace Tests
             var edit = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}],\"ctrl\":[{\"cid\":50004,\"aid\":\"" + Encrypt("edit1") + "\"}]}", 1000);
             Assert.Equal("hello world", edit.UiElementGetValue());
 
+            // Control by MSAA: the second push button.
+            var msaa = robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}],\"ctrl\":[{\"role\":\"pushbutton\",\"idx\":1}]}", 1000);
+            Assert.Equal("{\"x\":120,\"y\":560,\"width\":80,\"height\":30}", msaa.UiElementGetRect("screen"));
+
             Assert.False(robot.UiElementExists("{\"wnd\":[{\"app\":\"calc\",\"cls\":\"Notepad\",\"title\":\"Untitled - Notepad\"}]}"));
             Assert.Null(robot.FindElement("not a selector", 0));
         }

@@ -847,7 +847,10 @@ namespace ServerPlugins
         }
         internal static int AAElementFindByIdWapper(IntPtr hWnd, IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
-            int num = DesktopUtils.AAElementFindById1Stub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
+            int num;
+            // Mono cannot marshal the VARIANT arguments: the managed search below then does the work.
+            try { num = DesktopUtils.AAElementFindById1Stub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight); }
+            catch (MarshalDirectiveException) { num = 1; ppAcc = null; pChild = null; pLeft = pTop = pWidth = pHeight = 0; }
             if (num != 0)
             {
                 try

@@ -1,8 +1,10 @@
 // Stand-in for the outside MSAA wrapper library (not served): SystemAccessibleObject, AccessibleObjectID
-// and AccRoles with only the members the code calls, written over oleacc's IAccessible. Under Mono the
-// oleacc calls go to the native stand-in of stubs/native.
+// and AccRoles with only the members the code calls. MSAA itself is answered from the stand-in desktop
+// (STUB_DESKTOP): each window or control of the description is an IAccessible (DesktopAccessible).
 using System;
-using System.Runtime.InteropServices;
+using System.Linq;
+using System.Windows.Automation;
+using StubDesktop;
 
 namespace Accessibility
 {
@@ -26,23 +28,6 @@ namespace Accessibility
 
     public class SystemAccessibleObject : IDisposable
     {
-        static readonly Guid IID_IAccessible = new Guid("618736E0-3C3D-11CF-810C-00AA00389B71");
-
-        [DllImport("oleacc.dll")]
-        static extern int AccessibleObjectFromWindow(IntPtr hwnd, uint id, ref Guid iid, [MarshalAs(UnmanagedType.Interface)] out IAccessible acc);
-
-        [DllImport("oleacc.dll")]
-        static extern int AccessibleObjectFromPoint(POINT pt, [MarshalAs(UnmanagedType.Interface)] out IAccessible acc, out object childId);
-
-        [DllImport("oleacc.dll")]
-        static extern int WindowFromAccessibleObject(IAccessible acc, out IntPtr hwnd);
-
-        [DllImport("oleacc.dll")]
-        static extern int AccessibleChildren(IAccessible container, int start, int count, [Out] object[] children, out int obtained);
-
-        [StructLayout(LayoutKind.Sequential)]
-        struct POINT { public int x, y; }
-
         public SystemAccessibleObject(IAccessible iacc, int childID)
         {
             IAccessible = iacc ?? throw new ArgumentNullException(nameof(iacc));
@@ -51,15 +36,13 @@ namespace Accessibility
 
         public static SystemAccessibleObject FromWindow(IntPtr window, AccessibleObjectID objectID)
         {
-            Guid iid = IID_IAccessible;
-            return AccessibleObjectFromWindow(window, (uint)objectID, ref iid, out IAccessible acc) == 0 && acc != null
-                ? new SystemAccessibleObject(acc, 0) : null;
+            return Desktop.Find((long)window) == null ? null : new SystemAccessibleObject(new DesktopAccessible((long)window), 0);
         }
 
         public static SystemAccessibleObject FromPoint(int x, int y)
         {
-            return AccessibleObjectFromPoint(new POINT { x = x, y = y }, out IAccessible acc, out object child) == 0 && acc != null
-                ? new SystemAccessibleObject(acc, child is int id ? id : 0) : null;
+            var element = AutomationElement.FromPoint(new System.Windows.Point(x, y));
+            return FromWindow((IntPtr)element.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
         }
 
         public IAccessible IAccessible { get; }
@@ -76,36 +59,12 @@ namespace Accessibility
 
         public int State => Convert.ToInt32(IAccessible.get_accState(ChildID));
 
-        public IntPtr Window => WindowFromAccessibleObject(IAccessible, out IntPtr hwnd) == 0 ? hwnd : IntPtr.Zero;
+        public IntPtr Window => IAccessible is DesktopAccessible d ? (IntPtr)d.Handle : IntPtr.Zero;
 
-        public SystemAccessibleObject Parent
-        {
-            get
-            {
-                if (ChildID != 0)
-                    return new SystemAccessibleObject(IAccessible, 0);
-                return IAccessible.accParent is IAccessible parent ? new SystemAccessibleObject(parent, 0) : null;
-            }
-        }
+        public SystemAccessibleObject Parent => IAccessible.accParent is IAccessible parent ? new SystemAccessibleObject(parent, 0) : null;
 
-        public SystemAccessibleObject[] Children
-        {
-            get
-            {
-                if (ChildID != 0)
-                    return new SystemAccessibleObject[0];
-                var children = new object[IAccessible.accChildCount];
-                AccessibleChildren(IAccessible, 0, children.Length, children, out int obtained);
-                var result = new SystemAccessibleObject[obtained];
-                for (int i = 0; i < obtained; i++)
-                {
-                    result[i] = children[i] is IAccessible acc
-                        ? new SystemAccessibleObject(acc, 0)
-                        : new SystemAccessibleObject(IAccessible, Convert.ToInt32(children[i]));
-                }
-                return result;
-            }
-        }
+        public SystemAccessibleObject[] Children =>
+            Desktop.Load().Where(n => n.Parent == ((DesktopAccessible)IAccessible).Handle).Select(n => new SystemAccessibleObject(new DesktopAccessible(n.Handle), 0)).ToArray();
 
         /// <summary>The screen rectangle.</summary>
         public System.Windows.Rect Location
@@ -119,9 +78,101 @@ namespace Accessibility
 
         public void DoDefaultAction() => IAccessible.accDoDefaultAction(ChildID);
 
-        /// <summary>The same object: the same IAccessible and child id.</summary>
-        public bool QuickEquals(SystemAccessibleObject other) => other != null && ChildID == other.ChildID && ReferenceEquals(IAccessible, other.IAccessible);
+        /// <summary>The same object: the same window or control and child id.</summary>
+        public bool QuickEquals(SystemAccessibleObject other) =>
+            other != null && ChildID == other.ChildID && other.IAccessible is DesktopAccessible o && IAccessible is DesktopAccessible d && o.Handle == d.Handle;
 
         public void Dispose() { }
+    }
+
+    /// <summary>One window or control of the stand-in desktop as MSAA sees it; child ids other than 0 are not used.</summary>
+    public class DesktopAccessible : IAccessible
+    {
+        public readonly long Handle;
+
+        public DesktopAccessible(long handle) { Handle = handle; }
+
+        DesktopNode Node => Desktop.Find(Handle) ?? throw new ElementNotAvailableException();
+
+        static readonly (string type, AccRoles role)[] Roles = {
+            ("Window", AccRoles.window), ("Button", AccRoles.pushbutton), ("Edit", AccRoles.text), ("CheckBox", AccRoles.checkbutton),
+            ("RadioButton", AccRoles.radiobutton), ("ComboBox", AccRoles.combobox), ("List", AccRoles.list), ("ListItem", AccRoles.listitem),
+            ("Text", AccRoles.statictext), ("Hyperlink", AccRoles.link), ("Table", AccRoles.table), ("DataItem", AccRoles.row),
+            ("Tree", AccRoles.outline), ("TreeItem", AccRoles.outlineitem), ("Tab", AccRoles.pagetablist), ("TabItem", AccRoles.pagetab),
+            ("Menu", AccRoles.menupopup), ("MenuItem", AccRoles.menuitem), ("Document", AccRoles.document), ("Pane", AccRoles.client),
+        };
+
+        public object accParent => Node.Parent == 0 ? null : new DesktopAccessible(Node.Parent);
+
+        public int accChildCount => Desktop.Load().Count(n => n.Parent == Handle);
+
+        public object get_accChild(object childID) => null;
+
+        public string get_accName(object childID) => Node.Title;
+
+        public string get_accValue(object childID) => Node.Value;
+
+        public string get_accDescription(object childID) => "";
+
+        public object get_accRole(object childID)
+        {
+            string type = Node.Type;
+            return (int)Roles.FirstOrDefault(r => r.type == type).role is int role && role != 0 ? role : (int)AccRoles.client;
+        }
+
+        /// <summary>STATE_SYSTEM_SELECTED 0x2, FOCUSED 0x4, CHECKED 0x10, INVISIBLE 0x8000, UNAVAILABLE 0x1.</summary>
+        public object get_accState(object childID)
+        {
+            var n = Node;
+            return (n.Has("selected") ? 0x2 : 0) | (n.Has("focus") ? 0x4 : 0) | (n.Has("checked") ? 0x10 : 0)
+                | (n.Has("hidden") ? 0x8000 : 0) | (n.Has("disabled") ? 0x1 : 0);
+        }
+
+        public string get_accHelp(object childID) => "";
+
+        public int get_accHelpTopic(out string pszHelpFile, object childID) { pszHelpFile = ""; return 0; }
+
+        public string get_accKeyboardShortcut(object childID) => "";
+
+        public object accFocus => null;
+
+        public object accSelection => null;
+
+        public string get_accDefaultAction(object childID) => "";
+
+        public void accSelect(int flagsSelect, object childID) { }
+
+        public void accLocation(out int pxLeft, out int pyTop, out int pcxWidth, out int pcyHeight, object childID)
+        {
+            var n = Node;
+            pxLeft = n.X;
+            pyTop = n.Y;
+            pcxWidth = n.Width;
+            pcyHeight = n.Height;
+        }
+
+        public object accNavigate(int navDir, object childIDStart) => null;
+
+        public object accHitTest(int xLeft, int yTop) => null;
+
+        /// <summary>Check boxes toggle, list items are selected; every default action is recorded.</summary>
+        public void accDoDefaultAction(object childID)
+        {
+            var n = Node;
+            if (n.Type == "CheckBox") n.Set("checked", !n.Has("checked"));
+            if (n.Type == "ListItem" || n.Type == "RadioButton") n.Set("selected", true);
+            Desktop.Save(n);
+            Desktop.Event("msaa.DoDefaultAction " + Handle);
+        }
+
+        public void set_accName(object childID, string name) { }
+
+        public void set_accValue(object childID, string value)
+        {
+            var n = Node;
+            n.Value = value;
+            Desktop.Save(n);
+            Desktop.Event("msaa.SetValue " + Handle + " " + value);
+        }
     }
 }
