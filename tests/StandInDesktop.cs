@@ -16,7 +16,8 @@ namespace Tests
         {
             string dir = ProgramRunner.NewWorkDir();
             string desktop = Path.Combine(dir, description);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", description), desktop);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data")))
+                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
             Environment.SetEnvironmentVariable("STUB_DESKTOP", desktop);
             Environment.SetEnvironmentVariable("STUB_EVENTS", Path.Combine(dir, "events.txt"));
             File.WriteAllText(Events, "");

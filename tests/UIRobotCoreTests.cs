@@ -125,6 +125,16 @@ namespace Tests
                 Array.ConvertAll(StandInDesktop.EventLines(), e => e.Substring(e.LastIndexOf(' ', e.Length - 5) + 1)));
         }
 
+        [Fact]
+        public void DataScrapFollowsTheNextPageLink()
+        {
+            StandInDesktop.Lay("grid.txt");
+            var robot = new UIRobotCore.UIRobot();
+            string rows = robot.UiElementDataScrap("{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Grid\"}]}", "{\"ExtractTable\":1,\"Columns\":[]}",
+                "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":2,\"iDelayBetweenMS\":0}");
+            Assert.Equal("[[\"apple\",\"3\"],[\"pear\",\"5\"],[\"plum\",\"7\"]]", rows);
+        }
+
         static string SafeDecrypt(UIRobotCore.UIRobot robot, string selector, string secret)
         {
             try { return robot.GetStringFromSecText(selector, secret); }

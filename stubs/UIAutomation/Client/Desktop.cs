@@ -73,6 +73,12 @@ namespace StubDesktop
             File.WriteAllLines(Path, lines);
         }
 
+        /// <summary>Puts the content of another description file (named relative to this one) in place of the desktop.</summary>
+        public static void Replace(string file)
+        {
+            File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), file), Path, true);
+        }
+
         public static void Event(string text)
         {
             string events = Environment.GetEnvironmentVariable("STUB_EVENTS");

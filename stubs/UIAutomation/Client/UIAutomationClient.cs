@@ -243,7 +243,14 @@ namespace System.Windows.Automation
 
         internal static bool Available(DesktopNode n) => new[] { "Button", "MenuItem", "Hyperlink", "SplitButton" }.Contains(n.Type);
 
-        public void Invoke() => Desktop.Event("uia.Invoke " + element.Handle);
+        /// <summary>A control whose value is "load:FILE" (a next-page link) replaces the desktop with FILE, beside the description.</summary>
+        public void Invoke()
+        {
+            Desktop.Event("uia.Invoke " + element.Handle);
+            string value = element.Node.Value;
+            if (value.StartsWith("load:"))
+                Desktop.Replace(value.Substring("load:".Length));
+        }
     }
 
     public class ValuePattern
