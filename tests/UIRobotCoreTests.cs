@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp;
@@ -133,6 +134,33 @@ namespace Tests
             string rows = robot.UiElementDataScrap("{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Grid\"}]}", "{\"ExtractTable\":1,\"Columns\":[]}",
                 "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":2,\"iDelayBetweenMS\":0}");
             Assert.Equal("[[\"apple\",\"3\"],[\"pear\",\"5\"],[\"plum\",\"7\"]]", rows);
+        }
+
+        [Fact]
+        public void ElementSelectionChildrenAncestorAndScreenShot()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+            const string list = "{\"wnd\":[{\"app\":\"calc\",\"cls\":\"CalcFrame\"},{\"cls\":\"ListBox\"}]}";
+            var modes = robot.FindElement(list, 1000);
+            Assert.Equal("[\"Standard\"]", modes.UiElementGetSelect("text"));
+            modes.UiElementSetSelect("[\"Scientific\",\"Programmer\"]", "text");
+            Assert.Equal("[\"Scientific\",\"Programmer\"]", modes.UiElementGetSelect("text"));
+
+            var children = JArray.Parse(modes.UiElementGetChildren());
+            Assert.Equal(3, children.Count);
+            Assert.Equal("Programmer", robot.FindElement(children[2].ToString(), 1000).UiElementGetAttribute("name"));
+            var window = JObject.Parse(modes.UiElementGetAncestor(1));
+            Assert.Equal("calc", (string)window["wnd"][0]["app"]);
+            Assert.Single((JArray)window["wnd"]);
+
+            string shot = Path.Combine(Path.GetDirectoryName(StandInDesktop.Events), "list.png");
+            modes.UiElementScreenShot(shot, "content");
+            using (var image = System.Drawing.Image.FromFile(shot))
+                Assert.Equal(new System.Drawing.Size(200, 100), image.Size);
+
+            Assert.Equal(2, robot.UiElementFindAll("[" + list + ",{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}]}]").Length);
+            Assert.Equal("Calculator", robot.UiElementFromHandle(500).UiElementGetAttribute("name"));
         }
 
         static string SafeDecrypt(UIRobotCore.UIRobot robot, string selector, string secret)

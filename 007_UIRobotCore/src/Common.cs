@@ -163,6 +163,26 @@ namespace UIRobotCore
             }
         }
 
+        /// <summary>The inverse of Decode: how selectors carry names and ids.</summary>
+        public static string Encode(string sText)
+        {
+            if (string.IsNullOrEmpty(sText))
+                return sText;
+
+            byte[] data = Encoding.UTF8.GetBytes(sText);
+            using (RijndaelManaged rijn = new RijndaelManaged
+            {
+                Mode = CipherMode.ECB,
+                Padding = PaddingMode.PKCS7,
+                Key = DefaultKey()
+            })
+            using (ICryptoTransform encryptor = rijn.CreateEncryptor())
+            {
+                byte[] encData = encryptor.TransformFinalBlock(data, 0, data.Length);
+                return Convert.ToBase64String(encData);
+            }
+        }
+
         private static byte[] DefaultKey()
         {
             byte[] key = new byte[24];

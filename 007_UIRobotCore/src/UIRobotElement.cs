@@ -142,7 +142,7 @@ namespace UIRobotCore
             }
         }
 
-        /// <summary>The selector of a UI Automation element: its window path from the top window, then its control path.</summary>
+        /// <summary>The selector of a UI Automation element: its window path from the top window, then its control path; names and ids encoded as selectors carry them.</summary>
         protected static string SelectorOf(AutomationElement element)
         {
             IntPtr handle = IntPtr.Zero;
@@ -165,9 +165,9 @@ namespace UIRobotCore
                 }
                 if (!string.IsNullOrEmpty(wins[i].cls)) w["cls"] = wins[i].cls;
                 if (!string.IsNullOrEmpty(wins[i].title)) w["title"] = wins[i].title;
-                if (!string.IsNullOrEmpty(wins[i].ctrlname)) w["ctrlname"] = wins[i].ctrlname;
+                if (!string.IsNullOrEmpty(wins[i].ctrlname)) w["ctrlname"] = Common.Encode(wins[i].ctrlname);
                 if (wins[i].ctrlid > 0) w["ctrlid"] = wins[i].ctrlid;
-                if (!string.IsNullOrEmpty(wins[i].aaname)) w["aaname"] = wins[i].aaname;
+                if (!string.IsNullOrEmpty(wins[i].aaname)) w["aaname"] = Common.Encode(wins[i].aaname);
                 if (wins[i].index > 0) w["idx"] = wins[i].index;
                 wnd.Add(w);
             }
@@ -178,8 +178,8 @@ namespace UIRobotCore
                 for (int i = ctrls.Count - 1; i >= 0; i--)
                 {
                     var c = new JObject { ["cid"] = ctrls[i].cid };
-                    if (!string.IsNullOrEmpty(ctrls[i].autoId)) c["aid"] = ctrls[i].autoId;
-                    if (!string.IsNullOrEmpty(ctrls[i].name)) c["name"] = ctrls[i].name;
+                    if (!string.IsNullOrEmpty(ctrls[i].autoId)) c["aid"] = Common.Encode(ctrls[i].autoId);
+                    if (!string.IsNullOrEmpty(ctrls[i].name)) c["name"] = Common.Encode(ctrls[i].name);
                     if (ctrls[i].index > 0) c["idx"] = ctrls[i].index;
                     ctrl.Add(c);
                 }
