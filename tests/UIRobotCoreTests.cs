@@ -163,6 +163,32 @@ namespace Tests
             Assert.Equal("Calculator", robot.UiElementFromHandle(500).UiElementGetAttribute("name"));
         }
 
+        [Fact]
+        public void WaitTextAndInputOnAnElement()
+        {
+            StandInDesktop.Lay();
+            var robot = new UIRobotCore.UIRobot();
+            const string editSelector = "{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Edit\"}]}";
+            const string absent = "{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Static\"}]}";
+            robot.UiElementWait(editSelector, "show", 1000);
+            robot.UiElementWait(absent, "hide", 1000);
+            Assert.Equal("Wait timeout.", Assert.Throws<Exception>(() => robot.UiElementWait(absent, "show", 1000)).Message);
+
+            var edit = robot.FindElement(editSelector, 1000);
+            Assert.Equal("hello world", edit.TextGet(1000, NoDelay));
+            Assert.True(edit.TextExists("world", "instr", 1, 1000, NoDelay));
+            Assert.False(edit.TextExists("world", "instr", 2, 1000, NoDelay));
+            edit.TextClick("world", "instr", 1, "left", "click", 1000, NoDelay);
+            // The run's width shared by its 11 characters: "world" stands at 6..11 of 790 pixels from x 12.
+            Assert.Contains("user32.SetCursorPos 622 250", StandInDesktop.EventLines());
+
+            edit.KeyboardInputText("xy", true, 0, 1000, NoDelay);
+            var events = StandInDesktop.EventLines();
+            Assert.Contains("uia.SetValue 101 ", events);
+            Assert.Contains("user32.SendInput key 88 88 0x0", events);
+            Assert.Contains("user32.SendInput key 89 89 0x2", events);
+        }
+
         static string SafeDecrypt(UIRobotCore.UIRobot robot, string selector, string secret)
         {
             try { return robot.GetStringFromSecText(selector, secret); }
