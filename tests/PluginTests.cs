@@ -1,0 +1,71 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The desktop plug-ins as the script host creates them, on the stand-in desktop.</summary>
+    [Collection("desktop")]
+    public class PluginTests
+    {
+        const string Edit = "{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Edit\"}]}";
+        const string Wrap = "{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"Button\",\"title\":\"Wrap\"}]}";
+        const string Modes = "{\"wnd\":[{\"app\":\"calc\",\"cls\":\"CalcFrame\"},{\"cls\":\"ListBox\"}]}";
+        const string NoDelay = "{\"iDelayBefore\":0,\"iDelayAfter\":0}";
+
+        [Fact]
+        public void UiElementReadsAndChangesControls()
+        {
+            StandInDesktop.Lay();
+            var ui = new UiElement.UiElementAuto();
+            Assert.True(ui.Exists(Edit));
+            Assert.False(ui.Exists("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Missing\"}]}"));
+
+            ui.SetValue(Edit, "typed", NoDelay);
+            Assert.Equal("typed", ui.GetValue(Edit, NoDelay));
+            Assert.Equal("Text", ui.GetAttribute(Edit, "name", NoDelay));
+            Assert.Equal("{\"x\":2,\"y\":30,\"width\":790,\"height\":400}", ui.GetRect(Edit, "parent", NoDelay).ToString());
+
+            ui.SetCheck(Wrap, true, NoDelay);
+            Assert.True(ui.GetCheck(Wrap, NoDelay));
+            ui.SetSelect(Modes, "[\"Programmer\"]", "text", NoDelay);
+            Assert.Equal("[\"Programmer\"]", ui.GetSelect(Modes, "text", NoDelay).ToString());
+            Assert.Equal(3, JArray.Parse(ui.GetChildren(Modes, NoDelay).ToString()).Count);
+            Assert.Equal("calc", (string)JObject.Parse(ui.GetAncestor(Modes, 1, NoDelay).ToString())["wnd"][0]["app"]);
+        }
+
+        [Fact]
+        public void UiElementEmptySelectorFailsOrContinues()
+        {
+            StandInDesktop.Lay();
+            var ui = new UiElement.UiElementAuto();
+            Assert.Contains("Selector empty", Assert.ThrowsAny<Exception>(() => ui.GetValue("", "{\"bContinueOnError\":false}")).Message);
+            Assert.Equal("", ui.GetValue("", "{\"bContinueOnError\":true}"));
+        }
+
+        [Fact]
+        public void TextFindsAndClicksWordsOfAControl()
+        {
+            StandInDesktop.Lay();
+            var text = new Text.TextAuto();
+            Assert.Equal("hello world", text.Get(Edit, 1000, NoDelay));
+            Assert.True(text.Exists(Edit, "world", "instr", 1, 1000, NoDelay));
+            Assert.False(text.Exists(Edit, "planet", "instr", 1, 1000, NoDelay));
+            text.Click(Edit, "world", "instr", 1, "left", "click", 1000, NoDelay);
+            Assert.Contains("user32.SetCursorPos 622 250", StandInDesktop.EventLines());
+        }
+
+        [Fact]
+        public void KeyboardTypesIntoElementsAndTheFocusedWindow()
+        {
+            StandInDesktop.Lay();
+            var keyboard = new Keyboard.KeyboardAuto();
+            keyboard.InputText(Edit, "ab", true, 0, 1000, NoDelay);
+            keyboard.Press("Enter", "press", "[]", NoDelay);
+            var keys = StandInDesktop.EventLines().Where(e => e.StartsWith("user32.SendInput key")).ToArray();
+            Assert.Equal(new[] { "65 0x0", "65 0x2", "66 0x0", "66 0x2", "13 0x0", "13 0x2" },
+                keys.Select(e => e.Substring(e.LastIndexOf(' ', e.Length - 5) + 1)).ToArray());
+        }
+    }
+}
