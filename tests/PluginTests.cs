@@ -67,5 +67,44 @@ namespace Tests
             Assert.Equal(new[] { "65 0x0", "65 0x2", "66 0x0", "66 0x2", "13 0x0", "13 0x2" },
                 keys.Select(e => e.Substring(e.LastIndexOf(' ', e.Length - 5) + 1)).ToArray());
         }
+
+        [Fact]
+        public void KeyboardTypesSecretsMadeByTheEncryptor()
+        {
+            StandInDesktop.Lay();
+            var keyboard = new Keyboard.KeyboardAuto();
+            keyboard.InputPassword(UIRobotCoreTests.Encrypt("ab"), NoDelay);
+            keyboard.InputPwd(Edit, UIRobotCoreTests.Encrypt("c", JObject.Parse(Edit)), false, 0, 1000, NoDelay);
+            var keys = StandInDesktop.EventLines().Where(e => e.StartsWith("user32.SendInput key") && e.EndsWith("0x0")).ToArray();
+            Assert.Equal(new[] { "65", "66", "67" }, keys.Select(e => e.Split(' ')[3]).ToArray());
+            Assert.Contains("Password check error", Assert.ThrowsAny<Exception>(() => keyboard.InputPassword("not a secret", NoDelay)).Message);
+        }
+
+        [Fact]
+        public void UiElementWaitsScrapsPagesAndShootsScreens()
+        {
+            StandInDesktop.Lay("grid.txt");
+            var ui = new UiElement.UiElementAuto();
+            const string grid = "{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Grid\"}]}";
+            ui.Wait(grid, "show", 1000, NoDelay);
+            ui.Wait("{\"wnd\":[{\"app\":\"grid\",\"cls\":\"Popup\"}]}", "hide", 1000, NoDelay);
+
+            // The plug-in takes Windows paths only (no '/'): a bare file name, in the working folder.
+            string content = "content-" + Guid.NewGuid().ToString("N") + ".png", window = "window-" + Guid.NewGuid().ToString("N") + ".png";
+            ui.ScreenShot(grid, content, "content", NoDelay);
+            ui.ScreenShot(grid, window, "window", NoDelay);
+            using (var contentImage = System.Drawing.Image.FromFile(content))
+            using (var windowImage = System.Drawing.Image.FromFile(window))
+            {
+                Assert.Equal(new System.Drawing.Size(600, 300), contentImage.Size);
+                Assert.Equal(new System.Drawing.Size(600, 400), windowImage.Size);
+            }
+            System.IO.File.Delete(content);
+            System.IO.File.Delete(window);
+
+            string rows = ui.DataScrap(grid, "{\"ExtractTable\":1,\"Columns\":[]}",
+                "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":2,\"iDelayBetweenMS\":0}").ToString();
+            Assert.Equal(3, JArray.Parse(rows).Count);
+        }
     }
 }

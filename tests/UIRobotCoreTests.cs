@@ -12,7 +12,7 @@ namespace Tests
     public class UIRobotCoreTests
     {
         /// <summary>Asks ServerPlugins' encryptor behaviour, on a loopback websocket, to encrypt the text.</summary>
-        static string Encrypt(params JToken[] param)
+        internal static string Encrypt(params JToken[] param)
         {
             int port = 26000 + new Random().Next(3000);
             var server = new WebSocketServer(port);
