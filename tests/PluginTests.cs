@@ -54,6 +54,9 @@ namespace Tests
             Assert.False(text.Exists(Edit, "planet", "instr", 1, 1000, NoDelay));
             text.Click(Edit, "world", "instr", 1, "left", "click", 1000, NoDelay);
             Assert.Contains("user32.SetCursorPos 622 250", StandInDesktop.EventLines());
+            text.Hover(Edit, "hello", "instr", 1, 1000, NoDelay);
+            Assert.Contains(StandInDesktop.EventLines(), e => e.StartsWith("user32.mouse_event 0x8001 "));
+            Assert.Equal("Notepad", (string)JObject.Parse(text.Find(Edit, "world", "instr", 1, 1000, NoDelay).ToString())["wnd"][0]["cls"]);
         }
 
         [Fact]
@@ -63,8 +66,9 @@ namespace Tests
             var keyboard = new Keyboard.KeyboardAuto();
             keyboard.InputText(Edit, "ab", true, 0, 1000, NoDelay);
             keyboard.Press("Enter", "press", "[]", NoDelay);
+            keyboard.PressKey(Edit, "Tab", 0, 1000, NoDelay);
             var keys = StandInDesktop.EventLines().Where(e => e.StartsWith("user32.SendInput key")).ToArray();
-            Assert.Equal(new[] { "65 0x0", "65 0x2", "66 0x0", "66 0x2", "13 0x0", "13 0x2" },
+            Assert.Equal(new[] { "65 0x0", "65 0x2", "66 0x0", "66 0x2", "13 0x0", "13 0x2", "9 0x0", "9 0x2" },
                 keys.Select(e => e.Substring(e.LastIndexOf(' ', e.Length - 5) + 1)).ToArray());
         }
 
