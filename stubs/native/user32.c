@@ -195,9 +195,21 @@ void mouse_event(unsigned flags, int dx, int dy, int data, int extra)
     stub_event("user32.mouse_event 0x%x %d %d %d", flags, dx, dy, data);
 }
 
+static int caps_lock;
+
+/* Caps Lock (0x14) toggles on its key-down, as on a keyboard. */
 void keybd_event(unsigned char vk, unsigned char scan, unsigned flags, int extra)
 {
+    if (vk == 0x14 && !(flags & 2)) caps_lock = !caps_lock;
     stub_event("user32.keybd_event %d %d 0x%x", vk, scan, flags);
+}
+
+/* Only the toggle state of Caps Lock is kept. */
+int GetKeyboardState(unsigned char *state)
+{
+    memset(state, 0, 256);
+    state[0x14] = (unsigned char)caps_lock;
+    return 1;
 }
 
 /* MAPVK_VK_TO_VSC: a plain scan code for letters, digits and the usual keys. */
