@@ -1,0 +1,2 @@
+// FmUpdate.cs imports this namespace; nothing it uses lives here.
+namespace LanneLiaUpdater.MyControl { }
