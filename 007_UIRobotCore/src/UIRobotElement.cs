@@ -336,6 +336,17 @@ namespace UIRobotCore
             return Rect.Empty;
         }
 
+        /// <summary>The click point of the found text; throws when the text is not there.</summary>
+        private Point TextPoint(string sText, string sRule, int iOccurrence, OptionalArgs optArgs)
+        {
+            Rect rect = FindText(sText, sRule, iOccurrence);
+            if (rect.IsEmpty)
+            {
+                throw new Exception("Text not found.");
+            }
+            return CalcPointOffset(rect, optArgs);
+        }
+
         public virtual void TextClick(string sText, string sRule = "instr", int iOccurrence = 1, string sButton = "left", string sType = "click", int iTimeOut = 30000, string option = null)
         {
             Common.MouseButtonType eButton = Common.MouseButtonType.left;
@@ -344,12 +355,7 @@ namespace UIRobotCore
             Enum.TryParse<Common.MouseActionType>(sType, out eType);
             OptionalArgs optArgs = new OptionalArgs(option);
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
-            Rect rect = FindText(sText, sRule, iOccurrence);
-            if (rect.IsEmpty)
-            {
-                throw new Exception("Text not found.");
-            }
-            Point pt = CalcPointOffset(rect, optArgs);
+            Point pt = TextPoint(sText, sRule, iOccurrence, optArgs);
             UIRobot.MouseSimulateOrMessage(_currentHandle, (int)pt.X, (int)pt.Y, eButton, eType, optArgs);
             UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
         }
@@ -358,12 +364,7 @@ namespace UIRobotCore
         {
             OptionalArgs optArgs = new OptionalArgs(option);
             UIRobot.InterruptibleDelay(optArgs.iDelayBefore);
-            Rect rect = FindText(sText, sRule, iOccurrence);
-            if (rect.IsEmpty)
-            {
-                throw new Exception("Text not found.");
-            }
-            Point pt = CalcPointOffset(rect, optArgs);
+            Point pt = TextPoint(sText, sRule, iOccurrence, optArgs);
             UIRobot.HoverSimulateOrMessage(_currentHandle, (int)pt.X, (int)pt.Y, optArgs);
             UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
         }

@@ -7,22 +7,6 @@ using System.Text.RegularExpressions;
 namespace Updater
 {
     /// <summary>
-    /// One process reported by handle.exe as holding a handle under a path.
-    /// </summary>
-    public class RunProcessInfo
-    {
-        public int ProcessId { get; set; }
-
-        public string ProcessName { get; set; }
-
-        public string Type { get; set; }
-
-        public string Handle { get; set; }
-
-        public string FilePath { get; set; }
-    }
-
-    /// <summary>
     /// Runs Sysinternals handle.exe (released to the temp folder, or found next to the program)
     /// to list the processes holding handles under a path.
     /// </summary>
@@ -51,12 +35,12 @@ namespace Updater
         }
 
         /// <summary>
-        /// Processes holding handles under <paramref name="path"/>, keyed by process id.
+        /// The names of the processes holding handles under <paramref name="path"/>, keyed by process id.
         /// Empty when the tool is missing or fails.
         /// </summary>
-        public static Dictionary<int, RunProcessInfo> GetRunProcessInfos(string path)
+        public static Dictionary<int, string> GetRunProcessInfos(string path)
         {
-            var result = new Dictionary<int, RunProcessInfo>();
+            var result = new Dictionary<int, string>();
             if (string.IsNullOrEmpty(path))
             {
                 return result;
@@ -115,14 +99,7 @@ namespace Updater
                     {
                         continue;
                     }
-                    result.Add(pid, new RunProcessInfo
-                    {
-                        ProcessId = pid,
-                        ProcessName = m.Groups["name"].Value.Trim(),
-                        Type = m.Groups["type"].Value,
-                        Handle = m.Groups["handle"].Value,
-                        FilePath = m.Groups["path"].Value.Trim()
-                    });
+                    result.Add(pid, m.Groups["name"].Value.Trim());
                 }
             }
             catch (Exception)
