@@ -7,7 +7,11 @@ import os, sys, zipfile
 package = [a for a in sys.argv[1:] if not a.startswith('-')][-1]
 try:
     with zipfile.ZipFile(package) as z:
-        z.extractall('{app}')
+        for info in z.infolist():
+            mode = info.external_attr >> 16  # keep the run bit of a host script
+            path = z.extract(info, '{app}')
+            if mode:
+                os.chmod(path, mode)
         print('Extracting: %d files' % len(z.namelist()))
 except (zipfile.BadZipFile, OSError) as e:
     print('Error: %s' % e)

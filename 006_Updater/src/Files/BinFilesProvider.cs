@@ -86,8 +86,8 @@ namespace Updater.Files
                 if (fsinfo is DirectoryInfo)     //判断是否文件夹
                 {
                     // Exclusion names are compared with the lowercased relative path, so they must
-                    // be given in lower case with backslashes.
-                    var dDolder = directoryNames.Where(o => o == fsinfo.FullName.Replace(RootPath + "\\", "").ToLower()).Any();
+                    // be given in lower case, relative to the root.
+                    var dDolder = directoryNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
                     if (!dDolder)
                     {
                         // Excluded folders are not walked into; they are recorded in dic instead.
@@ -100,7 +100,7 @@ namespace Updater.Files
                 }
                 else
                 {
-                    var dfile = fileNames.Where(o => o == fsinfo.FullName.Replace(RootPath + "\\", "").ToLower()).Any();
+                    var dfile = fileNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
                     if (!dfile)
                     {
                         _binFiles.Add(fsinfo.FullName);
