@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 using Xunit;
 
 namespace Tests
@@ -11,30 +9,11 @@ namespace Tests
     [Collection("desktop")]
     public class UIRobotCoreTests
     {
-        /// <summary>Asks ServerPlugins' encryptor behaviour, on a loopback websocket, to encrypt the text.</summary>
+        /// <summary>Asks the deputy's /Encryptor (ServerPlugins) to encrypt the text, with a selector as second parameter if given.</summary>
         internal static string Encrypt(params JToken[] param)
         {
-            int port = 26000 + new Random().Next(3000);
-            var server = new WebSocketServer(port);
-            server.AddWebSocketService<ServerPlugins.WSEncryptor>("/Encryptor");
-            server.Start();
-            try
-            {
-                string reply = null;
-                using (var reached = new ManualResetEventSlim())
-                using (var client = new WebSocket($"ws://127.0.0.1:{port}/Encryptor"))
-                {
-                    client.OnMessage += (s, e) => { reply = e.Data; reached.Set(); };
-                    client.Connect();
-                    client.Send(new JObject { ["ReqId"] = 1, ["Method"] = "Encrypt", ["Param"] = new JArray(param) }.ToString());
-                    Assert.True(reached.Wait(10000));
-                }
-                return (string)JObject.Parse(reply)["Value"];
-            }
-            finally
-            {
-                server.Stop();
-            }
+            using (var encryptor = DeputyHost.Shared.Connect("Encryptor"))
+                return (string)encryptor.Ask(new JObject { ["ReqId"] = 1, ["Method"] = "Encrypt", ["Param"] = new JArray(param) })["Value"];
         }
 
         [Fact]

@@ -109,9 +109,10 @@ namespace Tests
             return condition();
         }
 
-        /// <summary>Clicks at a point of the updater's window (520x441; the buttons lie at y 399).</summary>
+        /// <summary>Clicks at a point of the updater's window (520x441; the buttons lie at y 399) once it shows the versions.</summary>
         static void Click(int x, int y)
         {
+            Assert.True(WaitFor(() => Texts().Any(t => t.StartsWith("—>新版本"))));
             string window = null;
             Assert.True(WaitFor(() => (window = Split(Xdotool("search --onlyvisible --name ."))
                 .FirstOrDefault(w => Xdotool("getwindowname " + w).Trim() == "自动更新")) != null));

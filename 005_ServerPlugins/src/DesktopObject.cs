@@ -854,9 +854,9 @@ namespace ServerPlugins
                 StringBuilder strCls;
                 StringBuilder strTitle;
                 strCls = new StringBuilder(256);
-                User32.GetClassName(_mainWindowHandle, strCls, 256);
+                User32.GetClassName(_currentHandle, strCls, 256);
                 strTitle = new StringBuilder(256);
-                User32.GetWindowText(_mainWindowHandle, strTitle, 256);
+                User32.GetWindowText(_currentHandle, strTitle, 256);
                 if (_currentHandle == _mainWindowHandle)
                 {
                     return _processName + " " + ShortString(strTitle.ToString());

@@ -645,7 +645,18 @@ namespace ServerPlugins
 
         internal static int AAElementFromPointWapper(IntPtr hWnd, int x, int y, int findMode, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
-            int hr = DesktopUtils.AAElementFromPointStub(hWnd, x, y, findMode, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight);
+            int hr;
+            // Mono cannot marshal the VARIANT arguments (here or in AccessibleObjectFromPoint): the accessible object at the point then comes from SystemAccessibleObject.
+            try { hr = DesktopUtils.AAElementFromPointStub(hWnd, x, y, findMode, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight); }
+            catch (MarshalDirectiveException)
+            {
+                var sao = SystemAccessibleObject.FromPoint(x, y);
+                ppAcc = sao?.IAccessible;
+                pChild = sao?.ChildID;
+                pLeft = pTop = pWidth = pHeight = 0;
+                ppAcc?.accLocation(out pLeft, out pTop, out pWidth, out pHeight, pChild);
+                return ppAcc == null ? 1 : 0;
+            }
             // 一些元素通过AccessibleObjectFromPoint获取IAccessible时，pAcc.get_accLocation会失败。这种情况使用Microsoft API重新获取。
             // 例如：应用市场“发现”下方的切换按钮
             try

@@ -19,7 +19,7 @@ namespace ServerPlugins
 
         [DllImport(dllPathBotScript, CharSet = CharSet.Ansi)]
         static extern IntPtr OnMessage(uint nConnectionId
-            , [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "ServerPlugins.UTF8Marshaler")]
+            , [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = "UiDetection.UTF8Marshaler")]
             string message, uint length);
 
         [DllImport(dllPathBotScript, CharSet = CharSet.Ansi)]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using UIAutomationClient;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using Newtonsoft.Json;
@@ -484,7 +483,7 @@ namespace ServerPlugins
                 }
                 else
                 {
-                    if(DeputyServer.Instance.RecordStatus != DeputyStatus.Stop)
+                    if(DeputyServer.Instance.RecordStatus != RecordStatus.RecordStatusStop)
                     {
                         throw new Exception("Deputy busy!");
                     }
@@ -540,7 +539,7 @@ namespace ServerPlugins
             }
             catch (Exception)
             {
-                Close();
+                Context.WebSocket.Close();
                 return false;
             }
             return true;

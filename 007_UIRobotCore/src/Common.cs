@@ -183,6 +183,26 @@ namespace UIRobotCore
             }
         }
 
+        /// <summary>The primary screen's size in pixels.</summary>
+        public static User32.SIZE ScreenSize => new User32.SIZE
+        {
+            cx = User32.GetSystemMetrics(User32.SM_CXSCREEN),
+            cy = User32.GetSystemMetrics(User32.SM_CYSCREEN)
+        };
+
+        /// <summary>The image format a file name's extension asks for; PNG when it names none known.</summary>
+        public static System.Drawing.Imaging.ImageFormat GuessImageFormat(string fileName)
+        {
+            switch (System.IO.Path.GetExtension(fileName).ToLowerInvariant())
+            {
+                case ".jpg":
+                case ".jpeg": return System.Drawing.Imaging.ImageFormat.Jpeg;
+                case ".bmp": return System.Drawing.Imaging.ImageFormat.Bmp;
+                case ".gif": return System.Drawing.Imaging.ImageFormat.Gif;
+                default: return System.Drawing.Imaging.ImageFormat.Png;
+            }
+        }
+
         private static byte[] DefaultKey()
         {
             byte[] key = new byte[24];

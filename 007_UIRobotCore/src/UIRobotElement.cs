@@ -639,8 +639,8 @@ namespace UIRobotCore
             Rect rect = BoundingRectangleOfScreen;
             if (sMode == "window")
             {
-                User32.RECT wr;
-                User32.GetWindowRect(_mainWindowHandle, out wr);
+                User32.RECT wr = new User32.RECT();
+                User32.GetWindowRect(_mainWindowHandle, ref wr);
                 rect = new Rect(wr.left, wr.top, wr.right - wr.left, wr.bottom - wr.top);
             }
             ShotAll(sFile, _mainWindowHandle, rect);

@@ -12,6 +12,15 @@ namespace UIRobotCore
         // GetWindow
         public const uint GW_CHILD = 5;
         public const uint GA_ROOT = 2;
+        public const uint GA_ROOTOWNER = 3;
+
+        // GetWindowLong
+        public const int GWL_STYLE = -16;
+        public const int GWL_EXSTYLE = -20;
+
+        // SetWindowPos
+        public const uint SWP_NOSIZE = 0x0001;
+        public const uint SWP_NOMOVE = 0x0002;
 
         // ShowWindow
         public const int SW_RESTORE = 9;
@@ -71,9 +80,30 @@ namespace UIRobotCore
             GW_ENABLEDPOPUP = 6
         }
 
+        public enum GetAncestorFlags : uint
+        {
+            GA_PARENT = 1,
+            GA_ROOT = 2,
+            GA_ROOTOWNER = 3
+        }
+
+        public enum ShowWindowCommands
+        {
+            Restore = 9
+        }
+
         #endregion
 
+        public delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
         #region Structs
+
+        [StructLayout(LayoutKind.Sequential)]
+        public struct SIZE
+        {
+            public int cx;
+            public int cy;
+        }
 
         [StructLayout(LayoutKind.Sequential)]
         public struct POINT
@@ -95,6 +125,11 @@ namespace UIRobotCore
             public int top;
             public int right;
             public int bottom;
+
+            public int Width => right - left;
+            public int Height => bottom - top;
+
+            public bool Contains(int x, int y) => x >= left && x < right && y >= top && y < bottom;
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -168,7 +203,7 @@ namespace UIRobotCore
         public static extern IntPtr GetAncestor(IntPtr hwnd, uint gaFlags);
 
         [DllImport("user32.dll")]
-        public static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
+        public static extern bool GetWindowRect(IntPtr hWnd, ref RECT lpRect);
 
         [DllImport("user32.dll", SetLastError = true)]
         public static extern IntPtr GetParent(IntPtr hWnd);
@@ -203,9 +238,35 @@ namespace UIRobotCore
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
+        [DllImport("user32.dll")]
+        public static extern bool ShowWindow(IntPtr hWnd, ShowWindowCommands nCmdShow);
+
+        [DllImport("user32.dll")]
+        public static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);
+
+        [DllImport("user32.dll")]
+        public static extern bool EnumChildWindows(IntPtr hWndParent, EnumWindowsProc lpEnumFunc, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        public static extern bool EnumDesktopWindows(IntPtr hDesktop, EnumWindowsProc lpEnumFunc, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr WindowFromPhysicalPoint(POINT point);
+
+        public static IntPtr WindowFromPhysicalPoint(int x, int y) => WindowFromPhysicalPoint(new POINT(x, y));
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        public static extern uint RegisterWindowMessage(string lpString);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr SendMessage(int hWnd, uint Msg, int wParam, ref int lParam);
+
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool PostMessage(IntPtr hWnd, uint Msg, int wParam, int lParam);
+
+        [DllImport("user32.dll")]
+        public static extern bool PostThreadMessage(int idThread, uint Msg, int wParam, int lParam);
 
         #endregion
 

@@ -3,6 +3,7 @@
 //   Host.exe <ProgId> <Method> [args...]   one call
 //   Host.exe <ProgId>                      one call per line on standard input ("Method args..."),
 //                                          all on the same object, so a plug-in keeps its state
+//   Host.exe deputy <port>                 the DeputyServer websocket server (Deputy.cs)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +22,8 @@ namespace Host
                 Console.Error.WriteLine("usage: Host.exe <ProgId> [<Method> [args...]]");
                 return 2;
             }
+            if (args[0] == "deputy")
+                return Deputy.Serve(int.Parse(args[1]));
             object plugin = Activator.CreateInstance(FindType(args[0]));
             if (args.Length > 1)
                 return Call(plugin, args[1], args.Skip(2).ToArray()) ? 0 : 1;

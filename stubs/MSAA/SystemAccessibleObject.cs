@@ -45,6 +45,12 @@ namespace Accessibility
             return FromWindow((IntPtr)element.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
         }
 
+        /// <summary>The document of a frame's window (the library crosses frame domains for it).</summary>
+        public static mshtml.IHTMLDocument2 GetDocumentFromWindow(mshtml.IHTMLWindow2 window)
+        {
+            return window.document;
+        }
+
         public IAccessible IAccessible { get; }
 
         public int ChildID { get; }
@@ -58,6 +64,10 @@ namespace Accessibility
         public int RoleIndex => Role is int role ? role : 0;
 
         public int State => Convert.ToInt32(IAccessible.get_accState(ChildID));
+
+        /// <summary>The names of the state bits that are set, joined with commas.</summary>
+        public string StateString => string.Join(",", new[] { (0x1, "unavailable"), (0x2, "selected"), (0x4, "focused"), (0x10, "checked"), (0x8000, "invisible") }
+            .Where(b => (State & b.Item1) != 0).Select(b => b.Item2));
 
         public IntPtr Window => IAccessible is DesktopAccessible d ? (IntPtr)d.Handle : IntPtr.Zero;
 

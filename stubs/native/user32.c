@@ -118,11 +118,14 @@ int GetWindowLong(void *hwnd, int index)
 
 int GetDlgCtrlID(void *hwnd) { desk_window *d = desk_find((long)hwnd); return d && d->parent ? (int)d->handle : 0; }
 
+/* The desktop (and no window) belongs to the system's first process: pid 0, Windows' idle process,
+   is no process here, so pid 1 stands for it. */
 int GetWindowThreadProcessId(void *hwnd, int *pid)
 {
     desk_window *d = desk_find((long)hwnd);
-    if (pid) *pid = d ? d->pid : 0;
-    return d ? d->pid : 0;
+    int p = d ? d->pid : (!hwnd || (long)hwnd == DESKTOP_HANDLE) ? 1 : 0;
+    if (pid) *pid = p;
+    return p;
 }
 
 int GetWindowRect(void *hwnd, RECT *r)
@@ -247,3 +250,110 @@ int GetGUIThreadInfo(int thread, GUITHREADINFO *info)
 }
 
 int AttachThreadInput(void *attach, void *to, int flag) { return 1; }
+
+/* The smallest visible window or control whose rectangle holds the point; the desktop if none. */
+void *WindowFromPhysicalPoint(POINT p)
+{
+    desk_load();
+    long best = DESKTOP_HANDLE;
+    long area = -1;
+    for (int i = 0; i < desk_count; i++) {
+        desk_window *d = &desk[i];
+        if (desk_has(d, "hidden") || p.x < d->x || p.y < d->y || p.x >= d->x + d->w || p.y >= d->y + d->h) continue;
+        if (area < 0 || (long)d->w * d->h <= area) { best = d->handle; area = (long)d->w * d->h; }
+    }
+    return (void *)best;
+}
+
+typedef int (*enum_proc)(void *hwnd, void *lparam);
+
+static int is_below(long h, long ancestor)
+{
+    desk_window *d;
+    while ((d = desk_find(h)) && d->parent) { if (d->parent == ancestor) return 1; h = d->parent; }
+    return 0;
+}
+
+/* Every descendant of the parent (top windows for the desktop), in description order. */
+int EnumChildWindows(void *parent, enum_proc proc, void *lparam)
+{
+    desk_load();
+    long handles[DESK_MAX];
+    int n = 0;
+    for (int i = 0; i < desk_count; i++)
+        if ((long)parent == DESKTOP_HANDLE || !parent ? 1 : is_below(desk[i].handle, (long)parent)) handles[n++] = desk[i].handle;
+    for (int i = 0; i < n; i++) if (!proc((void *)handles[i], lparam)) break;
+    return 1;
+}
+
+int EnumDesktopWindows(void *desktop, enum_proc proc, void *lparam)
+{
+    desk_load();
+    long handles[DESK_MAX];
+    int n = 0;
+    for (int i = 0; i < desk_count; i++) if (!desk[i].parent) handles[n++] = desk[i].handle;
+    for (int i = 0; i < n; i++) if (!proc((void *)handles[i], lparam)) break;
+    return 1;
+}
+
+int SetWindowPos(void *hwnd, void *after, int x, int y, int cx, int cy, unsigned flags)
+{
+    stub_event("user32.SetWindowPos %ld %ld %d %d %d %d 0x%x", (long)hwnd, (long)after, x, y, cx, cy, flags);
+    return 1;
+}
+
+/* Registered messages are numbered from 0xC000 by name. */
+unsigned RegisterWindowMessage(const uint16_t *name)
+{
+    unsigned h = 0;
+    for (; *name; name++) h = h * 31 + *name;
+    return 0xC000 | (h & 0x3FFF);
+}
+
+/* No window here answers a sent message. */
+long SendMessage(int hwnd, unsigned msg, int wparam, int *lparam)
+{
+    stub_event("user32.SendMessage %d 0x%x %d", hwnd, msg, wparam);
+    return 0;
+}
+
+/* Thread message queues: PostThreadMessage appends, GetMessage waits on the calling thread's. */
+#include <pthread.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+
+typedef struct { void *hwnd; unsigned message; intptr_t wparam, lparam; unsigned time; POINT pt; } MSG;
+typedef struct { int thread; MSG msg; } queued;
+static queued queue[256];
+static int queue_len;
+static pthread_mutex_t queue_lock = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t queue_cond = PTHREAD_COND_INITIALIZER;
+
+int PostThreadMessage(int thread, unsigned msg, int wparam, int lparam)
+{
+    stub_event("user32.PostThreadMessage %d 0x%x %d %d", thread, msg, wparam, lparam);
+    pthread_mutex_lock(&queue_lock);
+    int ok = queue_len < 256;
+    if (ok) queue[queue_len++] = (queued){ thread, { 0, msg, wparam, lparam, 0, { 0, 0 } } };
+    pthread_cond_broadcast(&queue_cond);
+    pthread_mutex_unlock(&queue_lock);
+    return ok;
+}
+
+/* WM_QUIT (0x12) gives 0, any other message 1. */
+int GetMessage(MSG *out, void *hwnd, unsigned min, unsigned max)
+{
+    int self = (int)syscall(SYS_gettid);
+    pthread_mutex_lock(&queue_lock);
+    for (;;) {
+        for (int i = 0; i < queue_len; i++) {
+            if (queue[i].thread != self) continue;
+            *out = queue[i].msg;
+            for (int j = i + 1; j < queue_len; j++) queue[j - 1] = queue[j];
+            queue_len--;
+            pthread_mutex_unlock(&queue_lock);
+            return out->message != 0x12;
+        }
+        pthread_cond_wait(&queue_cond, &queue_lock);
+    }
+}

@@ -57,6 +57,15 @@ namespace System.Windows.Automation
         internal override bool Matches(AutomationElement e) => conditions.All(c => c.Matches(e));
     }
 
+    public class NotCondition : Condition
+    {
+        readonly Condition condition;
+
+        public NotCondition(Condition condition) { this.condition = condition; }
+
+        internal override bool Matches(AutomationElement e) => !condition.Matches(e);
+    }
+
     public class AutomationElementCollection : IEnumerable
     {
         readonly List<AutomationElement> items;
@@ -77,6 +86,7 @@ namespace System.Windows.Automation
         public static readonly AutomationProperty ControlTypeProperty = new AutomationProperty(30003, "AutomationElementIdentifiers.ControlTypeProperty");
         public static readonly AutomationProperty NameProperty = new AutomationProperty(30005, "AutomationElementIdentifiers.NameProperty");
         public static readonly AutomationProperty NativeWindowHandleProperty = new AutomationProperty(30020, "AutomationElementIdentifiers.NativeWindowHandleProperty");
+        public static readonly AutomationProperty IsOffscreenProperty = new AutomationProperty(30022, "AutomationElementIdentifiers.IsOffscreenProperty");
         public static readonly AutomationProperty IsSelectionItemPatternAvailableProperty = new AutomationProperty(30036, "AutomationElementIdentifiers.IsSelectionItemPatternAvailableProperty");
 
         internal readonly long Handle;
@@ -84,6 +94,10 @@ namespace System.Windows.Automation
         AutomationElement(long handle) { Handle = handle; }
 
         public static AutomationElement RootElement => new AutomationElement(Desktop.DesktopHandle);
+
+        /// <summary>The control whose description has the state "focus"; the desktop when none has.</summary>
+        public static AutomationElement FocusedElement =>
+            Desktop.Load().Where(n => n.Has("focus")).Select(n => new AutomationElement(n.Handle)).FirstOrDefault() ?? RootElement;
 
         public static AutomationElement FromHandle(IntPtr hwnd)
         {
@@ -130,6 +144,7 @@ namespace System.Windows.Automation
                 case 30003: return info.ControlType;
                 case 30005: return info.Name;
                 case 30020: return info.NativeWindowHandle;
+                case 30022: return info.IsOffscreen;
                 case 30036: return SelectionItemPattern.Available(Node);
             }
             return null;
@@ -142,6 +157,12 @@ namespace System.Windows.Automation
         {
             if ((scope & TreeScope.Element) != 0)
                 yield return this;
+            if ((scope & (TreeScope.Parent | TreeScope.Ancestors)) != 0)
+                for (var a = TreeWalker.RawViewWalker.GetParent(this); a != null; a = TreeWalker.RawViewWalker.GetParent(a))
+                {
+                    yield return a;
+                    if ((scope & TreeScope.Ancestors) == 0) break;
+                }
             foreach (var child in Children())
             {
                 if ((scope & TreeScope.Children) != 0 || (scope & TreeScope.Descendants) != 0)
@@ -165,6 +186,8 @@ namespace System.Windows.Automation
             else if (pattern == ValuePattern.Pattern && ValuePattern.Available(node)) patternObject = new ValuePattern(this);
             else if (pattern == TogglePattern.Pattern && TogglePattern.Available(node)) patternObject = new TogglePattern(this);
             else if (pattern == SelectionItemPattern.Pattern && SelectionItemPattern.Available(node)) patternObject = new SelectionItemPattern(this);
+            else if (pattern == ExpandCollapsePattern.Pattern && node.Type == "ComboBox") patternObject = new ExpandCollapsePattern(this);
+            else if (pattern == TextPattern.Pattern && ValuePattern.Available(node)) patternObject = new TextPattern(this);
             return patternObject != null;
         }
 
@@ -222,8 +245,21 @@ namespace System.Windows.Automation
 
     public sealed class TreeWalker
     {
-        public static readonly TreeWalker RawViewWalker = new TreeWalker();
-        public static readonly TreeWalker ControlViewWalker = new TreeWalker();
+        public static readonly TreeWalker RawViewWalker = new TreeWalker(Condition.TrueCondition);
+        public static readonly TreeWalker ControlViewWalker = new TreeWalker(Condition.TrueCondition);
+
+        readonly Condition condition;
+
+        public TreeWalker(Condition condition) { this.condition = condition; }
+
+        /// <summary>The element itself or its nearest ancestor that is in this walker's view.</summary>
+        public AutomationElement Normalize(AutomationElement element)
+        {
+            for (var e = element; e != null; e = RawViewWalker.GetParent(e))
+                if (condition.Matches(e))
+                    return e;
+            return null;
+        }
 
         public AutomationElement GetParent(AutomationElement element)
         {
@@ -345,5 +381,39 @@ namespace System.Windows.Automation
 
             public bool IsSelected { get; }
         }
+    }
+
+    public class ExpandCollapsePattern
+    {
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10005, "ExpandCollapsePatternIdentifiers.Pattern");
+
+        readonly AutomationElement element;
+
+        internal ExpandCollapsePattern(AutomationElement element) { this.element = element; }
+
+        public void Expand() => Desktop.Event("uia.Expand " + element.Handle);
+
+        public void Collapse() => Desktop.Event("uia.Collapse " + element.Handle);
+    }
+
+    public class TextPattern
+    {
+        public static readonly AutomationPattern Pattern = new AutomationPattern(10014, "TextPatternIdentifiers.Pattern");
+
+        readonly AutomationElement element;
+
+        internal TextPattern(AutomationElement element) { this.element = element; }
+
+        public TextPatternRange DocumentRange => new TextPatternRange(element.Node.Value);
+    }
+
+    public class TextPatternRange
+    {
+        readonly string text;
+
+        internal TextPatternRange(string text) { this.text = text ?? ""; }
+
+        /// <summary>The text, cut to maxLength characters unless that is -1.</summary>
+        public string GetText(int maxLength) => maxLength < 0 || maxLength >= text.Length ? text : text.Substring(0, maxLength);
     }
 }

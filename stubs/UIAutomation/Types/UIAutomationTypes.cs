@@ -10,6 +10,8 @@ namespace System.Windows.Automation
         Children = 2,
         Descendants = 4,
         Subtree = 7,
+        Parent = 8,
+        Ancestors = 16,
     }
 
     public enum ToggleState
@@ -60,6 +62,11 @@ namespace System.Windows.Automation
 
         /// <summary>Stand-in only: the control type of a description line, Custom when unknown.</summary>
         public static ControlType LookupByName(string name) => All.FirstOrDefault(c => c.ProgrammaticName == "ControlType." + name) ?? All[25];
+
+        public static ControlType ComboBox => LookupByName("ComboBox");
+        public static ControlType ListItem => LookupByName("ListItem");
+        public static ControlType List => LookupByName("List");
+        public static ControlType Table => LookupByName("Table");
 
         public string LocalizedControlType => ProgrammaticName.Substring("ControlType.".Length).ToLowerInvariant();
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace UIRobotCore
+namespace ServerPlugins
 {
     /// <summary>
     /// The "stdc" plug-in kind: the same calls as PluginDotNetModule, made to the C exports of a

@@ -1,0 +1,76 @@
+// Host.exe deputy <port>: starts ServerPlugins' DeputyServer on the port as the script host does, and
+// runs the host main thread's message loop for the thread messages the server posts (record begin and
+// end, highlight). While recording, standard input stands for the host's mouse and keyboard hook:
+// "click x y [startX startY]", "rightclick x y", "key code". Enter on an empty line stops the server.
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using ServerPlugins;
+
+namespace Host
+{
+    static class Deputy
+    {
+        [DllImport("kernel32.dll")]
+        static extern int GetCurrentThreadId();
+
+        [DllImport("user32.dll")]
+        static extern bool PostThreadMessage(int idThread, uint Msg, int wParam, int lParam);
+
+        [DllImport("user32.dll")]
+        static extern int GetMessage(out MSG lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct MSG
+        {
+            public IntPtr hwnd;
+            public uint message;
+            public IntPtr wParam, lParam;
+            public uint time;
+            public int x, y;
+        }
+
+        const uint WM_QUIT = 0x0012;
+        const uint WM_RECORD_QUIT = 1280;
+
+        public static int Serve(int port)
+        {
+            int thread = GetCurrentThreadId();
+            DeputyServer deputy = DeputyServer.Instance;
+            if (!deputy.OnStart(thread, port, 100))
+                return 1;
+            Console.WriteLine("deputy on port " + port);
+            new Thread(() => Hook(thread)) { IsBackground = true }.Start();
+            while (GetMessage(out MSG msg, IntPtr.Zero, 0, 0) > 0)
+            {
+                if (msg.message == (uint)DeputyMessages.WM_RECORD_STATUS)
+                {
+                    if (msg.wParam != IntPtr.Zero) deputy.OnRecordBegin(); else deputy.OnRecordEnd();
+                }
+                else if (msg.message == WM_RECORD_QUIT)
+                    deputy.OnRecordEnd();
+                else if (msg.message == (uint)DeputyMessages.WM_HIGHLIGHT)
+                    Console.WriteLine(msg.wParam != IntPtr.Zero ? "highlight " + deputy.HighLightRect : "highlight off");
+            }
+            deputy.OnStop();
+            return 0;
+        }
+
+        static void Hook(int mainThread)
+        {
+            string line;
+            while (!string.IsNullOrEmpty(line = Console.ReadLine()))
+            {
+                string[] w = line.Split(' ');
+                int[] n = Array.ConvertAll(w, s => int.TryParse(s, out int v) ? v : 0);
+                if (w[0] == "click")
+                    DeputyServer.Instance.OnClick(n[1], n[2], w.Length > 4 ? n[3] : n[1], w.Length > 4 ? n[4] : n[2]);
+                else if (w[0] == "rightclick")
+                    DeputyServer.Instance.OnRightClick(n[1], n[2]);
+                else if (w[0] == "key")
+                    DeputyServer.Instance.OnKey(n[1]);
+            }
+            PostThreadMessage(mainThread, WM_QUIT, 0, 0);
+        }
+    }
+}

@@ -1,0 +1,184 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Newtonsoft.Json.Linq;
+using WebSocketSharp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// ServerPlugins' DeputyServer as the script host runs it (Host.exe deputy), on the stand-in desktop
+    /// with its processes running; the host's mouse and keyboard hook is its standard input.
+    /// </summary>
+    sealed class DeputyHost : IDisposable
+    {
+        static readonly Lazy<DeputyHost> shared = new Lazy<DeputyHost>(() => new DeputyHost(ProgramRunner.NewWorkDir()));
+
+        /// <summary>One server for the tests that only ask it (the encryptor).</summary>
+        public static DeputyHost Shared => shared.Value;
+
+        readonly Process host;
+        readonly int port;
+        public readonly BlockingCollection<string> Output = new BlockingCollection<string>();
+
+        public DeputyHost(string dir)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var info = new ProcessStartInfo("mono", $"\"{ProgramRunner.Output("Host.exe")}\" deputy {port}")
+            {
+                WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["STUB_DESKTOP"] = StandInDesktop.LayRunning(dir);
+            info.EnvironmentVariables["STUB_EVENTS"] = Path.Combine(dir, "events.txt");
+            host = Process.Start(info);
+            host.OutputDataReceived += (s, e) => { if (e.Data != null) Output.Add(e.Data); };
+            host.BeginOutputReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
+            string line;
+            while (Output.TryTake(out line, 30000) && !line.StartsWith("deputy on port")) { }
+            Assert.True(line != null, "the deputy did not start");
+        }
+
+        /// <summary>A client of one service path: each call sends a message and waits for the next reply.</summary>
+        public sealed class Client : IDisposable
+        {
+            readonly WebSocket socket;
+            readonly BlockingCollection<string> replies = new BlockingCollection<string>();
+
+            public Client(int port, string path)
+            {
+                socket = new WebSocket($"ws://127.0.0.1:{port}/{path}");
+                socket.OnMessage += (s, e) => replies.Add(e.Data);
+                socket.Connect();
+            }
+
+            public void Send(string message) => socket.Send(message);
+
+            public string Next()
+            {
+                Assert.True(replies.TryTake(out string reply, 30000), "no reply");
+                return reply;
+            }
+
+            public JObject Ask(JObject message)
+            {
+                Send(message.ToString());
+                return JObject.Parse(Next());
+            }
+
+            public void Dispose() => ((IDisposable)socket).Dispose();
+        }
+
+        public Client Connect(string path) => new Client(port, path);
+
+        /// <summary>What the host's hook reports: "click x y", "rightclick x y", "key code".</summary>
+        public void Hook(string line) => host.StandardInput.WriteLine(line);
+
+        public void Dispose()
+        {
+            if (!host.HasExited)
+                host.Kill();
+        }
+    }
+
+    [Collection("desktop")]
+    public class DeputyTests
+    {
+        static JObject Node(string method, int node, JObject more = null)
+        {
+            var message = new JObject { ["ReqId"] = 7, ["Method"] = method, ["NodeId"] = node };
+            if (more != null)
+                message.Merge(more);
+            return message;
+        }
+
+        static int Child(JObject reply, string name)
+        {
+            var child = reply["Children"].FirstOrDefault(c => ((string)c["NodeName"]).Contains(name));
+            Assert.True(child != null, reply.ToString());
+            return (int)child["NodeId"];
+        }
+
+        [Fact]
+        public void ExplorerBrowsesTheDesktopAndMapsSelectorsToNodes()
+        {
+            using (var deputy = new DeputyHost(ProgramRunner.NewWorkDir()))
+            using (var explorer = deputy.Connect("Explorer"))
+            {
+                JObject top = explorer.Ask(Node("NodeGetChildren", 0));
+                Assert.Equal(0, (int)top["Status"]);
+                int window = Child(top, "notepad Untitled");
+                int edit = Child(explorer.Ask(Node("NodeGetChildren", window)), "Text");
+
+                JObject ancestors = explorer.Ask(Node("NodeGetAncestors", edit));
+                Assert.Equal(new[] { "Edit Text", "notepad Untitled - Note..." }, ancestors["Ancestors"].Select(a => (string)a["NodeName"]));
+                JObject map = explorer.Ask(Node("NodeGetAttributeMap", edit));
+                Assert.Equal("Edit", (string)map["AttributeMap"]["cls"]);
+
+                JObject selector = (JObject)explorer.Ask(Node("NodeGetSelector", edit))["Selector"];
+                Assert.Equal("notepad", (string)selector["wnd"][0]["app"]);
+                JObject found = explorer.Ask(new JObject { ["ReqId"] = 8, ["Method"] = "NodeFromSelector", ["Selector"] = selector });
+                Assert.Equal(0, (int)found["Status"]);
+                Assert.Equal(0, (int)explorer.Ask(Node("NodeValidateSelector", (int)found["NodeId"], new JObject { ["Selector"] = selector }))["Status"]);
+                Assert.Equal(0, (int)explorer.Ask(Node("NodeRebuildSelector", edit, new JObject { ["Selector"] = selector }))["Status"]);
+
+                Assert.Equal(0, (int)explorer.Ask(Node("NodeHighLight", edit, new JObject { ["HighLight"] = true }))["Status"]);
+                Assert.Contains("highlight 12,50,790,400,", deputy.Output.GetConsumingEnumerable().First(l => l.StartsWith("highlight")));
+
+                explorer.Send("not json");
+                Assert.Equal(new JObject { ["ReqId"] = 65535, ["Method"] = "unknow", ["Status"] = 1 }.ToString(), JObject.Parse(explorer.Next()).ToString());
+            }
+        }
+
+        [Fact]
+        public void EngineMessagesReachTheEngineAndItsAnswersComeBack()
+        {
+            using (var engine = DeputyHost.Shared.Connect("Engine"))
+            {
+                engine.Send("hello");
+                Assert.Equal("received: hello", engine.Next());
+                engine.Send("push out");
+                Assert.Equal("out", engine.Next());
+                Assert.Equal("received: push out", engine.Next());
+            }
+        }
+
+        [Fact]
+        public void RecordingGivesTheSelectorOfWhatIsClickedUntilEsc()
+        {
+            using (var deputy = new DeputyHost(ProgramRunner.NewWorkDir()))
+            using (var recorder = deputy.Connect("Recorder"))
+            {
+                recorder.Send(new JObject { ["Command"] = 1 }.ToString());
+                System.Threading.Thread.Sleep(500);
+
+                deputy.Hook("click 20 60");
+                JObject click = JObject.Parse(recorder.Next());
+                Assert.Equal("click", (string)click["Action"]);
+                Assert.Equal("Edit", (string)click["Selector"]["wnd"].Last["cls"]);
+                deputy.Hook("rightclick 30 570");
+                JObject right = JObject.Parse(recorder.Next());
+                Assert.Equal("right_click", (string)right["Action"]);
+                Assert.Equal(102, (int)right["Selector"]["wnd"].Last["ctrlid"]);
+                deputy.Hook("key 65");
+                JObject key = JObject.Parse(recorder.Next());
+                Assert.Equal(65, (int)key["Ext"]["key_code"]);
+                Assert.Equal("Edit", (string)key["Selector"]["wnd"].Last["cls"]);
+
+                deputy.Hook("key 27");
+                JObject exit = JObject.Parse(recorder.Next());
+                Assert.Equal("exit", (string)exit["Action"]);
+                Assert.Equal(0, (int)exit["Status"]);
+            }
+        }
+    }
+}
