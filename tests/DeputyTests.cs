@@ -80,6 +80,15 @@ namespace Tests
 
         public Client Connect(string path) => new Client(port, path);
 
+        /// <summary>Whether the host prints a line starting so, within 10 seconds (lines before it are passed over).</summary>
+        public bool Prints(string start)
+        {
+            while (Output.TryTake(out string line, 10000))
+                if (line.StartsWith(start))
+                    return true;
+            return false;
+        }
+
         /// <summary>What the host's hook reports: "click x y", "rightclick x y", "key code".</summary>
         public void Hook(string line) => host.StandardInput.WriteLine(line);
 
@@ -132,7 +141,7 @@ namespace Tests
                 Assert.Equal(0, (int)explorer.Ask(Node("NodeRebuildSelector", edit, new JObject { ["Selector"] = selector }))["Status"]);
 
                 Assert.Equal(0, (int)explorer.Ask(Node("NodeHighLight", edit, new JObject { ["HighLight"] = true }))["Status"]);
-                Assert.Contains("highlight 12,50,790,400,", deputy.Output.GetConsumingEnumerable().First(l => l.StartsWith("highlight")));
+                Assert.True(deputy.Prints("highlight 12,50,790,400,"));
 
                 explorer.Send("not json");
                 Assert.Equal(new JObject { ["ReqId"] = 65535, ["Method"] = "unknow", ["Status"] = 1 }.ToString(), JObject.Parse(explorer.Next()).ToString());
@@ -179,6 +188,46 @@ namespace Tests
                 Assert.Equal("exit", (string)exit["Action"]);
                 Assert.Equal(0, (int)exit["Status"]);
             }
+        }
+
+        /// <summary>A working folder whose support/ holds the cell plug-in and a config without its keys.</summary>
+        static string WithSupport()
+        {
+            string dir = ProgramRunner.NewWorkDir();
+            foreach (var plugin in new[] { ("cells", "\"key_classes\":[\"Notepad\"],\"process_filter\":\"notepad\",\"selector_field\":\"cell\",\"mod_lang\":\"dotnet\","), ("broken", "") })
+            {
+                string folder = Path.Combine(dir, "support", plugin.Item1);
+                Directory.CreateDirectory(folder);
+                File.Copy(ProgramRunner.Output("Tests.dll"), Path.Combine(folder, "Tests.dll"));
+                File.WriteAllText(Path.Combine(folder, "config.json"), "{" + plugin.Item2 + "\"mod_filename\":\"Tests.dll\",\"on_off\":1}");
+            }
+            return dir;
+        }
+
+        [Fact]
+        public void SupportPluginsLoadForDeputyAndUIRobotAndABrokenConfigIsSkipped()
+        {
+            string dir = WithSupport();
+            using (var deputy = new DeputyHost(dir))
+            using (var explorer = deputy.Connect("Explorer"))
+            {
+                int window = Child(explorer.Ask(Node("NodeGetChildren", 0)), "notepad Untitled");
+                Assert.Equal(new[] { "cell a", "cell b" }, explorer.Ask(Node("NodeGetChildren", window))["Children"].Select(c => (string)c["NodeName"]));
+                Assert.True(deputy.Prints("Plugin config error."));
+
+                using var utils = deputy.Connect("Utils");
+                JObject sample(string cell) => JObject.Parse("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}],\"cell\":\"" + cell + "\"}");
+                JObject pattern = utils.Ask(new JObject { ["ReqId"] = 3, ["Method"] = "FindExtractPattern", ["Sample1"] = sample("a"), ["Sample2"] = sample("b") });
+                Assert.Equal(0, (int)pattern["Status"]);
+                Assert.Equal("root", (string)pattern["Selector"]["cell"]);
+                Assert.Equal("cell", (string)pattern["Ext"]["itemSelector"]);
+            }
+
+            Environment.SetEnvironmentVariable("STUB_DESKTOP", Path.Combine(dir, "desktop.txt"));
+            string output = ProgramRunner.Run(dir, "Host.exe", "UiElement.UiElementAuto", "GetValue",
+                "\"{\\\"wnd\\\":[{\\\"app\\\":\\\"notepad\\\",\\\"cls\\\":\\\"Notepad\\\"}],\\\"cell\\\":\\\"b\\\"}\"");
+            Assert.Contains("Plugin config error.", output);
+            Assert.EndsWith("value of b", output.Trim());
         }
     }
 }
