@@ -48,37 +48,7 @@ namespace Tests
             Assert.True(line != null, "the deputy did not start");
         }
 
-        /// <summary>A client of one service path: each call sends a message and waits for the next reply.</summary>
-        public sealed class Client : IDisposable
-        {
-            readonly WebSocket socket;
-            readonly BlockingCollection<string> replies = new BlockingCollection<string>();
-
-            public Client(int port, string path)
-            {
-                socket = new WebSocket($"ws://127.0.0.1:{port}/{path}");
-                socket.OnMessage += (s, e) => replies.Add(e.Data);
-                socket.Connect();
-            }
-
-            public void Send(string message) => socket.Send(message);
-
-            public string Next()
-            {
-                Assert.True(replies.TryTake(out string reply, 30000), "no reply");
-                return reply;
-            }
-
-            public JObject Ask(JObject message)
-            {
-                Send(message.ToString());
-                return JObject.Parse(Next());
-            }
-
-            public void Dispose() => ((IDisposable)socket).Dispose();
-        }
-
-        public Client Connect(string path) => new Client(port, path);
+        public SocketClient Connect(string path) => new SocketClient($"ws://127.0.0.1:{port}/{path}");
 
         /// <summary>Whether the host prints a line starting so, within 10 seconds (lines before it are passed over).</summary>
         public bool Prints(string start)

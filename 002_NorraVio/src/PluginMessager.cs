@@ -15,11 +15,13 @@ namespace NorraVio
   private static volatile int _requestCounter = 0;
   private static readonly object Locker = new object();
 
-  public int SendRequest(String message)
+  // beforeSend gets the request's id before it is sent, so that a fast reply finds its callback.
+  public int SendRequest(String message, Action<int> beforeSend = null)
   {
    lock (Locker)
    {
     ++_requestCounter;
+    beforeSend?.Invoke(_requestCounter);
     var msg = JObject.Parse(message);
     msg["requestId"] = _requestCounter;
 

@@ -190,8 +190,7 @@ namespace NorraVio
       }
      }
 
-     int requestId = pluginMessager.SendRequest(message);
-     callbackManager.RegisterCallbackContext(requestId, uuid, commandName, socket);
+     pluginMessager.SendRequest(message, requestId => callbackManager.RegisterCallbackContext(requestId, uuid, commandName, socket));
     };
    });
    Console.Error.WriteLine("[WsServer] Web socket server started!");
