@@ -28,8 +28,9 @@ namespace Tests
             Directory.CreateDirectory(App());
             Directory.CreateDirectory(Path.Combine(dir, "srv"));
             Directory.CreateDirectory(Path.Combine(dir, "tmp"));
-            File.WriteAllText(App("host.sh"), HostScript);
-            Process.Start("chmod", "+x " + App("host.sh")).WaitForExit();
+            // The updater starts the host only when no process has its name: one no other test runs.
+            File.WriteAllText(App("updated-app.sh"), HostScript);
+            Process.Start("chmod", "+x " + App("updated-app.sh")).WaitForExit();
             File.WriteAllText(App("data.txt"), "old");
             File.WriteAllText(App("channel.ini"), "keep");
             File.WriteAllText(App("updater.txt"), "1.0");
@@ -57,7 +58,7 @@ namespace Tests
             }
             using (var zip = ZipFile.Open(package, ZipArchiveMode.Create))
             {
-                var host = zip.CreateEntry("host.sh");
+                var host = zip.CreateEntry("updated-app.sh");
                 host.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
                 using (var writer = new StreamWriter(host.Open()))
                     writer.Write(HostScript);
@@ -66,7 +67,7 @@ namespace Tests
             }
         }
 
-        void Start(string version = "1.0,1.1", string host = "host.sh")
+        void Start(string version = "1.0,1.1", string host = "updated-app.sh")
         {
             string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "Updater"));
             var info = new ProcessStartInfo("mono", string.Join(" ", "\"" + ProgramRunner.Output("Updater.exe") + "\"",
@@ -173,7 +174,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("1.0", "host.sh", "版本参数错误")]
+        [InlineData("1.0", "updated-app.sh", "版本参数错误")]
         [InlineData("1.0,1.1", "missing.sh", "host主程为null或者不包含这个文件")]
         public void ArgumentMistakeGivesTheCodesMessage(string version, string host, string message)
         {

@@ -178,7 +178,7 @@ namespace WebBrowserPlugin
                     // An explicit sBrowserPath takes precedence, and the registry is then not read
                     // at all. If it is neither an existing directory nor a file, every iteration
                     // retries the same path and the method ends with "can not start chrome".
-                    if ((string.IsNullOrEmpty(strPath) == false || (RegistryHelp.GetRegQueryValue(regeditS.ElementAt(i), pathS.ElementAt(i), valS.ElementAt(i), out objBrowserPath) == true))) {
+                    if ((string.IsNullOrEmpty(strPath) == false || (RegistryHelp.GetRegQueryValue(regeditS.ElementAt(i), pathS.ElementAt(i), valS.ElementAt(i), ref objBrowserPath) == true))) {
                         string szBrowserPath = strPath;
                         if (string.IsNullOrEmpty(strPath) == true)
                         {

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UIA;
 using System.Threading;
 using WebSocketSharp;
 using System.Collections.Generic;

@@ -965,7 +965,7 @@ namespace WebBrowserPlugin
                             Thread.Sleep(250);
                         }
                         List<IntPtr> hwnds = null;
-                        WindowHelper.FindProcessWindow("firefox", "MozillaWindowClass", out hwnds);
+                        WindowHelper.FindProcessWindow("firefox", "MozillaWindowClass", ref hwnds);
                         foreach (IntPtr hwnd in hwnds)
                         {
                             // Only Firefox windows whose style has this bit set are brought to the

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using mshtml;
-using SystemAccessibleObject;
 
 using UiElement;
 using System.IO;
@@ -838,6 +837,35 @@ namespace WebBrowserPlugin
             }
         }
 
+        /// <summary>
+        /// Runs the script, a function (ele, input, tabId) as for the other browsers, in the active
+        /// tab's page and returns its result as text.
+        /// </summary>
+        static public string RunJS(string sScript, bool bSync, string option)
+        {
+            SystemAccessibleObject.IWebBrowser2 browser = GetActiveTab();
+            if (browser == null)
+            {
+                throw new System.Exception("can not get active ie tab");
+            }
+            IHTMLDocument2 doc2 = browser.Document as IHTMLDocument2;
+            if (doc2 == null)
+            {
+                throw new System.Exception("com error");
+            }
+            string error;
+            if (!JScriptHelper.ExecScript(doc2, "var eltarenRunJS = " + sScript + ";", out error))
+            {
+                throw new System.Exception(error);
+            }
+            object res = JScriptHelper.InvokeScriptMethod(doc2, "eltarenRunJS", new object[] { null, "", 0 });
+            if (res == null)
+            {
+                throw new System.Exception(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "RunJSErr"));
+            }
+            return res.ToString();
+        }
+
         static public string GetURL(string option)
         {
             SystemAccessibleObject.IWebBrowser2 browser = GetActiveTab();
@@ -1024,7 +1052,7 @@ namespace WebBrowserPlugin
                 // The image is written to a temporary name first and moved onto the target at the
                 // end, so a failed capture leaves an existing file in place.
                 tmppath = dir + "\\" + Guid.NewGuid().ToString() + "." + ext;
-                UiDrv.UdpLog.log("temp path " + tmppath);
+                UdpLog.log("temp path " + tmppath);
             }
             catch (System.Exception)
             {

@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Security.Principal;
 using System.Text;
 using System.Threading;
-using eltaRen.SDK;
 using PelveNex;
 using System.Net.WebSockets;
 
@@ -23,7 +22,7 @@ namespace WebBrowserPlugin
     /// as "uuid"; a handler is registered under that id and is removed and run by the first reply
     /// whose "returnId" matches it.
     /// </summary>
-    internal class InternalBrowserMessageClient
+    internal partial class InternalBrowserMessageClient
     {
         private static string SERVER = "eltaren_chrome_pipe";
         /// <summary>

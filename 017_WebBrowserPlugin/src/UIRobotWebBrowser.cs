@@ -8,7 +8,7 @@ namespace WebBrowserPlugin
 {
     [Guid("55BA8929-833F-4D4E-BDB5-3F3410D6BD75")]
     [ClassInterface(ClassInterfaceType.None)]
-    [ComSourceInterfaces(typeof(WebBrowserPlugin_Events))]
+    [ComSourceInterfaces(typeof(WebBrowserPlugin_Interface))]
     public class UIRobotWebBrowser : WebBrowserPlugin_Interface
     {
         /// <summary>

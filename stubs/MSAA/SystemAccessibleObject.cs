@@ -45,6 +45,22 @@ namespace Accessibility
             return FromWindow((IntPtr)element.Current.NativeWindowHandle, AccessibleObjectID.OBJID_WINDOW);
         }
 
+        /// <summary>The web browser object of an Internet Explorer window (IWebBrowser2).</summary>
+        public interface IWebBrowser2
+        {
+            object Document { get; }
+            SHDocVw.tagREADYSTATE ReadyState { get; }
+            bool Busy { get; }
+            string LocationURL { get; }
+            string LocationName { get; }
+            void Navigate2(ref object URL, ref object Flags, ref object TargetFrameName, ref object PostData, ref object Headers);
+            void Stop();
+            void Refresh();
+            void Quit();
+            void GoBack();
+            void GoForward();
+        }
+
         /// <summary>The document of a frame's window (the library crosses frame domains for it).</summary>
         public static mshtml.IHTMLDocument2 GetDocumentFromWindow(mshtml.IHTMLWindow2 window)
         {

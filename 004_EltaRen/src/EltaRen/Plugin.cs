@@ -34,5 +34,11 @@ namespace EltaRen
             // localized text survives the conversion.
             return Encoding.UTF8.GetString(retBytes);
         }
+
+        /// <summary>The text of a key under a path: the two joined, e.g. "WebBrowser/EltaRen/" and "RunJSErr".</summary>
+        public static string GetString(string strPath, string strKey)
+        {
+            return GetString(strPath + strKey);
+        }
     }
 }

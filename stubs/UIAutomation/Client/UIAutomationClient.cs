@@ -86,6 +86,11 @@ namespace System.Windows.Automation
         public static readonly AutomationProperty ControlTypeProperty = new AutomationProperty(30003, "AutomationElementIdentifiers.ControlTypeProperty");
         public static readonly AutomationProperty NameProperty = new AutomationProperty(30005, "AutomationElementIdentifiers.NameProperty");
         public static readonly AutomationProperty NativeWindowHandleProperty = new AutomationProperty(30020, "AutomationElementIdentifiers.NativeWindowHandleProperty");
+        public static readonly AutomationProperty BoundingRectangleProperty = new AutomationProperty(30001, "AutomationElementIdentifiers.BoundingRectangleProperty");
+
+        /// <summary>What a property that the element does not support reads as.</summary>
+        public static readonly object NotSupported = new object();
+
         public static readonly AutomationProperty IsOffscreenProperty = new AutomationProperty(30022, "AutomationElementIdentifiers.IsOffscreenProperty");
         public static readonly AutomationProperty IsSelectionItemPatternAvailableProperty = new AutomationProperty(30036, "AutomationElementIdentifiers.IsSelectionItemPatternAvailableProperty");
 
@@ -144,6 +149,7 @@ namespace System.Windows.Automation
                 case 30003: return info.ControlType;
                 case 30005: return info.Name;
                 case 30020: return info.NativeWindowHandle;
+                case 30001: return info.BoundingRectangle;
                 case 30022: return info.IsOffscreen;
                 case 30036: return SelectionItemPattern.Available(Node);
             }

@@ -67,6 +67,7 @@ namespace System.Windows.Automation
         public static ControlType ListItem => LookupByName("ListItem");
         public static ControlType List => LookupByName("List");
         public static ControlType Table => LookupByName("Table");
+        public static ControlType Tab => LookupByName("Tab");
 
         public string LocalizedControlType => ProgrammaticName.Substring("ControlType.".Length).ToLowerInvariant();
 

@@ -1,0 +1,4 @@
+// Utility.cs names this namespace but uses none of its types.
+namespace Automation
+{
+}
