@@ -1,25 +1,55 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
-using WebSocketSharp;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>A websocket client: each call sends a message and waits for the next reply.</summary>
+    /// <summary>
+    /// A websocket client: each call sends a message and waits for the next reply. It ends by
+    /// dropping its connection, so that the server's port is not left waiting out a closed
+    /// connection (Mono counts those among a port's listeners, and NorraVio then moves off it).
+    /// </summary>
     sealed class SocketClient : IDisposable
     {
-        readonly WebSocket socket;
+        readonly ClientWebSocket socket = new ClientWebSocket();
         readonly BlockingCollection<string> replies = new BlockingCollection<string>();
 
         public SocketClient(string url)
         {
-            socket = new WebSocket(url);
-            socket.OnMessage += (s, e) => replies.Add(e.Data);
-            socket.Connect();
+            socket.ConnectAsync(new Uri(url), CancellationToken.None).Wait(30000);
+            new Thread(Receive) { IsBackground = true }.Start();
         }
 
-        public void Send(string message) => socket.Send(message);
+        void Receive()
+        {
+            var buffer = new byte[1 << 20];
+            try
+            {
+                while (socket.State == WebSocketState.Open)
+                {
+                    int length = 0;
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        result = socket.ReceiveAsync(new ArraySegment<byte>(buffer, length, buffer.Length - length), CancellationToken.None).Result;
+                        length += result.Count;
+                    } while (!result.EndOfMessage);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        break;
+                    replies.Add(Encoding.UTF8.GetString(buffer, 0, length));
+                }
+            }
+            catch (AggregateException)
+            {
+            }
+        }
+
+        public void Send(string message) =>
+            socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
         public string Next()
         {
@@ -33,6 +63,6 @@ namespace Tests
             return JObject.Parse(Next());
         }
 
-        public void Dispose() => ((IDisposable)socket).Dispose();
+        public void Dispose() => socket.Abort();
     }
 }

@@ -17,7 +17,7 @@ namespace Tests
     {
         const string HostScript = "#!/bin/sh\necho started >> \"$(dirname \"$0\")/started.txt\"\n";
         readonly string dir = ProgramRunner.NewWorkDir();
-        readonly Process server;
+        readonly LocalHttpServer server;
         readonly string url;
         Process updater;
 
@@ -34,16 +34,13 @@ namespace Tests
             File.WriteAllText(App("data.txt"), "old");
             File.WriteAllText(App("channel.ini"), "keep");
             File.WriteAllText(App("updater.txt"), "1.0");
-            server = Process.Start(new ProcessStartInfo("python3", "-u -m http.server 0 --bind 127.0.0.1 --directory srv")
-            {
-                WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true,
-            });
-            url = "http://127.0.0.1:" + server.StandardOutput.ReadLine().Split(' ')[5] + "/package.zip";
+            server = new LocalHttpServer(Path.Combine(dir, "srv"));
+            url = server.Url + "package.zip";
         }
 
         public void Dispose()
         {
-            server.Kill();
+            server.Dispose();
             if (updater != null && !updater.HasExited)
                 updater.Kill();
         }

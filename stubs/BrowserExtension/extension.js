@@ -5,14 +5,14 @@
 // background.js with a small tabs/windows API over pages loaded with jsdom, and content.js with the
 // On*.js scripts in each page. Pages have no layout here (rectangles are empty).
 //
-//   node extension.js [--firefox] [--host NorraVio.exe] PAGE...
+//   node extension.js [--firefox] [--stay] [--host NorraVio.exe] PAGE...
 //
 // PAGE is a local file or an http(s) URL; each opens in a tab of window 1, the first one active.
 // Standard output: "scripts N" (the LoadScripts answer), "port N" (the host's websocket port: its
 // browser's default, or the one it found free and said so), "ready" once the scripts run in every tab,
 // "from host: <json>" for NorraVio's answers to the extension's own requests, and
-// "host exited <code>". When this program's standard input closes (the browser closes), it closes
-// NorraVio's and ends when NorraVio does.
+// "host exited <code>". When this program's standard input closes (unless --stay) or it is asked to
+// end (SIGTERM), the browser closes: it closes NorraVio's input and ends when NorraVio does.
 'use strict';
 const path = require('path');
 const { spawn } = require('child_process');
@@ -34,8 +34,11 @@ host.stderr.on('data', chunk => {
     if (found) hostPort = Number(found[1]);
 });
 host.on('exit', code => { console.log('host exited ' + code); process.exit(0); });
-process.stdin.on('end', () => host.stdin.end());
-process.stdin.resume();
+if (!args.includes('--stay')) {
+    process.stdin.on('end', () => host.stdin.end());
+    process.stdin.resume();
+}
+process.on('SIGTERM', () => host.stdin.end());
 
 // The native port (chrome.runtime.Port): length-prefixed JSON both ways.
 const listeners = [];
@@ -146,7 +149,13 @@ const chrome = {
             (p.url ? navigate(tab, p.url) : Promise.resolve()).then(() => callback(f, info(tab)));
         },
         remove(ids, f) {
-            [].concat(ids).forEach(id => tabs.delete(id));
+            [].concat(ids).forEach(id => {
+                const tab = tabs.get(id);
+                tabs.delete(id);
+                // As a browser does, the window's last tab becomes active in place of a closed active one.
+                const rest = tab && tab.active && [...tabs.values()].filter(t => t.windowId === tab.windowId);
+                if (rest && rest.length) activate(rest[rest.length - 1]);
+            });
             windows.forEach(w => {
                 if (![...tabs.values()].some(t => t.windowId === w.id)) {
                     windows.delete(w.id);

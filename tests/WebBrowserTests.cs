@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The browser plug-in (017) through Host, one call per line on one object as the script host
+    /// makes them; the browser it starts is the stand-in (stubs/BrowserExtension/browser) with NorraVio.
+    /// </summary>
+    sealed class BrowserPluginSession : IDisposable
+    {
+        readonly Process host;
+        readonly string kind;
+        public readonly LocalHttpServer Pages = new LocalHttpServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+
+        public BrowserPluginSession(string kind)
+        {
+            this.kind = kind;
+            var info = new ProcessStartInfo("mono", "\"" + ProgramRunner.Output("Host.exe") + "\" WebBrowserPlugin.UIRobotWebBrowser")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                WorkingDirectory = ProgramRunner.NewWorkDir(),
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            host = Process.Start(info);
+        }
+
+        /// <summary>Options that start the stand-in browser (its second tab shows page2).</summary>
+        public string StartOptions
+        {
+            get
+            {
+                string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", "browser"));
+                string args = (kind == "firefox" ? "--firefox " : "") + Pages.Url + "page2.html";
+                return Quote("{\"sBrowserPath\":\"" + browser + "\",\"sStartArgs\":\"" + args + "\"}");
+            }
+        }
+
+        public static string Quote(string text) => "\"" + text.Replace("\"", "\\\"") + "\"";
+
+        /// <summary>One call ("Method args..."); its printed result, lines joined (the library's log lines left out).</summary>
+        public string Call(string line)
+        {
+            // GetType, which every object has, marks where the call's output ends.
+            host.StandardInput.WriteLine(line + "\nGetType");
+            var result = new List<string>();
+            string output;
+            while ((output = host.StandardOutput.ReadLine()) != "WebBrowserPlugin.UIRobotWebBrowser")
+            {
+                Assert.True(output != null, "the host ended");
+                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at "))
+                    result.Add(output.Trim());
+            }
+            return string.Join(" ", result);
+        }
+
+        /// <summary>A started browser: its handle.</summary>
+        public string Create()
+        {
+            string web = Call("Create " + kind + " " + Pages.Url + "page.html 30000 " + StartOptions);
+            Assert.Matches("^[0-9a-f-]{36}$", web);
+            return web;
+        }
+
+        /// <summary>
+        /// Ends the host, then the browser, and waits for NorraVio to end, so that the next one finds
+        /// its port free: the host is ended at once, so that its connection drops rather than closes
+        /// (a closed one waits out its time on NorraVio's port, and Mono counts it as a listener there).
+        /// </summary>
+        public void Dispose()
+        {
+            host.Kill();
+            host.WaitForExit(30000);
+            Process.Start("pkill", "-f \"extension.js .*" + Pages.Url + "\"").WaitForExit();
+            for (int i = 0; i < 80; i++)
+            {
+                var check = Process.Start(new ProcessStartInfo("pgrep", "-f NorraVio.exe") { UseShellExecute = false, RedirectStandardOutput = true });
+                bool running = check.StandardOutput.ReadToEnd().Length > 0;
+                check.WaitForExit();
+                if (!running)
+                    break;
+                Thread.Sleep(250);
+            }
+            Pages.Dispose();
+        }
+    }
+
+    [Collection("browser")]
+    public class WebBrowserTests
+    {
+        [Theory]
+        [InlineData("chrome")]
+        [InlineData("firefox")]
+        public void CreateBindAndWindowCalls(string kind)
+        {
+            using (var session = new BrowserPluginSession(kind))
+            {
+                string web = session.Create();
+                Assert.Equal(web, session.Call("BindBrowser " + kind + " 5000"));
+                Assert.Equal("True", session.Call("IsRunning " + web));
+                Assert.Equal("ok", session.Call("SetSize " + web + " 800 600 false"));
+                Assert.Equal("ok", session.Call("Hide " + web));
+                Assert.Equal("ok", session.Call("Show " + web));
+                Assert.Equal("Test page", session.Call("GetTitle " + web));
+                Assert.EndsWith("ok", session.Call("Close " + web));
+                Assert.Equal("Second page", session.Call("GetTitle " + web));
+            }
+        }
+
+        [Theory]
+        [InlineData("chrome")]
+        [InlineData("firefox")]
+        public void NavigationAndWaiting(string kind)
+        {
+            using (var session = new BrowserPluginSession(kind))
+            {
+                string web = session.Create();
+                Assert.Equal("0", session.Call("GoURL " + web + " " + session.Pages.Url + "page2.html true \"\" 10000"));
+                string p = BrowserPluginSession.Quote("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"p\"},\"index\":1}}]");
+                Assert.Equal("1", session.Call("WaitPage " + web + " " + p + " 5000"));
+                Assert.Equal("ok", session.Call("GoBack " + web));
+                Assert.Equal("Test page", session.Call("GetTitle " + web));
+                Assert.Equal("ok", session.Call("GoForward " + web));
+                Assert.Equal("Second page", session.Call("GetTitle " + web));
+                Assert.Equal("ok", session.Call("Refresh " + web));
+                Assert.Equal("ok", session.Call("Stop " + web));
+            }
+        }
+
+        [Theory]
+        [InlineData("chrome")]
+        [InlineData("firefox")]
+        public void PageContentCookiesScrollScriptAndTabs(string kind)
+        {
+            using (var session = new BrowserPluginSession(kind))
+            {
+                string web = session.Create();
+                Assert.Contains("<h1 id=\"head\">Orders</h1>", session.Call("GetHTML " + web));
+                Assert.Equal(session.Pages.Url + "page.html", session.Call("GetURL " + web));
+                Assert.Equal("ok", session.Call("SetCookies " + web + " " + BrowserPluginSession.Quote("{\"a\":\"1\"}")));
+                Assert.Equal("{ \"a\": \"1\" }", session.Call("GetCookies " + web));
+                Assert.Equal("ok", session.Call("SetScroll " + web + " " + BrowserPluginSession.Quote("{\"ScrollLeft\":0,\"ScrollTop\":30}")));
+                Assert.Equal("{ \"ScrollLeft\": 0, \"ScrollTop\": 30 }", session.Call("GetScroll " + web));
+                Assert.Equal("9", session.Call("RunJS " + web + " \"function(ele, input, tabId){ return document.title.length; }\" true"));
+
+                Assert.Equal("True", session.Call("SwitchTab " + web + " title \"Second*\""));
+                Assert.Equal("Second page", session.Call("GetTitle " + web));
+                Assert.Equal("True", session.Call("SwitchTab " + web + " url \"*page.html\""));
+                Assert.Equal("Test page", session.Call("GetTitle " + web));
+            }
+        }
+
+        [Theory]
+        [InlineData("chrome")]
+        [InlineData("firefox")]
+        public void DownloadIntoAFolder(string kind)
+        {
+            using (var session = new BrowserPluginSession(kind))
+            {
+                string web = session.Create();
+                string folder = ProgramRunner.NewWorkDir();
+                Assert.Equal("ok", session.Call("Download " + web + " " + session.Pages.Url + "page2.html " + folder + " true 10000"));
+                Assert.Contains("<p id=\"p\">second</p>", File.ReadAllText(Path.Combine(folder, "page2.html")));
+            }
+        }
+
+        [Fact]
+        public void UnknownBrowserTypeOrHandleFailsUnlessContinuingOnError()
+        {
+            using (var session = new BrowserPluginSession("chrome"))
+            {
+                string proceed = BrowserPluginSession.Quote("{\"bContinueOnError\":true}");
+                Assert.Equal("error: Unsupported parameter", session.Call("Create opera \"\" 1000"));
+                Assert.Equal("", session.Call("Create opera \"\" 1000 " + proceed));
+                Assert.Equal("error: Unknown Exception", session.Call("GetTitle no-such-browser"));
+                Assert.Equal("", session.Call("GetTitle no-such-browser " + proceed));
+            }
+        }
+    }
+}
