@@ -27,17 +27,25 @@ namespace Tests
                 WorkingDirectory = ProgramRunner.NewWorkDir(),
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // The in-house browser is started from browser/pelveNex.exe in the working folder.
+            Directory.CreateDirectory(Path.Combine(info.WorkingDirectory, "browser"));
+            Process.Start("ln", "-s \"" + Stand("pelveNex.exe") + "\" \"" + Path.Combine(info.WorkingDirectory, "browser", "pelveNex.exe") + "\"").WaitForExit();
             host = Process.Start(info);
         }
 
-        /// <summary>Options that start the stand-in browser (its second tab shows page2).</summary>
+        static string Stand(string file) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", file));
+
+        /// <summary>
+        /// Options that start the stand-in browser with a tab that shows page2 beside the one Create
+        /// navigates (the in-house browser puts the given pages first, and Create takes the first).
+        /// </summary>
         public string StartOptions
         {
             get
             {
-                string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", "browser"));
-                string args = (kind == "firefox" ? "--firefox " : "") + Pages.Url + "page2.html";
-                return Quote("{\"sBrowserPath\":\"" + browser + "\",\"sStartArgs\":\"" + args + "\"}");
+                string page2 = Pages.Url + "page2.html";
+                string args = kind == "firefox" ? "--firefox " + page2 : kind == "pelvenex" ? page2 + " " + page2 : page2;
+                return Quote("{\"sBrowserPath\":\"" + Stand("browser") + "\",\"sStartArgs\":\"" + args + "\"}");
             }
         }
 
@@ -96,6 +104,7 @@ namespace Tests
         [Theory]
         [InlineData("chrome")]
         [InlineData("firefox")]
+        [InlineData("pelvenex")]
         public void CreateBindAndWindowCalls(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -115,6 +124,7 @@ namespace Tests
         [Theory]
         [InlineData("chrome")]
         [InlineData("firefox")]
+        [InlineData("pelvenex")]
         public void NavigationAndWaiting(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -123,6 +133,10 @@ namespace Tests
                 Assert.Equal("0", session.Call("GoURL " + web + " " + session.Pages.Url + "page2.html true \"\" 10000"));
                 string p = BrowserPluginSession.Quote("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"p\"},\"index\":1}}]");
                 Assert.Equal("1", session.Call("WaitPage " + web + " " + p + " 5000"));
+                string missing = BrowserPluginSession.Quote("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}]");
+                var waited = Stopwatch.StartNew();
+                Assert.Equal("0", session.Call("WaitPage " + web + " " + missing + " 1500")); // an element that never comes: its timeout
+                Assert.InRange(waited.ElapsedMilliseconds, 1400, 10000);
                 Assert.Equal("ok", session.Call("GoBack " + web));
                 Assert.Equal("Test page", session.Call("GetTitle " + web));
                 Assert.Equal("ok", session.Call("GoForward " + web));
@@ -135,6 +149,7 @@ namespace Tests
         [Theory]
         [InlineData("chrome")]
         [InlineData("firefox")]
+        [InlineData("pelvenex")]
         public void PageContentCookiesScrollScriptAndTabs(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -158,6 +173,7 @@ namespace Tests
         [Theory]
         [InlineData("chrome")]
         [InlineData("firefox")]
+        [InlineData("pelvenex")]
         public void DownloadIntoAFolder(string kind)
         {
             using (var session = new BrowserPluginSession(kind))

@@ -6,6 +6,12 @@
 // On*.js scripts in each page. Pages have no layout here (rectangles are empty).
 //
 //   node extension.js [--firefox] [--stay] [--host NorraVio.exe] PAGE...
+//   node extension.js --pelvenex [--stay] PAGE...
+//
+// With --pelvenex it stands in for the in-house browser instead: no NorraVio; it serves the pipe
+// eltaren_chrome_pipe (under Mono a Unix socket, $TMPDIR/CoreFxPipe_eltaren_chrome_pipe) with the
+// same framing and commands, runs the same scripts (read from 002_NorraVio/src/scripts) and answers
+// each request with its requestId (or its uuid) as returnId.
 //
 // PAGE is a local file or an http(s) URL; each opens in a tab of window 1, the first one active.
 // Standard output: "scripts N" (the LoadScripts answer), "port N" (the host's websocket port: its
@@ -24,9 +30,13 @@ const hostIndex = args.indexOf('--host');
 const hostExe = hostIndex >= 0 ? args[hostIndex + 1] : path.join(__dirname, '..', '..', '002_NorraVio', 'bin', 'Debug', 'NorraVio.exe');
 const pages = args.filter((a, i) => !a.startsWith('--') && (hostIndex < 0 || i !== hostIndex + 1));
 
+const pelvenex = args.includes('--pelvenex');
+const fs = require('fs');
+const net = require('net');
+
 // The host, started as the browser starts a native-messaging host.
 const hostArgs = firefox ? [path.join(__dirname, 'manifest_ff.json'), 'eltaren@extension'] : ['chrome-extension://eltarenextension/', '--parent-window=0'];
-const host = spawn('mono', [hostExe, ...hostArgs], { stdio: ['pipe', 'pipe', 'pipe'], env: Object.assign({ MONO_IOMAP: 'all' }, process.env) });
+const host = pelvenex ? pipeServer() : spawn('mono', [hostExe, ...hostArgs], { stdio: ['pipe', 'pipe', 'pipe'], env: Object.assign({ MONO_IOMAP: 'all' }, process.env) });
 let hostPort = firefox ? 9634 : 9633;
 host.stderr.on('data', chunk => {
     process.stderr.write(chunk);
@@ -39,6 +49,45 @@ if (!args.includes('--stay')) {
     process.stdin.resume();
 }
 process.on('SIGTERM', () => host.stdin.end());
+
+// The in-house browser's pipe, shaped as the host process is used here: what the scripts post goes
+// to the pipe's client (answers only), what the client writes comes in as on the host's output.
+function pipeServer() {
+    const { PassThrough } = require('stream');
+    const { EventEmitter } = require('events');
+    const server = Object.assign(new EventEmitter(), { stdin: new PassThrough(), stdout: new PassThrough(), stderr: new PassThrough() });
+    const socketPath = path.join(process.env.TMPDIR || '/tmp', 'CoreFxPipe_eltaren_chrome_pipe');
+    let client = null;
+    server.stdin.on('data', frame => {
+        const msg = JSON.parse(frame.slice(4).toString('utf8'));
+        if (client && msg.returnId) client.write(frame);
+    });
+    server.stdin.on('finish', () => { try { fs.unlinkSync(socketPath); } catch (e) { } server.emit('exit', 0); });
+    try { fs.unlinkSync(socketPath); } catch (e) { }
+    net.createServer(socket => {
+        client = socket;
+        let pending = Buffer.alloc(0);
+        socket.on('data', chunk => {
+            // A request names its answer by requestId, or else by its uuid (a number).
+            pending = Buffer.concat([pending, chunk]);
+            while (pending.length >= 4 && pending.length >= 4 + pending.readInt32LE(0)) {
+                const msg = JSON.parse(pending.slice(4, 4 + pending.readInt32LE(0)).toString('utf8'));
+                pending = pending.slice(4 + pending.readInt32LE(0));
+                if (!msg.requestId) msg.requestId = Number(msg.uuid);
+                const data = Buffer.from(JSON.stringify(msg), 'utf8');
+                const length = Buffer.alloc(4);
+                length.writeInt32LE(data.length, 0);
+                server.stdout.write(Buffer.concat([length, data]));
+            }
+        });
+        socket.on('error', () => { });
+    }).listen(socketPath);
+    // The scripts come from the files NorraVio ships.
+    server.scripts = {};
+    const dir = path.join(__dirname, '..', '..', '002_NorraVio', 'src', 'scripts');
+    fs.readdirSync(dir).forEach(f => { server.scripts[/^On/.test(f) ? f : f.replace(/\.js$/, '')] = fs.readFileSync(path.join(dir, f), 'utf8'); });
+    return server;
+}
 
 // The native port (chrome.runtime.Port): length-prefixed JSON both ways.
 const listeners = [];
@@ -151,10 +200,11 @@ const chrome = {
         remove(ids, f) {
             [].concat(ids).forEach(id => {
                 const tab = tabs.get(id);
+                const place = tab ? [...tabs.values()].filter(t => t.windowId === tab.windowId).indexOf(tab) : -1;
                 tabs.delete(id);
-                // As a browser does, the window's last tab becomes active in place of a closed active one.
+                // As a browser does, the tab that takes a closed active one's place becomes active.
                 const rest = tab && tab.active && [...tabs.values()].filter(t => t.windowId === tab.windowId);
-                if (rest && rest.length) activate(rest[rest.length - 1]);
+                if (rest && rest.length) activate(rest[Math.min(place, rest.length - 1)]);
             });
             windows.forEach(w => {
                 if (![...tabs.values()].some(t => t.windowId === w.id)) {
@@ -195,7 +245,7 @@ const chrome = {
 
 // The extension's loader: the scripts come from the host, then background.js runs with them.
 async function start() {
-    const scripts = await new Promise(resolve => {
+    const scripts = pelvenex ? Object.assign({}, host.scripts) : await new Promise(resolve => {
         const loader = msg => {
             if (msg.returnId !== 1000000) return;
             listeners.splice(listeners.indexOf(loader), 1);
