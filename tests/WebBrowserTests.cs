@@ -27,6 +27,9 @@ namespace Tests
                 WorkingDirectory = ProgramRunner.NewWorkDir(),
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // The stand-in desktop, where the browser puts its window.
+            info.EnvironmentVariables["STUB_DESKTOP"] = Path.Combine(info.WorkingDirectory, "desktop.txt");
+            File.WriteAllText(info.EnvironmentVariables["STUB_DESKTOP"], "# handle\tparent\tpid\tprocess\tclass\ttitle\taid\ttype\tx\ty\tw\th\tvalue\tstate\n");
             // The in-house browser is started from browser/pelveNex.exe in the working folder.
             Directory.CreateDirectory(Path.Combine(info.WorkingDirectory, "browser"));
             Process.Start("ln", "-s \"" + Stand("pelveNex.exe") + "\" \"" + Path.Combine(info.WorkingDirectory, "browser", "pelveNex.exe") + "\"").WaitForExit();
@@ -182,6 +185,22 @@ namespace Tests
                 string folder = ProgramRunner.NewWorkDir();
                 Assert.Equal("ok", session.Call("Download " + web + " " + session.Pages.Url + "page2.html " + folder + " true 10000"));
                 Assert.Contains("<p id=\"p\">second</p>", File.ReadAllText(Path.Combine(folder, "page2.html")));
+            }
+        }
+
+        [Theory]
+        [InlineData("chrome")]
+        [InlineData("firefox")]
+        [InlineData("pelvenex")]
+        public void ScreenShotOfTheBrowserWindow(string kind)
+        {
+            using (var session = new BrowserPluginSession(kind))
+            {
+                string web = session.Create();
+                string shot = Path.Combine(ProgramRunner.NewWorkDir(), "shot.png");
+                Assert.Equal("ok", session.Call("ScreenShot " + web + " " + shot + " \"\""));
+                using (var image = System.Drawing.Image.FromFile(shot))
+                    Assert.InRange(image.Width, 1024, 1025); // the window's 1024 x 768 (the corners taken in)
             }
         }
 

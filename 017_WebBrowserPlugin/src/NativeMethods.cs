@@ -70,6 +70,8 @@ namespace WebBrowserPlugin
                     {
                         g.CopyFromScreen(iLeft, iTop, 0, 0, image.Size);
                     }
+                    // The image is written natively, past Mono's mapping of backslash paths.
+                    filename = filename.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                     image.Save(filename, filename.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ? ImageFormat.Jpeg
                         : filename.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) ? ImageFormat.Bmp : ImageFormat.Png);
                 }

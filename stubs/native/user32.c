@@ -357,3 +357,5 @@ int GetMessage(MSG *out, void *hwnd, unsigned min, unsigned max)
         pthread_cond_wait(&queue_cond, &queue_lock);
     }
 }
+
+int EnumWindows(enum_proc proc, void *lparam) { return EnumDesktopWindows(0, proc, lparam); }
