@@ -26,7 +26,8 @@ namespace Tests
         readonly int port;
         public readonly BlockingCollection<string> Output = new BlockingCollection<string>();
 
-        public DeputyHost(string dir)
+        /// <summary>The host in the folder; running: on a copy of the test desktop with its processes running, else on the folder's desktop.txt.</summary>
+        public DeputyHost(string dir, bool running = true)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -37,7 +38,7 @@ namespace Tests
                 WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["STUB_DESKTOP"] = StandInDesktop.LayRunning(dir);
+            info.EnvironmentVariables["STUB_DESKTOP"] = running ? StandInDesktop.LayRunning(dir) : Path.Combine(dir, "desktop.txt");
             info.EnvironmentVariables["STUB_EVENTS"] = Path.Combine(dir, "events.txt");
             host = Process.Start(info);
             host.OutputDataReceived += (s, e) => { if (e.Data != null) Output.Add(e.Data); };

@@ -15,6 +15,7 @@ namespace Tests
             {
                 WorkingDirectory = workDir,
                 UseShellExecute = false,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -26,6 +27,7 @@ namespace Tests
         {
             using (var process = Start(workDir, exe, args))
             {
+                process.StandardInput.Close();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit(60000);
                 return output;

@@ -43,6 +43,9 @@ namespace Fleck
             this.location = location;
             var uri = new Uri(location);
             server = new WebSocketSharp.Server.WebSocketServer(IPAddress.Parse(uri.Host), uri.Port);
+            // As Fleck does, the server logs through FleckLog only (its default, the console's
+            // output, is a native-messaging host's channel to the browser).
+            server.Log.Output = (data, file) => FleckLog.LogAction(LogLevel.Debug, data.Message, null);
         }
 
         /// <summary>Listens; config is called for each new connection to set its handlers.</summary>

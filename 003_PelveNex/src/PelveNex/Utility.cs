@@ -289,7 +289,7 @@ namespace PelveNex
             int[] tabs = new int[0];
             ExecuteCommand(command, (result) =>
             {
-                tabs = result.Value<int[]>("tabs");
+                tabs = result["tabs"].ToObject<int[]>();
             });
             return tabs;
         }

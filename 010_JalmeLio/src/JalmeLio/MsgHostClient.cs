@@ -506,7 +506,7 @@ namespace JalmeLio
             var tabs = new int[] { };
             ExecuteCommand(command, (result) =>
             {
-                tabs = result.Value<int[]>("tabs");
+                tabs = result["tabs"].ToObject<int[]>();
             });
             return tabs;
         }

@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The support plug-ins as installed beside a host (support/&lt;dir&gt;/), against the stand-in browsers.</summary>
+    [Collection("browser")]
+    public class SupportPluginTests
+    {
+        /// <summary>
+        /// A working folder with the plug-in installed and the stand-in desktop, and the stand-in
+        /// browser started in it (its window then on the desktop); ended by disposing.
+        /// </summary>
+        sealed class Installed : IDisposable
+        {
+            public readonly string Dir = ProgramRunner.NewWorkDir();
+            public readonly LocalHttpServer Pages = new LocalHttpServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+
+            public Installed(string plugin, string browserArgs)
+            {
+                string folder = Path.Combine(Dir, "support", plugin);
+                Directory.CreateDirectory(folder);
+                File.Copy(ProgramRunner.Output(plugin + ".dll"), Path.Combine(folder, plugin + ".dll"));
+                File.Copy(ProgramRunner.Output(Path.Combine("support", plugin, "config.json")), Path.Combine(folder, "config.json"));
+                File.WriteAllText(Desktop, "# handle\tparent\tpid\tprocess\tclass\ttitle\taid\ttype\tx\ty\tw\th\tvalue\tstate\n");
+                string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", "browser"));
+                var info = new ProcessStartInfo(browser, browserArgs + " " + Pages.Url + "page.html") { UseShellExecute = false };
+                info.EnvironmentVariables["STUB_DESKTOP"] = Desktop;
+                Process.Start(info);
+                // Ready once NorraVio listens (a bare connection, dropped at once).
+                for (int i = 0; i < 100; i++, Thread.Sleep(200))
+                {
+                    try { new TcpClient("127.0.0.1", browserArgs == "--firefox" ? 9634 : 9633).Close(); break; }
+                    catch (SocketException) { }
+                }
+            }
+
+            public string Desktop => Path.Combine(Dir, "desktop.txt");
+
+            public Process Host(string progId)
+            {
+                var info = new ProcessStartInfo("mono", "\"" + ProgramRunner.Output("Host.exe") + "\" " + progId)
+                {
+                    WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                };
+                info.EnvironmentVariables["MONO_IOMAP"] = "all";
+                info.EnvironmentVariables["STUB_DESKTOP"] = Desktop;
+                return Process.Start(info);
+            }
+
+            public void Dispose()
+            {
+                Process.Start("pkill", "-f \"extension.js .*" + Pages.Url + "\"").WaitForExit();
+                Thread.Sleep(1000);
+                Pages.Dispose();
+            }
+        }
+
+        static string Json(string text) => "\"" + text.Replace("\"", "\\\"") + "\"";
+
+        [Fact]
+        public void FirefoxPluginFindsPageElementsForUIRobotAndDeputy()
+        {
+            using (var installed = new Installed("JalmeLio", "--firefox"))
+            {
+                const string window = "{\"wnd\":[{\"app\":\"firefox\",\"cls\":\"MozillaWindowClass\"}],";
+                string name = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"name\"},\"index\":1}}");
+                string paid = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"paid\"},\"index\":1}}");
+                string missing = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}");
+                var host = installed.Host("UiElement.UiElementAuto");
+                host.StandardInput.Write($"SetValue {name} Bob\nGetValue {name}\nSetCheck {paid} true\nGetCheck {paid}\nGetValue {missing}\n");
+                host.StandardInput.Close();
+                string[] results = host.StandardOutput.ReadToEnd().Split('\n')
+                    .Where(l => l == "ok" || l == "Bob" || l == "True" || l.StartsWith("error")).ToArray();
+                host.WaitForExit(30000);
+                Assert.Equal(new[] { "ok", "Bob", "ok", "True", "error: Exception in UiElement.GetValue,Element not found." }, results);
+
+                using (var deputy = new DeputyHost(installed.Dir, running: false))
+                using (var explorer = deputy.Connect("Explorer"))
+                {
+                    var top = explorer.Ask(new JObject { ["ReqId"] = 1, ["Method"] = "NodeGetChildren", ["NodeId"] = 0 });
+                    int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith("firefox"))["NodeId"];
+                    var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
+                    Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
+                }
+            }
+        }
+    }
+}
