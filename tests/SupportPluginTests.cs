@@ -22,21 +22,33 @@ namespace Tests
             public readonly string Dir = ProgramRunner.NewWorkDir();
             public readonly LocalHttpServer Pages = new LocalHttpServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
 
-            public Installed(string plugin, string browserArgs)
+            /// <summary>kind: firefox (the stand-in browser) or pelvenex (the in-house one).</summary>
+            public Installed(string plugin, string kind)
             {
                 string folder = Path.Combine(Dir, "support", plugin);
                 Directory.CreateDirectory(folder);
                 File.Copy(ProgramRunner.Output(plugin + ".dll"), Path.Combine(folder, plugin + ".dll"));
                 File.Copy(ProgramRunner.Output(Path.Combine("support", plugin, "config.json")), Path.Combine(folder, "config.json"));
                 File.WriteAllText(Desktop, "# handle\tparent\tpid\tprocess\tclass\ttitle\taid\ttype\tx\ty\tw\th\tvalue\tstate\n");
-                string browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", "browser"));
-                var info = new ProcessStartInfo(browser, browserArgs + " " + Pages.Url + "page.html") { UseShellExecute = false };
+                string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension"));
+                var info = kind == "firefox" ? new ProcessStartInfo(Path.Combine(stubs, "browser"), "--firefox " + Pages.Url + "page.html")
+                    : new ProcessStartInfo(Path.Combine(stubs, "pelveNex.exe"), Pages.Url + "page.html");
+                info.UseShellExecute = false;
                 info.EnvironmentVariables["STUB_DESKTOP"] = Desktop;
                 Process.Start(info);
-                // Ready once NorraVio listens (a bare connection, dropped at once).
+                // Ready once its window is there and it serves (a bare connection, dropped at once).
                 for (int i = 0; i < 100; i++, Thread.Sleep(200))
                 {
-                    try { new TcpClient("127.0.0.1", browserArgs == "--firefox" ? 9634 : 9633).Close(); break; }
+                    if (kind == "pelvenex" && File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_eltaren_chrome_pipe")))
+                        break;
+                    try
+                    {
+                        if (kind == "firefox")
+                        {
+                            new TcpClient("127.0.0.1", 9634).Close();
+                            break;
+                        }
+                    }
                     catch (SocketException) { }
                 }
             }
@@ -64,12 +76,15 @@ namespace Tests
 
         static string Json(string text) => "\"" + text.Replace("\"", "\\\"") + "\"";
 
-        [Fact]
-        public void FirefoxPluginFindsPageElementsForUIRobotAndDeputy()
+        [Theory]
+        [InlineData("JalmeLio", "firefox", "MozillaWindowClass")]
+        [InlineData("PelveNex", "pelvenex", "Chrome_WidgetWin_0")]
+        public void BrowserPluginFindsPageElementsForUIRobotAndDeputy(string plugin, string kind, string windowClass)
         {
-            using (var installed = new Installed("JalmeLio", "--firefox"))
+            using (var installed = new Installed(plugin, kind))
             {
-                const string window = "{\"wnd\":[{\"app\":\"firefox\",\"cls\":\"MozillaWindowClass\"}],";
+                string app = kind == "firefox" ? "firefox" : "pelveNex";
+                string window = "{\"wnd\":[{\"app\":\"" + app + "\",\"cls\":\"" + windowClass + "\"}],";
                 string name = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"name\"},\"index\":1}}");
                 string paid = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"paid\"},\"index\":1}}");
                 string missing = Json(window + "\"html\":{\"tagName\":\"input\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}");
@@ -85,7 +100,7 @@ namespace Tests
                 using (var explorer = deputy.Connect("Explorer"))
                 {
                     var top = explorer.Ask(new JObject { ["ReqId"] = 1, ["Method"] = "NodeGetChildren", ["NodeId"] = 0 });
-                    int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith("firefox"))["NodeId"];
+                    int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith(app))["NodeId"];
                     var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
                     Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
                 }

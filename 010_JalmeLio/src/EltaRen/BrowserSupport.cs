@@ -1,25 +1,26 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using EltaRen;
+using BrowserIoServerPipe;
 using Newtonsoft.Json.Linq;
 
-namespace JalmeLio
+namespace EltaRen
 {
     /// <summary>
-    /// The Firefox support plug-in: what the loaders ask of the browser, through MsgHostClient over
-    /// NorraVio. A cache id is "tabId|customId": the page's element id in the tab it was found in.
-    /// The selector part of an element is its "html" block (tagName, attrMap, index), as GetHtmlIdInfo
-    /// gives it and GetHtmlElemById takes it.
+    /// A browser support plug-in: what the loaders ask of the browser, through the part's client
+    /// (BrowserClient: JalmeLio's MsgHostClient over NorraVio for Firefox, PelveNex's Utility over the
+    /// in-house browser's pipe; the two speak the same commands). A cache id is "tabId|customId": the
+    /// page's element id in the tab it was found in. The selector part of an element is its "html"
+    /// block (tagName, attrMap, index), as GetHtmlIdInfo gives it and GetHtmlElemById takes it.
     /// </summary>
-    public class JalmeLioSupport : IEltaRenSupport
+    public class BrowserSupport : IEltaRenSupport
     {
         [DllImport("user32.dll")]
         static extern bool GetWindowRect(IntPtr hWnd, out Rect lpRect);
 
         struct Rect { public int left, top, right, bottom; }
 
-        readonly MsgHostClient client = new MsgHostClient();
+        readonly BrowserClient client = new BrowserClient();
 
         static int Tab(string cacheId) => int.Parse(cacheId.Split('|')[0]);
 
