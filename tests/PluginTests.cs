@@ -110,5 +110,30 @@ namespace Tests
                 "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":2,\"iDelayBetweenMS\":0}").ToString();
             Assert.Equal(3, JArray.Parse(rows).Count);
         }
+
+
+        [Fact]
+        public void UiDetectionActsOnATargetWithinItsContext()
+        {
+            StandInDesktop.Lay();
+            const string notepad = "{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"}]}";
+            const string edit = "{\"rect\":{\"x\":2,\"y\":30,\"width\":790,\"height\":400}}";
+            var detection = new UiDetection.UiDetectionAuto();
+            Assert.Equal("1.1.1.1", detection.Version());
+            detection.Scope(notepad, "", Edit, edit, 1000, NoDelay);
+            Assert.True(detection.Exists(notepad, edit));
+            Assert.False(detection.Exists(notepad, "{\"rect\":{\"x\":900,\"y\":30,\"width\":10,\"height\":10}}"));
+            Assert.Equal("hello world", detection.Get(notepad, edit, "OCR", 1000, NoDelay));
+
+            detection.Hover(notepad, edit, 1000, NoDelay);
+            detection.Click(notepad, edit, "left", "click", 1000, NoDelay);
+            detection.InputText(notepad, edit, "ab", false, 0, 1000, NoDelay);
+            string[] events = StandInDesktop.EventLines();
+            Assert.Contains("user32.SetCursorPos 407 250", events);
+            Assert.True(events.Count(e => e.StartsWith("user32.SendInput key")) >= 4, "the text typed, a key down and up a letter");
+
+            var error = Assert.Throws<ArgumentException>(() => detection.Click(notepad, "", "left", "click", 1000, NoDelay));
+            Assert.Equal("Exception in UiDetection.Click,Selector empty.", error.Message);
+        }
     }
 }
