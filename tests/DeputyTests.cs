@@ -200,5 +200,21 @@ namespace Tests
             Assert.Contains("Plugin config error.", output);
             Assert.EndsWith("value of b", output.Trim());
         }
+
+        [Fact]
+        public void NativePluginLoadsForDeputy()
+        {
+            string dir = ProgramRunner.NewWorkDir();
+            string folder = Path.Combine(dir, "support", "cells");
+            Directory.CreateDirectory(folder);
+            Process.Start("gcc", "-shared -fPIC -o \"" + Path.Combine(folder, "cells.so") + "\" \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "cells.c") + "\"").WaitForExit();
+            File.WriteAllText(Path.Combine(folder, "config.json"), "{\"key_classes\":[\"Notepad\"],\"process_filter\":\"notepad\",\"selector_field\":\"cell\",\"mod_lang\":\"stdc\",\"mod_filename\":\"cells.so\",\"on_off\":1}");
+            using (var deputy = new DeputyHost(dir))
+            using (var explorer = deputy.Connect("Explorer"))
+            {
+                int window = Child(explorer.Ask(Node("NodeGetChildren", 0)), "notepad Untitled");
+                Assert.Equal(new[] { "cell a", "cell b" }, explorer.Ask(Node("NodeGetChildren", window))["Children"].Select(c => (string)c["NodeName"]));
+            }
+        }
     }
 }

@@ -15,14 +15,16 @@ int ProcessIdToSessionId(unsigned int processId, unsigned int *sessionId) { *ses
 
 unsigned int GetCurrentThreadId(void) { return (unsigned int)syscall(SYS_gettid); }
 
-/* LoadLibrary (UTF-16 path, as CharSet.Unicode passes it) and GetProcAddress over dlopen/dlsym. */
+/* LoadLibrary (UTF-16 path, as CharSet.Unicode passes it; backslashes taken as separators) and
+   GetProcAddress over dlopen/dlsym. */
 void *LoadLibrary(const uint16_t *path)
 {
     char utf8[4096];
     size_t n = 0;
     for (; *path && n < sizeof utf8 - 4; path++) {
         unsigned c = *path;
-        if (c < 0x80) utf8[n++] = (char)c;
+        if (c == '\\') utf8[n++] = '/';  /* a Windows path's separator */
+        else if (c < 0x80) utf8[n++] = (char)c;
         else if (c < 0x800) { utf8[n++] = 0xC0 | (c >> 6); utf8[n++] = 0x80 | (c & 0x3F); }
         else { utf8[n++] = 0xE0 | (c >> 12); utf8[n++] = 0x80 | ((c >> 6) & 0x3F); utf8[n++] = 0x80 | (c & 0x3F); }
     }
