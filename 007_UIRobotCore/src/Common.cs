@@ -150,12 +150,7 @@ namespace UIRobotCore
                 return sSecText;
 
             byte[] encData = Convert.FromBase64String(sSecText);
-            using (RijndaelManaged rijn = new RijndaelManaged
-            {
-                Mode = CipherMode.ECB,
-                Padding = PaddingMode.PKCS7,
-                Key = DefaultKey()
-            })
+            using (RijndaelManaged rijn = DefaultCipher())
             using (ICryptoTransform decryptor = rijn.CreateDecryptor())
             {
                 byte[] decData = decryptor.TransformFinalBlock(encData, 0, encData.Length);
@@ -170,12 +165,7 @@ namespace UIRobotCore
                 return sText;
 
             byte[] data = Encoding.UTF8.GetBytes(sText);
-            using (RijndaelManaged rijn = new RijndaelManaged
-            {
-                Mode = CipherMode.ECB,
-                Padding = PaddingMode.PKCS7,
-                Key = DefaultKey()
-            })
+            using (RijndaelManaged rijn = DefaultCipher())
             using (ICryptoTransform encryptor = rijn.CreateEncryptor())
             {
                 byte[] encData = encryptor.TransformFinalBlock(data, 0, data.Length);
@@ -202,6 +192,14 @@ namespace UIRobotCore
                 default: return System.Drawing.Imaging.ImageFormat.Png;
             }
         }
+
+        /// <summary>AES (Rijndael, 128-bit block) ECB / PKCS7 with the default domain key: what Decode and Encode share.</summary>
+        private static RijndaelManaged DefaultCipher() => new RijndaelManaged
+        {
+            Mode = CipherMode.ECB,
+            Padding = PaddingMode.PKCS7,
+            Key = DefaultKey()
+        };
 
         private static byte[] DefaultKey()
         {

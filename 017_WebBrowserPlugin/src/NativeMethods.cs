@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -72,8 +71,7 @@ namespace WebBrowserPlugin
                     }
                     // The image is written natively, past Mono's mapping of backslash paths.
                     filename = filename.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                    image.Save(filename, filename.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) ? ImageFormat.Jpeg
-                        : filename.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) ? ImageFormat.Bmp : ImageFormat.Png);
+                    image.Save(filename, UIRobotCore.Common.GuessImageFormat(filename));
                 }
                 return 0;
             }

@@ -26,10 +26,10 @@ namespace UiDetection
         static bool IsEmpty(string selector) => string.IsNullOrEmpty(selector) || selector == "{}";
 
         /// <summary>
-        /// Finds the context and hands it, with the target's rectangle on the screen, to the action;
-        /// an empty selector or a context not found within iTimeOut is the method's failure.
+        /// Finds the context and hands it, with its rectangle and the target's on the screen, to the
+        /// action; an empty selector or a context not found within iTimeOut is the method's failure.
         /// </summary>
-        static T OnTarget<T>(string method, string sContext, string sElementSelector, int iTimeOut, string sOption, Func<IUIRobotElement, Rectangle, T> action)
+        static T OnTarget<T>(string method, string sContext, string sElementSelector, int iTimeOut, string sOption, Func<IUIRobotElement, Rectangle, Rectangle, T> action)
         {
             var opt = new OptionalArgs(sOption);
             if (IsEmpty(sContext) || IsEmpty(sElementSelector))
@@ -46,28 +46,28 @@ namespace UiDetection
                         return default(T);
                     throw new Exception("Exception in UiDetection." + method + "," + StringResWapper.TryGetString(@"UiDetection/StringElementNotFound", "Element not found."));
                 }
-                JObject contextRect = JObject.Parse(context.UiElementGetRect("screen"));
+                JObject screen = JObject.Parse(context.UiElementGetRect("screen"));
+                var contextRect = new Rectangle((int)screen["x"], (int)screen["y"], (int)screen["width"], (int)screen["height"]);
                 JObject rect = (JObject)JObject.Parse(sElementSelector)["rect"];
-                var target = new Rectangle((int)contextRect["x"] + (int)rect["x"], (int)contextRect["y"] + (int)rect["y"], (int)rect["width"], (int)rect["height"]);
-                return action(context, target);
+                var target = new Rectangle(contextRect.X + (int)rect["x"], contextRect.Y + (int)rect["y"], (int)rect["width"], (int)rect["height"]);
+                return action(context, contextRect, target);
             }
         }
 
         /// <summary>The option that puts the cursor on the target's middle, measured from the context's top left.</summary>
-        static string AtMiddle(IUIRobotElement context, Rectangle target, string sOption)
+        static string AtMiddle(Rectangle contextRect, Rectangle target, string sOption)
         {
-            JObject contextRect = JObject.Parse(context.UiElementGetRect("screen"));
             JObject option = string.IsNullOrEmpty(sOption) ? new JObject() : JObject.Parse(sOption);
             option["sCursorPosition"] = "TopLeft";
-            option["iCursorOffsetX"] = target.X + target.Width / 2 - (int)contextRect["x"];
-            option["iCursorOffsetY"] = target.Y + target.Height / 2 - (int)contextRect["y"];
+            option["iCursorOffsetX"] = target.X + target.Width / 2 - contextRect.X;
+            option["iCursorOffsetY"] = target.Y + target.Height / 2 - contextRect.Y;
             return option.ToString();
         }
 
         /// <summary>The context (sContext, else sContext1) and the target element must be there, the target's rectangle within the context.</summary>
         public void Scope(string sContext, string sContext1, string sTargetSelector, string sTargetRect, int iTimeOut = 10000, string sOption = "")
         {
-            OnTarget("Scope", IsEmpty(sContext) ? sContext1 : sContext, sTargetRect, iTimeOut, sOption, (context, target) =>
+            OnTarget("Scope", IsEmpty(sContext) ? sContext1 : sContext, sTargetRect, iTimeOut, sOption, (context, contextRect, target) =>
             {
                 using (IUIRobotElement element = IsEmpty(sTargetSelector) ? null : new UIRobot().FindElement(sTargetSelector, iTimeOut))
                 {
@@ -80,9 +80,9 @@ namespace UiDetection
 
         public void Click(string sContext, string sElementSelector, string sButton = "left", string sType = "click", int iTimeOut = 10000, string sOption = "")
         {
-            OnTarget("Click", sContext, sElementSelector, iTimeOut, sOption, (context, target) =>
+            OnTarget("Click", sContext, sElementSelector, iTimeOut, sOption, (context, contextRect, target) =>
             {
-                context.MouseAction(sButton, sType, iTimeOut, AtMiddle(context, target, sOption));
+                context.MouseAction(sButton, sType, iTimeOut, AtMiddle(contextRect, target, sOption));
                 return true;
             });
         }
@@ -90,15 +90,15 @@ namespace UiDetection
         /// <summary>The target's text, as the recognition engine reads it ("OCR", the only kind).</summary>
         public string Get(string sContext, string sElementSelector, string sType = "OCR", int iTimeOut = 10000, string sOption = "")
         {
-            return OnTarget("Get", sContext, sElementSelector, iTimeOut, sOption, (context, target) => DetectionEngine.Recognize(target));
+            return OnTarget("Get", sContext, sElementSelector, iTimeOut, sOption, (context, contextRect, target) => DetectionEngine.Recognize(target));
         }
 
         /// <summary>Clicks the target, empties it when asked (select all, delete), and types the text.</summary>
         public void InputText(string sContext, string sElementSelector, string sText, bool bEmptyField = false, int iDelayBetweenKeys = 10, int iTimeOut = 10000, string sOption = "")
         {
-            OnTarget("InputText", sContext, sElementSelector, iTimeOut, sOption, (context, target) =>
+            OnTarget("InputText", sContext, sElementSelector, iTimeOut, sOption, (context, contextRect, target) =>
             {
-                context.MouseAction("left", "click", iTimeOut, AtMiddle(context, target, sOption));
+                context.MouseAction("left", "click", iTimeOut, AtMiddle(contextRect, target, sOption));
                 var robot = new UIRobot();
                 if (bEmptyField)
                 {
@@ -112,9 +112,9 @@ namespace UiDetection
 
         public void Hover(string sContext, string sElementSelector, int iTimeOut = 10000, string sOption = "")
         {
-            OnTarget("Hover", sContext, sElementSelector, iTimeOut, sOption, (context, target) =>
+            OnTarget("Hover", sContext, sElementSelector, iTimeOut, sOption, (context, contextRect, target) =>
             {
-                context.MouseHover(iTimeOut, AtMiddle(context, target, sOption));
+                context.MouseHover(iTimeOut, AtMiddle(contextRect, target, sOption));
                 return true;
             });
         }
@@ -124,12 +124,7 @@ namespace UiDetection
         {
             try
             {
-                return OnTarget("Exists", sContext, sElementSelector, 0, sOption, (context, target) =>
-                {
-                    JObject contextRect = JObject.Parse(context.UiElementGetRect("screen"));
-                    var inside = new Rectangle((int)contextRect["x"], (int)contextRect["y"], (int)contextRect["width"], (int)contextRect["height"]);
-                    return inside.Contains(target);
-                });
+                return OnTarget("Exists", sContext, sElementSelector, 0, sOption, (context, contextRect, target) => contextRect.Contains(target));
             }
             catch (ArgumentException)
             {
