@@ -68,8 +68,7 @@ namespace Tests
 
             public void Dispose()
             {
-                Process.Start("pkill", "-f \"extension.js .*" + Pages.Url + "\"").WaitForExit();
-                Thread.Sleep(1000);
+                BrowserPluginSession.CloseBrowser(Pages.Url);
                 Pages.Dispose();
             }
         }

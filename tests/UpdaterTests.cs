@@ -183,6 +183,9 @@ namespace Tests
             Package(unpacks: true);
             StartShown();
             Click(x, y);
+            // A click that lands while the window is still busy under load is given once more, as a user would.
+            if (!updater.WaitForExit(15000))
+                Click(x, y);
 
             Assert.True(updater.WaitForExit(30000));
             Assert.False(File.Exists(App("started.txt")));

@@ -87,7 +87,14 @@ namespace Tests
         {
             host.Kill();
             host.WaitForExit(30000);
-            Process.Start("pkill", "-f \"extension.js .*" + Pages.Url + "\"").WaitForExit();
+            CloseBrowser(Pages.Url);
+            Pages.Dispose();
+        }
+
+        /// <summary>Closes the stand-in browser showing the server's pages, and waits for NorraVio to end.</summary>
+        public static void CloseBrowser(string pagesUrl)
+        {
+            Process.Start("pkill", "-f \"extension.js .*" + pagesUrl + "\"").WaitForExit();
             for (int i = 0; i < 80; i++)
             {
                 var check = Process.Start(new ProcessStartInfo("pgrep", "-f NorraVio.exe") { UseShellExecute = false, RedirectStandardOutput = true });
@@ -97,7 +104,6 @@ namespace Tests
                     break;
                 Thread.Sleep(250);
             }
-            Pages.Dispose();
         }
     }
 
