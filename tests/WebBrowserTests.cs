@@ -10,7 +10,7 @@ namespace Tests
 {
     /// <summary>
     /// The browser plug-in (017) through Host, one call per line on one object as the script host
-    /// makes them; the browser it starts is the stand-in (stubs/BrowserExtension/browser) with NorraVio.
+    /// makes them; the browser it starts is the stand-in (stubs/BrowserExtension/browser with NorraVio, or its iexplore.exe).
     /// </summary>
     sealed class BrowserPluginSession : IDisposable
     {
@@ -48,13 +48,13 @@ namespace Tests
             {
                 string page2 = Pages.Url + "page2.html";
                 string args = kind == "firefox" ? "--firefox " + page2 : kind == "pelvenex" ? page2 + " " + page2 : page2;
-                return Quote("{\"sBrowserPath\":\"" + Stand("browser") + "\",\"sStartArgs\":\"" + args + "\"}");
+                return Quote("{\"sBrowserPath\":\"" + Stand(kind == "ie" ? "iexplore.exe" : "browser") + "\",\"sStartArgs\":\"" + args + "\"}");
             }
         }
 
         public static string Quote(string text) => "\"" + text.Replace("\"", "\\\"") + "\"";
 
-        /// <summary>One call ("Method args..."); its printed result, lines joined (the library's log lines left out).</summary>
+        /// <summary>One call ("Method args..."); its printed result, lines joined (the library's log lines and the exceptions it prints left out).</summary>
         public string Call(string line)
         {
             // GetType, which every object has, marks where the call's output ends.
@@ -64,7 +64,7 @@ namespace Tests
             while ((output = host.StandardOutput.ReadLine()) != "WebBrowserPlugin.UIRobotWebBrowser")
             {
                 Assert.True(output != null, "the host ended");
-                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at "))
+                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at |^System\.\w+Exception: "))
                     result.Add(output.Trim());
             }
             return string.Join(" ", result);
@@ -75,6 +75,8 @@ namespace Tests
         {
             string web = Call("Create " + kind + " " + Pages.Url + "page.html 30000 " + StartOptions);
             Assert.Matches("^[0-9a-f-]{36}$", web);
+            if (kind == "ie") // Internet Explorer is not waited for: its page is
+                Assert.Equal("0", Call("WaitPage " + web + " \"\" 30000"));
             return web;
         }
 
@@ -114,6 +116,7 @@ namespace Tests
         [InlineData("chrome")]
         [InlineData("firefox")]
         [InlineData("pelvenex")]
+        [InlineData("ie")]
         public void CreateBindAndWindowCalls(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -126,7 +129,8 @@ namespace Tests
                 Assert.Equal("ok", session.Call("Show " + web));
                 Assert.Equal("Test page", session.Call("GetTitle " + web));
                 Assert.EndsWith("ok", session.Call("Close " + web));
-                Assert.Equal("Second page", session.Call("GetTitle " + web));
+                // Internet Explorer closes its window, the others the tab
+                Assert.Equal(kind == "ie" ? "error: can not get active ie tab" : "Second page", session.Call("GetTitle " + web));
             }
         }
 
@@ -134,6 +138,7 @@ namespace Tests
         [InlineData("chrome")]
         [InlineData("firefox")]
         [InlineData("pelvenex")]
+        [InlineData("ie")]
         public void NavigationAndWaiting(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -159,6 +164,7 @@ namespace Tests
         [InlineData("chrome")]
         [InlineData("firefox")]
         [InlineData("pelvenex")]
+        [InlineData("ie")]
         public void PageContentCookiesScrollScriptAndTabs(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -183,6 +189,7 @@ namespace Tests
         [InlineData("chrome")]
         [InlineData("firefox")]
         [InlineData("pelvenex")]
+        [InlineData("ie")]
         public void DownloadIntoAFolder(string kind)
         {
             using (var session = new BrowserPluginSession(kind))
@@ -198,6 +205,7 @@ namespace Tests
         [InlineData("chrome")]
         [InlineData("firefox")]
         [InlineData("pelvenex")]
+        [InlineData("ie")]
         public void ScreenShotOfTheBrowserWindow(string kind)
         {
             using (var session = new BrowserPluginSession(kind))

@@ -12,8 +12,7 @@ namespace WebBrowserPlugin
         {
             try
             {
-                object script = doc.Script;
-                return script.GetType().InvokeMember(name, BindingFlags.GetProperty, null, script, null) != null;
+                return Invoke(doc.Script, name, BindingFlags.GetProperty, null) != null;
             }
             catch (Exception)
             {
@@ -39,8 +38,13 @@ namespace WebBrowserPlugin
 
         public static object InvokeScriptMethod(IHTMLDocument2 doc, string name, object[] args)
         {
-            object script = doc.Script;
-            return script.GetType().InvokeMember(name, BindingFlags.InvokeMethod, null, script, args);
+            return Invoke(doc.Script, name, BindingFlags.InvokeMethod, args);
+        }
+
+        /// <summary>Late-bound, by the script object's own binding where it has one (IReflect), else by its type's.</summary>
+        static object Invoke(object script, string name, BindingFlags flags, object[] args)
+        {
+            return (script as IReflect ?? script.GetType()).InvokeMember(name, flags, null, script, args, null, null, null);
         }
     }
 }

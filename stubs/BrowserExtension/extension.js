@@ -7,11 +7,18 @@
 //
 //   node extension.js [--firefox] [--stay] [--host NorraVio.exe] PAGE...
 //   node extension.js --pelvenex [--stay] PAGE...
+//   node extension.js --ie [--stay] PAGE...
 //
 // With --pelvenex it stands in for the in-house browser instead: no NorraVio; it serves the pipe
 // eltaren_chrome_pipe (under Mono a Unix socket, $TMPDIR/CoreFxPipe_eltaren_chrome_pipe) with the
 // same framing and commands, runs the same scripts (read from 002_NorraVio/src/scripts) and answers
 // each request with its requestId (or its uuid) as returnId.
+//
+// With --ie it stands in for Internet Explorer: no NorraVio and no scripts; it answers the page
+// requests of the managed stand-ins (stubs/SHDocVw, stubs/mshtml) on a loopback TCP port, a line of
+// JSON each way, and, with STUB_DESKTOP and STUB_WINDOW (its IEFrame window, see `window`), keeps its
+// window's tab row (a Tab with a TabItem a tab) and its Internet Explorer_Server window (whose value is
+// that port) in the description; the TabItem selected there is the tab shown.
 //
 // PAGE is a local file or an http(s) URL; each opens in a tab of window 1, the first one active.
 // Standard output: "scripts N" (the LoadScripts answer), "port N" (the host's websocket port: its
@@ -28,15 +35,16 @@ const args = process.argv.slice(2);
 const firefox = args.includes('--firefox');
 const hostIndex = args.indexOf('--host');
 const hostExe = hostIndex >= 0 ? args[hostIndex + 1] : path.join(__dirname, '..', '..', '002_NorraVio', 'bin', 'Debug', 'NorraVio.exe');
-const pages = args.filter((a, i) => !a.startsWith('--') && (hostIndex < 0 || i !== hostIndex + 1));
+const pages = args.filter((a, i) => !a.startsWith('-') && (hostIndex < 0 || i !== hostIndex + 1));
 
 const pelvenex = args.includes('--pelvenex');
+const ie = args.includes('--ie');
 const fs = require('fs');
 const net = require('net');
 
 // The host, started as the browser starts a native-messaging host.
 const hostArgs = firefox ? [path.join(__dirname, 'manifest_ff.json'), 'eltaren@extension'] : ['chrome-extension://eltarenextension/', '--parent-window=0'];
-const host = pelvenex ? pipeServer() : spawn('mono', [hostExe, ...hostArgs], { stdio: ['pipe', 'pipe', 'pipe'], env: Object.assign({ MONO_IOMAP: 'all' }, process.env) });
+const host = pelvenex ? pipeServer() : ie ? ieServer() : spawn('mono', [hostExe, ...hostArgs], { stdio: ['pipe', 'pipe', 'pipe'], env: Object.assign({ MONO_IOMAP: 'all' }, process.env) });
 let hostPort = firefox ? 9634 : 9633;
 host.stderr.on('data', chunk => {
     process.stderr.write(chunk);
@@ -87,6 +95,83 @@ function pipeServer() {
     const dir = path.join(__dirname, '..', '..', '002_NorraVio', 'src', 'scripts');
     fs.readdirSync(dir).forEach(f => { server.scripts[/^On/.test(f) ? f : f.replace(/\.js$/, '')] = fs.readFileSync(path.join(dir, f), 'utf8'); });
     return server;
+}
+
+// Internet Explorer's page requests: {tab, op, ref, name, value, args}, answered {value} or {error}.
+// tab 0 is the tab shown; ref is "window", "document" or an element handed out before (as {ref}).
+function ieServer() {
+    const { PassThrough } = require('stream');
+    const { EventEmitter } = require('events');
+    const server = Object.assign(new EventEmitter(), { stdin: new PassThrough(), stdout: new PassThrough(), stderr: new PassThrough(), scripts: {} });
+    server.stdin.on('finish', () => server.emit('exit', 0));
+    server.listening = new Promise(resolve => net.createServer(socket => {
+        let text = '';
+        socket.on('data', chunk => {
+            text += chunk.toString('utf8');
+            if (!text.endsWith('\n')) return;
+            let r;
+            Promise.resolve().then(() => ieAnswer(r = JSON.parse(text))).then(value => ({ value }), e => ({ error: String(e && e.message || e) }))
+                .then(answer => {
+                    socket.end(JSON.stringify(answer) + '\n');
+                    if (r && r.op === 'quit') host.stdin.end();
+                });
+        });
+        socket.on('error', () => { });
+    }).listen(0, '127.0.0.1', function () { hostPort = this.address().port; resolve(); }));
+    return server;
+}
+
+async function ieAnswer(r) {
+    if (!r.tab) ieDesktop('read');
+    let tab = tabs.get(r.tab) || [...tabs.values()].find(t => t.active);
+    if (r.op === 'navigate') {
+        (tab ? navigate(tab, r.value) : createTab(r.value, true)).then(() => ieDesktop());
+        return null;
+    }
+    if (!tab) throw new Error('No tab with id: ' + r.tab);
+    const step = { back: -1, forward: 1, reload: 0 }[r.op];
+    if (step !== undefined) {
+        if (!tab.history[tab.position + step]) throw new Error('no page to go to');
+        tab.position += step;
+        await load(tab, tab.history[tab.position]);
+        ieDesktop();
+        return null;
+    }
+    if (r.op === 'state') return { url: tab.url, title: tab.title, complete: tab.status === 'complete' };
+    if (r.op === 'quit') ieDesktop('close');
+    if (r.op === 'stop' || r.op === 'quit') return null;
+    const refs = tab.refs = tab.refs || [];
+    const target = r.ref === 'window' ? tab.dom.window : r.ref === 'document' ? tab.dom.window.document : refs[r.ref];
+    if (!target) throw new Error('no such object');
+    let value;
+    if (r.op === 'get') value = target[r.name];
+    else if (r.op === 'set') target[r.name] = r.value;
+    else if (r.op === 'call') value = target[r.name](...(r.args || []));
+    if (value instanceof tab.dom.window.Node) {
+        if (!refs.includes(value)) refs.push(value);
+        return { ref: refs.indexOf(value) };
+    }
+    return value === undefined ? null : value;
+}
+
+// This window's lines in the description: the frame's (written by `window`) stays, its children are
+// written anew from the tabs (mode 'read': none; 'close': the frame's too), the tab selected there (by
+// a click on its TabItem) first made active.
+function ieDesktop(mode) {
+    const file = process.env.STUB_DESKTOP, frame = Number(process.env.STUB_WINDOW);
+    if (!file || !frame || !hostPort) return;
+    const mine = f => Number(f[0]) === frame || (Number(f[0]) > frame * 100 && Number(f[0]) < frame * 100 + 100);
+    const lines = fs.readFileSync(file, 'utf8').split('\n').filter(l => l.length);
+    const fields = lines.map(l => l.split('\t'));
+    const shown = fields.find(f => mine(f) && f[7] === 'TabItem' && (f[13] || '').split(',').includes('selected'));
+    if (shown && tabs.has(Number(shown[6]))) activate(tabs.get(Number(shown[6])));
+    if (mode === 'read') return;
+    const line = (h, parent, cls, title, aid, type, x, y, w, h2, value, state) =>
+        [h, parent, frame, 'iexplore', cls, title, aid, type, x, y, w, h2, value, state].join('\t');
+    const own = mode === 'close' ? [] : [line(frame * 100 + 1, frame, 'DirectUIHWND', 'Tab Row', '', 'Tab', 0, 30, 1024, 30, '', '')]
+        .concat([...tabs.values()].map((t, i) => line(frame * 100 + 10 + i, frame * 100 + 1, '', t.title, t.id, 'TabItem', i * 200, 30, 200, 30, '', t.active ? 'selected' : '')))
+        .concat([line(frame * 100 + 2, frame, 'Internet Explorer_Server', '', '', 'Pane', 0, 60, 1024, 708, hostPort, '')]);
+    fs.writeFileSync(file, lines.filter((l, i) => !mine(fields[i]) || (mode !== 'close' && Number(fields[i][0]) === frame)).concat(own).join('\n') + '\n');
 }
 
 // The native port (chrome.runtime.Port): length-prefixed JSON both ways.
@@ -245,7 +330,7 @@ const chrome = {
 
 // The extension's loader: the scripts come from the host, then background.js runs with them.
 async function start() {
-    const scripts = pelvenex ? Object.assign({}, host.scripts) : await new Promise(resolve => {
+    const scripts = pelvenex || ie ? Object.assign({}, host.scripts) : await new Promise(resolve => {
         const loader = msg => {
             if (msg.returnId !== 1000000) return;
             listeners.splice(listeners.indexOf(loader), 1);
@@ -256,9 +341,10 @@ async function start() {
     });
     delete scripts.returnId;
     console.log('scripts ' + Object.keys(scripts).length);
+    if (ie) await host.listening;
     for (const [i, page] of pages.entries())
-        await createTab(/^[a-z]+:/i.test(page) ? page : path.resolve(page), i === 0);
-    new Function('chrome', 'port', 'scripts', scripts.background)(chrome, port, scripts);
+        await createTab(/^[a-z]+:/i.test(page) ? page : path.resolve(page), i === 0).then(() => ie && ieDesktop());
+    if (!ie) new Function('chrome', 'port', 'scripts', scripts.background)(chrome, port, scripts);
     console.log('port ' + hostPort);
     console.log('ready');
 }

@@ -1,8 +1,13 @@
 // Stand-in for the outside MSAA wrapper library (not served): SystemAccessibleObject, AccessibleObjectID
 // and AccRoles with only the members the code calls. MSAA itself is answered from the stand-in desktop
-// (STUB_DESKTOP): each window or control of the description is an IAccessible (DesktopAccessible).
+// (STUB_DESKTOP): each window or control of the description is an IAccessible (DesktopAccessible); that of
+// an Internet Explorer_Server window also offers, as IServiceProvider, the HTML window of the tab shown
+// and that window its browser, both of the stand-in Internet Explorer (whose port is that window's value).
 using System;
 using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Windows.Automation;
 using StubDesktop;
 
@@ -36,7 +41,68 @@ namespace Accessibility
 
         public static SystemAccessibleObject FromWindow(IntPtr window, AccessibleObjectID objectID)
         {
-            return Desktop.Find((long)window) == null ? null : new SystemAccessibleObject(new DesktopAccessible((long)window), 0);
+            var node = Desktop.Find((long)window);
+            if (node == null)
+                return null;
+            var accessible = new DesktopAccessible((long)window);
+            if (node.Class != "Internet Explorer_Server")
+                return new SystemAccessibleObject(accessible, 0);
+            // The tab shown is the TabItem selected in the frame's tab row.
+            var nodes = Desktop.Load();
+            var shown = nodes.FirstOrDefault(n => n.Type == "TabItem" && n.Has("selected") && nodes.Any(row => row.Handle == n.Parent && row.Parent == node.Parent));
+            var page = new mshtml.IEPage(int.Parse(node.Value), shown == null ? 0 : int.Parse(shown.Aid));
+            var browser = new WebBrowser(page);
+            var htmlWindow = new ServiceProxy(new mshtml.HTMLWindow2Class(page), service => service == WebBrowserApp ? browser : null).GetTransparentProxy();
+            var server = new ServiceProxy(accessible, service => service == typeof(mshtml.IHTMLWindow2).GUID ? htmlWindow : null);
+            return new SystemAccessibleObject((IAccessible)server.GetTransparentProxy(), 0);
+        }
+
+        static readonly Guid WebBrowserApp = new Guid("0002DF05-0000-0000-C000-000000000046");
+
+        /// <summary>The browser of a tab of the stand-in Internet Explorer.</summary>
+        class WebBrowser : SHDocVw.InternetExplorerClass, IWebBrowser2
+        {
+            public WebBrowser(mshtml.IEPage page) : base(page) { }
+        }
+
+        /// <summary>
+        /// An object as COM hands it out, offering services beside its own interfaces: it can be cast to
+        /// the callers' own IServiceProvider declaration, and its QueryService answers from the services.
+        /// </summary>
+        class ServiceProxy : RealProxy, IRemotingTypeInfo
+        {
+            readonly MarshalByRefObject target;
+            readonly Func<Guid, object> services;
+
+            public ServiceProxy(MarshalByRefObject target, Func<Guid, object> services) : base(target.GetType())
+            {
+                this.target = target;
+                this.services = services;
+            }
+
+            public string TypeName { get; set; }
+
+            public bool CanCastTo(Type fromType, object o) => fromType.IsInstanceOfType(target) || fromType.Name == "IServiceProvider";
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                object[] args = call.Args;
+                try
+                {
+                    if (call.MethodName == "QueryService")
+                    {
+                        args[2] = services((Guid)args[0]);
+                        return new ReturnMessage(null, args, args.Length, call.LogicalCallContext, call);
+                    }
+                    object result = call.MethodBase.Invoke(target, args);
+                    return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
+                }
+                catch (System.Reflection.TargetInvocationException e)
+                {
+                    return new ReturnMessage(e.InnerException, call);
+                }
+            }
         }
 
         public static SystemAccessibleObject FromPoint(int x, int y)
@@ -112,9 +178,9 @@ namespace Accessibility
     }
 
     /// <summary>One window or control of the stand-in desktop as MSAA sees it; child ids other than 0 are not used.</summary>
-    public class DesktopAccessible : IAccessible
+    public class DesktopAccessible : MarshalByRefObject, IAccessible
     {
-        public readonly long Handle;
+        public long Handle { get; }
 
         public DesktopAccessible(long handle) { Handle = handle; }
 

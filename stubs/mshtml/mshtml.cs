@@ -1,6 +1,6 @@
 // Stand-in for the mshtml interop assembly (Internet Explorer's HTML document object model):
 // the interfaces and members the code calls, nothing else. Internet Explorer is not on this
-// machine, so nothing here hands out a document; the code that asks for one gets none.
+// machine; the objects that the stand-in Internet Explorer hands out are in HTMLDocument.cs.
 namespace mshtml
 {
     public interface FramesCollection

@@ -1,5 +1,6 @@
 /* Stand-in for the kernel32 functions Mono lacks: one console session, number 1; no WOW64 file
-   redirection to turn off; the thread id; LoadLibrary/GetProcAddress over dlopen/dlsym. */
+   redirection to turn off; the thread id; LoadLibrary/GetProcAddress over dlopen/dlsym; no debugger
+   to take OutputDebugString's text. */
 #include "stub.h"
 
 int Wow64DisableWow64FsRedirection(void **oldValue) { if (oldValue) *oldValue = 0; return 1; }
@@ -7,6 +8,8 @@ int Wow64DisableWow64FsRedirection(void **oldValue) { if (oldValue) *oldValue = 
 unsigned int WTSGetActiveConsoleSessionId(void) { return 1; }
 
 int ProcessIdToSessionId(unsigned int processId, unsigned int *sessionId) { *sessionId = 1; return 1; }
+
+void OutputDebugString(const void *text) { }
 
 #include <dlfcn.h>
 #include <stdint.h>

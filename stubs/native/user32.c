@@ -80,6 +80,8 @@ void *GetWindow(void *hwnd, unsigned cmd)
     return NULL;
 }
 
+void *GetTopWindow(void *hwnd) { return GetWindow(hwnd ? hwnd : (void *)DESKTOP_HANDLE, 5); }
+
 void *FindWindowEx(void *parent, void *after, const uint16_t *cls, const uint16_t *title)
 {
     desk_load();

@@ -283,12 +283,17 @@ namespace System.Windows.Automation
 
         internal InvokePattern(AutomationElement element) { this.element = element; }
 
-        internal static bool Available(DesktopNode n) => new[] { "Button", "MenuItem", "Hyperlink", "SplitButton" }.Contains(n.Type);
+        internal static bool Available(DesktopNode n) => new[] { "Button", "MenuItem", "Hyperlink", "SplitButton", "TabItem" }.Contains(n.Type);
 
-        /// <summary>A control whose value is "load:FILE" (a next-page link) replaces the desktop with FILE, beside the description.</summary>
+        /// <summary>
+        /// A control whose value is "load:FILE" (a next-page link) replaces the desktop with FILE, beside the description;
+        /// a tab is selected, as a click on it does.
+        /// </summary>
         public void Invoke()
         {
             Desktop.Event("uia.Invoke " + element.Handle);
+            if (element.Node.Type == "TabItem")
+                new SelectionItemPattern(element).Select();
             string value = element.Node.Value;
             if (value.StartsWith("load:"))
                 Desktop.Replace(value.Substring("load:".Length));
