@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -22,17 +23,20 @@ namespace Tests
             public readonly string Dir = ProgramRunner.NewWorkDir();
             public readonly LocalHttpServer Pages = new LocalHttpServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
 
-            /// <summary>kind: firefox (the stand-in browser) or pelvenex (the in-house one).</summary>
+            /// <summary>kind: firefox (the stand-in browser), pelvenex (the in-house one) or ie (Internet Explorer, no plug-in).</summary>
             public Installed(string plugin, string kind)
             {
-                string folder = Path.Combine(Dir, "support", plugin);
-                Directory.CreateDirectory(folder);
-                File.Copy(ProgramRunner.Output(plugin + ".dll"), Path.Combine(folder, plugin + ".dll"));
-                File.Copy(ProgramRunner.Output(Path.Combine("support", plugin, "config.json")), Path.Combine(folder, "config.json"));
+                if (plugin != null)
+                {
+                    string folder = Path.Combine(Dir, "support", plugin);
+                    Directory.CreateDirectory(folder);
+                    File.Copy(ProgramRunner.Output(plugin + ".dll"), Path.Combine(folder, plugin + ".dll"));
+                    File.Copy(ProgramRunner.Output(Path.Combine("support", plugin, "config.json")), Path.Combine(folder, "config.json"));
+                }
                 File.WriteAllText(Desktop, "# handle\tparent\tpid\tprocess\tclass\ttitle\taid\ttype\tx\ty\tw\th\tvalue\tstate\n");
                 string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension"));
                 var info = kind == "firefox" ? new ProcessStartInfo(Path.Combine(stubs, "browser"), "--firefox " + Pages.Url + "page.html")
-                    : new ProcessStartInfo(Path.Combine(stubs, "pelveNex.exe"), Pages.Url + "page.html");
+                    : new ProcessStartInfo(Path.Combine(stubs, kind == "ie" ? "iexplore.exe" : "pelveNex.exe"), Pages.Url + "page.html");
                 info.UseShellExecute = false;
                 info.EnvironmentVariables["STUB_DESKTOP"] = Desktop;
                 Process.Start(info);
@@ -40,6 +44,8 @@ namespace Tests
                 for (int i = 0; i < 100; i++, Thread.Sleep(200))
                 {
                     if (kind == "pelvenex" && File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_eltaren_chrome_pipe")))
+                        break;
+                    if (kind == "ie" && File.ReadAllText(Desktop).Contains("Internet Explorer_Server"))
                         break;
                     try
                     {
@@ -102,6 +108,55 @@ namespace Tests
                     int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith(app))["NodeId"];
                     var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
                     Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
+                }
+            }
+        }
+
+        [Fact]
+        public void InternetExplorerPageElementsForUIRobotAndDeputy()
+        {
+            using (var installed = new Installed(null, "ie"))
+            {
+                string window = "{\"wnd\":[{\"app\":\"iexplore\",\"cls\":\"IEFrame\"},{\"cls\":\"Internet Explorer_Server\"}],\"html\":";
+                string name = Json(window + "{\"tagName\":\"input\",\"attrMap\":{\"id\":\"name\"},\"index\":1}}");
+                string paid = Json(window + "{\"tagName\":\"input\",\"attrMap\":{\"id\":\"paid\"},\"index\":1}}");
+                string size = Json(window + "{\"tagName\":\"select\",\"attrMap\":{\"id\":\"size\"},\"index\":1}}");
+                string missing = Json(window + "{\"tagName\":\"input\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}");
+                var host = installed.Host("UiElement.UiElementAuto");
+                host.StandardInput.Write($"Exists {name}\nSetValue {name} Bob\nGetValue {name}\nSetCheck {paid} true\nGetCheck {paid}\nSetSelect {size} L\n"
+                    + $"GetSelect {size}\nGetAttribute {name} name\nGetRect {name} \"\" screen\nGetValue {missing}\n");
+                host.StandardInput.Close();
+                string[] results = host.StandardOutput.ReadToEnd().Split('\n').Where(l => !Regex.IsMatch(l, "^(result:|element null|System|\\d|$)")).ToArray();
+                host.WaitForExit(30000);
+                Assert.Equal(new[] { "True", "ok", "Bob", "ok", "True", "ok", "[\"L\"]", "name", "{\"x\":10,\"y\":100,\"width\":120,\"height\":20}",
+                    "error: Exception in UiElement.GetValue,Element not found." }, results);
+                var text = installed.Host("Text.TextAuto");
+                text.StandardInput.Write($"Get {name}\nClick {name} Bob\n");
+                text.StandardInput.Close();
+                Assert.Equal(new[] { "Bob", "ok" }, text.StandardOutput.ReadToEnd().Split('\n').Where(l => l == "Bob" || l == "ok" || l.StartsWith("error")));
+
+                using (var deputy = new DeputyHost(installed.Dir, running: false))
+                using (var explorer = deputy.Connect("Explorer"))
+                {
+                    var top = explorer.Ask(new JObject { ["ReqId"] = 1, ["Method"] = "NodeGetChildren", ["NodeId"] = 0 });
+                    int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith("iexplore"))["NodeId"];
+                    var frame = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
+                    int server = (int)frame["Children"].First(c => ((string)c["NodeName"]).StartsWith("Internet Explorer_Server"))["NodeId"];
+                    var page = explorer.Ask(new JObject { ["ReqId"] = 3, ["Method"] = "NodeGetChildren", ["NodeId"] = server });
+                    Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
+                    var body = explorer.Ask(new JObject { ["ReqId"] = 4, ["Method"] = "NodeGetChildren", ["NodeId"] = page["Children"].Last["NodeId"] });
+                    var input = body["Children"].First(c => (string)c["NodeName"] == "input#name");
+                    var selector = explorer.Ask(new JObject { ["ReqId"] = 5, ["Method"] = "NodeGetSelector", ["NodeId"] = input["NodeId"] })["Selector"];
+                    Assert.Equal("IEFrame", (string)selector["wnd"][0]["cls"]);
+                    Assert.Equal("name", (string)selector["html"]["attrMap"]["id"]);
+                    using (var recorder = deputy.Connect("Recorder"))
+                    {
+                        recorder.Send(new JObject { ["Command"] = 1 }.ToString());
+                        Thread.Sleep(500);
+                        deputy.Hook("click 20 105");
+                        JObject click = JObject.Parse(recorder.Next());
+                        Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
+                    }
                 }
             }
         }

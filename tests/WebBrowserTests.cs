@@ -64,7 +64,7 @@ namespace Tests
             while ((output = host.StandardOutput.ReadLine()) != "WebBrowserPlugin.UIRobotWebBrowser")
             {
                 Assert.True(output != null, "the host ended");
-                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at |^System\.\w+Exception: "))
+                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at |^System\.\w+Exception: |^element null"))
                     result.Add(output.Trim());
             }
             return string.Join(" ", result);
@@ -145,9 +145,11 @@ namespace Tests
             {
                 string web = session.Create();
                 Assert.Equal("0", session.Call("GoURL " + web + " " + session.Pages.Url + "page2.html true \"\" 10000"));
-                string p = BrowserPluginSession.Quote("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"p\"},\"index\":1}}]");
+                // Internet Explorer's page elements are named within its window
+                string ie = kind == "ie" ? "\"wnd\":[{\"app\":\"iexplore\",\"cls\":\"IEFrame\"},{\"cls\":\"Internet Explorer_Server\"}]," : "";
+                string p = BrowserPluginSession.Quote("[{" + ie + "\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"p\"},\"index\":1}}]");
                 Assert.Equal("1", session.Call("WaitPage " + web + " " + p + " 5000"));
-                string missing = BrowserPluginSession.Quote("[{\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}]");
+                string missing = BrowserPluginSession.Quote("[{" + ie + "\"html\":{\"tagName\":\"p\",\"attrMap\":{\"id\":\"none\"},\"index\":1}}]");
                 var waited = Stopwatch.StartNew();
                 Assert.Equal("0", session.Call("WaitPage " + web + " " + missing + " 1500")); // an element that never comes: its timeout
                 Assert.InRange(waited.ElapsedMilliseconds, 1400, 10000);

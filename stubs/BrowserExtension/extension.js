@@ -90,11 +90,16 @@ function pipeServer() {
         });
         socket.on('error', () => { });
     }).listen(socketPath);
-    // The scripts come from the files NorraVio ships.
-    server.scripts = {};
-    const dir = path.join(__dirname, '..', '..', '002_NorraVio', 'src', 'scripts');
-    fs.readdirSync(dir).forEach(f => { server.scripts[/^On/.test(f) ? f : f.replace(/\.js$/, '')] = fs.readFileSync(path.join(dir, f), 'utf8'); });
+    server.scripts = shippedScripts();
     return server;
+}
+
+// The scripts, from the files NorraVio ships.
+function shippedScripts() {
+    const scripts = {};
+    const dir = path.join(__dirname, '..', '..', '002_NorraVio', 'src', 'scripts');
+    fs.readdirSync(dir).forEach(f => { scripts[/^On/.test(f) ? f : f.replace(/\.js$/, '')] = fs.readFileSync(path.join(dir, f), 'utf8'); });
+    return scripts;
 }
 
 // Internet Explorer's page requests: {tab, op, ref, name, value, args}, answered {value} or {error}.
@@ -104,6 +109,7 @@ function ieServer() {
     const { EventEmitter } = require('events');
     const server = Object.assign(new EventEmitter(), { stdin: new PassThrough(), stdout: new PassThrough(), stderr: new PassThrough(), scripts: {} });
     server.stdin.on('finish', () => server.emit('exit', 0));
+    server.pageScripts = shippedScripts();
     server.listening = new Promise(resolve => net.createServer(socket => {
         let text = '';
         socket.on('data', chunk => {
@@ -112,7 +118,8 @@ function ieServer() {
             let r;
             Promise.resolve().then(() => ieAnswer(r = JSON.parse(text))).then(value => ({ value }), e => ({ error: String(e && e.message || e) }))
                 .then(answer => {
-                    socket.end(JSON.stringify(answer) + '\n');
+                    // ieport's calls are answered with the text alone (none on failure).
+                    socket.end(r && r.op === 'ieport' ? (answer.value === null || answer.value === undefined ? '' : String(answer.value)) : JSON.stringify(answer) + '\n');
                     if (r && r.op === 'quit') host.stdin.end();
                 });
         });
@@ -137,6 +144,7 @@ async function ieAnswer(r) {
         ieDesktop();
         return null;
     }
+    if (r.op === 'ieport') return ieport[r.name](tab, ...r.args);
     if (r.op === 'state') return { url: tab.url, title: tab.title, complete: tab.status === 'complete' };
     if (r.op === 'quit') ieDesktop('close');
     if (r.op === 'stop' || r.op === 'quit') return null;
@@ -153,6 +161,60 @@ async function ieAnswer(r) {
     }
     return value === undefined ? null : value;
 }
+
+// ieport.dll's element calls (after the window handle), computed by the scripts NorraVio ships, run in
+// the page as in the other browsers' pages: a cache id is the page's customId, the answers are as
+// the element plug-ins give them. The page lies at its Internet Explorer_Server window's place.
+const pageAt = { left: 0, top: 60 };
+function ask(tab, msg) {
+    const window = tab.dom.window;
+    if (!window.eltaren) window.eval(Object.keys(host.pageScripts).filter(k => k !== 'background').map(k => host.pageScripts[k]).join('\n'));
+    let answer = { retCode: 0 };
+    tab.messageListeners.forEach(f => f(Object.assign({ tabId: tab.id }, msg), {}, a => { answer = a; }));
+    return answer;
+}
+const json = value => JSON.stringify(value);
+const run = (tab, id, jsCode, input) => ask(tab, { commandName: 'InjectAndRunJs', customId: id, jsCode, input }).result;
+const ieport = {
+    ElementCacheIdFromPoint: (tab, x, y) => ask(tab, { commandName: 'GetHtmlFromPoint', screenX: x, screenY: y, windowLeft: pageAt.left, windowTop: pageAt.top }).customId,
+    ElementRectFromPoint: (tab, x, y) => ieport.GetRectangleFromElem(tab, ieport.ElementCacheIdFromPoint(tab, x, y)),
+    ElementCacheIdFromSelector: (tab, selector) => ask(tab, Object.assign({ commandName: 'GetHtmlElemById' }, JSON.parse(selector).html)).customId,
+    GetRootElementId: tab => ieport.ElementCacheIdFromSelector(tab, json({ html: { tagName: '', attrMap: { 'css-selector': 'HTML' }, index: 1 } })),
+    GetElementSelector(tab, id) {
+        const info = ask(tab, { commandName: 'GetHtmlIdInfo', customId: id, computeIndex: 1 });
+        if (!info.retCode) return null;
+        delete info.retCode;
+        return json({ wnd: [{ app: 'iexplore', cls: 'IEFrame' }, { cls: 'Internet Explorer_Server' }], html: info });
+    },
+    RebuildSelector: (tab, id) => ieport.GetElementSelector(tab, id),
+    GetElementParentId: (tab, id) => ask(tab, { commandName: 'GetHtmlParentCustomId', customId: id }).parentCustomId,
+    GetElementItems: (tab, id) => json({ items: ask(tab, { commandName: 'HtmlSelectedItems', customId: id, getAllItems: 1 }).selectedItems }),
+    GetElementSelectedItems: (tab, id) => json({ selectedItems: ask(tab, { commandName: 'HtmlSelectedItems', customId: id, getAllItems: 0 }).selectedItems }),
+    GetElementTextInfo: (tab, id) => json({ texts: [{ text: ask(tab, { commandName: 'GetHtmlValue', customId: id }).value, rect: JSON.parse(ieport.GetRectangleFromElem(tab, id)) }] }),
+    GetElementValue: (tab, id) => json({ value: ask(tab, { commandName: 'GetHtmlValue', customId: id }).value }),
+    GetElementChildren: (tab, id) => json({ children: run(tab, id, 'function(ele, input, tabId){ return Array.prototype.map.call(ele.children, function(c){ return customIdOf(c, tabId); }); }') }),
+    GetElementChecked: (tab, id) => json({ checked: ask(tab, { commandName: 'GetHtmlAttribute', customId: id, attrName: 'checked' }).attrValue === 'true' ? 1 : 0 }),
+    GetRectangleFromElem(tab, id) {
+        const r = ask(tab, { commandName: 'GetHtmlRectangle', customId: id, pageRenderOfsX: pageAt.left, pageRenderOfsY: pageAt.top });
+        return r.retCode ? json({ retCode: 0, x: r.left, y: r.top, width: r.right - r.left, height: r.bottom - r.top }) : null;
+    },
+    GetElementAttribute: (tab, id, name) => json({ attr: ask(tab, { commandName: 'GetHtmlAttribute', customId: id, attrName: name }).attrValue }),
+    GetElementNodeName(tab, id) {
+        const map = ask(tab, { commandName: 'GetHtmlAttrValuesList', customId: id }).htmlAttributes;
+        return map ? json({ name: map.id ? map.tag + '#' + map.id : map.tag }) : null;
+    },
+    GetElementAttributeMap: (tab, id) => json({ attrs: ask(tab, { commandName: 'GetHtmlAttrValuesList', customId: id }).htmlAttributes }),
+    GetElementCss: (tab, id, name) => json({ css: run(tab, id, 'function(ele, input){ return getComputedStyle(ele).getPropertyValue(input); }', name) }),
+    InjectAndRunJs: (tab, id, jsCode, input) => json(run(tab, id, jsCode, input)),
+    GetElementDocumentInfo: () => json({ frames: [] }), // the pages here have no frames
+    ClickElement: (tab, id) => { ask(tab, { commandName: 'ClickHtmlElem', customId: id }); },
+    SetElementChecked: (tab, id, checked) => { ask(tab, { commandName: 'CheckHtmlElem', customId: id, doCheck: checked ? 1 : 0 }); },
+    SetElementFocus: (tab, id) => { ask(tab, { commandName: 'SetFocusedHtmlElement', customId: id }); },
+    SetElementSelectedItems: (tab, id, text) => { ask(tab, { commandName: 'HtmlSelectedItems', customId: id, getAllItems: 0, itemsToSelect: [text] }); },
+    SetElementValue: (tab, id, text, append) => { ask(tab, { commandName: 'WriteTextHtmlElem', customId: id, text, append: !!append }); },
+    SetElementAttribute: (tab, id, name, value) => { ask(tab, { commandName: 'SetHtmlAttribute', customId: id, attrName: name, attrValue: value }); },
+    ScrollIntoView: (tab, id) => { ask(tab, { commandName: 'GetHtmlRectangle', customId: id, scrollIntoView: 1 }); },
+};
 
 // This window's lines in the description: the frame's (written by `window`) stays, its children are
 // written anew from the tabs (mode 'read': none; 'close': the frame's too), the tab selected there (by
@@ -220,6 +282,18 @@ async function load(tab, url) {
     }
     if (dom.window.document.readyState !== 'complete')
         await new Promise(resolve => dom.window.addEventListener('load', resolve));
+    // No layout here: an element placed by its style (left, top, width, height in px) has that
+    // rectangle, any other an empty one; the element at a point is the last placed one there.
+    const px = v => parseFloat(v) || 0;
+    dom.window.Element.prototype.getBoundingClientRect = function () {
+        const style = dom.window.getComputedStyle(this);
+        const r = { left: px(style.left), top: px(style.top), width: px(style.width), height: px(style.height) };
+        return Object.assign(r, { x: r.left, y: r.top, right: r.left + r.width, bottom: r.top + r.height });
+    };
+    dom.window.document.elementFromPoint = (x, y) => [...dom.window.document.querySelectorAll('*')].reverse().find(e => {
+        const r = e.getBoundingClientRect();
+        return x >= r.left && x < r.right && y >= r.top && y < r.bottom;
+    }) || null;
     tab.dom = dom;
     tab.messageListeners = [];
     dom.window.chrome = { runtime: { onMessage: { addListener: f => tab.messageListeners.push(f) } } };
