@@ -100,6 +100,10 @@ namespace Tests
                     .Where(l => l == "ok" || l == "Bob" || l == "True" || l.StartsWith("error")).ToArray();
                 host.WaitForExit(30000);
                 Assert.Equal(new[] { "ok", "Bob", "ok", "True", "error: Exception in UiElement.GetValue,Element not found." }, results);
+                var text = installed.Host("Text.TextAuto");
+                text.StandardInput.Write($"Get {name}\n");
+                text.StandardInput.Close();
+                Assert.Contains("Bob", text.StandardOutput.ReadToEnd().Split('\n'));
 
                 using (var deputy = new DeputyHost(installed.Dir, running: false))
                 using (var explorer = deputy.Connect("Explorer"))

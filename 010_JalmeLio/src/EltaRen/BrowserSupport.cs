@@ -67,8 +67,12 @@ namespace EltaRen
         public string GetElementSelectedItems(IntPtr hWnd, string szCacheId, int iMode) =>
             new JObject { ["selectedItems"] = client.HtmlSelectedItems(Tab(szCacheId), Custom(szCacheId), 0) }.ToString();
 
+        /// <summary>The element's text as one run, with the element's rectangle.</summary>
         public string GetElementTextInfo(IntPtr hWnd, string szCacheId) =>
-            new JObject { ["texts"] = new JArray(client.GetHtmlValue(Tab(szCacheId), Custom(szCacheId))) }.ToString();
+            new JObject
+            {
+                ["texts"] = new JArray(new JObject { ["text"] = client.GetHtmlValue(Tab(szCacheId), Custom(szCacheId)), ["rect"] = JObject.Parse(GetRectangleFromElem(hWnd, szCacheId)) })
+            }.ToString();
 
         public string GetElementValue(IntPtr hWnd, string szCacheId) =>
             new JObject { ["value"] = client.GetHtmlValue(Tab(szCacheId), Custom(szCacheId)) }.ToString();
