@@ -164,5 +164,22 @@ namespace Tests
                 }
             }
         }
+
+        [Fact]
+        public void RecordingInTheBrowserWindowGoesThroughThePlugin()
+        {
+            using (var installed = new Installed("JalmeLio", "firefox"))
+            using (var deputy = new DeputyHost(installed.Dir, running: false))
+            using (var recorder = deputy.Connect("Recorder"))
+            {
+                recorder.Send(new JObject { ["Command"] = 1 }.ToString());
+                Thread.Sleep(500);
+                deputy.Hook("click 50 45");
+                JObject click = JObject.Parse(recorder.Next());
+                Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
+                deputy.Hook("move 50 45");
+                Assert.True(deputy.Prints("rect 10,40,120,20"));
+            }
+        }
     }
 }

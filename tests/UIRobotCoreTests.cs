@@ -109,10 +109,14 @@ namespace Tests
         public void DataScrapFollowsTheNextPageLink()
         {
             StandInDesktop.Lay("grid.txt");
+            // Pages of one modification time, as a checkout may leave them.
+            string desktop = Environment.GetEnvironmentVariable("STUB_DESKTOP");
+            foreach (string page in new[] { "grid-page2.txt", "grid-page3.txt" })
+                File.SetLastWriteTimeUtc(Path.Combine(Path.GetDirectoryName(desktop), page), File.GetLastWriteTimeUtc(desktop));
             var robot = new UIRobotCore.UIRobot();
             string rows = robot.UiElementDataScrap("{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Grid\"}]}", "{\"ExtractTable\":1,\"Columns\":[]}",
-                "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":2,\"iDelayBetweenMS\":0}");
-            Assert.Equal("[[\"apple\",\"3\"],[\"pear\",\"5\"],[\"plum\",\"7\"]]", rows);
+                "{\"objNextLinkElement\":{\"wnd\":[{\"app\":\"grid\",\"cls\":\"GridApp\"},{\"cls\":\"Button\",\"title\":\"Next\"}]},\"iMaxNumberOfPage\":3,\"iDelayBetweenMS\":0}");
+            Assert.Equal("[[\"apple\",\"3\"],[\"pear\",\"5\"],[\"plum\",\"7\"],[\"fig\",\"9\"]]", rows);
         }
 
         [Fact]

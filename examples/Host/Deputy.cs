@@ -1,11 +1,15 @@
 // Host.exe deputy <port>: starts ServerPlugins' DeputyServer on the port as the script host does, and
 // runs the host main thread's message loop for the thread messages the server posts (record begin and
 // end, highlight). While recording, standard input stands for the host's mouse and keyboard hook:
-// "click x y [startX startY]", "rightclick x y", "key code". Enter on an empty line stops the server.
+// "click x y [startX startY]", "rightclick x y", "key code", and "move x y", which tells the server when
+// the pointer enters another window (as click and rightclick do first) and prints the highlight rectangle
+// there, "rect left,top,width,height". Enter on an empty line stops the server.
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using ServerPlugins;
+using UIRobotCore;
 
 namespace Host
 {
@@ -33,6 +37,9 @@ namespace Host
         const uint WM_QUIT = 0x0012;
         const uint WM_RECORD_QUIT = 1280;
 
+        // The window the pointer was last in while recording.
+        static IntPtr entered;
+
         public static int Serve(int port)
         {
             int thread = GetCurrentThreadId();
@@ -45,7 +52,7 @@ namespace Host
             {
                 if (msg.message == (uint)DeputyMessages.WM_RECORD_STATUS)
                 {
-                    if (msg.wParam != IntPtr.Zero) deputy.OnRecordBegin(); else deputy.OnRecordEnd();
+                    if (msg.wParam != IntPtr.Zero) { deputy.OnRecordBegin(); entered = IntPtr.Zero; } else deputy.OnRecordEnd();
                 }
                 else if (msg.message == WM_RECORD_QUIT)
                     deputy.OnRecordEnd();
@@ -63,7 +70,11 @@ namespace Host
             {
                 string[] w = line.Split(' ');
                 int[] n = Array.ConvertAll(w, s => int.TryParse(s, out int v) ? v : 0);
-                if (w[0] == "click")
+                if (w[0] == "click" || w[0] == "rightclick" || w[0] == "move")
+                    Enter(n[1], n[2]);
+                if (w[0] == "move" && DeputyServer.Instance.RecordStatus != RecordStatus.RecordStatusStop)
+                    Console.WriteLine("rect " + HighLightRect(n[1], n[2]));
+                else if (w[0] == "click")
                     DeputyServer.Instance.OnClick(n[1], n[2], w.Length > 4 ? n[3] : n[1], w.Length > 4 ? n[4] : n[2]);
                 else if (w[0] == "rightclick")
                     DeputyServer.Instance.OnRightClick(n[1], n[2]);
@@ -71,6 +82,41 @@ namespace Host
                     DeputyServer.Instance.OnKey(n[1]);
             }
             PostThreadMessage(mainThread, WM_QUIT, 0, 0);
+        }
+
+        static string ClassName(IntPtr hWnd)
+        {
+            StringBuilder name = new StringBuilder(256);
+            User32.GetClassName(hWnd, name, 256);
+            return name.ToString();
+        }
+
+        // While recording: leaves the window the pointer was in and enters the one under the point, when they differ.
+        static void Enter(int x, int y)
+        {
+            IntPtr hWnd = User32.WindowFromPhysicalPoint(x, y);
+            if (hWnd == entered || DeputyServer.Instance.RecordStatus == RecordStatus.RecordStatusStop)
+                return;
+            if (entered != IntPtr.Zero)
+                DeputyServer.Instance.OnLeaveSupportModules(entered, ClassName(entered));
+            DeputyServer.Instance.OnEnterSupportModules(hWnd, ClassName(hWnd));
+            entered = hWnd;
+        }
+
+        // The highlight rectangle at the point, asked as the recording status says.
+        static string HighLightRect(int x, int y)
+        {
+            DeputyServer deputy = DeputyServer.Instance;
+            int left = 0, top = 0, width = 0, height = 0;
+            if (deputy.RecordStatus == RecordStatus.RecordStatusBrowserIE)
+                deputy.GetIEHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else if (deputy.RecordStatus == RecordStatus.RecordStatusDesktopUIA)
+                deputy.GetDesktopUIAHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else if (deputy.RecordStatus >= RecordStatus.RecordStatusPluginBegin)
+                deputy.GetPluginHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else
+                deputy.GetDesktopHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            return left + "," + top + "," + width + "," + height;
         }
     }
 }

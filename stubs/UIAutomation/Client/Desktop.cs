@@ -77,6 +77,8 @@ namespace StubDesktop
         public static void Replace(string file)
         {
             File.Copy(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), file), Path, true);
+            // The copy keeps the source's modification time: a new one, so the native side reads it again.
+            File.SetLastWriteTimeUtc(Path, DateTime.UtcNow);
         }
 
         public static void Event(string text)
