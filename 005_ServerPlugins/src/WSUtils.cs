@@ -12,7 +12,7 @@ namespace ServerPlugins
     /// highlight rectangle of DeputyServer at a point ("HighLightRect" with X/Y), each answered with
     /// its ReqId and Method.
     /// </summary>
-    class WSUtils : WebSocketBehavior
+    public class WSUtils : WebSocketBehavior
     {
         protected override void OnMessage(MessageEventArgs e)
         {
@@ -35,17 +35,8 @@ namespace ServerPlugins
                         PluginManager.OnExtractDataByPattern(ref msg, (JObject)message["Root"], (int)message["ExtractTable"], (JArray)message["Columns"]);
                         break;
                     case "HighLightRect":
-                        int x = (int)message["X"], y = (int)message["Y"], left = 0, top = 0, width = 0, height = 0;
-                        DeputyServer deputy = DeputyServer.Instance;
-                        if (deputy.RecordStatus == RecordStatus.RecordStatusBrowserIE)
-                            deputy.GetIEHighLightRect(x, y, ref left, ref top, ref width, ref height);
-                        else if (deputy.RecordStatus == RecordStatus.RecordStatusDesktopUIA)
-                            deputy.GetDesktopUIAHighLightRect(x, y, ref left, ref top, ref width, ref height);
-                        else if (deputy.RecordStatus >= RecordStatus.RecordStatusPluginBegin)
-                            deputy.GetPluginHighLightRect(x, y, ref left, ref top, ref width, ref height);
-                        else
-                            deputy.GetDesktopHighLightRect(x, y, ref left, ref top, ref width, ref height);
-                        msg.result["Rect"] = new JObject { ["x"] = left, ["y"] = top, ["width"] = width, ["height"] = height };
+                        int[] rect = HighLightRect((int)message["X"], (int)message["Y"]);
+                        msg.result["Rect"] = new JObject { ["x"] = rect[0], ["y"] = rect[1], ["width"] = rect[2], ["height"] = rect[3] };
                         msg.result["Status"] = 0;
                         break;
                 }
@@ -59,6 +50,22 @@ namespace ServerPlugins
                 result = new JObject { ["ReqId"] = UInt16.MaxValue, ["Method"] = "unknow", ["Status"] = 1 };
             }
             Send(JsonConvert.SerializeObject(result));
+        }
+
+        /// <summary>The highlight rectangle at a point (left, top, width, height), asked as the recording status says.</summary>
+        public static int[] HighLightRect(int x, int y)
+        {
+            int left = 0, top = 0, width = 0, height = 0;
+            DeputyServer deputy = DeputyServer.Instance;
+            if (deputy.RecordStatus == RecordStatus.RecordStatusBrowserIE)
+                deputy.GetIEHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else if (deputy.RecordStatus == RecordStatus.RecordStatusDesktopUIA)
+                deputy.GetDesktopUIAHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else if (deputy.RecordStatus >= RecordStatus.RecordStatusPluginBegin)
+                deputy.GetPluginHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            else
+                deputy.GetDesktopHighLightRect(x, y, ref left, ref top, ref width, ref height);
+            return new[] { left, top, width, height };
         }
     }
 }

@@ -73,7 +73,7 @@ namespace Host
                 if (w[0] == "click" || w[0] == "rightclick" || w[0] == "move")
                     Enter(n[1], n[2]);
                 if (w[0] == "move" && DeputyServer.Instance.RecordStatus != RecordStatus.RecordStatusStop)
-                    Console.WriteLine("rect " + HighLightRect(n[1], n[2]));
+                    Console.WriteLine("rect " + string.Join(",", WSUtils.HighLightRect(n[1], n[2])));
                 else if (w[0] == "click")
                     DeputyServer.Instance.OnClick(n[1], n[2], w.Length > 4 ? n[3] : n[1], w.Length > 4 ? n[4] : n[2]);
                 else if (w[0] == "rightclick")
@@ -101,22 +101,6 @@ namespace Host
                 DeputyServer.Instance.OnLeaveSupportModules(entered, ClassName(entered));
             DeputyServer.Instance.OnEnterSupportModules(hWnd, ClassName(hWnd));
             entered = hWnd;
-        }
-
-        // The highlight rectangle at the point, asked as the recording status says.
-        static string HighLightRect(int x, int y)
-        {
-            DeputyServer deputy = DeputyServer.Instance;
-            int left = 0, top = 0, width = 0, height = 0;
-            if (deputy.RecordStatus == RecordStatus.RecordStatusBrowserIE)
-                deputy.GetIEHighLightRect(x, y, ref left, ref top, ref width, ref height);
-            else if (deputy.RecordStatus == RecordStatus.RecordStatusDesktopUIA)
-                deputy.GetDesktopUIAHighLightRect(x, y, ref left, ref top, ref width, ref height);
-            else if (deputy.RecordStatus >= RecordStatus.RecordStatusPluginBegin)
-                deputy.GetPluginHighLightRect(x, y, ref left, ref top, ref width, ref height);
-            else
-                deputy.GetDesktopHighLightRect(x, y, ref left, ref top, ref width, ref height);
-            return left + "," + top + "," + width + "," + height;
         }
     }
 }
