@@ -113,6 +113,18 @@ namespace Tests
                     var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
                     Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
                 }
+                using (var deputy = new DeputyHost(installed.Dir, running: false))
+                using (var recorder = deputy.Connect("Recorder"))
+                {
+                    // Recording in the browser's window goes through the plug-in.
+                    recorder.Send(new JObject { ["Command"] = 1 }.ToString());
+                    Thread.Sleep(500);
+                    deputy.Hook("click 50 45");
+                    JObject click = JObject.Parse(recorder.Next());
+                    Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
+                    deputy.Hook("move 50 45");
+                    Assert.True(deputy.Prints("rect 10,40,120,20"));
+                }
             }
         }
 
@@ -162,23 +174,6 @@ namespace Tests
                         Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
                     }
                 }
-            }
-        }
-
-        [Fact]
-        public void RecordingInTheBrowserWindowGoesThroughThePlugin()
-        {
-            using (var installed = new Installed("JalmeLio", "firefox"))
-            using (var deputy = new DeputyHost(installed.Dir, running: false))
-            using (var recorder = deputy.Connect("Recorder"))
-            {
-                recorder.Send(new JObject { ["Command"] = 1 }.ToString());
-                Thread.Sleep(500);
-                deputy.Hook("click 50 45");
-                JObject click = JObject.Parse(recorder.Next());
-                Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
-                deputy.Hook("move 50 45");
-                Assert.True(deputy.Prints("rect 10,40,120,20"));
             }
         }
     }
