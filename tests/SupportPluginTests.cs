@@ -39,6 +39,8 @@ namespace Tests
                     : new ProcessStartInfo(Path.Combine(stubs, kind == "ie" ? "iexplore.exe" : "pelveNex.exe"), Pages.Url + "page.html");
                 info.UseShellExecute = false;
                 info.EnvironmentVariables["STUB_DESKTOP"] = Desktop;
+                if (kind == "firefox")
+                    BrowserPluginSession.WaitForNorraVioPorts();
                 Process.Start(info);
                 // Ready once its window is there and it serves (a bare connection, dropped at once).
                 for (int i = 0; i < 100; i++, Thread.Sleep(200))

@@ -82,6 +82,9 @@ namespace Tests
             info.EnvironmentVariables.Remove("STUB_DESKTOP");
             info.EnvironmentVariables.Remove("STUB_EVENTS");
             info.EnvironmentVariables["PATH"] = stubs + ":" + info.EnvironmentVariables["PATH"];
+            // The pointer is put out of the window's way: Mono's Windows Forms fails on a new window that
+            // is shown under it (XplatUIX11.SetCursor), and then disposes the window.
+            Xdotool("mousemove 1279 1023");
             updater = Process.Start(info);
         }
 

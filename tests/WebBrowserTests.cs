@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -33,7 +35,19 @@ namespace Tests
             // The in-house browser is started from browser/pelveNex.exe in the working folder.
             Directory.CreateDirectory(Path.Combine(info.WorkingDirectory, "browser"));
             Process.Start("ln", "-s \"" + Stand("pelveNex.exe") + "\" \"" + Path.Combine(info.WorkingDirectory, "browser", "pelveNex.exe") + "\"").WaitForExit();
+            if (kind == "chrome" || kind == "firefox")
+                WaitForNorraVioPorts();
             host = Process.Start(info);
+        }
+
+        /// <summary>
+        /// Waits (a minute at most) until NorraVio finds its ports free: Mono counts connections that
+        /// wait out their time among the listeners, and the plug-ins cannot find a NorraVio that moved.
+        /// </summary>
+        public static void WaitForNorraVioPorts()
+        {
+            for (int i = 0; i < 130 && IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == 9633 || e.Port == 9634); i++)
+                Thread.Sleep(500);
         }
 
         static string Stand(string file) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension", file));
@@ -64,7 +78,7 @@ namespace Tests
             while ((output = host.StandardOutput.ReadLine()) != "WebBrowserPlugin.UIRobotWebBrowser")
             {
                 Assert.True(output != null, "the host ended");
-                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at |^System\.\w+Exception: |^element null"))
+                if (!Regex.IsMatch(output, @"^\d\d/\d\d/\d{4} |^\s+at |^System\.[\w.]+Exception: |^element null"))
                     result.Add(output.Trim());
             }
             return string.Join(" ", result);

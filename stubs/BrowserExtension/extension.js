@@ -233,7 +233,9 @@ function ieDesktop(mode) {
     const own = mode === 'close' ? [] : [line(frame * 100 + 1, frame, 'DirectUIHWND', 'Tab Row', '', 'Tab', 0, 30, 1024, 30, '', '')]
         .concat([...tabs.values()].map((t, i) => line(frame * 100 + 10 + i, frame * 100 + 1, '', t.title, t.id, 'TabItem', i * 200, 30, 200, 30, '', t.active ? 'selected' : '')))
         .concat([line(frame * 100 + 2, frame, 'Internet Explorer_Server', '', '', 'Pane', 0, 60, 1024, 708, hostPort, '')]);
-    fs.writeFileSync(file, lines.filter((l, i) => !mine(fields[i]) || (mode !== 'close' && Number(fields[i][0]) === frame)).concat(own).join('\n') + '\n');
+    // Written whole, then put in place, so a reader never sees it half written.
+    fs.writeFileSync(file + '.ie', lines.filter((l, i) => !mine(fields[i]) || (mode !== 'close' && Number(fields[i][0]) === frame)).concat(own).join('\n') + '\n');
+    fs.renameSync(file + '.ie', file);
 }
 
 // The native port (chrome.runtime.Port): length-prefixed JSON both ways.
