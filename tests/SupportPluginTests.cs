@@ -114,19 +114,24 @@ namespace Tests
                     int browser = (int)top["Children"].First(c => ((string)c["NodeName"]).StartsWith(app))["NodeId"];
                     var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
                     Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
-                }
-                using (var deputy = new DeputyHost(installed.Dir, running: false))
-                using (var recorder = deputy.Connect("Recorder"))
-                {
+
                     // Recording in the browser's window goes through the plug-in.
-                    recorder.Send(new JObject { ["Command"] = 1 }.ToString());
-                    Thread.Sleep(500);
-                    deputy.Hook("click 50 45");
-                    JObject click = JObject.Parse(recorder.Next());
-                    Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
+                    Assert.Equal("name", (string)RecordClick(deputy, 50, 45)["Selector"]["html"]["attrMap"]["id"]);
                     deputy.Hook("move 50 45");
                     Assert.True(deputy.Prints("rect 10,40,120,20"));
                 }
+            }
+        }
+
+        /// <summary>What recording a click at the point gives.</summary>
+        static JObject RecordClick(DeputyHost deputy, int x, int y)
+        {
+            using (var recorder = deputy.Connect("Recorder"))
+            {
+                recorder.Send(new JObject { ["Command"] = 1 }.ToString());
+                Thread.Sleep(500);
+                deputy.Hook($"click {x} {y}");
+                return JObject.Parse(recorder.Next());
             }
         }
 
@@ -167,14 +172,7 @@ namespace Tests
                     var selector = explorer.Ask(new JObject { ["ReqId"] = 5, ["Method"] = "NodeGetSelector", ["NodeId"] = input["NodeId"] })["Selector"];
                     Assert.Equal("IEFrame", (string)selector["wnd"][0]["cls"]);
                     Assert.Equal("name", (string)selector["html"]["attrMap"]["id"]);
-                    using (var recorder = deputy.Connect("Recorder"))
-                    {
-                        recorder.Send(new JObject { ["Command"] = 1 }.ToString());
-                        Thread.Sleep(500);
-                        deputy.Hook("click 20 105");
-                        JObject click = JObject.Parse(recorder.Next());
-                        Assert.Equal("name", (string)click["Selector"]["html"]["attrMap"]["id"]);
-                    }
+                    Assert.Equal("name", (string)RecordClick(deputy, 20, 105)["Selector"]["html"]["attrMap"]["id"]);
                 }
             }
         }

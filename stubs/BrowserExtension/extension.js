@@ -14,7 +14,7 @@
 // same framing and commands, runs the same scripts (read from 002_NorraVio/src/scripts) and answers
 // each request with its requestId (or its uuid) as returnId.
 //
-// With --ie it stands in for Internet Explorer: no NorraVio and no scripts; it answers the page
+// With --ie it stands in for Internet Explorer: no NorraVio and no background script; it answers the page
 // requests of the managed stand-ins (stubs/SHDocVw, stubs/mshtml) on a loopback TCP port, a line of
 // JSON each way, and, with STUB_DESKTOP and STUB_WINDOW (its IEFrame window, see `window`), keeps its
 // window's tab row (a Tab with a TabItem a tab) and its Internet Explorer_Server window (whose value is
@@ -107,9 +107,8 @@ function shippedScripts() {
 function ieServer() {
     const { PassThrough } = require('stream');
     const { EventEmitter } = require('events');
-    const server = Object.assign(new EventEmitter(), { stdin: new PassThrough(), stdout: new PassThrough(), stderr: new PassThrough(), scripts: {} });
+    const server = Object.assign(new EventEmitter(), { stdin: new PassThrough(), stdout: new PassThrough(), stderr: new PassThrough(), scripts: shippedScripts() });
     server.stdin.on('finish', () => server.emit('exit', 0));
-    server.pageScripts = shippedScripts();
     server.listening = new Promise(resolve => net.createServer(socket => {
         let text = '';
         socket.on('data', chunk => {
@@ -168,7 +167,7 @@ async function ieAnswer(r) {
 const pageAt = { left: 0, top: 60 };
 function ask(tab, msg) {
     const window = tab.dom.window;
-    if (!window.eltaren) window.eval(Object.keys(host.pageScripts).filter(k => k !== 'background').map(k => host.pageScripts[k]).join('\n'));
+    if (!window.eltaren) window.eval(Object.keys(host.scripts).filter(k => k !== 'background').map(k => host.scripts[k]).join('\n'));
     let answer = { retCode: 0 };
     tab.messageListeners.forEach(f => f(Object.assign({ tabId: tab.id }, msg), {}, a => { answer = a; }));
     return answer;

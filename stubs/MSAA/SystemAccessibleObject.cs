@@ -41,14 +41,14 @@ namespace Accessibility
 
         public static SystemAccessibleObject FromWindow(IntPtr window, AccessibleObjectID objectID)
         {
-            var node = Desktop.Find((long)window);
+            var nodes = Desktop.Load();
+            var node = nodes.FirstOrDefault(n => n.Handle == (long)window);
             if (node == null)
                 return null;
             var accessible = new DesktopAccessible((long)window);
             if (node.Class != "Internet Explorer_Server")
                 return new SystemAccessibleObject(accessible, 0);
             // The tab shown is the TabItem selected in the frame's tab row.
-            var nodes = Desktop.Load();
             var shown = nodes.FirstOrDefault(n => n.Type == "TabItem" && n.Has("selected") && nodes.Any(row => row.Handle == n.Parent && row.Parent == node.Parent));
             var page = new mshtml.IEPage(int.Parse(node.Value), shown == null ? 0 : int.Parse(shown.Aid));
             var browser = new WebBrowser(page);

@@ -4,6 +4,7 @@
    window (or its frame) is given: on the loopback port that window's value names (desktop.h), as
    {"tab":0,"op":"ieport","name":NAME,"args":[...]}, the tab shown answering with the text alone.
    Strings come and go as BSTRs (UTF-16 after a 4-byte length, allocated as Mono frees them). */
+#include "stub.h"
 #include "desktop.h"
 #include <stdarg.h>
 #include <stdint.h>
@@ -53,21 +54,10 @@ static void put_string(buffer *b, const uint16_t *s)
 
 static uint16_t *to_bstr(const char *s)
 {
-    uint32_t *mem = malloc(4 + (strlen(s) + 1) * 2);
-    uint16_t *out = (uint16_t *)(mem + 1);
-    int n = 0;
-    const unsigned char *p = (const unsigned char *)s;
-    while (*p) {
-        unsigned c = *p++;
-        if (c >= 0xF0) { c = (c & 7) << 18; c |= (*p++ & 0x3F) << 12; c |= (*p++ & 0x3F) << 6; c |= *p++ & 0x3F; }
-        else if (c >= 0xE0) { c = (c & 0xF) << 12; c |= (*p++ & 0x3F) << 6; c |= *p++ & 0x3F; }
-        else if (c >= 0xC0) { c = (c & 0x1F) << 6; c |= *p++ & 0x3F; }
-        if (c > 0xFFFF) { c -= 0x10000; out[n++] = 0xD800 | (c >> 10); out[n++] = 0xDC00 | (c & 0x3FF); }
-        else out[n++] = (uint16_t)c;
-    }
-    out[n] = 0;
-    mem[0] = n * 2;
-    return out;
+    size_t max = strlen(s) + 1;
+    uint32_t *mem = malloc(4 + max * 2);
+    mem[0] = to_utf16(s, (uint16_t *)(mem + 1), (int)max) * 2;
+    return (uint16_t *)(mem + 1);
 }
 
 /* The port of the stand-in browser showing the window's page, or 0. */

@@ -3,6 +3,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <stdarg.h>
+#include <stdint.h>
 
 static void stub_event(const char *fmt, ...)
 {
@@ -16,4 +17,21 @@ static void stub_event(const char *fmt, ...)
     va_end(ap);
     fputc('\n', f);
     fclose(f);
+}
+
+/* UTF-8 to UTF-16 (surrogate pairs for the rest), at most max - 1 units and a 0; the count. */
+static int to_utf16(const char *s, uint16_t *out, int max)
+{
+    int n = 0;
+    const unsigned char *p = (const unsigned char *)s;
+    while (*p && n < max - 1) {
+        unsigned c = *p++;
+        if (c >= 0xF0) { c = (c & 7) << 18; c |= (*p++ & 0x3F) << 12; c |= (*p++ & 0x3F) << 6; c |= *p++ & 0x3F; }
+        else if (c >= 0xE0) { c = (c & 0xF) << 12; c |= (*p++ & 0x3F) << 6; c |= *p++ & 0x3F; }
+        else if (c >= 0xC0) { c = (c & 0x1F) << 6; c |= *p++ & 0x3F; }
+        if (c > 0xFFFF && n < max - 2) { c -= 0x10000; out[n++] = 0xD800 | (c >> 10); out[n++] = 0xDC00 | (c & 0x3FF); }
+        else out[n++] = (uint16_t)c;
+    }
+    if (max > 0) out[n] = 0;
+    return n;
 }
