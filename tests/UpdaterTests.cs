@@ -99,7 +99,9 @@ namespace Tests
                 Start();
                 if (WaitFor(() => Texts().Any(t => t.StartsWith("—>新版本")), 30))
                     return;
-                updater.Kill();
+                // It may have ended already (at times Mono cannot open the display).
+                if (!updater.HasExited)
+                    updater.Kill();
                 updater.WaitForExit();
             }
         }
