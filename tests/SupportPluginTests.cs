@@ -16,7 +16,7 @@ namespace Tests
     {
         /// <summary>
         /// A working folder with the plug-in installed and the stand-in desktop, and the stand-in
-        /// browser started in it (its window then on the desktop); ended by disposing.
+        /// browser started in it (its window then on the desktop, over notepad's); ended by disposing.
         /// </summary>
         sealed class Installed : IDisposable
         {
@@ -33,7 +33,7 @@ namespace Tests
                     File.Copy(ProgramRunner.Output(plugin + ".dll"), Path.Combine(folder, plugin + ".dll"));
                     File.Copy(ProgramRunner.Output(Path.Combine("support", plugin, "config.json")), Path.Combine(folder, "config.json"));
                 }
-                File.WriteAllText(Desktop, "# handle\tparent\tpid\tprocess\tclass\ttitle\taid\ttype\tx\ty\tw\th\tvalue\tstate\n");
+                StandInDesktop.LayRunning(Dir);
                 string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "BrowserExtension"));
                 var info = kind == "firefox" ? new ProcessStartInfo(Path.Combine(stubs, "browser"), "--firefox " + Pages.Url + "page.html")
                     : new ProcessStartInfo(Path.Combine(stubs, kind == "ie" ? "iexplore.exe" : "pelveNex.exe"), Pages.Url + "page.html");
@@ -107,6 +107,7 @@ namespace Tests
                 text.StandardInput.Close();
                 Assert.Contains("Bob", text.StandardOutput.ReadToEnd().Split('\n'));
 
+                JToken recorded;
                 using (var deputy = new DeputyHost(installed.Dir, running: false))
                 using (var explorer = deputy.Connect("Explorer"))
                 {
@@ -115,11 +116,18 @@ namespace Tests
                     var page = explorer.Ask(new JObject { ["ReqId"] = 2, ["Method"] = "NodeGetChildren", ["NodeId"] = browser });
                     Assert.Equal(new[] { "head", "body" }, page["Children"].Select(c => (string)c["NodeName"]));
 
-                    // Recording in the browser's window goes through the plug-in.
-                    Assert.Equal("name", (string)RecordClick(deputy, 50, 45)["Selector"]["html"]["attrMap"]["id"]);
+                    // Recording in the browser's window goes through the plug-in; the page's background is the body.
+                    recorded = RecordClick(deputy, 50, 45)["Selector"];
                     deputy.Hook("move 50 45");
                     Assert.True(deputy.Prints("rect 10,40,120,20"));
+                    deputy.Hook("move 500 500");
+                    Assert.True(deputy.Prints("rect 0,0,1024,768"));
                 }
+                // The recorded selector, window part and all, names the element again.
+                var replay = installed.Host("UiElement.UiElementAuto");
+                replay.StandardInput.Write($"GetValue {Json(recorded.ToString(Newtonsoft.Json.Formatting.None))}\n");
+                replay.StandardInput.Close();
+                Assert.Contains("Bob", replay.StandardOutput.ReadToEnd().Split('\n'));
             }
         }
 
@@ -172,6 +180,7 @@ namespace Tests
                     var selector = explorer.Ask(new JObject { ["ReqId"] = 5, ["Method"] = "NodeGetSelector", ["NodeId"] = input["NodeId"] })["Selector"];
                     Assert.Equal("IEFrame", (string)selector["wnd"][0]["cls"]);
                     Assert.Equal("name", (string)selector["html"]["attrMap"]["id"]);
+                    // The page lies over notepad's Edit: the click is the page's, on top.
                     Assert.Equal("name", (string)RecordClick(deputy, 20, 105)["Selector"]["html"]["attrMap"]["id"]);
                 }
             }

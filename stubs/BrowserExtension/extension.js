@@ -3,7 +3,7 @@
 // host's manifest_ff.json), speaks to it over its standard input and output (4-byte length + UTF-8
 // JSON), asks LoadScripts as the extension's loader does, and runs the scripts NorraVio ships:
 // background.js with a small tabs/windows API over pages loaded with jsdom, and content.js with the
-// On*.js scripts in each page. Pages have no layout here (rectangles are empty).
+// On*.js scripts in each page. Pages have no layout here (see load for their rectangles).
 //
 //   node extension.js [--firefox] [--stay] [--host NorraVio.exe] PAGE...
 //   node extension.js --pelvenex [--stay] PAGE...
@@ -284,11 +284,14 @@ async function load(tab, url) {
     if (dom.window.document.readyState !== 'complete')
         await new Promise(resolve => dom.window.addEventListener('load', resolve));
     // No layout here: an element placed by its style (left, top, width, height in px) has that
-    // rectangle, any other an empty one; the element at a point is the last placed one there.
+    // rectangle, html and body otherwise the page area (the window's inner size), any other an
+    // empty one; the element at a point is the last placed one there.
     const px = v => parseFloat(v) || 0;
     dom.window.Element.prototype.getBoundingClientRect = function () {
-        const style = dom.window.getComputedStyle(this);
-        const r = { left: px(style.left), top: px(style.top), width: px(style.width), height: px(style.height) };
+        const style = dom.window.getComputedStyle(this), doc = dom.window.document;
+        let r = { left: px(style.left), top: px(style.top), width: px(style.width), height: px(style.height) };
+        if (!r.width && !r.height && (this === doc.documentElement || this === doc.body))
+            r = { left: 0, top: 0, width: dom.window.innerWidth, height: dom.window.innerHeight };
         return Object.assign(r, { x: r.left, y: r.top, right: r.left + r.width, bottom: r.top + r.height });
     };
     dom.window.document.elementFromPoint = (x, y) => [...dom.window.document.querySelectorAll('*')].reverse().find(e => {

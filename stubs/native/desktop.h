@@ -3,6 +3,8 @@
      handle parent pid process class title aid type x y width height value state
    parent 0 is a top window; type is a UI Automation control type name (Window, Button, Edit, ...);
    state is a comma list of flags (checked, selected, hidden, iconic, foreground, focus).
+   The window or control at a point is the deepest visible one whose rectangle holds it, the later
+   of siblings (the later line) on top; user32, UI Automation and MSAA all answer so.
    The managed stand-ins (stubs/UIAutomation, stubs/MSAA) read the same file. */
 #include <stdio.h>
 #include <stdlib.h>

@@ -237,18 +237,21 @@ int GetGUIThreadInfo(int thread, GUITHREADINFO *info)
 
 int AttachThreadInput(void *attach, void *to, int flag) { return 1; }
 
-/* The smallest visible window or control whose rectangle holds the point; the desktop if none. */
+/* The window or control at the point (the rule in desktop.h); the desktop if none. */
 void *WindowFromPhysicalPoint(POINT p)
 {
     desk_load();
-    long best = DESKTOP_HANDLE;
-    long area = -1;
-    for (int i = 0; i < desk_count; i++) {
-        desk_window *d = &desk[i];
-        if (desk_has(d, "hidden") || p.x < d->x || p.y < d->y || p.x >= d->x + d->w || p.y >= d->y + d->h) continue;
-        if (area < 0 || (long)d->w * d->h <= area) { best = d->handle; area = (long)d->w * d->h; }
+    long found = DESKTOP_HANDLE, parent = 0;
+    for (int deeper = 1; deeper; parent = found) {
+        deeper = 0;
+        for (int i = 0; i < desk_count; i++) {
+            desk_window *d = &desk[i];
+            if (d->parent != parent || desk_has(d, "hidden") || p.x < d->x || p.y < d->y || p.x >= d->x + d->w || p.y >= d->y + d->h) continue;
+            found = d->handle;
+            deeper = 1;
+        }
     }
-    return (void *)best;
+    return (void *)found;
 }
 
 typedef int (*enum_proc)(void *hwnd, void *lparam);

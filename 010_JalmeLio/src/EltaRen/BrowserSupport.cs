@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using BrowserIoServerPipe;
 using Newtonsoft.Json.Linq;
 
@@ -10,13 +12,22 @@ namespace EltaRen
     /// A browser support plug-in: what the loaders ask of the browser, through the part's client
     /// (BrowserClient: JalmeLio's MsgHostClient over NorraVio for Firefox, PelveNex's Utility over the
     /// in-house browser's pipe; the two speak the same commands). A cache id is "tabId|customId": the
-    /// page's element id in the tab it was found in. The selector part of an element is its "html"
-    /// block (tagName, attrMap, index), as GetHtmlIdInfo gives it and GetHtmlElemById takes it.
+    /// page's element id in the tab it was found in. An element's selector is its window part ("wnd")
+    /// and its "html" block (tagName, attrMap, index), as GetHtmlIdInfo gives it and GetHtmlElemById takes it.
     /// </summary>
     public class BrowserSupport : IEltaRenSupport
     {
         [DllImport("user32.dll")]
         static extern bool GetWindowRect(IntPtr hWnd, out Rect lpRect);
+
+        [DllImport("user32.dll")]
+        static extern IntPtr GetAncestor(IntPtr hWnd, uint gaFlags);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+
+        [DllImport("user32.dll")]
+        static extern int GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId);
 
         struct Rect { public int left, top, right, bottom; }
 
@@ -47,7 +58,25 @@ namespace EltaRen
             JObject info = client.GetHtmlIdInfo(Tab(szCacheId), Custom(szCacheId), 1);
             foreach (string key in new[] { "retCode", "commandName", "uuid" })
                 info.Remove(key);
-            return new JObject { ["html"] = info }.ToString();
+            return new JObject { ["wnd"] = WindowPart(hWnd), ["html"] = info }.ToString();
+        }
+
+        /// <summary>The window part of a selector: the top window's process name and class, then the window's class if it is not the top one.</summary>
+        static JArray WindowPart(IntPtr hWnd)
+        {
+            IntPtr top = GetAncestor(hWnd, 2);
+            GetWindowThreadProcessId(top, out int pid);
+            var wnd = new JArray(new JObject { ["app"] = Process.GetProcessById(pid).ProcessName, ["cls"] = ClassName(top) });
+            if (top != hWnd)
+                wnd.Add(new JObject { ["cls"] = ClassName(hWnd) });
+            return wnd;
+        }
+
+        static string ClassName(IntPtr hWnd)
+        {
+            var name = new StringBuilder(256);
+            GetClassName(hWnd, name, name.Capacity);
+            return name.ToString();
         }
 
         public string ElementCacheIdFromSelector(IntPtr hWnd, string szSelector)

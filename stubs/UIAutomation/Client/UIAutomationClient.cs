@@ -112,7 +112,7 @@ namespace System.Windows.Automation
             return new AutomationElement(h);
         }
 
-        /// <summary>The deepest visible element whose rectangle holds the point; the later of siblings is on top.</summary>
+        /// <summary>The element at the point, by the rule in stubs/native/desktop.h.</summary>
         public static AutomationElement FromPoint(Point pt)
         {
             var nodes = Desktop.Load();
