@@ -110,6 +110,12 @@ namespace Tests
                 Assert.Equal(0, (int)found["Status"]);
                 Assert.Equal(0, (int)explorer.Ask(Node("NodeValidateSelector", (int)found["NodeId"], new JObject { ["Selector"] = selector }))["Status"]);
                 Assert.Equal(0, (int)explorer.Ask(Node("NodeRebuildSelector", edit, new JObject { ["Selector"] = selector }))["Status"]);
+                // A window below a child of the selector's parent window (calc's list item) is rebuilt too.
+                var item = JObject.Parse("{\"wnd\":[{\"app\":\"calc\",\"cls\":\"CalcFrame\"},{\"cls\":\"Item\",\"title\":\"Scientific\"}]}");
+                JObject itemNode = explorer.Ask(new JObject { ["ReqId"] = 9, ["Method"] = "NodeFromSelector", ["Selector"] = item });
+                Assert.Equal(0, (int)itemNode["Status"]);
+                JObject rebuilt = explorer.Ask(Node("NodeRebuildSelector", (int)itemNode["NodeId"], new JObject { ["Selector"] = item }));
+                Assert.Equal(0, (int)rebuilt["Status"]);
 
                 Assert.Equal(0, (int)explorer.Ask(Node("NodeHighLight", edit, new JObject { ["HighLight"] = true }))["Status"]);
                 Assert.True(deputy.Prints("highlight 12,50,790,400,"));

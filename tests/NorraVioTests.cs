@@ -113,6 +113,10 @@ namespace Tests
                 Assert.Equal("Second page", (string)Ask(client, "GetHtmlAttribute", new { tabId = second, customId = "", attrName = "title" })["attrValue"]);
                 Assert.True((bool)Ask(client, "CloseTab", new { tabIds = second })["success"]);
                 Assert.Equal(new[] { tab }, Ask(client, "QueryTab", new { url = "*" })["tabs"].Select(t => (int)t));
+
+                // A web page that opens the port is closed before it can send a command.
+                using (var page = new SocketClient("ws://127.0.0.1:" + browser.Port, "http://127.0.0.1:8000"))
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => page.State != System.Net.WebSockets.WebSocketState.Open, 10000));
             }
         }
 

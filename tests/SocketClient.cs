@@ -18,8 +18,11 @@ namespace Tests
         readonly ClientWebSocket socket = new ClientWebSocket();
         readonly BlockingCollection<string> replies = new BlockingCollection<string>();
 
-        public SocketClient(string url)
+        /// <summary>origin: the Origin header a web page's socket sends, or null as a desktop program's.</summary>
+        public SocketClient(string url, string origin = null)
         {
+            if (origin != null)
+                socket.Options.SetRequestHeader("Origin", origin);
             socket.ConnectAsync(new Uri(url), CancellationToken.None).Wait(30000);
             new Thread(Receive) { IsBackground = true }.Start();
         }
@@ -62,6 +65,8 @@ namespace Tests
             Send(message.ToString());
             return JObject.Parse(Next());
         }
+
+        public WebSocketState State => socket.State;
 
         public void Dispose() => socket.Abort();
     }

@@ -48,6 +48,8 @@ namespace Tests
             Assert.Equal("{\"x\":120,\"y\":560,\"width\":80,\"height\":30}", msaa.UiElementGetRect("screen"));
 
             Assert.False(robot.UiElementExists("{\"wnd\":[{\"app\":\"calc\",\"cls\":\"Notepad\",\"title\":\"Untitled - Notepad\"}]}"));
+            // A second-level window that no main window holds: the search ends (nothing found).
+            Assert.True(System.Threading.Tasks.Task.Run(() => Assert.Null(robot.FindElement("{\"wnd\":[{\"app\":\"notepad\",\"cls\":\"Notepad\"},{\"cls\":\"NoSuch\"}]}", 1000))).Wait(60000));
             Assert.Null(robot.FindElement("not a selector", 0));
         }
 
@@ -72,6 +74,10 @@ namespace Tests
             Assert.Contains("user32.SetCursorPos 160 575", events);
             Assert.Contains(events, e => e.StartsWith("user32.SendInput mouse") && e.Contains(" 0x2 "));
             Assert.Contains(events, e => e.StartsWith("user32.SendInput mouse") && e.Contains(" 0x4 "));
+
+            // By message, a press is a move and one button-down (WM_MOUSEMOVE, WM_LBUTTONDOWN).
+            cancel.MouseAction("left", "down", 1000, "{\"iDelayBefore\":0,\"iDelayAfter\":0,\"sSimulate\":\"message\"}");
+            Assert.Equal(new[] { "0x200", "0x201" }, Array.ConvertAll(Array.FindAll(StandInDesktop.EventLines(), e => e.StartsWith("user32.PostMessage")), e => e.Split(' ')[2]));
         }
 
         const string NoDelay = "{\"iDelayBefore\":0,\"iDelayAfter\":0}";
@@ -87,10 +93,11 @@ namespace Tests
             Assert.Equal("{\"x\":200,\"y\":450}", robot.MouseGetPos());
 
             robot.MouseWheel(2, "[\"Ctrl\"]", NoDelay);
-            robot.MouseDrag(10, 20, 30, 40, "left", null, NoDelay);
+            robot.MouseDrag(10, 20, 30, 40, "right", "[\"Shift\"]", NoDelay);
             Assert.Equal(new[] {
                 "user32.SendInput key 17 17 0x0", "user32.mouse_event 0x800 0 0 120", "user32.mouse_event 0x800 0 0 120", "user32.SendInput key 17 17 0x2",
-                "user32.SetCursorPos 10 20", "user32.mouse_event 0x2 0 0 0", "user32.mouse_event 0x8001 1025 2430 0", "user32.mouse_event 0x4 0 0 0",
+                "user32.SetCursorPos 10 20", "user32.SendInput key 16 16 0x0", "user32.mouse_event 0x8 0 0 0", "user32.mouse_event 0x8001 1025 2430 0",
+                "user32.mouse_event 0x10 0 0 0", "user32.SendInput key 16 16 0x2",
             }, Array.FindAll(StandInDesktop.EventLines(), e => !e.StartsWith("user32.mouse_event 0x8001 ") || e.Contains(" 1025 ")));
         }
 

@@ -53,12 +53,14 @@ namespace Tests
 
     public class UnlockScreenTests
     {
-        [Fact]
-        public void UnlockWritesInfoForProviderAndSendsCtrlAltDel()
+        [Theory]
+        [InlineData("alice", "")]
+        [InlineData(@"EXAMPLE\\alice", "EXAMPLE")] // EXAMPLE\alice: Mono reads the command line as a shell does
+        public void UnlockWritesInfoForProviderAndSendsCtrlAltDel(string user, string domain)
         {
             string dir = ProgramRunner.NewWorkDir();
             string info = Path.Combine(dir, "EltaRen", "AutoLogin", "1-Info.json");
-            using (var process = ProgramRunner.Start(dir, "UnlockScreen.exe", "-u", "alice", "-p", "secret", "-t", "0"))
+            using (var process = ProgramRunner.Start(dir, "UnlockScreen.exe", "-u", user, "-p", "secret", "-t", "0"))
             {
                 for (int i = 0; i < 100 && !File.Exists(info); i++)
                     Thread.Sleep(100);
@@ -68,6 +70,8 @@ namespace Tests
                 Assert.True(process.WaitForExit(30000));
 
                 Assert.Equal("alice", (string)json["User"]);
+                if (domain != "")
+                    Assert.Equal(domain, (string)json["Domain"]);
                 Assert.Equal("secret", System.Text.Encoding.UTF8.GetString(json["Pass"].ToObject<byte[]>()));
             }
             Assert.Equal(new[] { "18 0", "17 0", "46 0", "46 1", "18 1", "17 1" },

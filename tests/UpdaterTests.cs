@@ -22,6 +22,7 @@ namespace Tests
         readonly LocalHttpServer server;
         readonly string url;
         Process updater;
+        string checksum = "";
 
         string App(string file = "") => Path.Combine(dir, "app", file);
 
@@ -72,7 +73,7 @@ namespace Tests
             var info = new ProcessStartInfo("mono", string.Join(" ", "\"" + ProgramRunner.Output("Updater.exe") + "\"",
                 "Host_Exec_Path=" + App(), "Backup_File_Path=" + App("backup_autoupdate_directory"),
                 "Host_Name_Full_Path=" + App(host), "DOWNLOAD_URL=" + url, "VERSION=" + version,
-                "WORKER_TYPE=1", "\"Channel_Log=fixed\nfaster\""))
+                "WORKER_TYPE=1", "\"Channel_Log=fixed\nfaster\"", "CHECKSUM=" + checksum))
             {
                 WorkingDirectory = dir, UseShellExecute = false,
             };
@@ -147,6 +148,8 @@ namespace Tests
         public void UpdateReplacesFilesKeepsIgnoredOnesWritesVersionAndRestartsHost()
         {
             Package(unpacks: true);
+            using (var sha = System.Security.Cryptography.SHA1.Create())
+                checksum = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(dir, "srv", "package.zip")))).Replace("-", "").ToLowerInvariant();
             StartShown();
             // Both versions, once the window's controls are all shown (the change log's text box does not
             // always name its text to the X server, so its lines are not looked for).
@@ -166,10 +169,13 @@ namespace Tests
             Assert.False(Directory.Exists(App("backup_autoupdate_directory")));
         }
 
-        [Fact]
-        public void PackageThatDoesNotUnpackLeavesAppAndRestartsHost()
+        [Theory]
+        [InlineData(false, "", "临时文件夹没有解包目录")]
+        [InlineData(true, "0000000000000000000000000000000000000000", "更新包校验失败")]
+        public void PackageThatDoesNotUnpackOrMatchItsChecksumLeavesAppAndRestartsHost(bool unpacks, string sum, string message)
         {
-            Package(unpacks: false);
+            Package(unpacks);
+            checksum = sum;
             StartShown();
             Click(191, 399);
 
@@ -177,7 +183,7 @@ namespace Tests
             Assert.True(File.Exists(App("started.txt")));
             Assert.Equal("old", File.ReadAllText(App("data.txt")));
             Assert.Equal("1.0", File.ReadAllText(App("updater.txt")));
-            Assert.Contains("临时文件夹没有解包目录", File.ReadAllText(Directory.GetFiles(App("autoupdate_log/Error")).Single()));
+            Assert.Contains(message, File.ReadAllText(Directory.GetFiles(App("autoupdate_log/Error")).Single()));
         }
 
         [Theory]

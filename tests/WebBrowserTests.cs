@@ -188,8 +188,8 @@ namespace Tests
                 string web = session.Create();
                 Assert.Contains("<h1 id=\"head\">Orders</h1>", session.Call("GetHTML " + web));
                 Assert.Equal(session.Pages.Url + "page.html", session.Call("GetURL " + web));
-                Assert.Equal("ok", session.Call("SetCookies " + web + " " + BrowserPluginSession.Quote("{\"a\":\"1\"}")));
-                Assert.Equal("{ \"a\": \"1\" }", session.Call("GetCookies " + web));
+                Assert.Equal("ok", session.Call("SetCookies " + web + " " + BrowserPluginSession.Quote("{\"a\":\"1\",\"b\":\"x==\"}")));
+                Assert.Equal("{ \"a\": \"1\", \"b\": \"x==\" }", session.Call("GetCookies " + web));
                 Assert.Equal("ok", session.Call("SetScroll " + web + " " + BrowserPluginSession.Quote("{\"ScrollLeft\":0,\"ScrollTop\":30}")));
                 Assert.Equal("{ \"ScrollLeft\": 0, \"ScrollTop\": 30 }", session.Call("GetScroll " + web));
                 Assert.Equal("9", session.Call("RunJS " + web + " \"function(ele, input, tabId){ return document.title.length; }\" true"));
@@ -214,6 +214,11 @@ namespace Tests
                 string folder = ProgramRunner.NewWorkDir();
                 Assert.Equal("ok", session.Call("Download " + web + " " + session.Pages.Url + "page2.html " + folder + " true 10000"));
                 Assert.Contains("<p id=\"p\">second</p>", File.ReadAllText(Path.Combine(folder, "page2.html")));
+                // A name with Windows parent-folder parts stays inside the folder.
+                string deeper = Path.Combine(folder, "a", "b");
+                Directory.CreateDirectory(deeper);
+                Assert.Equal("ok", session.Call("Download " + web + " " + session.Pages.Url + "x/..\\..\\page2.html " + deeper + " true 10000"));
+                Assert.True(File.Exists(Path.Combine(deeper, "page2.html")));
             }
         }
 

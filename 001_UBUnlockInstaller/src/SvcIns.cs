@@ -171,6 +171,8 @@ namespace UBUnlockInstaller
                     catch (Exception e)
                     {
                         msg = "复制UiBotCredentialProvider文件出错" + e.Message;
+                        rkLocalMachine.Close();
+                        rkClassRoot.Close();
                         return success;
                     }
                     // Opened writable so the default value can be set on an existing key; the key
@@ -182,6 +184,7 @@ namespace UBUnlockInstaller
                     }
                     rkCred.SetValue(@"", @"EltaRenCredentialProvider");
                     rkCred.Close();
+                    rkLocalMachine.Close();
 
                     // Only written when the CLSID key is absent; an existing key, including its
                     // InprocServer32 entries, is left as found.
@@ -234,12 +237,13 @@ namespace UBUnlockInstaller
                     {
                         rkLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                     }
-                    rkLocalMachine.DeleteSubKeyTree(CredentialRegPath);
+                    rkLocalMachine.DeleteSubKeyTree(CredentialRegPath, false);
                     rkLocalMachine.Close();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    msg = "卸载CRED异常 " + e.Message;
+                    return success;
                 }
                 msg = "卸载CRED成功";
                 success = true;

@@ -20,8 +20,11 @@ namespace NorraVio
 
   IList<int> GetChromeMainWindowHanles()
   {
-   var processes = from p in Process.GetProcessesByName("chrome") where p.MainWindowHandle.ToInt32() > 0 select p;
-   return new List<int>(from x in processes select x.MainWindowHandle.ToInt32());
+   var all = Process.GetProcessesByName("chrome");
+   var processes = from p in all where p.MainWindowHandle.ToInt32() > 0 select p;
+   var handles = new List<int>(from x in processes select x.MainWindowHandle.ToInt32());
+   foreach (var p in all) p.Dispose();
+   return handles;
   }
 
   int GetChromeMainHandle()
@@ -86,11 +89,13 @@ namespace NorraVio
       {
        CurrentWindowHandles.Add(createWindowId, diffHandleList[0]);
        _pluginMessager.SendResponse(JsonConvert.SerializeObject(new { handle = diffHandleList[0] }), input.Value<int>("requestId"));
+       break;
       }
      }
      else
      {
       _pluginMessager.SendResponse(JsonConvert.SerializeObject(new { handle = CurrentWindowHandles[createWindowId] }), input.Value<int>("requestId"));
+      break;
      }
      _pluginMessager.SendResponse("{}", input.Value<int>("requestId"));
     }

@@ -112,6 +112,13 @@ namespace NorraVio
 
     socket.OnOpen = () =>
     {
+     // A web page's socket names the page in its Origin; the automation clients, desktop programs, send none.
+     if (!String.IsNullOrEmpty(connectionInfo.Origin))
+     {
+      WriteLog("[WsServer] Refused a connection from " + connectionInfo.Origin);
+      socket.Close();
+      return;
+     }
      clientConnetions.TryAdd(connectionInfo.ClientPort, socket);
      Console.Error.WriteLine("[WsServer] Application connected!");
      WriteLog(String.Format("[WsServer] Application connected @ {0}:{1}", connectionInfo.ClientIpAddress, connectionInfo.ClientPort));
@@ -169,6 +176,7 @@ namespace NorraVio
       catch(Exception ex)
       {
        WriteLog(ex.ToString());
+       socket.Send(new JObject { ["uuid"] = uuid, ["commandName"] = commandName, ["handle"] = -1 }.ToString(Newtonsoft.Json.Formatting.None));
       }
       return;
      }
@@ -244,6 +252,7 @@ namespace NorraVio
     }
     catch (Exception ex)
     {
+     Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EltaRen", "Logs"));
      using (StreamWriter w = File.AppendText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EltaRen", "Logs", "msghost.log")))
      {
       string logLine = ex.ToString();
@@ -306,7 +315,7 @@ namespace NorraVio
    }
    catch (Exception ex)
    {
-    Console.WriteLine(ex);
+    Console.Error.WriteLine(ex);
     throw;
    }
    finally

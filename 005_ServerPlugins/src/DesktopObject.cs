@@ -226,7 +226,8 @@ namespace ServerPlugins
                     try
                     {
                         //如果是根节点，全部返回
-                        if (SystemAccessibleObject.FromWindow(_currentHandle, AccessibleObjectID.OBJID_CLIENT).QuickEquals(_accObject))
+                        using (SystemAccessibleObject root = SystemAccessibleObject.FromWindow(_currentHandle, AccessibleObjectID.OBJID_CLIENT))
+                        if (root.QuickEquals(_accObject))
                         {
                             _accObject = null;
                         }
@@ -1099,6 +1100,7 @@ namespace ServerPlugins
                 if (index < 0)
                 {
                     hWnds.AddRange(DesktopUtils.FindDescendants(target, cls, title));
+                    index = hWnds.IndexOf(_currentHandle);
                 }
                 if (index >= 0)
                 {

@@ -282,7 +282,7 @@ namespace ServerPlugins
             
             {
                 IntPtr h = User32.GetWindow(hWnd, (uint)GetWindowCmd.GW_ENABLEDPOPUP);
-                if (h != IntPtr.Zero)
+                if (h != IntPtr.Zero && h != hWnd)
                 {
                     var cn = new StringBuilder(256);
                     User32.GetClassName(h, cn, cn.Capacity);
@@ -347,7 +347,7 @@ namespace ServerPlugins
             {
                 IntPtr hW = qWin.Dequeue();
                 IntPtr hC = User32.GetWindow(hW, (uint)GetWindowCmd.GW_ENABLEDPOPUP);
-                if (hC != IntPtr.Zero)
+                if (hC != IntPtr.Zero && hC != hW)
                 {
                     hl.AddRange(FindChildren(hC, className, Name));
                     qWin.Enqueue(hC);

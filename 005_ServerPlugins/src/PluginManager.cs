@@ -109,7 +109,7 @@ namespace ServerPlugins
                 // Find enabled popup window
                 IntPtr h = queue.Dequeue();
                 IntPtr pWnd = User32.GetWindow(h, (uint)User32.GetWindowCmd.GW_ENABLEDPOPUP);
-                if (pWnd != IntPtr.Zero)
+                if (pWnd != IntPtr.Zero && pWnd != h)
                 {
                     wnds.AddRange(DesktopUtils.FindChildren(pWnd, className, Name));
                     queue.Enqueue(pWnd);

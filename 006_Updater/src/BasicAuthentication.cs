@@ -15,7 +15,7 @@ namespace Updater
 
         public override string ToString()
         {
-            string value = Convert.ToBase64String(Encoding.ASCII.GetBytes(Username + ":" + Password));
+            string value = Convert.ToBase64String(Encoding.UTF8.GetBytes(Username + ":" + Password));
             return "Basic " + value;
         }
     }

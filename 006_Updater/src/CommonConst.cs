@@ -21,6 +21,11 @@ namespace Updater
         public static string DOWNLOAD_URL;
 
         /// <summary>
+        /// 更新包的SHA-1校验值（十六进制，可选）
+        /// </summary>
+        public static string CHECKSUM;
+
+        /// <summary>
         /// 待杀进程的绝对路径
         /// </summary>
         public static string Host_Name_Full_Path;

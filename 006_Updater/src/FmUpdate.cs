@@ -113,6 +113,7 @@ namespace Updater
                     {
                         timer = new System.Timers.Timer();
                         timer.Interval = 200;
+                        timer.SynchronizingObject = this;
                         int ms = 0;
                         timer.Elapsed += (m, g) =>
                         {
@@ -454,6 +455,13 @@ namespace Updater
                 return;
             }
 
+            if (!string.IsNullOrEmpty(Checksum) && !CompareChecksum(downloadFileSaveFullName, Checksum))
+            {
+                LogQueue.CurrentLogQueue.Enqueue(new LogMsg("更新包校验失败", LogType.Error));
+                Cancel();
+                return;
+            }
+
             BackgroundWorker bkw = new BackgroundWorker();
             bkw.DoWork += BackgroundWorkerDoWork;
             bkw.RunWorkerCompleted += BackgroundWorkerOnRunWorkerCompleted;
@@ -463,7 +471,7 @@ namespace Updater
         private static bool CompareChecksum(string fileName, string checksum)
         {
 
-            return true;
+            return string.Equals(new FileHashFeatures().GetFileFeature(fileName), checksum, StringComparison.OrdinalIgnoreCase);
         }
 
         private void OnDownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
@@ -524,7 +532,7 @@ namespace Updater
 
 
 
-            if (e.Result == null || e.Result.ToString() == "fail")
+            if (e.Error != null || e.Result == null || e.Result.ToString() == "fail")
             {
 
 
@@ -911,6 +919,7 @@ namespace Updater
 
 
                 DownloadURL = CommonConst.DOWNLOAD_URL;
+                Checksum = CommonConst.CHECKSUM;
 
                 Sets.Current.Init(new List<Setting>
                 {

@@ -135,6 +135,7 @@ namespace UIRobotCore
             if (mtx != null)
             {
                 // 和GetWordProxy进程通信，将命令传送过去
+                using (mtx)
                 using (var mmf = MemoryMappedFile.OpenExisting("eltaren_getword_ipc"))
                 {
                     // The mutex guards the shared map across both processes and is held only while

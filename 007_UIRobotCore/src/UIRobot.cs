@@ -95,8 +95,9 @@ namespace UIRobotCore
                     if (children.Count > 0)
                         break;
                     IntPtr win = queue.Dequeue();
+                    // With no enabled pop-up, GW_ENABLEDPOPUP gives the window itself.
                     System.IntPtr descendant = User32.GetWindow(win, GW_ENABLEDPOPUP);
-                    if (descendant != System.IntPtr.Zero)
+                    if (descendant != System.IntPtr.Zero && descendant != win)
                     {
                         children.AddRange(DesktopUtils.FindChildren(descendant, className, Name));
                         queue.Enqueue(descendant);
@@ -724,10 +725,17 @@ namespace UIRobotCore
                 OptionalArgs optArgs = new OptionalArgs(sOption);
                 InterruptibleDelay(optArgs.iDelayBefore);
                 User32.SetCursorPos(sx, sy);
+                List<User32.INPUT> keyDownList = new List<User32.INPUT>();
+                List<User32.INPUT> keyUpList = new List<User32.INPUT>();
+                FillKeyList(sKeyModifiers, ref keyDownList, ref keyUpList);
+                if (keyDownList.Count > 0)
+                    User32.SendInput((uint)keyDownList.Count, keyDownList.ToArray(), Marshal.SizeOf(typeof(User32.INPUT)));
+                uint buttonDown = sButton == "right" ? User32.MOUSEEVENTF_RIGHTDOWN : sButton == "middle" ? User32.MOUSEEVENTF_MIDDLEDOWN : User32.MOUSEEVENTF_LEFTDOWN;
+                uint buttonUp = sButton == "right" ? User32.MOUSEEVENTF_RIGHTUP : sButton == "middle" ? User32.MOUSEEVENTF_MIDDLEUP : User32.MOUSEEVENTF_LEFTUP;
                 int Count = (int)Math.Ceiling(Math.Sqrt((Math.Abs(dx - sx) * Math.Abs(dx - sx) + Math.Abs(dy - sy) * Math.Abs(dy - sy))) / 80 + 0.01);
                 int interval = 100;
-                //left button down
-                User32.mouse_event(User32.MOUSEEVENTF_LEFTDOWN, 0, 0, 0, 0);
+                //button down
+                User32.mouse_event(buttonDown, 0, 0, 0, 0);
                 System.Threading.Thread.Sleep(interval);
                 int stepX = (dx - sx) / Count, stepY = (dy - sy) / Count;
                 //move
@@ -745,8 +753,10 @@ namespace UIRobotCore
                     System.Threading.Thread.Sleep(interval);
                 }
 
-                //left button up
-                User32.mouse_event(User32.MOUSEEVENTF_LEFTUP, 0, 0, 0, 0);
+                //button up
+                User32.mouse_event(buttonUp, 0, 0, 0, 0);
+                if (keyUpList.Count > 0)
+                    User32.SendInput((uint)keyUpList.Count, keyUpList.ToArray(), Marshal.SizeOf(typeof(User32.INPUT)));
                 InterruptibleDelay(optArgs.iDelayAfter);
             }
 
@@ -927,21 +937,27 @@ namespace UIRobotCore
                         switch (iButton)
                         {
                             case Common.MouseButtonType.left:
-                                User32.PostMessage(hWnd, User32.WM_LBUTTONDOWN, User32.MK_LBUTTON, cx + (cy << 16));
-                                User32.PostMessage(hWnd, User32.WM_LBUTTONUP, 0, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.up)
+                                    User32.PostMessage(hWnd, User32.WM_LBUTTONDOWN, User32.MK_LBUTTON, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.down)
+                                    User32.PostMessage(hWnd, User32.WM_LBUTTONUP, 0, cx + (cy << 16));
                                 break;
 
                             case Common.MouseButtonType.right:
-                                User32.PostMessage(hWnd, User32.WM_RBUTTONDOWN, User32.MK_RBUTTON, cx + (cy << 16));
-                                User32.PostMessage(hWnd, User32.WM_RBUTTONUP, 0, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.up)
+                                    User32.PostMessage(hWnd, User32.WM_RBUTTONDOWN, User32.MK_RBUTTON, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.down)
+                                    User32.PostMessage(hWnd, User32.WM_RBUTTONUP, 0, cx + (cy << 16));
                                 break;
 
                             case Common.MouseButtonType.middle:
-                                User32.PostMessage(hWnd, User32.WM_MBUTTONDOWN, 0, cx + (cy << 16));
-                                User32.PostMessage(hWnd, User32.WM_MBUTTONUP, 0, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.up)
+                                    User32.PostMessage(hWnd, User32.WM_MBUTTONDOWN, 0, cx + (cy << 16));
+                                if (iType != Common.MouseActionType.down)
+                                    User32.PostMessage(hWnd, User32.WM_MBUTTONUP, 0, cx + (cy << 16));
                                 break;
                         }
-                        if (iType == Common.MouseActionType.click)
+                        if (iType != Common.MouseActionType.dbclick)
                             break;
                         InterruptibleDelay(10);
                     }

@@ -537,6 +537,7 @@ namespace UIRobotCore
                     sb.Append(UiElementGetValue());
                 }
                 
+                UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
                 return sb.ToString();
             }
             catch (Exception)
@@ -608,9 +609,9 @@ namespace UIRobotCore
             {
                 _module.SetElementChecked(_currentHandle, _eleIdInfo, bCheck,true);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                
+                Console.WriteLine(e);
             }
             UIRobot.InterruptibleDelay(optArgs.iDelayAfter);
         }

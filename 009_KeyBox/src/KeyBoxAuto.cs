@@ -183,23 +183,22 @@ namespace KeyBox
                     // early, or one with a different ID, is closed and the next port is tried.
                     if (uuid == sb.ToString())
                     {
-                        if (string.IsNullOrEmpty(rawString))
+                        if (pwdIndex > 0)
                         {
                             serial.Write(new byte[] { 3 }, 0, 1);  // 状态1：开始写串口流
                             serial.ReadByte(); // 把返回丢掉
                                                // 发密码索引
                             serial.Write(new byte[] { (byte)(pwdIndex - 1) }, 0, 1);
+                            bool lastStatus = CapsLockStatus;
+                            var localStatus = lastStatus;
                             try
                             {
-                                bool lastStatus = CapsLockStatus;
-                                var localStatus = lastStatus;
                                 while (true)
                                 {
                                     // Each byte from the device is written straight back to it,
                                     // and byte 4 ends the stream; byte 10 switches Caps Lock on,
                                     // any other byte switches it off. A read timeout or port error
-                                    // ends the loop silently through the empty catch, and then the
-                                    // Caps Lock restore below is skipped.
+                                    // ends the loop: Caps Lock is put back and the input fails.
                                     int b = serial.ReadByte();
                                     if (b == 4)
                                     {
@@ -229,7 +228,14 @@ namespace KeyBox
                                 }
                             }
                             catch (Exception)
-                            { }
+                            {
+                                if (localStatus != lastStatus)
+                                {
+                                    SetCapsLock(lastStatus, false);
+                                }
+                                serial.Close();
+                                return false;
+                            }
                         }
                         else
                         {
@@ -275,10 +281,8 @@ namespace KeyBox
 
         public void Input(string uuid, string sText)
         {
-            // A pwdIndex of 0 is never used here, because a non-empty sText takes the raw-text
-            // branch. If sText is null or empty, the password branch runs and sends index byte
-            // 255.
-            if (!KeyBoxInput(uuid, 0, sText))
+            // A pwdIndex of 0 takes the raw-text branch, so null or empty text types nothing.
+            if (!KeyBoxInput(uuid, 0, sText ?? ""))
             {
                 throw new Exception("Exception in KeyBox.Input,no device.");
             }
@@ -312,9 +316,9 @@ namespace KeyBox
             if (!check || CapsLockStatus != status)
             {
                 // 0x14 is the Caps Lock virtual key; a press and release make one toggle.
-                keybd_event(0x14, 0x45, KEYEVENTF_EXTENDEDKEY, 0);
+                keybd_event(0x14, 0x3A, 0, 0);
                 Thread.Sleep(5);
-                keybd_event(0x14, 0x45, KEYEVENTF_EXTENDEDKEY | KEYEVENTF_KEYUP, 0);
+                keybd_event(0x14, 0x3A, KEYEVENTF_KEYUP, 0);
                 // The 500 ms wait gives the toggle time to take effect before the next character
                 // is typed.
                 Thread.Sleep(500);

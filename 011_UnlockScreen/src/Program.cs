@@ -70,7 +70,7 @@ namespace UnlockScreen
 				Directory.CreateDirectory(folderPath);
 			}
 
-			string filePath = $"{folderPath}\\{user}-Config.json";
+			string filePath = $"{folderPath}\\{user.Substring(user.LastIndexOf('\\') + 1)}-Config.json";
 			if (!File.Exists(filePath))
 			{
 				using (File.Create(filePath))

@@ -75,9 +75,9 @@ namespace Mail
         private List<OpenPop.Pop3.Pop3Client> m_listPop3Client = new List<OpenPop.Pop3.Pop3Client>();
 
         /// <summary>
-        /// Adds the client to the list before connecting, so a client whose connect or login throws
-        /// stays in the list. The client is never removed or disposed here, so its session stays
-        /// open while this object lives.
+        /// Adds the client to the list before connecting; a client whose connect or login throws is
+        /// taken out of the list and disposed. A connected client is never removed or disposed
+        /// here, so its session stays open while this object lives.
         /// </summary>
         private int RecvPop3(string strServer , int iPort, string strUid, string strPwd,bool useSsl)
         {
@@ -85,8 +85,17 @@ namespace Mail
 
             m_listPop3Client.Add(objPop3);
 
-            objPop3.Connect(strServer, iPort, useSsl);
-            objPop3.Authenticate(strUid, strPwd);
+            try
+            {
+                objPop3.Connect(strServer, iPort, useSsl);
+                objPop3.Authenticate(strUid, strPwd);
+            }
+            catch (Exception)
+            {
+                m_listPop3Client.Remove(objPop3);
+                objPop3.Dispose();
+                throw;
+            }
             
             return objPop3.GetHashCode();
 

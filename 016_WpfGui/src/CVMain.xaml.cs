@@ -413,6 +413,7 @@ namespace WpfGui
             {
                 if (bindEle(e.GetPosition(_canvasShow)))
                 {
+                    e.Handled = true;
                     return;
                 }
 

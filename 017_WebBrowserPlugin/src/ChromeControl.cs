@@ -186,7 +186,7 @@ namespace WebBrowserPlugin
                         }
 
                         if (szBrowserPath != null) {
-                            Process process = new Process();
+                            using Process process = new Process();
                             process.StartInfo.Arguments = "about:blank --new-window";
                             
                             if (string.IsNullOrEmpty(strStartArgs) == false)
@@ -1094,11 +1094,10 @@ namespace WebBrowserPlugin
                         JObject retObj = new JObject();
                         for (int i = 0; i < cookieS.Length; i++)
                         {
-                            // Only "name=value" pairs with exactly one '=' are kept. A cookie
-                            // whose value itself contains '=' is silently dropped. Names are
-                            // trimmed and values are not, and a repeated name keeps its last
-                            // value.
-                            string[] cookieTab = cookieS[i].Split('=');
+                            // Each "name=value" pair is split at its first '=' only, so a value
+                            // containing '=' keeps it. Names are trimmed and values are not, and
+                            // a repeated name keeps its last value.
+                            string[] cookieTab = cookieS[i].Split(new char[] { '=' }, 2);
                             if (cookieTab == null || cookieTab.Length != 2)
                             {
                                 continue;

@@ -278,8 +278,8 @@ namespace WebBrowserPlugin
 
 		/// <summary>
 		/// The wait handle is closed on every path, so it must not be reused after this call. A
-		/// negative timeout means a long wait, not an infinite one. When Send fails, the handler is
-		/// removed here, because no reply will come to remove it.
+		/// negative timeout means a long wait, not an infinite one. When Send fails or the wait
+		/// times out, the handler is removed here, because no reply will come to remove it.
 		/// </summary>
 		public void SendAndWaitEventHandler(string msg, string req, EventWaitHandle wait, int iTimeout)
 		{
@@ -301,6 +301,7 @@ namespace WebBrowserPlugin
 				{ }
 				finally
 				{
+					RemoveMessageHandler(req);
 					wait.Close();
 				}
 			}
@@ -526,7 +527,7 @@ namespace WebBrowserPlugin
 				JObject jobj = JObject.Parse(message);
 				if ((jobj != null) && (jobj.HasValues))
 				{
-					windowid = jobj.Value<int>("windowId");
+					windowid = jobj.Value<int?>("windowId") ?? -1;
 				}
 			};
 			PrepareEventHandler(req, msgproc, wait);

@@ -286,7 +286,7 @@ namespace WebBrowserPlugin
 
         /// <summary>
         /// A negative timeout waits up to 120000 ms. The wait handle is closed on every path. When
-        /// the send fails, the handler is removed so it is not left in the list.
+        /// the send fails or the wait times out, the handler is removed so it is not left in the list.
         /// </summary>
         public void SendAndWaitEventHandler(string msg, string req, EventWaitHandle wait,int iTimeout)
         {
@@ -304,6 +304,7 @@ namespace WebBrowserPlugin
                 }
                 finally
                 {
+                    RemoveMessageHandler(req);
                     wait.Close();
                 }
             }
@@ -568,7 +569,7 @@ namespace WebBrowserPlugin
                 {
                     if (jresult.HasValues)
                     {
-                        windowid = jresult.Value<int>("windowId");
+                        windowid = jresult.Value<int?>("windowId") ?? -1;
                     }
                 }
             };

@@ -93,7 +93,7 @@ namespace WebBrowserPlugin
                             string path = v as string;
                             if (path != null)
                             {
-                                Process pr = new Process();
+                                using Process pr = new Process();
                                 // The browser is always opened on about:blank. The requested URL
                                 // is only navigated once the add-on reports ready and an active
                                 // tab exists.
@@ -174,6 +174,7 @@ namespace WebBrowserPlugin
                                 // Version subkeys are tried in the order returned. The first one
                                 // with a non-empty PathToExe under Main wins.
                                 k2 = k1.OpenSubKey(key + @"\Main");
+                                if (k2 == null) continue;
                                 path = k2.GetValue("PathToExe") as string;
                                 k2.Close();
                                 k2 = null;
@@ -193,7 +194,7 @@ namespace WebBrowserPlugin
                             if (File.Exists(path))
                             {
 
-                                Process pr = new Process();
+                                using Process pr = new Process();
                                 pr.StartInfo.Arguments = "about:blank";
                                 if (!string.IsNullOrEmpty(args))
                                     pr.StartInfo.Arguments += " " + args;
@@ -218,7 +219,7 @@ namespace WebBrowserPlugin
                     //指定程序
                     if (File.Exists(specPath))
                     {
-                        Process pr = new Process();
+                        using Process pr = new Process();
                         pr.StartInfo.Arguments = "about:blank";
                         if (!string.IsNullOrEmpty(args))
                             pr.StartInfo.Arguments += " " + args;

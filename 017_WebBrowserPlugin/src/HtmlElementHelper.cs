@@ -193,8 +193,7 @@ namespace WebBrowserPlugin
 
         /// <summary>
         /// Returns a JArray holding only the children that produced output. Returns null for a null
-        /// or empty collection, or when an item throws. The array can still be empty if no child
-        /// produced anything.
+        /// or empty collection, when no child produced anything, or when an item throws.
         /// </summary>
         static public object TraverseChildNodes(IHTMLDOMChildrenCollection nodes)
         {
@@ -219,7 +218,7 @@ namespace WebBrowserPlugin
                     }
                 }
 
-                return array;
+                return array.Count > 0 ? array : null;
             }
             catch (Exception ex)
             {
@@ -272,13 +271,25 @@ namespace WebBrowserPlugin
                             continue;
                         }
 
-                        // frameElement is only on IHTMLWindow4, so frames without it are skipped.
+                        // frameElement is only on IHTMLWindow4, so frames without it, or whose
+                        // element is null or cannot be read (another origin), are skipped.
                         IHTMLWindow4 win4 = win as IHTMLWindow4;
                         if (win4 == null)
                         {
                             continue;
                         }
-                        IHTMLElement ele = win4.frameElement as IHTMLElement;
+                        IHTMLElement ele = null;
+                        try
+                        {
+                            ele = win4.frameElement as IHTMLElement;
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        if (ele == null)
+                        {
+                            continue;
+                        }
                         JObject obj1 = new JObject();
                         obj1["tagName"] = ele.tagName;
                         obj1["className"] = ele.className;
@@ -583,24 +594,27 @@ namespace WebBrowserPlugin
                 }
                 else
                 {
-                    // Otherwise the position is spelled out as :first-child followed by a "+tag"
-                    // for each sibling up to and including the element. Example: the third child
-                    // gives tag:first-child+A+B, where A and B are the tag names of the second and
-                    // third children.
+                    // Otherwise the position is spelled out from the first child, tag:first-child,
+                    // followed by a "+tag" for each sibling up to the element, which comes last
+                    // with its own id, classes and attributes. Example: the third child gives
+                    // A:first-child+B+node, where A and B are the tag names of the first and second
+                    // children.
+                    string position = "";
                     for (int i = 0; i < children.length; i++)
                     {
                         IHTMLElement child = children.item(i, System.Type.Missing) as IHTMLElement;
+                        if (child == _ele)
+                        {
+                            node = i == 0 ? node + ":first-child" : position + "+" + node;
+                            break;
+                        }
                         if (i == 0)
                         {
-                            node = node + ":first-child";
+                            position = child.tagName + ":first-child";
                         }
                         else
                         {
-                            node = node + "+" + child.tagName;
-                        }
-                        if (child == _ele)
-                        {
-                            break;
+                            position = position + "+" + child.tagName;
                         }
                     }
                 }
@@ -624,8 +638,8 @@ namespace WebBrowserPlugin
         /// <summary>
         /// Finds the document reached by following a JSON path of frames, each giving an index into
         /// the current document's frames. Example: [{"index":1},{"index":0}]. A null, empty or
-        /// empty-array path gives the top document. Returns null if any step is out of range, has
-        /// no index, or cannot reach a document.
+        /// empty-array path gives the top document. Returns null if the path is not a JSON array, or
+        /// any step is not an object, is out of range, has no index, or cannot reach a document.
         /// </summary>
         static public IHTMLDocument2 GetDocument(SHDocVw.InternetExplorer _ie, string frames)
         {
@@ -639,7 +653,15 @@ namespace WebBrowserPlugin
                 return doc2;
             }
 
-            JArray jsFrames = JArray.Parse(frames);
+            JArray jsFrames = null;
+            try
+            {
+                jsFrames = JArray.Parse(frames);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
             if (jsFrames == null)
             {
                 return doc2;
@@ -652,7 +674,7 @@ namespace WebBrowserPlugin
             IHTMLDocument2 ret_doc = doc2;
             for (int i = 0; i < jsFrames.Count; i++)
             {
-                JObject frame = (JObject)jsFrames[i];
+                JObject frame = jsFrames[i] as JObject;
                 if (frame == null)
                 {
                     return null;
@@ -665,8 +687,7 @@ namespace WebBrowserPlugin
 
 
 
-                // A negative index is not rejected here and goes straight to frames.item.
-                if (ret_doc.frames != null && index < ret_doc.frames.length)
+                if (ret_doc.frames != null && index >= 0 && index < ret_doc.frames.length)
                 {
                     IHTMLDocument2 sub_doc = null;
                     object frame_index = index;

@@ -62,7 +62,7 @@ namespace WebBrowserPlugin
                 Uri myuri = new Uri(url);
                 if (myuri.Scheme == "http" || myuri.Scheme == "https")
                 {
-                    int index = url.LastIndexOf('/');
+                    int index = url.LastIndexOfAny(new[] { '/', '\\' });
                     if (index < 0)
                     {
                         if (nt != null)
@@ -71,8 +71,9 @@ namespace WebBrowserPlugin
                         }
                         return false;
                     }
-                    // The file name is everything after the last '/', so the query string is kept
-                    // as part of it. A URL ending in '/' is rejected.
+                    // The file name is everything after the last '/' or '\\', so the query string is
+                    // kept as part of it and no parent-folder part reaches the target folder. A URL
+                    // ending in '/' is rejected.
                     fileNamePath1 = url.Substring(index + 1);
                     if (String.IsNullOrEmpty(fileNamePath1))
                     {
@@ -116,7 +117,7 @@ namespace WebBrowserPlugin
             }
             else
             {
-                fileNamePath2 = Path.GetDirectoryName(strFileName) + "\\" + Guid.NewGuid().ToString();
+                fileNamePath2 = Path.GetDirectoryName(Path.GetFullPath(strFileName)) + "\\" + Guid.NewGuid().ToString();
             }
 
             FileStream fs_store = null;
@@ -136,9 +137,9 @@ namespace WebBrowserPlugin
 
 
             bool result1 = false;
+            Stream stream1 = null;
             try
             {
-                Stream stream1 = null;
                 byte[] buffer = new byte[4096];
                 stream1 = (System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest).GetResponse().GetResponseStream();
 
@@ -173,6 +174,7 @@ namespace WebBrowserPlugin
             catch (Exception ex)
             {
                 fs_store.Close();
+                stream1?.Close();
                 if (nt != null)
                 {
                     nt(ex.ToString(),ERROR);

@@ -253,7 +253,7 @@ namespace WebBrowserPlugin
             try
             {
                 path = JObject.Parse(option).Value<string>("sBrowserPath");
-                path.Trim();
+                path = path.Trim();
             }
             catch (System.Exception)
             {
@@ -262,7 +262,7 @@ namespace WebBrowserPlugin
             try
             {
 
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo.FileName = "iexplore.exe";
                 if (!string.IsNullOrEmpty(path) )
                 {
@@ -397,10 +397,11 @@ namespace WebBrowserPlugin
                             SystemAccessibleObject.IWebBrowser2 browser = GetWebBrowserFromHandle(hcur);
                             if (browser != null)
                             {
-                                // SWP_NOMOVE makes the zero x and y ignored, and SWP_NOOWNERZORDER
-                                // leaves owner windows in place in the Z order.
+                                // SWP_NOMOVE makes the zero x and y ignored, and SWP_NOZORDER and
+                                // SWP_NOOWNERZORDER leave it and owner windows in place in the Z order.
                                 NativeMethods.SetWindowPos(hcur, (IntPtr)0, 0, 0,
                                    width, height, (NativeMethods.SetWindowPosFlags)((uint)NativeMethods.SetWindowPosFlags.SWP_NOMOVE |
+                                   (uint)NativeMethods.SetWindowPosFlags.SWP_NOZORDER |
                                    (uint)NativeMethods.SetWindowPosFlags.SWP_NOOWNERZORDER));
                                 return;
                             }
@@ -523,7 +524,7 @@ namespace WebBrowserPlugin
                 sURL = "about:blank";
             }
 
-            sURL.Trim();
+            sURL = sURL.Trim();
             if (String.IsNullOrEmpty(sURL))
             {
                 sURL = "about:blank";
@@ -922,10 +923,10 @@ namespace WebBrowserPlugin
                         JObject obj = new JObject();
                         for(int i = 0; i < pairs.Length; i++)
                         {
-                            // A pair is kept only when it splits into exactly two parts, so values
-                            // containing "=" are skipped. Names are trimmed of the space after ";"
-                            // but values are kept as is. A repeated name keeps the last value.
-                            string[] k_v = pairs[i].Split('=');
+                            // A pair is split at its first "=" only, so values containing "=" keep
+                            // them. Names are trimmed of the space after ";" but values are kept
+                            // as is. A repeated name keeps the last value.
+                            string[] k_v = pairs[i].Split(new char[] { '=' }, 2);
                             if(k_v != null && k_v.Length == 2)
                             {
                                 obj[k_v[0].Trim()] = k_v[1];

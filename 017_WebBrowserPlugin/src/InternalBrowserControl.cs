@@ -119,7 +119,7 @@ namespace WebBrowserPlugin
             {
                 string browserFullPath = Directory.GetCurrentDirectory() + "/browser/pelveNex.exe";
 
-                Process myProcess = new Process();
+                using Process myProcess = new Process();
                 string sStartArgs = "";
                 // A missing, null or non-JSON option leaves the start arguments empty instead of
                 // failing the call.

@@ -136,8 +136,7 @@ namespace WebBrowserPlugin
         }
         /// <summary>
         /// Keeps reading until exactly len bytes sit at the start of buffer. It returns false when
-        /// an exception stops the loop early. If a read returns 0 at end of stream, nleft never
-        /// goes down and the loop keeps calling Read.
+        /// an exception or the end of the stream (a read of 0) stops the loop early.
         /// </summary>
         public bool Read(int len, byte[] buffer)
         {
@@ -151,6 +150,8 @@ namespace WebBrowserPlugin
                     {
                         UdpLog.log("read 0 = " + nleft.ToString());
                         int rd = ppclient.Read(buffer, prerd, nleft);
+                        if (rd == 0)
+                            break;
                         prerd += rd;
                         nleft -= rd;
                         UdpLog.log("read recv = " + prerd.ToString() + "rd= " + rd.ToString() + "left=" + nleft.ToString());
@@ -230,7 +231,7 @@ namespace WebBrowserPlugin
         /// <summary>
         /// The handler has to be registered before the send, or a fast reply could arrive with
         /// nothing registered to receive it. A negative timeout waits at most 120000 ms (2
-        /// minutes); 0 does not block. On timeout or send failure the handler stays registered.
+        /// minutes); 0 does not block. On timeout or send failure the handler is removed.
         /// </summary>
         public void SendAndWaitEventHandler(JObject msg, MessageProcess hdl, EventWaitHandle wait ,int iTimeout)
         {
@@ -258,11 +259,13 @@ namespace WebBrowserPlugin
                     // The handle is closed here in every case. A reply that arrives late calls Set
                     // on a closed handle, which is why every handler wraps Set in its own
                     // try/catch.
+                    msghandlers.TryRemove(key1, out _);
                     wait.Close();
                 }
             }
             else
             {
+                msghandlers.TryRemove(key1, out _);
                 wait.Close();
             }
         }
@@ -1298,8 +1301,9 @@ namespace WebBrowserPlugin
                         UdpLog.log("recv data" + args.Len);
                         OnRecvData(args.Data, args.Len);
                     };
-                    // When the pipe closes, Close runs and clears clientPipe, which makes Alive
-                    // false and the next AsyncConnect build a fresh pipe.
+                    // When the current pipe closes, Close runs and clears clientPipe, which makes
+                    // Alive false and the next AsyncConnect build a fresh pipe; an older pipe's
+                    // close leaves the current one alone.
                     clientPipe.PipeClosed += ClientPipe_PipeClosed;
 
                     clientPipe.Connect(iTimeout);
@@ -1325,7 +1329,8 @@ namespace WebBrowserPlugin
         void ClientPipe_PipeClosed(object sender, EventArgs e)
         {
             UdpLog.log("CurrentPipe closed " + e.ToString());
-            Close();
+            if (sender == clientPipe)
+                Close();
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace WebBrowserPlugin
             bool result = false;
             SocketBase.callback(0, f_element_opration, tokens.ToString(), (obj) =>
             {
-                result = (bool)obj[0]["Value"];
+                result = obj.Count > 0 && (bool?)obj[0]["Value"] == true;
             });
             return result;
         }
@@ -228,7 +228,7 @@ namespace WebBrowserPlugin
             string result = "";
             SocketBase.callback(0, f_element_screen_shot, tokens.ToString(), (obj) =>
             {
-                result = obj[0]["msg"].ToString();
+                result = obj.Count > 0 ? obj[0]["msg"]?.ToString() ?? "" : "";
             });
             return result;
         }

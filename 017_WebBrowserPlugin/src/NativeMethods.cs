@@ -24,6 +24,7 @@ namespace WebBrowserPlugin
         public enum SetWindowPosFlags : uint
         {
             SWP_NOMOVE = 0x0002,
+            SWP_NOZORDER = 0x0004,
             SWP_NOOWNERZORDER = 0x0200
         }
 

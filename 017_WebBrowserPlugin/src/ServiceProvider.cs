@@ -18,11 +18,10 @@ namespace WebBrowserPlugin
                 object obj2 = null;
                 if (obj == null)
                     return obj2;
-                // The service id passed is the GUID of obj's own runtime type, not a
-                // caller-supplied service id.
+                // The service asked for is the one of the interface asked for (riid).
                 var obj3 = obj.GetType();
                 var serviceProvider = (IServiceProvider)obj;
-                var guid = obj3.GUID;
+                var guid = riid;
                 serviceProvider.QueryService(ref guid, ref riid, out obj2);
                 result = obj2;
             }

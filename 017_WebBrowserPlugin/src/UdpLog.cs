@@ -13,7 +13,7 @@ namespace WebBrowserPlugin
         public static void log(string str)
         {
             byte[] sendbuf = Encoding.UTF8.GetBytes(str);
-            UdpClient udpc = new UdpClient();
+            using UdpClient udpc = new UdpClient();
 
             try
             {

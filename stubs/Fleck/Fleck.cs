@@ -19,6 +19,7 @@ namespace Fleck
     {
         string ClientIpAddress { get; }
         int ClientPort { get; }
+        string Origin { get; }
     }
 
     public interface IWebSocketConnection
@@ -78,6 +79,7 @@ namespace Fleck
             public IWebSocketConnectionInfo ConnectionInfo => this;
             public string ClientIpAddress => Context.UserEndPoint.Address.ToString();
             public int ClientPort => Context.UserEndPoint.Port;
+            public string Origin => Context.Origin;
 
             public new Task Send(string message) => Task.Run(() => base.Send(message));
 

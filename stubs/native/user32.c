@@ -56,6 +56,8 @@ void *GetWindow(void *hwnd, unsigned cmd)
     if (cmd == 5) {
         long parent = h == DESKTOP_HANDLE ? 0 : h;
         for (int i = 0; i < desk_count; i++) if (desk[i].parent == parent) return (void *)desk[i].handle;
+    } else if (cmd == 6) {
+        return hwnd; /* GW_ENABLEDPOPUP: the model has no pop-ups, and Windows then gives the window itself */
     } else if (cmd == 2) {
         desk_window *d = desk_find(h);
         if (!d) return NULL;

@@ -7,7 +7,7 @@ namespace EltaRen
     /// handle of the browser, and elements are addressed by cache id strings that earlier calls
     /// return.
     /// </summary>
-    internal interface IEltaRenSupport
+    public interface IEltaRenSupport
     {
         string ElementRectFromPoint(IntPtr hWnd, int x, int y);
         /// <summary>

@@ -411,7 +411,7 @@ namespace PelveNex
                 // Replies report failure with retCode 0. Throwing here skips Waiter.Set, and
                 // OnRecvData then closes the pipe, so the caller waits out its full timeout before
                 // failing.
-                if (commandObject.ExceptionOnError && parsedMessage.Value<int>("retCode") == 0)
+                if (commandObject.ExceptionOnError && parsedMessage.Value<int?>("retCode") == 0)
                 {
                     throw new Exception(string.Format("{0} failed.", parsedMessage.Value<string>("commandName")));
                 }
@@ -459,6 +459,10 @@ namespace PelveNex
             }
 
             lock (lockclient) {
+                // Another thread may have connected while this one waited for the lock.
+                if (Alive()) {
+                    return true;
+                }
                 // A pipe that is not null but is disconnected is closed before a new one is built.
                 if (clientPipe!=null) {
                     clientPipe.Close();
@@ -569,6 +573,9 @@ namespace PelveNex
                 {
                     errMsg += " wait browser response timeout!";
                 }
+                // An entry that no reply took (send failure, timeout) is dropped with its waiter.
+                _commandObjects.TryRemove(uuidStr, out _);
+                commandWaiter.Close();
             }
             // Every path except a successful reply ends here and throws. That includes a retCode
             // of 0, even after failHandler has run.

@@ -88,8 +88,9 @@ namespace PelveNex
 
 
         /// <summary>
-        /// Any exception from getting the pipe or sending the command is logged here and not
-        /// rethrown, so every caller must handle the default it set beforehand.
+        /// Any exception from getting the pipe or sending the command is logged here and, unless
+        /// exceptionOnError is set, not rethrown, so every caller must handle the default it set
+        /// beforehand.
         /// </summary>
         public void ExecuteCommand(JObject jCommand, Action<JObject> successHandler, Action<JObject> failHandler = null, bool exceptionOnError = false)
         {
@@ -101,6 +102,7 @@ namespace PelveNex
             catch (Exception ex)
             {
                 Logger.Instance.E("ExecuteCommand ", " ExecuteCommand error " + ex.Message);
+                if (exceptionOnError) throw;
             }
         }
 

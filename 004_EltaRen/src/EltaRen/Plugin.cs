@@ -16,7 +16,7 @@ namespace EltaRen
         {
             // The path is encoded as ASCII, so any non-ASCII characters become '?' before lookup.
             // Resource keys therefore need to be ASCII.
-            IntPtr ptr = GetString(Encoding.ASCII.GetBytes(strPath));
+            IntPtr ptr = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             // This counts the bytes up to the terminating NUL; for "ab\0" the length is 2.
             int len = 0;
             while (Marshal.ReadByte(ptr + len) != 0) len++;

@@ -111,7 +111,7 @@ namespace UiElement
             {
                 if (optArgs.bContinueOnError)
                 {
-                    return false;
+                    return "[]";
                 }
                 throw new ArgumentException("Exception in UiElement.GetChildren," + StringResWapper.TryGetString("UiElement/StringParamsErr", "params error."));
             }
@@ -127,7 +127,7 @@ namespace UiElement
                 {
                     if (optArgs.bContinueOnError)
                     {
-                        return "{}";
+                        return "[]";
                     }
                     throw new Exception("Exception in UiElement.GetChildren," + StringResWapper.TryGetString("UiElement/StringElementNotFound", "Element not found."));
                 }

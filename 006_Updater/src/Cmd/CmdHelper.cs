@@ -27,6 +27,7 @@ namespace Updater.Cmd
                 p.StartInfo = start;
 
                 p.Start();
+                p.BeginErrorReadLine();
                 p.StandardInput.WriteLine(cmd);
                 p.StandardInput.AutoFlush = true;
                 // The command must end the shell, for example with &exit, or ReadToEnd waits for

@@ -16,7 +16,7 @@ namespace Updater.Files
             // A missing file gives an empty string rather than an exception.
             if (!File.Exists(fileFullPath)) return String.Empty;
             SHA1 sha = SHA1.Create();
-            using (FileStream fs = new FileStream(fileFullPath, FileMode.Open))
+            using (FileStream fs = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 byte[] newhash = sha.ComputeHash(fs);
                 // SHA-1 as uppercase hex with no separators, 40 characters long.

@@ -28,9 +28,8 @@ namespace Updater.Loggin
         }
         private string GetFileName(LogType logType)
         {
-            // The path is rebuilt on every write, so a folder passed to the constructor or set on
-            // LogPath is replaced here.
-            LogPath = Path.Combine(CommonConst.Host_Exec_Path ?? AppDomain.CurrentDomain.BaseDirectory, "autoupdate_log");
+            // A folder passed to the constructor or set on LogPath is kept; only a null one falls back.
+            LogPath = LogPath ?? Path.Combine(CommonConst.Host_Exec_Path ?? AppDomain.CurrentDomain.BaseDirectory, "autoupdate_log");
 
             string complete_path = string.Empty;
 

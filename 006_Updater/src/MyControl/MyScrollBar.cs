@@ -61,6 +61,7 @@ namespace updater.MyControl
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
+            this.Scroll += vScrollBar1_Scroll;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace EltaRen
         public static string GetString(string strPath)
         {
             // The path is sent as ASCII bytes, so non-ASCII characters in it become '?'.
-            IntPtr ip = GetString(Encoding.ASCII.GetBytes(strPath));
+            IntPtr ip = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int len = 0;
             // The native string must be null-terminated; its length is the count of bytes before
             // the zero.

@@ -8,7 +8,7 @@ namespace EltaRen
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(true)]
     [Guid("0AAE132D-D0BC-4f09-AF1D-4153250B8783")]
-    internal interface IEltaRenSupport
+    public interface IEltaRenSupport
     {
         /// <summary>
         /// COM callers bind to this interface by its GUID and member order, so reordering, removing

@@ -227,7 +227,7 @@ namespace JalmeLio
                     // When ExceptionOnError is set, a failed reply throws here on the receive
                     // thread. The waiter is then never signalled, so the caller sees a timeout
                     // instead of the result.
-                    if (commandObj.ExceptionOnError && result.Value<int>("retCode") == 0)
+                    if (commandObj.ExceptionOnError && result.Value<int?>("retCode") == 0)
                     {
                         throw new Exception(String.Format("{0} failed.", result.Value<string>("commandName")));
                     }
@@ -243,8 +243,7 @@ namespace JalmeLio
         /// </summary>
         private int GetRequestId()
         {
-            _requestId++;
-            return _requestId;
+            return Interlocked.Increment(ref _requestId);
         }
 
         private void SendCommand(JObject command)
@@ -265,7 +264,7 @@ namespace JalmeLio
         {
             EnsureSocketConnected();
 
-            var waiter = new ManualResetEvent(false);
+            using var waiter = new ManualResetEvent(false);
             var uuid = GetRequestId();
             var key = uuid.ToString();
             // The uuid goes out as a string because OnMessage reads it back with Value<string> and
@@ -282,12 +281,13 @@ namespace JalmeLio
             SendCommand(jCommand);
             if (!waiter.WaitOne(3000))
             {
+                _commandObjects.TryRemove(key, out _);
                 throw new Exception(String.Format("Command {0} timeout!", commandName));
             }
 
             CommandObject removedCommandObj;
-            // The entry is only removed after the reply has been received. If the command times
-            // out, the throw above leaves the entry in the dictionary.
+            // The entry is removed here after the reply has been received; a command that times
+            // out has it removed before the throw above.
             if (!_commandObjects.TryRemove(key, out removedCommandObj))
             {
                 throw new Exception(String.Format("Command {0} result not existed", commandName));

@@ -37,7 +37,7 @@ namespace EltaRen
         public static string GetString(string strPath)
         {
             // The path is sent as ASCII bytes. GetBytes does not add a terminating zero.
-            IntPtr ptr = GetString(Encoding.ASCII.GetBytes(strPath));
+            IntPtr ptr = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int i = 0;
             // The first loop counts bytes up to the terminator. For example, "ab\0" gives 2.
             for(; Marshal.ReadByte(ptr + i) != 0; i++)

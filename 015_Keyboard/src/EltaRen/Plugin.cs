@@ -9,7 +9,7 @@ namespace EltaRen {
 
         public static string GetString(string strPath) {
             // The path is sent as ASCII; the returned native string is read as UTF-8.
-            System.IntPtr IntPtrpRet = GetString(Encoding.ASCII.GetBytes(strPath));
+            System.IntPtr IntPtrpRet = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int i = 0;
             // Scans to the NUL terminator to find the length; the pointer must be non-null and
             // terminated.

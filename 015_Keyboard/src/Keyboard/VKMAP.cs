@@ -84,9 +84,10 @@ namespace Keyboard {
 
             if (cArray.Length > 0 && cArray[0] > 0 && cArray[0] < 256) {
                 // VkKeyScan returns the key code in the low byte and shift state in the high byte,
-                // and -1 when no key produces the character; the whole value is returned
-                // unchanged.
-                return VkKeyScan(cArray[0]);
+                // and -1 when no key produces the character; the key code alone is returned, and
+                // 0 for no key.
+                int code = VkKeyScan(cArray[0]);
+                return code == -1 ? 0 : code & 0xFF;
             }
 
             return 0;
