@@ -89,7 +89,6 @@ namespace KeyBox
             uint dwFlags,  //这里是整数类型 0 为按下，2为释放
             uint dwExtraInfo  //这里是整数类型 一般情况下设成为 0
                                  );
-        private const uint KEYEVENTF_EXTENDEDKEY = 1;
         private const uint KEYEVENTF_KEYUP = 2;//键盘抬起
         [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
         private static extern IntPtr GetForegroundWindow();
