@@ -40,7 +40,7 @@ namespace UBUnlockInstaller
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new Form1() { StartPosition = FormStartPosition.CenterScreen });
+                Application.Run(new InstallerForm() { StartPosition = FormStartPosition.CenterScreen });
             }
             else
             {

@@ -4,9 +4,9 @@ using System.Configuration.Install;
 
 namespace UBUnlockInstaller
 {
-    public partial class Form1 : Form
+    public partial class InstallerForm : Form
     {
-        public Form1()
+        public InstallerForm()
         {
             InitializeComponent();
         }

@@ -1,6 +1,6 @@
 namespace UBUnlockInstaller
 {
-    public partial class Form1
+    public partial class InstallerForm
     {
         /// <summary>
         /// Required designer variable.
@@ -53,7 +53,7 @@ namespace UBUnlockInstaller
             this.UninstallButton.Visible = false;
             this.UninstallButton.Click += new System.EventHandler(this.UninstallButton_Click);
             // 
-            // Form1
+            // InstallerForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -62,7 +62,7 @@ namespace UBUnlockInstaller
             this.Controls.Add(this.InstallButton);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
-            this.Name = "Form1";
+            this.Name = "InstallerForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "UIBOT屏幕解锁服务安装程序";
             this.ResumeLayout(false);
