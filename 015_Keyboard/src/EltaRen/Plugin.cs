@@ -9,16 +9,16 @@ namespace EltaRen {
 
         public static string GetString(string strPath) {
             // The path is sent as ASCII; the returned native string is read as UTF-8.
-            System.IntPtr IntPtrpRet = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
+            System.IntPtr ptr = GetString(Encoding.ASCII.GetBytes(strPath + "\0"));
             int i = 0;
             // Scans to the NUL terminator to find the length; the pointer must be non-null and
             // terminated.
-            for (; Marshal.ReadByte(IntPtrpRet + i) != '\0'; i++) ;
+            for (; Marshal.ReadByte(ptr + i) != '\0'; i++) ;
             byte[] bytes = new byte[i];
 
             // Copies bytes back to front; the order does not affect the result.
             for (--i; i >= 0; --i)
-                bytes[i] = Marshal.ReadByte(IntPtrpRet + i);
+                bytes[i] = Marshal.ReadByte(ptr + i);
 
             return Encoding.UTF8.GetString(bytes);
         }

@@ -66,11 +66,11 @@ namespace Keyboard
             UIRobot cRobot = new UIRobot();
             // The element is disposed on every path out of the block, including the silent
             // returns.
-            using (IUIRobotElement UIRobotElement = cRobot.FindElement(strElementSelector, iTimeOut))
+            using (IUIRobotElement element = cRobot.FindElement(strElementSelector, iTimeOut))
             {
 
                 // A null result means the lookup gave up after iTimeOut milliseconds.
-                if (UIRobotElement == null)
+                if (element == null)
                 {
                     if (op.bContinueOnError)
                     {
@@ -85,7 +85,7 @@ namespace Keyboard
                 {
                     try
                     {
-                       UIRobotElement.KeyboardInputText(sText, bEmptyField, iDelayBetweenKeys, iTimeOut, strOption);
+                       element.KeyboardInputText(sText, bEmptyField, iDelayBetweenKeys, iTimeOut, strOption);
                     }
                     catch (Exception e)
                     {
@@ -147,10 +147,10 @@ namespace Keyboard
             }
 
             UIRobot cRobot = new UIRobot();
-            using (IUIRobotElement UIRobotElement = cRobot.FindElement(strElementSelector, iTimeOut))
+            using (IUIRobotElement element = cRobot.FindElement(strElementSelector, iTimeOut))
             {
 
-                if (UIRobotElement == null)
+                if (element == null)
                 {
                     if (op.bContinueOnError)
                     {
@@ -165,7 +165,7 @@ namespace Keyboard
                 {
                     try
                     {
-                        UIRobotElement.KeyboardPressKey(vkey, iDelayBetweenKeys, iTimeOut, strOption);
+                        element.KeyboardPressKey(vkey, iDelayBetweenKeys, iTimeOut, strOption);
                     }
                     catch (Exception e)
                     {
