@@ -16,14 +16,14 @@ namespace UBUnlockInstaller
             bool install = true;
             // Only -i and -u are recognized and the last one wins; anything else is ignored, and
             // with neither switch the form opens.
-            foreach(string argv in args)
+            foreach(string arg in args)
             {
-                if(argv == "-i")
+                if(arg == "-i")
                 {
                     CmdMode = true;
                     install = true;
                 }
-                else if(argv =="-u")
+                else if(arg =="-u")
                 {
                     CmdMode = true;
                     install = false;

@@ -68,15 +68,15 @@ namespace UBUnlockInstaller
         {
             msg = "";
             bool bResult = false;
-            string inmsg1 = "";
+            string credMsg = "";
             string inmsg2 = "";
-            bool br1 = UnInstallCred(out inmsg1);
+            bool credRemoved = UnInstallCred(out credMsg);
             bool bCatr2 = true;
-            if (!br1)
-                msg = inmsg1;
+            if (!credRemoved)
+                msg = credMsg;
             if (!bCatr2)
                 msg += inmsg2;
-            if (br1 && bCatr2)
+            if (credRemoved && bCatr2)
             {
                 bResult = true;
                 msg = "卸载解锁服务成功";
@@ -136,10 +136,10 @@ namespace UBUnlockInstaller
         {
             bool success = false;
             msg = "操作CRED";
-            IntPtr ptr = new IntPtr();
+            IntPtr oldRedirectionValue = new IntPtr();
             // Turns off WOW64 file redirection for this thread so that, in a 32-bit process, the
             // System32 paths below reach the real System32 rather than SysWOW64.
-            Wow64DisableWow64FsRedirection(ref ptr);
+            Wow64DisableWow64FsRedirection(ref oldRedirectionValue);
             // Provider libraries are taken from beside the running executable: the file itself on
             // 32-bit Windows, the x64 subfolder on 64-bit.
             string strExePath = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
@@ -150,10 +150,10 @@ namespace UBUnlockInstaller
                 {
                     RegistryKey rkLocalMachine;
                     RegistryKey rkClassRoot;
-                    string dllzip = @"\EltaRenCredentialProvider.dll";
+                    string sourceDllPath = @"\EltaRenCredentialProvider.dll";
                     if (Environment.Is64BitOperatingSystem)
                     {
-                        dllzip = @"\x64\EltaRenCredentialProvider.dll";
+                        sourceDllPath = @"\x64\EltaRenCredentialProvider.dll";
                         rkLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                         rkClassRoot = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64);
                     }
@@ -166,7 +166,7 @@ namespace UBUnlockInstaller
                     {
                         // Overwrites an existing copy. If the library is loaded at the time, the
                         // copy can fail, and install stops before any registry change.
-                        File.Copy(strExePath + dllzip, system32dir + @"\EltaRenCredentialProvider.dll", true);
+                        File.Copy(strExePath + sourceDllPath, system32dir + @"\EltaRenCredentialProvider.dll", true);
                     }
                     catch (Exception e)
                     {
@@ -215,10 +215,10 @@ namespace UBUnlockInstaller
             {
                 try
                 {
-                    String unIstallDllPath = system32dir + @"\EltaRenCredentialProvider.dll";
-                    if (File.Exists(unIstallDllPath))
+                    String installedDllPath = system32dir + @"\EltaRenCredentialProvider.dll";
+                    if (File.Exists(installedDllPath))
                     {
-                        File.Delete(unIstallDllPath);
+                        File.Delete(installedDllPath);
                     }
                     // Saved login data lives under the all-users Documents folder in
                     // EltaRen\AutoLogin, and the whole tree is removed.
@@ -251,7 +251,7 @@ namespace UBUnlockInstaller
             return success;
         }
 
-        private const string DiableCADPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
+        private const string DisableCADPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
         /// <summary>
         /// NewValue -1 only reads: OldValue gets the stored DWORD, or -1 if the value is absent,
         /// and nothing is written. Any other NewValue is written as a DWORD; 1 turns off the
@@ -272,7 +272,7 @@ namespace UBUnlockInstaller
                 {
                     baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 }
-                string strCpKey = DiableCADPath;
+                string strCpKey = DisableCADPath;
                 if (baseKey == null)
                 {
                     msg = " 无法打开LocalMachine注册表 ";
