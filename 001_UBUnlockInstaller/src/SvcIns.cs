@@ -272,13 +272,12 @@ namespace UBUnlockInstaller
                 {
                     baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 }
-                string strCpKey = DisableCADPath;
                 if (baseKey == null)
                 {
                     msg = " 无法打开LocalMachine注册表 ";
                     return false;
                 }
-                RegistryKey pKey = baseKey.OpenSubKey(strCpKey, true);
+                RegistryKey pKey = baseKey.OpenSubKey(DisableCADPath, true);
                 // Returns false without creating anything when the Policies\System key is missing.
                 if (pKey == null)
                 {
