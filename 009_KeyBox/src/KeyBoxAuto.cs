@@ -93,7 +93,7 @@ namespace KeyBox
         [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
         private static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll", EntryPoint = "GetGUIThreadInfo", SetLastError = true)]
-        private static extern bool GetGUIThreadInfo(int hTreadID, ref GUITHREADINFO lpgui);
+        private static extern bool GetGUIThreadInfo(int hThreadID, ref GUITHREADINFO lpgui);
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
         private static extern int GetWindowThreadProcessId(IntPtr hWnd, out int procId);
 
@@ -103,8 +103,8 @@ namespace KeyBox
             // PNP IDs contain VID_xxxx&PID_xxxx; "[_]" makes the underscore literal, because "_"
             // is a single-character wildcard in WQL LIKE. The IDs are formatted as four upper-case
             // hex digits to match.
-            string vendorid_str = "'%VID[_]" + VendorID.ToString("X4") + "&PID[_]" + ProductID.ToString("X4") + "%'";
-            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort WHERE PNPDeviceID LIKE " + vendorid_str))
+            string pnpIdPattern = "'%VID[_]" + VendorID.ToString("X4") + "&PID[_]" + ProductID.ToString("X4") + "%'";
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SerialPort WHERE PNPDeviceID LIKE " + pnpIdPattern))
             {
                 ManagementObjectCollection collection = searcher.Get();
 
@@ -240,18 +240,18 @@ namespace KeyBox
                         {
                             var lastStatus = CapsLockStatus;
                             var localStatus = lastStatus;
-                            foreach (var gb in rawString)
+                            foreach (var ch in rawString)
                             {
-                                var b = gb;
+                                var b = ch;
                                 bool csStatus = false;
                                 // Upper-case ASCII letters are sent as lower case with Caps Lock
                                 // on, so the device only ever receives lower-case letters; other
                                 // characters, including non-ASCII ones, go as they are with Caps
                                 // Lock off. A char above 255 loses its high byte in the cast.
-                                if ('A' <= gb && gb <= 'Z')
+                                if ('A' <= ch && ch <= 'Z')
                                 {
                                     csStatus = true;
-                                    b = (char)('a' + (gb - 'A'));
+                                    b = (char)('a' + (ch - 'A'));
                                 }
                                 if (localStatus != csStatus)
                                 {
@@ -342,15 +342,15 @@ namespace KeyBox
         public void InputPasswordWithCheck(string uuid, int section, string target)
         {
             var robot = new UIRobot();
-            using (var t = robot.FindElement(target,1000))
+            using (var element = robot.FindElement(target,1000))
             {
-                if (t != null)
+                if (element != null)
                 {
                     var hWnd = GetForegroundWindow();
                     // Typing happens only when the found element's window is in the foreground. If
                     // the target is not found within 1000 ms or is not in the foreground, the
                     // method returns without typing and without an exception.
-                    if ((int)hWnd == t.GetValidHandle() || (int)hWnd == t.GetMainHandle())
+                    if ((int)hWnd == element.GetValidHandle() || (int)hWnd == element.GetMainHandle())
                     {
                         if (1 <= section && section <= 30)
                         {
