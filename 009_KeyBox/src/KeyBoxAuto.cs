@@ -314,10 +314,10 @@ namespace KeyBox
             // must already know the state differs.
             if (!check || CapsLockStatus != status)
             {
-                // 0x14 is the Caps Lock virtual key; a press and release make one toggle.
-                keybd_event(0x14, 0x3A, 0, 0);
+                // A press and release of the Caps Lock key make one toggle.
+                keybd_event(Common.VK_CAPITAL, 0x3A, 0, 0);
                 Thread.Sleep(5);
-                keybd_event(0x14, 0x3A, KEYEVENTF_KEYUP, 0);
+                keybd_event(Common.VK_CAPITAL, 0x3A, KEYEVENTF_KEYUP, 0);
                 // The 500 ms wait gives the toggle time to take effect before the next character
                 // is typed.
                 Thread.Sleep(500);
@@ -335,7 +335,7 @@ namespace KeyBox
                 GetKeyboardState(KeyState);
                 // Only the exact value 1 counts as on; a state byte that also has the high "key
                 // down" bit set would read as off.
-                return (KeyState[0x14] == 1);
+                return (KeyState[Common.VK_CAPITAL] == 1);
             }
         }
 
