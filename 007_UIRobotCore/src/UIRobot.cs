@@ -807,54 +807,54 @@ namespace UIRobotCore
                     //Alt key
                     if (sKeyModifiers.IndexOf("Alt") != -1)
                     {
-                        User32.INPUT[] analogError = new User32.INPUT[2];
-                        analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.dwFlags = 0;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                        analogError[0].ki.wVk = analogError[1].ki.wVk = (short)Common.VK_MENU;
-                        analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_MENU, 0);
+                        User32.INPUT[] keyInputs = new User32.INPUT[2];
+                        keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                        keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_MENU;
+                        keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_MENU, 0);
 
-                        keyDownList.Add(analogError[0]);
-                        keyUpList.Add(analogError[1]);
+                        keyDownList.Add(keyInputs[0]);
+                        keyUpList.Add(keyInputs[1]);
                     }
                     //Ctrl key
                     if (sRealKeyModifiers.IndexOf("Ctrl") != -1)
                     {
-                        User32.INPUT[] analogError = new User32.INPUT[2];
-                        analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.dwFlags = 0;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                        analogError[0].ki.wVk = analogError[1].ki.wVk = (short)Common.VK_CONTROL;
-                        analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_CONTROL, 0);
+                        User32.INPUT[] keyInputs = new User32.INPUT[2];
+                        keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                        keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_CONTROL;
+                        keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_CONTROL, 0);
 
-                        keyDownList.Add(analogError[0]);
-                        keyUpList.Add(analogError[1]);
+                        keyDownList.Add(keyInputs[0]);
+                        keyUpList.Add(keyInputs[1]);
                     }
                     //Shift key
                     if (sRealKeyModifiers.IndexOf("Shift") != -1)
                     {
-                        User32.INPUT[] analogError = new User32.INPUT[2];
-                        analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.dwFlags = 0;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                        analogError[0].ki.wVk = analogError[1].ki.wVk = (short)Common.VK_SHIFT;
-                        analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
+                        User32.INPUT[] keyInputs = new User32.INPUT[2];
+                        keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                        keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_SHIFT;
+                        keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
 
-                        keyDownList.Add(analogError[0]);
-                        keyUpList.Add(analogError[1]);
+                        keyDownList.Add(keyInputs[0]);
+                        keyUpList.Add(keyInputs[1]);
                     }
                     //Windows button key
                     if (sRealKeyModifiers.IndexOf("Win") != -1)
                     {
-                        User32.INPUT[] analogError = new User32.INPUT[2];
-                        analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.dwFlags = 0;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                        analogError[0].ki.wVk = analogError[1].ki.wVk = (short)Common.VK_WIN;
-                        analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_WIN, 0);
+                        User32.INPUT[] keyInputs = new User32.INPUT[2];
+                        keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                        keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_WIN;
+                        keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_WIN, 0);
 
-                        keyDownList.Add(analogError[0]);
-                        keyUpList.Add(analogError[1]);
+                        keyDownList.Add(keyInputs[0]);
+                        keyUpList.Add(keyInputs[1]);
                     }
                 }
             }
@@ -1004,7 +1004,7 @@ namespace UIRobotCore
                 {
                     foreach (char c in ch)
                     {
-                        User32.INPUT[] analogError = new User32.INPUT[2];
+                        User32.INPUT[] keyInputs = new User32.INPUT[2];
                         if ((int)c >= 0 && (int)c < 256)
                         {
                             short vk = User32.VkKeyScan(c);
@@ -1017,30 +1017,30 @@ namespace UIRobotCore
                                     if ((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z'))
                                         bShift = !bShift;
                                 }
-                                analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                                analogError[0].ki.dwFlags = 0;
+                                keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                                keyInputs[0].ki.dwFlags = 0;
                                 if (bShift)
                                 {
-                                    analogError[0].ki.wVk = Common.VK_SHIFT;
-                                    analogError[0].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
-                                    User32.SendInput(1, analogError,
+                                    keyInputs[0].ki.wVk = Common.VK_SHIFT;
+                                    keyInputs[0].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
+                                    User32.SendInput(1, keyInputs,
                                         Marshal.SizeOf(typeof(User32.INPUT)));
                                     System.Threading.Thread.Sleep(20);
                                 }
 
-                                analogError[0].ki.wVk = analogError[1].ki.wVk = (short)(vk & 0xFF);
-                                analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(vk & 0xFF, 0);
+                                keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)(vk & 0xFF);
+                                keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(vk & 0xFF, 0);
 
-                                analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                                User32.SendInput(2, analogError,
+                                keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                                User32.SendInput(2, keyInputs,
                                         Marshal.SizeOf(typeof(User32.INPUT)));
                                 if (bShift)
                                 {
                                     System.Threading.Thread.Sleep(20);
-                                    analogError[0].ki.wVk = Common.VK_SHIFT;
-                                    analogError[0].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
-                                    analogError[0].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                                    User32.SendInput(1, analogError,
+                                    keyInputs[0].ki.wVk = Common.VK_SHIFT;
+                                    keyInputs[0].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
+                                    keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                                    User32.SendInput(1, keyInputs,
                                         Marshal.SizeOf(typeof(User32.INPUT)));
                                 }
                                 if (InterruptibleDelay(iDelayBetweenKeys < 20 ? 20 + rnd.Next(5) : iDelayBetweenKeys))
@@ -1048,20 +1048,20 @@ namespace UIRobotCore
                                 continue;
                             }
                         }
-                        analogError[0].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.wVk = 0;
-                        analogError[0].ki.wScan = (short)c;
-                        analogError[0].ki.dwFlags = User32.KEYEVENTF_UNICODE;
-                        analogError[0].ki.time = 0;
-                        analogError[0].ki.dwExtraInfo = IntPtr.Zero;
+                        keyInputs[0].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.wVk = 0;
+                        keyInputs[0].ki.wScan = (short)c;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_UNICODE;
+                        keyInputs[0].ki.time = 0;
+                        keyInputs[0].ki.dwExtraInfo = IntPtr.Zero;
 
-                        analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[1].ki.wVk = 0;
-                        analogError[1].ki.wScan = (short)c;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_UNICODE | User32.KEYEVENTF_KEYUP;
-                        analogError[1].ki.time = 0;
-                        analogError[1].ki.dwExtraInfo = IntPtr.Zero;
-                        User32.SendInput((uint)analogError.Length, analogError,
+                        keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[1].ki.wVk = 0;
+                        keyInputs[1].ki.wScan = (short)c;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_UNICODE | User32.KEYEVENTF_KEYUP;
+                        keyInputs[1].ki.time = 0;
+                        keyInputs[1].ki.dwExtraInfo = IntPtr.Zero;
+                        User32.SendInput((uint)keyInputs.Length, keyInputs,
                                        Marshal.SizeOf(typeof(User32.INPUT)));
                         if (InterruptibleDelay(iDelayBetweenKeys < 20 ? 20 + rnd.Next(5) : iDelayBetweenKeys))
                             break;
@@ -1106,15 +1106,15 @@ namespace UIRobotCore
                 }
                 else if ((iKeyCode >> 8 & 0x01) != 0)
                 {
-                    User32.INPUT[] analogError = new User32.INPUT[2];
-                    analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                    analogError[0].ki.dwFlags = 0;
-                    analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                    analogError[0].ki.wVk = analogError[1].ki.wVk = (short)Common.VK_SHIFT;
-                    analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
+                    User32.INPUT[] keyInputs = new User32.INPUT[2];
+                    keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                    keyInputs[0].ki.dwFlags = 0;
+                    keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                    keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_SHIFT;
+                    keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
 
-                    keyDownList.Add(analogError[0]);
-                    keyUpList.Add(analogError[1]);
+                    keyDownList.Add(keyInputs[0]);
+                    keyUpList.Add(keyInputs[1]);
                 }
 
                 if (optArgs.sSimulate == Common.SimulateModel.Simulate)
@@ -1125,25 +1125,25 @@ namespace UIRobotCore
                         System.Threading.Thread.Sleep(70);
                     }
 
-                    User32.INPUT[] analogError = new User32.INPUT[2];
+                    User32.INPUT[] keyInputs = new User32.INPUT[2];
                     if (iKeyCode != -1)
                     {
-                        analogError[0].type = analogError[1].type = User32.INPUT_KEYBOARD;
-                        analogError[0].ki.dwFlags = 0;
-                        analogError[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
-                        analogError[0].ki.wVk = analogError[1].ki.wVk = (short)(iKeyCode & 0xFF);
-                        analogError[0].ki.wScan = analogError[1].ki.wScan = (short)User32.MapVirtualKey(iKeyCode & 0xFF, 0);
+                        keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
+                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
+                        keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)(iKeyCode & 0xFF);
+                        keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(iKeyCode & 0xFF, 0);
                     }
 
                     List<User32.INPUT> keyPressList = new List<User32.INPUT>();
                     if (sAction == "down")
-                        keyPressList.Add(analogError[0]);
+                        keyPressList.Add(keyInputs[0]);
                     else if (sAction == "up")
-                        keyPressList.Add(analogError[1]);
+                        keyPressList.Add(keyInputs[1]);
                     else
                     {
-                        keyPressList.Add(analogError[0]);
-                        keyPressList.Add(analogError[1]);
+                        keyPressList.Add(keyInputs[0]);
+                        keyPressList.Add(keyInputs[1]);
                     }
 
                     User32.SendInput((uint)keyPressList.Count, keyPressList.ToArray(), Marshal.SizeOf(typeof(User32.INPUT)));
