@@ -49,7 +49,7 @@ namespace Mail
         /// Finds an open POP3 client by the handle that Connect returned, which is the client's
         /// hash code. Returns null when nothing matches or the list is empty.
         /// </summary>
-        private OpenPop.Pop3.Pop3Client GetCurPop3Client(int objPop3Client)
+        private OpenPop.Pop3.Pop3Client GetCurPop3Client(int iPop3Handle)
         {
             if (m_listPop3Client != null && m_listPop3Client.Count == 0)
             {
@@ -62,7 +62,7 @@ namespace Mail
             {
                 // The handle is only a hash code, so if two clients have the same one, the first
                 // client added wins.
-                if (objPop3Client == item.GetHashCode())
+                if (iPop3Handle == item.GetHashCode())
                 {
                     objCurPop3Client = item;
                     break;
@@ -230,7 +230,7 @@ namespace Mail
 
         public int Connect(string strServer, string strUid, string strPwd, string strType = "pop3", int iPort = 110, bool useSsl = false)
         {
-            int objMail = 0;
+            int iObjMail = 0;
 
             // Only "pop3" opens a session. "imap" and any other type return 0, which matches no
             // client, so later calls with that handle throw.
@@ -238,7 +238,7 @@ namespace Mail
             {
                 case "pop3":
                     {
-                        objMail = RecvPop3(strServer,iPort,strUid, strPwd, useSsl);
+                        iObjMail = RecvPop3(strServer,iPort,strUid, strPwd, useSsl);
                         break;
                     }
                 case "imap":
@@ -250,7 +250,7 @@ namespace Mail
 
             }
 
-            return objMail;
+            return iObjMail;
         }
 
 
