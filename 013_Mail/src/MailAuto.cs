@@ -398,25 +398,21 @@ namespace Mail
 
             var message = objCurPop3Client.GetMessage(iMessageNumber);
 
-            string strContent = "";
-
             // Plain text is preferred; HTML is the fallback, and a message with neither yields "".
             var plainTextPart = message.FindFirstPlainTextVersion();
             if (plainTextPart != null)
             {
-                strContent = plainTextPart.GetBodyAsText();
-                return strContent;
+                return plainTextPart.GetBodyAsText();
             }
 
 
             var htmlPart = message.FindFirstHtmlVersion();
             if (htmlPart != null)
             {
-                strContent = htmlPart.GetBodyAsText();
-                return strContent;
+                return htmlPart.GetBodyAsText();
             }
 
-            return strContent;
+            return "";
 
         }
 
