@@ -121,7 +121,7 @@ namespace UIRobotCore
                 case 0x2C: // VK_SNAPSHOT (Print Screen)
                 case 0x2D: // VK_INSERT
                 case 0x2E: // VK_DELETE
-                case 0x5B: // VK_LWIN
+                case VK_LWIN:
                 case 0x5C: // VK_RWIN
                 case 0x5D: // VK_APPS
                 case 0x6F: // VK_DIVIDE (keypad /)

@@ -809,7 +809,7 @@ namespace UIRobotCore
                     {
                         User32.INPUT[] keyInputs = new User32.INPUT[2];
                         keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                         keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                         keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_MENU;
                         keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_MENU, 0);
@@ -822,7 +822,7 @@ namespace UIRobotCore
                     {
                         User32.INPUT[] keyInputs = new User32.INPUT[2];
                         keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                         keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                         keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_CONTROL;
                         keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_CONTROL, 0);
@@ -835,7 +835,7 @@ namespace UIRobotCore
                     {
                         User32.INPUT[] keyInputs = new User32.INPUT[2];
                         keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                         keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                         keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_SHIFT;
                         keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
@@ -848,7 +848,7 @@ namespace UIRobotCore
                     {
                         User32.INPUT[] keyInputs = new User32.INPUT[2];
                         keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                         keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                         keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_WIN;
                         keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_WIN, 0);
@@ -1018,7 +1018,7 @@ namespace UIRobotCore
                                         bShift = !bShift;
                                 }
                                 keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                                keyInputs[0].ki.dwFlags = 0;
+                                keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                                 if (bShift)
                                 {
                                     keyInputs[0].ki.wVk = Common.VK_SHIFT;
@@ -1108,7 +1108,7 @@ namespace UIRobotCore
                 {
                     User32.INPUT[] keyInputs = new User32.INPUT[2];
                     keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                    keyInputs[0].ki.dwFlags = 0;
+                    keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                     keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                     keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)Common.VK_SHIFT;
                     keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(Common.VK_SHIFT, 0);
@@ -1129,7 +1129,7 @@ namespace UIRobotCore
                     if (iKeyCode != -1)
                     {
                         keyInputs[0].type = keyInputs[1].type = User32.INPUT_KEYBOARD;
-                        keyInputs[0].ki.dwFlags = 0;
+                        keyInputs[0].ki.dwFlags = User32.KEYEVENTF_KEYDOWN;
                         keyInputs[1].ki.dwFlags = User32.KEYEVENTF_KEYUP;
                         keyInputs[0].ki.wVk = keyInputs[1].ki.wVk = (short)(iKeyCode & 0xFF);
                         keyInputs[0].ki.wScan = keyInputs[1].ki.wScan = (short)User32.MapVirtualKey(iKeyCode & 0xFF, 0);
