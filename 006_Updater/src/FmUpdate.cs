@@ -16,7 +16,7 @@ using System.Windows.Forms;
 using LanneLiaUpdater.MyControl;
 using Updater.DecompressionSetup;
 using Updater.Files;
-using Updater.Loggin;
+using Updater.Logging;
 using Updater.MyControl;
 using updater;
 using updater.MyControl;

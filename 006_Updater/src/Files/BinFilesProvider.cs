@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Updater.Loggin;
+using Updater.Logging;
 
 namespace Updater.Files
 {
@@ -59,7 +59,7 @@ namespace Updater.Files
                     }
                     catch (Exception ex)
                     {
-                        Loggin.LogQueue.CurrentLogQueue.Enqueue(new Loggin.LogMsg(ex.Message, LogType.Error, ex));
+                        Logging.LogQueue.CurrentLogQueue.Enqueue(new Logging.LogMsg(ex.Message, LogType.Error, ex));
                     }
                 });
                 return binFilesWidthHash;

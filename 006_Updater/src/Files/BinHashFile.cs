@@ -66,7 +66,7 @@ namespace Updater.Files
             }
             if (CommonConst.IS_ENABL_LOG)
             {
-                Loggin.LogQueue.CurrentLogQueue.Enqueue(new Loggin.LogMsg("备份文件 源路径" + this.Path + "  目标路径 " + desPath + "  ", Loggin.LogType.Debug));
+                Logging.LogQueue.CurrentLogQueue.Enqueue(new Logging.LogMsg("备份文件 源路径" + this.Path + "  目标路径 " + desPath + "  ", Logging.LogType.Debug));
             }
 
             System.IO.File.Move(Path, desPath);

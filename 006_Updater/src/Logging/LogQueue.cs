@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Updater.Loggin
+namespace Updater.Logging
 {
     public class LogQueue
     {

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-namespace Updater.Loggin
+namespace Updater.Logging
 {
     public class Log : ILog
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Updater.Loggin
+namespace Updater.Logging
 {
     /// <summary>
     /// Logging contract with one method per LogType level.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Updater.Loggin
+namespace Updater.Logging
 {
     /// <summary>
     /// Carries a log message and level; deriving from Exception lets an inner exception ride along.
