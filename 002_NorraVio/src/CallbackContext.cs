@@ -49,7 +49,7 @@ namespace NorraVio
 
        _logger.Info("[CallbackManager] Sending data to ws: " + msgObj.ToString(Newtonsoft.Json.Formatting.None));
 
-       CallbackContext dispose;
+       CallbackContext removed;
        try
        {
         string newMessage = msgObj.ToString(Newtonsoft.Json.Formatting.None);
@@ -59,7 +59,7 @@ namespace NorraVio
        {
         _logger.Error("[CallbackManager] Error occured: " + ex.Message);
        }
-       _callbackContexts.TryRemove(requestId, out dispose);
+       _callbackContexts.TryRemove(requestId, out removed);
       }
       else
       {

@@ -18,7 +18,7 @@ namespace NorraVio
    _pluginMessager = pluginMessager;
   }
 
-  IList<int> GetChromeMainWindowHanles()
+  IList<int> GetChromeMainWindowHandles()
   {
    var all = Process.GetProcessesByName("chrome");
    var processes = from p in all where p.MainWindowHandle.ToInt32() > 0 select p;
@@ -80,7 +80,7 @@ namespace NorraVio
      Console.Error.WriteLine(input.ToString(Formatting.None));
      if (!CurrentWindowHandles.ContainsKey(createWindowId))
      {
-      var currentHandles=GetChromeMainWindowHanles();
+      var currentHandles=GetChromeMainWindowHandles();
       Console.Error.WriteLine(JsonConvert.SerializeObject(currentHandles));
       var recordedHandles = CurrentWindowHandles.Values.ToArray();
       var diffHandleList = currentHandles.Except(recordedHandles).ToList();

@@ -48,7 +48,7 @@ namespace NorraVio
     Environment.Exit(0);
    }
 
-   var clientConnetions = new ConcurrentDictionary<int, IWebSocketConnection>();
+   var clientConnections = new ConcurrentDictionary<int, IWebSocketConnection>();
 
    AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
    AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
@@ -75,7 +75,7 @@ namespace NorraVio
    }
 
    var pluginMessager = new PluginMessager();
-   var messagerHandler = new MessageHandler(pluginMessager);
+   var messageHandler = new MessageHandler(pluginMessager);
 
    FleckLog.LogAction = (level, message, ex) =>
    {
@@ -119,7 +119,7 @@ namespace NorraVio
       socket.Close();
       return;
      }
-     clientConnetions.TryAdd(connectionInfo.ClientPort, socket);
+     clientConnections.TryAdd(connectionInfo.ClientPort, socket);
      Console.Error.WriteLine("[WsServer] Application connected!");
      WriteLog(String.Format("[WsServer] Application connected @ {0}:{1}", connectionInfo.ClientIpAddress, connectionInfo.ClientPort));
     };
@@ -127,7 +127,7 @@ namespace NorraVio
     socket.OnClose = () =>
     {
      IWebSocketConnection cnn;
-     if (clientConnetions.TryRemove(connectionInfo.ClientPort, out cnn) && null != cnn)
+     if (clientConnections.TryRemove(connectionInfo.ClientPort, out cnn) && null != cnn)
      {
       cnn.Close();
      }
@@ -138,7 +138,7 @@ namespace NorraVio
     socket.OnError = (e) =>
     {
      IWebSocketConnection cnn;
-     if (clientConnetions.TryRemove(connectionInfo.ClientPort, out cnn) && null != cnn)
+     if (clientConnections.TryRemove(connectionInfo.ClientPort, out cnn) && null != cnn)
      {
       cnn.Close();
      }
@@ -230,7 +230,7 @@ namespace NorraVio
        }
        else
        {
-        messagerHandler.HandleCommand(message);
+        messageHandler.HandleCommand(message);
        }
              
       }
@@ -266,7 +266,7 @@ namespace NorraVio
    localEvent.WaitOne(-1);
    Console.Error.WriteLine("Eltaren Message host exit.");
 
-   foreach (var wsCnn in clientConnetions.Values)
+   foreach (var wsCnn in clientConnections.Values)
    {
     try
     {

@@ -16,7 +16,7 @@ namespace NorraVio.Ports
   // Share memory volumn
   private const int CAPACITY = 32;
   // Default port number
-  private const int DEAFULT = 9634;
+  private const int DEFAULT_PORT = 9634;
   private static object singleLock = new object();
 
   private System.IO.MemoryMappedFiles.MemoryMappedFile _mmf;
@@ -51,7 +51,7 @@ namespace NorraVio.Ports
     this._mutex = new Mutex(true, SHARE_MM_MTX_NAME, out createdNew);
     this._mutex.ReleaseMutex();
    }
-   this._port = DEAFULT;
+   this._port = DEFAULT_PORT;
   }
 
   public int Port
@@ -62,10 +62,10 @@ namespace NorraVio.Ports
     using (MemoryMappedViewStream stream = _mmf.CreateViewStream(0L, CAPACITY))
     {
      BinaryReader reader = new BinaryReader(stream);
-     int num = reader.ReadInt32();
-     if ((num & MASK) == MASK)
+     int stored = reader.ReadInt32();
+     if ((stored & MASK) == MASK)
      {
-      _port = num & 0x0000FFFF;
+      _port = stored & 0x0000FFFF;
      }
     }
     this._mutex.ReleaseMutex();
