@@ -13,7 +13,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using LanneLiaUpdater.MyControl;
 using Updater.DecompressionSetup;
 using Updater.Files;
 using Updater.Logging;

@@ -1,2 +1,0 @@
-// FmUpdate.cs imports this namespace; nothing it uses lives here.
-namespace LanneLiaUpdater.MyControl { }
