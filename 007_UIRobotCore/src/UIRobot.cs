@@ -536,11 +536,11 @@ namespace UIRobotCore
                             try
                             {
                                 int currentThreadID = Kernel32.GetCurrentThreadId();
-                                int foregroundThreadId = 0;
-                                int foregroundProcessId = User32.GetWindowThreadProcessId(hwndForeground, out foregroundThreadId);
-                                User32.AttachThreadInput((IntPtr)currentThreadID, (IntPtr)foregroundProcessId, 1);
+                                int foregroundProcessId = 0;
+                                int foregroundThreadId = User32.GetWindowThreadProcessId(hwndForeground, out foregroundProcessId);
+                                User32.AttachThreadInput((IntPtr)currentThreadID, (IntPtr)foregroundThreadId, 1);
                                 User32.SetForegroundWindow((IntPtr)element.GetValidHandle());
-                                User32.AttachThreadInput((IntPtr)currentThreadID, (IntPtr)foregroundProcessId, 0);
+                                User32.AttachThreadInput((IntPtr)currentThreadID, (IntPtr)foregroundThreadId, 0);
                                 InterruptibleDelay(100);
                             }
                             catch (Exception e) { Console.WriteLine(e); }

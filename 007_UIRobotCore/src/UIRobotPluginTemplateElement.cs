@@ -748,18 +748,18 @@ namespace UIRobotCore
             // its rectangle is not available, the screen coordinates are returned as they are.
             if (sRelative == "parent")
             {
-                string parentRectInfo = _module.GetElementParentId(_currentHandle, _eleIdInfo);
+                string parentId = _module.GetElementParentId(_currentHandle, _eleIdInfo);
 
-                if (!string.IsNullOrEmpty(parentRectInfo))
+                if (!string.IsNullOrEmpty(parentId))
                 {
-                    string parentRect = _module.GetRectangleFromElem(_currentHandle, parentRectInfo);
+                    string parentRectInfo = _module.GetRectangleFromElem(_currentHandle, parentId);
 
-                    if (!string.IsNullOrEmpty(parentRect))
+                    if (!string.IsNullOrEmpty(parentRectInfo))
                     {
-                        JObject ch = JObject.Parse(parentRect);
-                        Rect mainRect = new Rect((int)ch["x"], (int)ch["y"], (int)ch["width"], (int)ch["height"]);
-                        x -= (int)mainRect.X;
-                        y -= (int)mainRect.Y;
+                        JObject ch = JObject.Parse(parentRectInfo);
+                        Rect parentRect = new Rect((int)ch["x"], (int)ch["y"], (int)ch["width"], (int)ch["height"]);
+                        x -= (int)parentRect.X;
+                        y -= (int)parentRect.Y;
                     }
                 }
             }
