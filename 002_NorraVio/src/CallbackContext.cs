@@ -52,8 +52,7 @@ namespace NorraVio
        CallbackContext removed;
        try
        {
-        string newMessage = msgObj.ToString(Newtonsoft.Json.Formatting.None);
-        context.Socket.Send(newMessage);
+        context.Socket.Send(msgObj.ToString(Newtonsoft.Json.Formatting.None));
        }
        catch (Exception ex)
        {

@@ -175,8 +175,7 @@ namespace NorraVio
 
    foreach (string s in scriptsToLoad)
    {
-    string scriptContent = LoadEmbedScript(s);
-    scripts.Add(s, scriptContent);
+    scripts.Add(s, LoadEmbedScript(s));
    }
 
    scripts.Add("background", this.LoadEmbedScript("background.js"));
@@ -199,8 +198,7 @@ namespace NorraVio
 
     using (TextReader tr = new StreamReader(stream))
     {
-     string content = tr.ReadToEnd();
-     return content;
+     return tr.ReadToEnd();
     }
    }
   }

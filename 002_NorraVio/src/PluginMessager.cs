@@ -50,11 +50,10 @@ namespace NorraVio
     string modifiedMsg = JsonConvert.SerializeObject(msg);
     byte[] data = System.Text.Encoding.UTF8.GetBytes(modifiedMsg);
     int length = data.Length;
-    byte[] lenData = BitConverter.GetBytes(length);
 
     using (var stdout = Console.OpenStandardOutput())
     {
-     stdout.Write(lenData, 0, 4);
+     stdout.Write(BitConverter.GetBytes(length), 0, 4);
      stdout.Write(data, 0, length);
     }
    }    

@@ -29,7 +29,6 @@ namespace NorraVio
    if (args.Length > 1)
    {
     var arg1 = args[0];
-    var arg2 = args[1];
 
     if (arg1.StartsWith("chrome-extension://"))
     {
@@ -255,8 +254,7 @@ namespace NorraVio
      Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EltaRen", "Logs"));
      using (StreamWriter w = File.AppendText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EltaRen", "Logs", "msghost.log")))
      {
-      string logLine = ex.ToString();
-      w.WriteLine(logLine);
+      w.WriteLine(ex.ToString());
       w.Close();
      }
     }
@@ -308,8 +306,7 @@ namespace NorraVio
 
     using (StreamWriter w = File.AppendText(Path.Combine(logFolder, "msghost_" + _browser + ".log")))
     {
-     string logLine = "[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] - " + log;
-     w.WriteLine(logLine);
+     w.WriteLine("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] - " + log);
      w.Close();
     }
    }
