@@ -114,7 +114,7 @@ namespace WpfGui
             // One button per region, the drag slot included, keeping both lists the same length.
             foreach (var region in _regions)
             {
-                var e = new Ellipse
+                var closeButton = new Ellipse
                 {
                     Fill = this.FindResource("_closeBtnBrush") as DrawingBrush,
                     Width = 12,
@@ -125,14 +125,14 @@ namespace WpfGui
                 // Sits the button just above the region's top-right corner; for a region at left
                 // 50 with width 100, a 12-wide button goes at left 138 and top -12 relative to the
                 // region top.
-                double left = (double)region.GetValue(Canvas.LeftProperty) + region.Width - e.Width;
-                double top = (double)region.GetValue(Canvas.TopProperty) - e.Height;
-                Canvas.SetLeft(e, left);
-                Canvas.SetTop(e, top);
-                e.MouseDown += new MouseButtonEventHandler(CloseButton_MouseDown);
-                e.MouseUp += new MouseButtonEventHandler(CloseButton_MouseUp);
-                _buttons.Add(e);
-                _canvasShow.Children.Add(e);
+                double left = (double)region.GetValue(Canvas.LeftProperty) + region.Width - closeButton.Width;
+                double top = (double)region.GetValue(Canvas.TopProperty) - closeButton.Height;
+                Canvas.SetLeft(closeButton, left);
+                Canvas.SetTop(closeButton, top);
+                closeButton.MouseDown += new MouseButtonEventHandler(CloseButton_MouseDown);
+                closeButton.MouseUp += new MouseButtonEventHandler(CloseButton_MouseUp);
+                _buttons.Add(closeButton);
+                _canvasShow.Children.Add(closeButton);
             }
         }
 
@@ -159,13 +159,13 @@ namespace WpfGui
             {
                 // Subpaths are concatenated into one markup string so all boxes render as one
                 // Geometry.
-                var str = new StringBuilder();
+                var pathMarkup = new StringBuilder();
                 foreach (var item in _boxes)
                 {
-                    str.Append(RectToPathString(item.x, item.y, item.width, item.height));
+                    pathMarkup.Append(RectToPathString(item.x, item.y, item.width, item.height));
                 }
 
-                _targets.Data = (Geometry)TypeDescriptor.GetConverter(typeof(Geometry)).ConvertFrom(str.ToString());
+                _targets.Data = (Geometry)TypeDescriptor.GetConverter(typeof(Geometry)).ConvertFrom(pathMarkup.ToString());
             }
             else
             {
@@ -323,7 +323,7 @@ namespace WpfGui
             double y1 = _boxes[idx].y + _boxes[idx].height / 2;
             try
             {
-                var l = new Line
+                var line = new Line
                 {
                     X1 = CVGUI.phy2logic(x0),
                     Y1 = CVGUI.phy2logic(y0),
@@ -336,8 +336,8 @@ namespace WpfGui
                 };
                 // Relinking the same box overwrites the entry, but the earlier line stays on the
                 // canvas until cleared.
-                _binds[idx] = l;
-                _canvasLink.Children.Add(l);
+                _binds[idx] = line;
+                _canvasLink.Children.Add(line);
             }
             catch (Exception)
             {
