@@ -1,13 +1,11 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows;
 
 using BrowserIoServerPipe;
-using Automation;
 namespace PelveNex
 {
     /// <summary>

@@ -1,4 +1,0 @@
-// Utility.cs names this namespace but uses none of its types.
-namespace Automation
-{
-}
