@@ -1,6 +1,6 @@
 using System;
 
-namespace updater
+namespace Updater
 {
     public enum APPTYPE
     {

@@ -17,9 +17,7 @@ using Updater.DecompressionSetup;
 using Updater.Files;
 using Updater.Logging;
 using Updater.MyControl;
-using updater;
-using updater.MyControl;
-using updater.Properties;
+using Updater.Properties;
 
 namespace Updater
 {

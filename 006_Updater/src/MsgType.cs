@@ -1,4 +1,4 @@
-namespace updater
+namespace Updater
 {
     /// <summary>
     /// 消息类型

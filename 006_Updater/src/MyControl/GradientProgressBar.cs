@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     /// <summary>A progress bar that fills Value/Maximum of its width with a two-colour horizontal gradient.</summary>
     public class GradientProgressBar : ProgressBar

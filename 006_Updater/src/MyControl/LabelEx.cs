@@ -1,8 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Updater.MyControl;
 
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     /// <summary>A Label with the text-effect settings the designer code assigns; drawn as a plain label.</summary>
     public class LabelEx : Label

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     /// <summary>A Label that can optionally draw a line along its bottom edge.</summary>
     public class LabelPanel : Label

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     public class MyRichtextBox : RichTextBox
     {

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     public class MyScrollBar : VScrollBar
     {

@@ -1,7 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 
-namespace updater.MyControl
+namespace Updater.MyControl
 {
     /// <summary>A small yes/no prompt showing a message; ShowDialog returns DialogResult.Yes or DialogResult.No.</summary>
     public class TitleTip : Form

@@ -1,6 +1,6 @@
 using System.Drawing;
 
-namespace updater.Properties
+namespace Updater.Properties
 {
     /// <summary>Images used by the forms. The original images are not available, so each is a blank bitmap made in code.</summary>
     internal static class Resources
