@@ -33,9 +33,9 @@ namespace PelveNex
         {
             return clientPipeStream != null && clientPipeStream.IsConnected;
         }
-        public void Connect(int TimeOut)
+        public void Connect(int timeout)
         {
-            clientPipeStream.Connect(TimeOut);
+            clientPipeStream.Connect(timeout);
             asyncReaderStart(this);
         }
         public void Connect()
@@ -169,7 +169,7 @@ namespace PelveNex
         /// ParseResponse on the pipe reader's callback.
         /// </summary>
         public static readonly Dictionary<int, int> CurrentWindowHandles = new Dictionary<int, int>();
-        public static IList<int> GetChromeMainWindowHanles()
+        public static IList<int> GetChromeMainWindowHandles()
         {
             // Only processes that have a visible main window report a non-zero handle, so
             // background processes are skipped.
@@ -179,12 +179,12 @@ namespace PelveNex
 
         public static  int GetChromeMainHandle()
         {
-            Process[] temp = Process.GetProcessesByName("pelveNex");
-            foreach (Process proce in temp)
+            Process[] processes = Process.GetProcessesByName("pelveNex");
+            foreach (Process process in processes)
             {
-                if (proce.MainWindowHandle.ToInt32() > 0)
+                if (process.MainWindowHandle.ToInt32() > 0)
                 {
-                    return proce.MainWindowHandle.ToInt32();
+                    return process.MainWindowHandle.ToInt32();
                 }
             }
             return 0;
@@ -330,18 +330,18 @@ namespace PelveNex
                             Console.Error.WriteLine(parsedMessage.ToString(Formatting.None));
                             if (!MessageHandler.CurrentWindowHandles.ContainsKey(windowId))
                             {
-                                var windows = MessageHandler.GetChromeMainWindowHanles();
+                                var windows = MessageHandler.GetChromeMainWindowHandles();
                                 Console.Error.WriteLine(JsonConvert.SerializeObject(windows));
-                                var existwindows = MessageHandler.CurrentWindowHandles.Values.ToArray();
+                                var knownWindows = MessageHandler.CurrentWindowHandles.Values.ToArray();
                                 // The new window is taken to be the one main-window handle not yet
                                 // mapped to any window id. With zero or several candidates,
                                 // nothing is registered and no handle reply is sent.
-                                var processwindow = windows.Except(existwindows).ToList();
-                                if (processwindow.Count() == 1) // only handle when one window found 
+                                var newWindows = windows.Except(knownWindows).ToList();
+                                if (newWindows.Count() == 1) // only handle when one window found 
                                 {
-                                    MessageHandler.CurrentWindowHandles.Add(windowId, processwindow[0]);
+                                    MessageHandler.CurrentWindowHandles.Add(windowId, newWindows[0]);
                                     Send(JsonConvert.SerializeObject(new   { 
-                                    windowId = processwindow[0],
+                                    windowId = newWindows[0],
                                     requestId = parsedMessage.Value<int>("requestId")
                                     }));
                                 }

@@ -22,7 +22,7 @@ namespace PelveNex
         /// </summary>
         public Rect RectFromPointInTitle(int screenX, int screenY, int clientRectLeft, int clientRectTop, int pageRenderOfX, int pageRenderOfY, out string cusid)
         {
-            HtmlRect Htmlrect = new HtmlRect();
+            HtmlRect htmlRect = new HtmlRect();
             var command = new JObject()
             {
                 ["commandName"] = "RectFromPointInTitle",
@@ -32,20 +32,20 @@ namespace PelveNex
                 ["pageRenderOfX"] = pageRenderOfX,
                 ["pageRenderOfY"] = pageRenderOfY
             };
-            string sval = "";
+            string htmlId = "";
             // The handler fills both the rectangle and the id. With no reply, the rectangle keeps
             // HtmlRect's defaults.
             ExecuteCommand(command, (result) =>
             {
-                Htmlrect.Left = result.Value<int>("left");
-                Htmlrect.Top = result.Value<int>("top");
-                Htmlrect.Right = result.Value<int>("right");
-                Htmlrect.Bottom = result.Value<int>("bottom");
-                sval = result.Value<string>("htmlId");
+                htmlRect.Left = result.Value<int>("left");
+                htmlRect.Top = result.Value<int>("top");
+                htmlRect.Right = result.Value<int>("right");
+                htmlRect.Bottom = result.Value<int>("bottom");
+                htmlId = result.Value<string>("htmlId");
                 return;
             });
-            cusid = sval;
-            return new Rect(Htmlrect.Left, Htmlrect.Top, Htmlrect.Width, Htmlrect.Height);
+            cusid = htmlId;
+            return new Rect(htmlRect.Left, htmlRect.Top, htmlRect.Width, htmlRect.Height);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace PelveNex
         /// </summary>
         public Rect RectFromCacheIdInTitle(string cusid, int windowLeft, int windowTop, int pageRenderOfX, int pageRenderOfY)
         {
-            HtmlRect Htmlrect = new HtmlRect();
+            HtmlRect htmlRect = new HtmlRect();
             var command = new JObject()
             {
                 ["commandName"] = "RectFromCacheIdInTitle",
@@ -66,17 +66,17 @@ namespace PelveNex
                 ["pageRenderOfX"] = pageRenderOfX,
                 ["pageRenderOfY"] = pageRenderOfY
             };
-            string sval = "";
+            string htmlId = "";
             ExecuteCommand(command, (result) =>
             {
-                Htmlrect.Left = result.Value<int>("left");
-                Htmlrect.Top = result.Value<int>("top");
-                Htmlrect.Right = result.Value<int>("right");
-                Htmlrect.Bottom = result.Value<int>("bottom");
-                sval = result.Value<string>("htmlId");
+                htmlRect.Left = result.Value<int>("left");
+                htmlRect.Top = result.Value<int>("top");
+                htmlRect.Right = result.Value<int>("right");
+                htmlRect.Bottom = result.Value<int>("bottom");
+                htmlId = result.Value<string>("htmlId");
                 return;
             });
-            return new Rect(Htmlrect.Left, Htmlrect.Top, Htmlrect.Width, Htmlrect.Height);
+            return new Rect(htmlRect.Left, htmlRect.Top, htmlRect.Width, htmlRect.Height);
         }
 
         public string TitleCustIdFromPoint(int x, int y)
@@ -516,7 +516,7 @@ namespace PelveNex
                 ["getAllItems"] = getAllItems,
                 ["itemsToSelect"] = itemsToSelect
             };
-            JArray selctedItems = new JArray();
+            JArray selectedItems = new JArray();
             ExecuteCommand(command, (result) =>
             {
                 int retCode = result.Value<int>("retCode");
@@ -533,9 +533,9 @@ namespace PelveNex
                     throw new Exception("SELECT_ITEMS_NOT_FOUND");
                 }
 
-                selctedItems = result.Value<JArray>("selectedItems");
+                selectedItems = result.Value<JArray>("selectedItems");
             });
-            return selctedItems;
+            return selectedItems;
         }
 
         /// <summary>
