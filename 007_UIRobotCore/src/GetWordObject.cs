@@ -206,15 +206,15 @@ namespace UIRobotCore
         // 返回按位置信息组织的所有字符串 - Remoting
         public List<StringWithLocation[]> GetRectStringLocationRemote(IntPtr hWnd, int x, int y, int w, int h)
         {
-            JArray o = new JArray();
+            JArray args = new JArray();
             // Arguments are the JSON array [hWnd, x, y, w, h]. The handle is widened to Int64 so a
             // 64-bit handle fits.
-            o.Add((Int64)hWnd);
-            o.Add(x);
-            o.Add(y);
-            o.Add(w);
-            o.Add(h);
-            string strCommandArgs = JsonConvert.SerializeObject(o);
+            args.Add((Int64)hWnd);
+            args.Add(x);
+            args.Add(y);
+            args.Add(w);
+            args.Add(h);
+            string strCommandArgs = JsonConvert.SerializeObject(args);
 
             // GetWordProxy进行处理
             string str = Invoke(1, strCommandArgs);

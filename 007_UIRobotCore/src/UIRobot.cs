@@ -309,12 +309,12 @@ namespace UIRobotCore
                         }
                         try
                         {
-                            AutomationElement ui_opw = AutomationElement.FromHandle(mainWnd);
+                            AutomationElement mainElement = AutomationElement.FromHandle(mainWnd);
 
-                            AutomationElement ui_child = ui_opw.FindFirst(TreeScope.Subtree, condition);
-                            if (ui_child != null)
+                            AutomationElement childElement = mainElement.FindFirst(TreeScope.Subtree, condition);
+                            if (childElement != null)
                             {
-                                children.Add(new IntPtr(ui_child.Current.NativeWindowHandle));
+                                children.Add(new IntPtr(childElement.Current.NativeWindowHandle));
                                 matchIdx = children.Count - 1;
                             }
                             else
@@ -372,15 +372,15 @@ namespace UIRobotCore
                             string text = (string)jctrl[i]["text"];
                             int idx = (int)(jctrl[i]["idx"] ?? 0);
 
-                            IAccessible pChildren = null;
-                            object pChildrenID = null;
+                            IAccessible pChild = null;
+                            object pChildID = null;
                             Int32 x, y, width, height;
 
-                            DesktopUtils.AAElementFindByIdWapper(mainWnd, pAccessible, role, aid, name, text, idx, out pChildren, out pChildrenID, out x, out y, out width, out height);
-                            if (pChildren != null)
+                            DesktopUtils.AAElementFindByIdWapper(mainWnd, pAccessible, role, aid, name, text, idx, out pChild, out pChildID, out x, out y, out width, out height);
+                            if (pChild != null)
                             {
-                                pAccessible = pChildren;
-                                pAccessibleChild = pChildrenID;
+                                pAccessible = pChild;
+                                pAccessibleChild = pChildID;
                                 bound = new Rect(x, y, width, height);
                             }
                             else
@@ -465,8 +465,8 @@ namespace UIRobotCore
                     }
                 }
 
-                var nname = ctrlRoot.GetCurrentPropertyValue(AutomationElement.NameProperty) as string;
-                Console.WriteLine("result:title={0}", nname);
+                var rootName = ctrlRoot.GetCurrentPropertyValue(AutomationElement.NameProperty) as string;
+                Console.WriteLine("result:title={0}", rootName);
                 Console.WriteLine(ctrlRoot.Current.BoundingRectangle);
                 return new UIRobotElement(ctrlRoot);
             }
@@ -732,17 +732,17 @@ namespace UIRobotCore
                     User32.SendInput((uint)keyDownList.Count, keyDownList.ToArray(), Marshal.SizeOf(typeof(User32.INPUT)));
                 uint buttonDown = sButton == "right" ? User32.MOUSEEVENTF_RIGHTDOWN : sButton == "middle" ? User32.MOUSEEVENTF_MIDDLEDOWN : User32.MOUSEEVENTF_LEFTDOWN;
                 uint buttonUp = sButton == "right" ? User32.MOUSEEVENTF_RIGHTUP : sButton == "middle" ? User32.MOUSEEVENTF_MIDDLEUP : User32.MOUSEEVENTF_LEFTUP;
-                int Count = (int)Math.Ceiling(Math.Sqrt((Math.Abs(dx - sx) * Math.Abs(dx - sx) + Math.Abs(dy - sy) * Math.Abs(dy - sy))) / 80 + 0.01);
+                int stepCount = (int)Math.Ceiling(Math.Sqrt((Math.Abs(dx - sx) * Math.Abs(dx - sx) + Math.Abs(dy - sy) * Math.Abs(dy - sy))) / 80 + 0.01);
                 int interval = 100;
                 //button down
                 User32.mouse_event(buttonDown, 0, 0, 0, 0);
                 System.Threading.Thread.Sleep(interval);
-                int stepX = (dx - sx) / Count, stepY = (dy - sy) / Count;
+                int stepX = (dx - sx) / stepCount, stepY = (dy - sy) / stepCount;
                 //move
-                for (int i = 0; i < Count; i++)
+                for (int i = 0; i < stepCount; i++)
                 {
                     int cx = sx + i * stepX, cy = sy + i * stepY;
-                    if (i == Count - 1)
+                    if (i == stepCount - 1)
                     {
                         cx = dx;
                         cy = dy;
@@ -1276,9 +1276,9 @@ namespace UIRobotCore
                             jhtml.Remove("url");
                             jobj["html"] = jhtml;
                         }
-                        JToken jsonSotedObj = null;
-                        SortedJson(jobj, ref jsonSotedObj);
-                        String sortedSelector = JsonConvert.SerializeObject((JObject)jsonSotedObj);
+                        JToken jsonSortedObj = null;
+                        SortedJson(jobj, ref jsonSortedObj);
+                        String sortedSelector = JsonConvert.SerializeObject((JObject)jsonSortedObj);
                         byte[] srcArr = Encoding.UTF8.GetBytes(sortedSelector);
                         using (System.Security.Cryptography.MD5 md5Hash = System.Security.Cryptography.MD5.Create())
                         {
