@@ -36,17 +36,6 @@ namespace Updater
             public System.Runtime.InteropServices.ComTypes.FILETIME ProcessStartTime;
         }
 
-        private enum RM_APP_TYPE
-        {
-            RmUnknownApp = 0,
-            RmMainWindow = 1,
-            RmOtherWindow = 2,
-            RmService = 3,
-            RmExplorer = 4,
-            RmConsole = 5,
-            RmCritical = 1000
-        }
-
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct RM_PROCESS_INFO
         {
@@ -58,7 +47,7 @@ namespace Updater
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = CCH_RM_MAX_SVC_NAME + 1)]
             public string strServiceShortName;
 
-            public RM_APP_TYPE ApplicationType;
+            public APPTYPE ApplicationType;
             public uint AppStatus;
             public uint TSSessionId;
 
