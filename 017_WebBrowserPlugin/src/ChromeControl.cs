@@ -936,7 +936,7 @@ namespace WebBrowserPlugin
 
             Task task = new Task(() =>
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             task.Start();
 
@@ -987,7 +987,7 @@ namespace WebBrowserPlugin
                 if (iTabId > 0)
                 {
                     //获取网页对象
-                    string eleId = mainClient.GetRootDocment(iTabId);
+                    string eleId = mainClient.GetRootDocument(iTabId);
                     return mainClient.GetElementAttr(iTabId, eleId, "outerhtml");
                 }
 

@@ -455,7 +455,7 @@ namespace WebBrowserPlugin
 		/// <summary>
 		/// Finds the page's root element through the "HTML" css selector with an empty tag name.
 		/// </summary>
-		public string GetRootDocment(int tabid)
+		public string GetRootDocument(int tabid)
 		{
 			JObject rootsel = new JObject();
 			rootsel["css-selector"] = "HTML";

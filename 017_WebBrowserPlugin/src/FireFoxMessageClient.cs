@@ -484,7 +484,7 @@ namespace WebBrowserPlugin
         /// <summary>
         /// Finds the root element through the css selector "HTML" with an empty tag name.
         /// </summary>
-        public string GetRootDocment(int tabid)
+        public string GetRootDocument(int tabid)
         {
             JObject attrmap = new JObject();
             attrmap["css-selector"] = "HTML";

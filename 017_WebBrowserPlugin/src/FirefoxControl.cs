@@ -734,7 +734,7 @@ namespace WebBrowserPlugin
             // waiting and without reporting any outcome.
             Task doW = new Task(() =>
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             doW.Start();
             if (bSync)
@@ -768,7 +768,7 @@ namespace WebBrowserPlugin
                 if (tabId > 0)
                 {
                     // The source is the outer HTML of the root document element of the active tab.
-                    string eid = mainClient.GetRootDocment(tabId);
+                    string eid = mainClient.GetRootDocument(tabId);
                     return mainClient.GetElementAttr(tabId, eid, "outerhtml");
                 }
                 else exc = "can not get firefox active tabid";

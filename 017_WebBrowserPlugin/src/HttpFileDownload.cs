@@ -34,7 +34,7 @@ namespace WebBrowserPlugin
         /// last URL segment is used as the file name. Returns true only when the file has been
         /// moved into place. Every failure is reported through nt (if set) and returns false.
         /// </summary>
-        static public bool DeownloadFile(string strFileName, string url, notify nt)
+        static public bool DownloadFile(string strFileName, string url, notify nt)
         {
 
             if (String.IsNullOrEmpty(strFileName))

@@ -784,7 +784,7 @@ namespace WebBrowserPlugin
             bool bsuc = false;
             Task ts = new Task(() =>
             {
-                bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
             ts.Start();
             // In async mode the method returns right after starting and download errors are never

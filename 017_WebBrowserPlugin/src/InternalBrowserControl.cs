@@ -731,7 +731,7 @@ namespace WebBrowserPlugin
             bool bsuc = false;
             Task task = new Task(() =>
                 {
-                    bsuc = HttpFileDownload.DeownloadFile(sFile, sURL, nt);
+                    bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
                 }
             );
             task.Start();
@@ -772,7 +772,7 @@ namespace WebBrowserPlugin
                 {
                     // The root element reference is used to read the outer HTML of the whole
                     // document.
-                    string docEleId = mainClient.GetRootDocment(id);
+                    string docEleId = mainClient.GetRootDocument(id);
                     return mainClient.GetElementAttr(id, docEleId, "outerhtml");
                 }
                 else

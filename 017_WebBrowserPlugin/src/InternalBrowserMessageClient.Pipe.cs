@@ -461,7 +461,7 @@ namespace WebBrowserPlugin
         /// Finds the element matched by the CSS selector "HTML", with an empty tag name, in the
         /// given tab.
         /// </summary>
-        public string GetRootDocment(int tabid)
+        public string GetRootDocument(int tabid)
         {
             JObject attrmap = new JObject();
             attrmap["css-selector"] = "HTML";

@@ -152,7 +152,7 @@ namespace WebBrowserPlugin
             throw new Exception(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "NotSupportErr"));
         }
 
-        public JArray CpatureTab(int tabId)
+        public JArray CaptureTab(int tabId)
         {
             JArray tokens = new JArray();
             JObject target = new JObject();
