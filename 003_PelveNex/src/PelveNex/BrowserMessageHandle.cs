@@ -173,8 +173,7 @@ namespace PelveNex
         {
             // Only processes that have a visible main window report a non-zero handle, so
             // background processes are skipped.
-            var windowHandles = Process.GetProcessesByName("pelveNex").Where(p => p.MainWindowHandle.ToInt32() > 0).Select(x => x.MainWindowHandle.ToInt32()).ToList();
-            return windowHandles;
+            return Process.GetProcessesByName("pelveNex").Where(p => p.MainWindowHandle.ToInt32() > 0).Select(x => x.MainWindowHandle.ToInt32()).ToList();
         }
 
         public static  int GetChromeMainHandle()

@@ -94,8 +94,7 @@ namespace PelveNex
         {
             try
             {
-                var Pipe = InternalBrowserMessageClient.ClientPipeInst();
-                Pipe.ExecuteCommand(jCommand, successHandler, failHandler, exceptionOnError);
+                InternalBrowserMessageClient.ClientPipeInst().ExecuteCommand(jCommand, successHandler, failHandler, exceptionOnError);
             }
             catch (Exception ex)
             {
