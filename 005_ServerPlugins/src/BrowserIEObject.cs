@@ -16,7 +16,7 @@ namespace ServerPlugins
 {
     class BrowserIEObject : RecordObject
     {
-        private const uint GA_ROOT = 3;
+        private const uint GA_ROOTOWNER = 3;
 
         private int _X;
         private int _Y;
@@ -161,7 +161,7 @@ namespace ServerPlugins
             else
             {
                 _currentHandle = User32.WindowFromPhysicalPoint(x, y);
-                _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOT);
+                _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
             }
 
             _customId = ElementCacheIdFromPoint(_currentHandle, x, y, iStartX, iStartY);
@@ -375,7 +375,7 @@ namespace ServerPlugins
         {
             _regionRect = System.Windows.Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOT);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
             if (string.IsNullOrEmpty(custId))
             {
                 _customId = GetRootElementId(hWnd);
@@ -402,7 +402,7 @@ namespace ServerPlugins
         {
             _regionRect = System.Windows.Rect.Empty;
             _currentHandle = hWnd;
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOT);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
             _customId = ElementCacheIdFromSelector(_currentHandle, JsonConvert.SerializeObject(jSelector));
             if (string.IsNullOrEmpty(_customId))
             {

@@ -17,7 +17,7 @@ namespace ServerPlugins
     class DesktopObject : RecordObject, IDisposable
     {
         private const string CLASS_NAME = "DesktopObject";
-        private const uint GA_PARENT = 2;
+        private const uint GA_ROOT = 2;
         private const uint GA_ROOTOWNER = 3;
         private const int GWL_STYLE = -16;
         private const int GWL_EXSTYLE = -20;
@@ -100,7 +100,7 @@ namespace ServerPlugins
                 hWndActual = User32.WindowFromPhysicalPoint(ptScreen.x, ptScreen.y);
 
                 User32.GetWindowRect(hWndActual, ref actualRect);
-                User32.EnumChildWindows(User32.GetAncestor(hWndActual, GA_PARENT), delegate (IntPtr hChild, IntPtr lParam) {
+                User32.EnumChildWindows(User32.GetAncestor(hWndActual, GA_ROOT), delegate (IntPtr hChild, IntPtr lParam) {
                     if (User32.IsWindowVisible(hChild))
                     {
                         User32.RECT rc = new User32.RECT();
@@ -128,13 +128,13 @@ namespace ServerPlugins
                 _currentHandle = hWndActual;
                 _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
 
-                var parent = User32.GetAncestor(_currentHandle, GA_PARENT);
-                if (parent != _mainWindowHandle)
+                var rootWindow = User32.GetAncestor(_currentHandle, GA_ROOT);
+                if (rootWindow != _mainWindowHandle)
                 {
                     var desktops = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
-                    if (desktops.Contains(parent))
+                    if (desktops.Contains(rootWindow))
                     {
-                        _mainWindowHandle = parent;
+                        _mainWindowHandle = rootWindow;
                     }
                 }
             }
@@ -710,13 +710,13 @@ namespace ServerPlugins
             _currentHandle = hWnd;
             _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
 
-            var parent = User32.GetAncestor(_currentHandle, GA_PARENT);
-            if (parent != _mainWindowHandle)
+            var rootWindow = User32.GetAncestor(_currentHandle, GA_ROOT);
+            if (rootWindow != _mainWindowHandle)
             {
                 var desktops = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
-                if (desktops.Contains(parent))
+                if (desktops.Contains(rootWindow))
                 {
-                    _mainWindowHandle = parent;
+                    _mainWindowHandle = rootWindow;
                 }
             }
 
@@ -745,13 +745,13 @@ namespace ServerPlugins
             _currentHandle = hWnd;
 
             _mainWindowHandle = User32.GetAncestor(_currentHandle, GA_ROOTOWNER);
-            var parent = User32.GetAncestor(_currentHandle, GA_PARENT);
-            if (parent != _mainWindowHandle)
+            var rootWindow = User32.GetAncestor(_currentHandle, GA_ROOT);
+            if (rootWindow != _mainWindowHandle)
             {
                 var desktops = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
-                if (desktops.Contains(parent))
+                if (desktops.Contains(rootWindow))
                 {
-                    _mainWindowHandle = parent;
+                    _mainWindowHandle = rootWindow;
                 }
             }
 
