@@ -145,7 +145,7 @@ namespace UIRobotCore
                 // Any token type is returned through ToString, so an object or array comes back as
                 // JSON text. If the key is absent, the result is null, not "".
                 if (_jOption != null && _jOption["sKeyModifiers"] != null)
-                   return ((object)_jOption["sKeyModifiers"]).ToString();
+                   return _jOption["sKeyModifiers"].ToString();
                 else 
                    return null;
             }

@@ -1005,7 +1005,7 @@ namespace UIRobotCore
                     foreach (char c in ch)
                     {
                         User32.INPUT[] keyInputs = new User32.INPUT[2];
-                        if ((int)c >= 0 && (int)c < 256)
+                        if (c >= 0 && c < 256)
                         {
                             short vk = User32.VkKeyScan(c);
                             if (vk != -1)
@@ -1278,7 +1278,7 @@ namespace UIRobotCore
                         }
                         JToken jsonSortedObj = null;
                         SortedJson(jobj, ref jsonSortedObj);
-                        String sortedSelector = JsonConvert.SerializeObject((JObject)jsonSortedObj);
+                        String sortedSelector = JsonConvert.SerializeObject(jsonSortedObj);
                         byte[] srcArr = Encoding.UTF8.GetBytes(sortedSelector);
                         using (System.Security.Cryptography.MD5 md5Hash = System.Security.Cryptography.MD5.Create())
                         {
