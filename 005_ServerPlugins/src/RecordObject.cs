@@ -15,7 +15,7 @@ namespace ServerPlugins
 {
     abstract class RecordObject
     {
-        public const int MAX_TREE_DEEPTH = 50;
+        public const int MAX_TREE_DEPTH = 50;
         // properties
         public abstract JObject Selector { get; }
         protected abstract JObject WindowSelector   { get; }
