@@ -110,7 +110,7 @@ namespace UIRobotCore
                         descendant = User32.GetWindow(descendant, GW_HWNDNEXT);
                     }
                 }
-                return children.Count > 0 ? true : false;
+                return children.Count > 0;
             }
 
             private static int MatchCtrlAndAAName(List<IntPtr> children, string ctrlname, int ctrlid, string aaname, int idx)

@@ -783,8 +783,7 @@ namespace UIRobotCore
                     if (!string.IsNullOrEmpty(strRectangle))
                     {
                         JObject rect = JObject.Parse(strRectangle);
-                        Rect eleRect = new Rect((int)rect["x"], (int)rect["y"], (int)rect["width"], (int)rect["height"]);
-                        return eleRect;
+                        return new Rect((int)rect["x"], (int)rect["y"], (int)rect["width"], (int)rect["height"]);
                     }
                 }
                 catch (Exception)
