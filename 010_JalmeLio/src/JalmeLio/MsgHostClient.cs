@@ -21,7 +21,7 @@ namespace JalmeLio
 
         private ConcurrentDictionary<string, CommandObject> _commandObjects;
 
-        private volatile bool _websockedConnected;
+        private volatile bool _websocketConnected;
 
         private volatile bool _websocketConnecting;
 
@@ -148,7 +148,7 @@ namespace JalmeLio
 
                         // WaitOne also returns when OnClose or OnError set the event. The
                         // connected flag is what tells success from failure here.
-                        if (!this._websockedConnected)
+                        if (!this._websocketConnected)
                         {
                             throw new TimeoutException("Message host is not started!");
                         }
@@ -175,14 +175,14 @@ namespace JalmeLio
         /// </summary>
         private void EnsureSocketConnected()
         {
-            if (!this._websockedConnected)
+            if (!this._websocketConnected)
             {
                 ConnectMessagingHost();
             }
         }
         private void _webSocket_OnOpen(object sender, EventArgs e)
         {
-            this._websockedConnected = true;
+            this._websocketConnected = true;
             this._connectEvent.Set();
             Console.WriteLine("Websocket connected");
         }
@@ -192,7 +192,7 @@ namespace JalmeLio
             Console.WriteLine(String.Format("Socket disconnected {0}, {1}", e.Code, e.Reason));
             // Releases a connect attempt that is still waiting, so it fails without waiting out
             // its timeout.
-            this._websockedConnected = false;
+            this._websocketConnected = false;
             if (this._websocketConnecting)
             {
                 this._connectEvent.Set();
@@ -315,8 +315,8 @@ namespace JalmeLio
         private string GetCustomId(string customId)
         {
             if (String.IsNullOrWhiteSpace(customId)) return String.Empty;
-            int actualCustomId;
-            if (int.TryParse(customId, out actualCustomId)) return customId;
+            int number;
+            if (int.TryParse(customId, out number)) return customId;
             if (customId.IndexOf("|") > 0)
             {
                 var idSplitted = customId.Split('|');
@@ -622,8 +622,8 @@ namespace JalmeLio
             {
 
                 int retCode = result.Value<int>("retCode");
-                int errCode = result.Value<int>("isScriptErr");
-                if (errCode == 1)
+                int isScriptErr = result.Value<int>("isScriptErr");
+                if (isScriptErr == 1)
                 {
                     var scriptError = result.Value<string>("result");
                     throw new Exception("Script error: " + scriptError);
@@ -726,7 +726,7 @@ namespace JalmeLio
                 ["itemsToSelect"] = itemsToSelect,
             };
 
-            var selctedItems = new JArray();
+            var selectedItems = new JArray();
             ExecuteCommand(command, result =>
             {
                 // Only replies with a retCode other than 0 reach here. 2 and 3 are the host's
@@ -743,12 +743,12 @@ namespace JalmeLio
                             throw new Exception("SELECT_ITEMS_NOT_FOUND");
                         }
                     default:
-                        selctedItems = result.Value<JArray>("selectedItems");
+                        selectedItems = result.Value<JArray>("selectedItems");
                         break;
                 }
             }, null, false);
 
-            return selctedItems;
+            return selectedItems;
         }
 
         /// <summary>

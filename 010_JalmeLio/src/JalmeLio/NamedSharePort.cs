@@ -28,7 +28,7 @@ namespace JalmeLio
         /// <summary>
         /// 默认的端口值
         /// </summary>
-        const int DEAFULT = 0x25A2;
+        const int DEFAULT_PORT = 0x25A2;
 
         /// <summary>
         /// Process-wide singleton, so every user in this process shares one view of the named slot
@@ -49,15 +49,15 @@ namespace JalmeLio
             _mmf = MemoryMappedFile.CreateOrOpen(SHARE_MM_NAME, CAPACITY);
             if (!System.Threading.Mutex.TryOpenExisting(SHARE_MM_MTX_NAME, out _mutex))
             {
-                bool tmp;
-                _mutex = new System.Threading.Mutex(true, SHARE_MM_MTX_NAME, out tmp);
+                bool createdNew;
+                _mutex = new System.Threading.Mutex(true, SHARE_MM_MTX_NAME, out createdNew);
                 // The mutex is created owned by this thread, so it is released at once to let
                 // other threads and processes acquire it.
                 _mutex.ReleaseMutex();
             }
 
             // Returned until a slot carrying the mask has been read.
-            _port = DEAFULT;
+            _port = DEFAULT_PORT;
         }
 
         /// <summary>
