@@ -27,9 +27,9 @@ namespace Updater
         private IFilesProvider _tempFilesProvider;
         private IFilesProvider _backUpProvider;
         private IFilesProvider _backUpClearProvider;
-        private int setup = 0;
-        private int count = 0;
-        private DateTime? dateTime = null;
+        private int backupStage = 0;
+        private int rightClickCount = 0;
+        private DateTime? lastRightClickTime = null;
         private MyWebClient _webClient;
         private DateTime _startedAt;
         private string _tempFile;
@@ -106,15 +106,15 @@ namespace Updater
                 //debug mode
                 if (!CommonConst.IS_ENABL_LOG)
                 {
-                    if (count == 5)
+                    if (rightClickCount == 5)
                     {
                         timer = new System.Timers.Timer();
                         timer.Interval = 200;
                         timer.SynchronizingObject = this;
-                        int ms = 0;
+                        int blinks = 0;
                         timer.Elapsed += (m, g) =>
                         {
-                            if (ms == 6)
+                            if (blinks == 6)
                             {
                                 if (timer != null)
                                 {
@@ -129,7 +129,7 @@ namespace Updater
                                 }
                             }
 
-                            if (ms % 2 == 0)
+                            if (blinks % 2 == 0)
                             {
                                 panelTop.BackColor = Color.White;
                             }
@@ -138,35 +138,35 @@ namespace Updater
                                 panelTop.BackColor = Color.Red;
                             }
 
-                            ms++;
+                            blinks++;
 
                         };
 
                         timer.Start();
 
-                        count = 0;
+                        rightClickCount = 0;
                         CommonConst.IS_ENABL_LOG = true;
                         MessageBox.Show("当前版本3.5.2");
                         return;
                     }
 
-                    if (!dateTime.HasValue)
+                    if (!lastRightClickTime.HasValue)
                     {
-                        dateTime = DateTime.Now;
+                        lastRightClickTime = DateTime.Now;
                     }
                     else
                     {
-                        double mms = DateTime.Now.Subtract(dateTime.Value).TotalSeconds;
+                        double secondsSinceLastClick = DateTime.Now.Subtract(lastRightClickTime.Value).TotalSeconds;
 
-                        dateTime = DateTime.Now;
+                        lastRightClickTime = DateTime.Now;
 
-                        if (mms > 2)
+                        if (secondsSinceLastClick > 2)
                         {
-                            count -= count > 0 ? 1 : 0;
+                            rightClickCount -= rightClickCount > 0 ? 1 : 0;
                         }
                         else
                         {
-                            count++;
+                            rightClickCount++;
                         }
                     }
                 }
@@ -215,7 +215,7 @@ namespace Updater
         }
 
         // 取消更新
-        private void Cancel(bool colse = false)
+        private void Cancel(bool close = false)
         {
             Task.Run(() =>
             {
@@ -224,7 +224,7 @@ namespace Updater
                     int index;
 
 
-                    if (setup > 0)
+                    if (backupStage > 0)
                     {
                         this.Invoke(new MethodInvoker(() =>
                         {
@@ -244,7 +244,7 @@ namespace Updater
                             }));
 
 
-                            foreach (var v in files)
+                            foreach (var backupFile in files)
                             {
                                 this.Invoke(new MethodInvoker(() =>
                                 {
@@ -259,7 +259,7 @@ namespace Updater
                                 {
                                     try
                                     {
-                                        v.Value.Restore(Path.Combine(CommonConst.Host_Exec_Path, v.Value.RelativePath));
+                                        backupFile.Value.Restore(Path.Combine(CommonConst.Host_Exec_Path, backupFile.Value.RelativePath));
                                         break;
                                     }
                                     catch (Exception exception)
@@ -269,16 +269,16 @@ namespace Updater
 
                                         if (i == 1)
                                         {
-                                            var vs = RMProcessHelper.GetProcessByFile(
-                                                Path.Combine(CommonConst.Host_Exec_Path, v.Value.RelativePath));
+                                            var holders = RMProcessHelper.GetProcessByFile(
+                                                Path.Combine(CommonConst.Host_Exec_Path, backupFile.Value.RelativePath));
 
-                                            KillProcessByid(vs.Keys.ToList());
+                                            KillProcessByid(holders.Keys.ToList());
 
-                                            foreach (var m in vs)
+                                            foreach (var holder in holders)
                                             {
                                                 LogQueue.CurrentLogQueue.Enqueue(
                                                     new LogMsg(
-                                                        $"文件还原 rm 文件句柄被占用的进程 ID：{m.Key} Name：{m.Value.AppName ?? m.Value.ServiceName}",
+                                                        $"文件还原 rm 文件句柄被占用的进程 ID：{holder.Key} Name：{holder.Value.AppName ?? holder.Value.ServiceName}",
                                                         LogType.Info));
                                             }
                                         }
@@ -357,15 +357,15 @@ namespace Updater
 
                                     if (files != null)
                                     {
-                                        List<int> value = new List<int>();
+                                        List<int> holderIds = new List<int>();
 
-                                        foreach (var v in files)
+                                        foreach (var backupFile in files)
                                         {
-                                            value.AddRange(RMProcessHelper.GetProcessByFile(v.Value.Path).Keys
+                                            holderIds.AddRange(RMProcessHelper.GetProcessByFile(backupFile.Value.Path).Keys
                                                .ToList());
                                         }
 
-                                        KillProcessByid(value);
+                                        KillProcessByid(holderIds);
                                     }
                                 }
                                 catch (Exception exception)
@@ -388,7 +388,7 @@ namespace Updater
                         Thread.Sleep(300);
                     }
 
-                    if (!colse)
+                    if (!close)
                     {
                         RunMainExec();
                     }
@@ -481,11 +481,11 @@ namespace Updater
             {
                 var timeSpan = DateTime.Now - _startedAt;
 
-                var speed = (long)timeSpan.TotalSeconds;
+                var elapsedSeconds = (long)timeSpan.TotalSeconds;
 
-                var bytesPerSecond = speed == 0
+                var bytesPerSecond = elapsedSeconds == 0
                     ? 0
-                    : e.BytesReceived / speed;
+                    : e.BytesReceived / elapsedSeconds;
             }
 
             if (e.ProgressPercentage > 0 && currentProgressValue < e.ProgressPercentage && e.ProgressPercentage % 3 == 0 && e.ProgressPercentage <= 99)
@@ -510,10 +510,10 @@ namespace Updater
 
                 if (!processes.Any())
                 {
-                    using (Process cc = new Process())
+                    using (Process process = new Process())
                     {
-                        cc.StartInfo.FileName = CommonConst.Host_Name_Full_Path;
-                        cc.Start();
+                        process.StartInfo.FileName = CommonConst.Host_Name_Full_Path;
+                        process.Start();
                     }
                 }
             }
@@ -569,7 +569,7 @@ namespace Updater
 
             var decompress = DecompressFactory.CreaterDecompress(DecompressType.Inno);
 
-            var unpackToPath = decompress.Decompress(file);
+            var unpackOutput = decompress.Decompress(file);
 
 
             this.Invoke((MethodInvoker)(() =>
@@ -580,7 +580,7 @@ namespace Updater
 
 
 
-            if (!unpackToPath.IsNull())
+            if (!unpackOutput.IsNull())
             {
                 //查询临时文件
                 var dirs = Directory.GetDirectories(CommonConst.Temp_Path).ToList();
@@ -610,17 +610,17 @@ namespace Updater
 
                         var count = files.Count();
 
-                        setup = 1;
+                        backupStage = 1;
 
                         currentProgressValue = 0;
 
-                        int sp = 0;
+                        int filesPerStep = 0;
                         if (count > 0)
                         {
-                            sp = count / 33;
+                            filesPerStep = count / 33;
                         }
 
-                        if (sp == 0)
+                        if (filesPerStep == 0)
                         {
                             this.Invoke((MethodInvoker)(() =>
                             {
@@ -629,14 +629,14 @@ namespace Updater
                             }));
                         }
 
-                        foreach (var file1 in files)
+                        foreach (var hostFile in files)
                         {
 
                             currentProgressValue += 1;
 
-                            if (sp != 0)
+                            if (filesPerStep != 0)
                             {
-                                if (currentProgressValue % sp == 0)
+                                if (currentProgressValue % filesPerStep == 0)
                                 {
                                     this.Invoke((MethodInvoker)(() =>
                                     {
@@ -654,9 +654,9 @@ namespace Updater
                             {
                                 try
                                 {
-                                    file1.Value.Backup();
+                                    hostFile.Value.Backup();
 
-                                    file1.Value.Delete();
+                                    hostFile.Value.Delete();
 
                                     System.Threading.Thread.Sleep(0);
 
@@ -669,15 +669,15 @@ namespace Updater
 
                                     if (i == 1)
                                     {
-                                        var vs = RMProcessHelper.GetProcessByFile(file1.Value.Path);
+                                        var holders = RMProcessHelper.GetProcessByFile(hostFile.Value.Path);
 
-                                        KillProcessByid(vs.Keys.ToList());
+                                        KillProcessByid(holders.Keys.ToList());
 
-                                        foreach (var m in vs)
+                                        foreach (var holder in holders)
                                         {
                                             LogQueue.CurrentLogQueue.Enqueue(
                                                 new LogMsg(
-                                                    $"备份 rm 文件句柄被占用的进程 ID：{m.Key} Name：{m.Value.AppName ?? m.Value.ServiceName}",
+                                                    $"备份 rm 文件句柄被占用的进程 ID：{holder.Key} Name：{holder.Value.AppName ?? holder.Value.ServiceName}",
                                                     LogType.Info));
                                         }
                                     }
@@ -693,7 +693,7 @@ namespace Updater
                                     {
                                         LogQueue.CurrentLogQueue.Enqueue(
                                             new LogMsg(
-                                                "备份文件失败：" + e1.StackTrace + "  full_path " + file1.Value.Path,
+                                                "备份文件失败：" + e1.StackTrace + "  full_path " + hostFile.Value.Path,
                                                 LogType.Error, e1));
                                         return;
                                     }
@@ -709,11 +709,11 @@ namespace Updater
                             if (CommonConst.IS_ENABL_LOG)
                             {
                                 LogQueue.CurrentLogQueue.Enqueue(
-                                    new LogMsg("备份文件操作  源 " + file1.Value.Path + " 备份文件操作目标 " +
-                                               Path.Combine(CommonConst.Backup_File_Path, file1.Value.RelativePath),
+                                    new LogMsg("备份文件操作  源 " + hostFile.Value.Path + " 备份文件操作目标 " +
+                                               Path.Combine(CommonConst.Backup_File_Path, hostFile.Value.RelativePath),
                                         LogType.Info));
                                 LogQueue.CurrentLogQueue.Enqueue(
-                                    new LogMsg("备份删除文件操作路径 " + file1.Value.Path, LogType.Info));
+                                    new LogMsg("备份删除文件操作路径 " + hostFile.Value.Path, LogType.Info));
                             }
                         }
                     }
@@ -724,13 +724,13 @@ namespace Updater
 
                     //更新
                     {
-                        int dp = 0;
+                        int filesPerStep = 0;
                         if (currentDirFiles.Count > 0)
                         {
-                            dp = currentDirFiles.Count / 33;
+                            filesPerStep = currentDirFiles.Count / 33;
                         }
 
-                        if (dp == 0)
+                        if (filesPerStep == 0)
                         {
                             this.Invoke((MethodInvoker)(() =>
                             {
@@ -742,9 +742,9 @@ namespace Updater
                         {
                             currentProgressValue += 1;
 
-                            if (dp != 0)
+                            if (filesPerStep != 0)
                             {
-                                if (currentProgressValue % dp == 0)
+                                if (currentProgressValue % filesPerStep == 0)
                                 {
                                     this.Invoke((MethodInvoker)(() =>
                                     {
@@ -778,17 +778,17 @@ namespace Updater
 
                                     if (i == 1)
                                     {
-                                        var vs = RMProcessHelper.GetProcessByFile(Path.Combine(
+                                        var holders = RMProcessHelper.GetProcessByFile(Path.Combine(
                                             CommonConst.Host_Exec_Path,
                                             currentDirFiles[cfile.Key].RelativePath));
 
-                                        KillProcessByid(vs.Keys.ToList());
+                                        KillProcessByid(holders.Keys.ToList());
 
-                                        foreach (var m in vs)
+                                        foreach (var holder in holders)
                                         {
                                             LogQueue.CurrentLogQueue.Enqueue(
                                                 new LogMsg(
-                                                    $"更新 rm 文件句柄被占用的进程 ID：{m.Key} Name：{m.Value.AppName ?? m.Value.ServiceName}",
+                                                    $"更新 rm 文件句柄被占用的进程 ID：{holder.Key} Name：{holder.Value.AppName ?? holder.Value.ServiceName}",
                                                     LogType.Info));
                                         }
                                     }
@@ -823,13 +823,13 @@ namespace Updater
                         }
                     }
 
-                    setup = 0;
+                    backupStage = 0;
 
                     try
                     {
-                        string[] gvdw = CommonConst.VERSION.Split(',');
+                        string[] versions = CommonConst.VERSION.Split(',');
 
-                        File.WriteAllText(CommonConst.Host_Exec_Path + "\\updater.txt", gvdw[1]);
+                        File.WriteAllText(CommonConst.Host_Exec_Path + "\\updater.txt", versions[1]);
                     }
                     catch (Exception exception)
                     {
@@ -880,11 +880,11 @@ namespace Updater
 
             try
             {
-                var ccs = CommonConst.VERSION.Split(',');
+                var versions = CommonConst.VERSION.Split(',');
 
-                labelExCurrentVersion.Text = $"现版本{ccs[0]}";
+                labelExCurrentVersion.Text = $"现版本{versions[0]}";
 
-                labelExNewVersion.Text = $"—>新版本{ccs[1]}";
+                labelExNewVersion.Text = $"—>新版本{versions[1]}";
             }
             catch (Exception exception)
             {
@@ -898,14 +898,14 @@ namespace Updater
 
                 Thread.Sleep(200);
 
-                var hexAssemblyFullPath = Path.GetTempPath() + "innounp.exe";
+                var innounpPath = Path.GetTempPath() + "innounp.exe";
 
-                if (File.Exists(hexAssemblyFullPath))
+                if (File.Exists(innounpPath))
                 {
-                    File.Delete(hexAssemblyFullPath); //确保最新的文件
+                    File.Delete(innounpPath); //确保最新的文件
                 }
 
-                var b = ReleaseFile("updater.innounp.exe", hexAssemblyFullPath);
+                var b = ReleaseFile("updater.innounp.exe", innounpPath);
 
                 if (!b)
                 {
@@ -1002,7 +1002,7 @@ namespace Updater
 
               
 
-                ChanageLog();
+                ShowChangeLog();
 
                 if (!CommonConst.Is_Updater)
                 {
@@ -1033,7 +1033,7 @@ namespace Updater
         }
 
         //替换更换日志
-        private void ChanageLog()
+        private void ShowChangeLog()
         {
             var logs = CommonConst.Channel_Log?.Replace("\\t", "    ")
                 .Replace("\\r\\n", "\n")
@@ -1146,25 +1146,25 @@ namespace Updater
             {
                 try
                 {
-                    var cgFiles = GetAllBinFiles(CommonConst.Host_Exec_Path);
+                    var hostFiles = GetAllBinFiles(CommonConst.Host_Exec_Path);
 
-                    cgFiles.ForEach(o =>
+                    hostFiles.ForEach(o =>
                     {
-                        var guid = Path.GetFileName(o);
+                        var fileName = Path.GetFileName(o);
 
-                        if (guid.ToLower() == "GetWord.dll".ToLower())
+                        if (fileName.ToLower() == "GetWord.dll".ToLower())
                         {
                             tmpFiles.Remove("GetWord.dll");
                         }
-                        else if (guid.ToLower() == "GetWord_x64.dll".ToLower())
+                        else if (fileName.ToLower() == "GetWord_x64.dll".ToLower())
                         {
                             tmpFiles.Remove("GetWord_x64.dll");
                         }
-                        else if (guid.ToLower() == "GetWordNT.dll".ToLower())
+                        else if (fileName.ToLower() == "GetWordNT.dll".ToLower())
                         {
                             tmpFiles.Remove("GetWordNT.dll");
                         }
-                        else if (guid.ToLower() == "GetWordNT_x64.dll".ToLower())
+                        else if (fileName.ToLower() == "GetWordNT_x64.dll".ToLower())
                         {
                             tmpFiles.Remove("GetWordNT_x64.dll");
                         }
@@ -1179,34 +1179,34 @@ namespace Updater
                         {
                             try
                             {
-                                bool isAdmin = true;
+                                bool canRelease = true;
 
-                                var ggWordPath = Path.GetTempPath() + file;
+                                var getWordPath = Path.GetTempPath() + file;
 
-                                if (File.Exists(ggWordPath))
+                                if (File.Exists(getWordPath))
                                 {
                                     try
                                     {
-                                        File.Delete(ggWordPath);
+                                        File.Delete(getWordPath);
                                     }
                                     catch (Exception v)
                                     {
-                                        isAdmin = false;
+                                        canRelease = false;
                                     }
                                 }
 
-                                if (isAdmin)
+                                if (canRelease)
                                 {
-                                    if (ReleaseFile("updater." + file, ggWordPath))
+                                    if (ReleaseFile("updater." + file, getWordPath))
                                     {
-                                        File.Copy(ggWordPath,
+                                        File.Copy(getWordPath,
                                             $@"{CommonConst.Host_Exec_Path}{Path.DirectorySeparatorChar}{file}");
                                     }
 
                                 }
                                 else
                                 {
-                                    File.Copy(ggWordPath,
+                                    File.Copy(getWordPath,
                                         $@"{CommonConst.Host_Exec_Path}{Path.DirectorySeparatorChar}{file}");
                                 }
                             }
@@ -1227,7 +1227,7 @@ namespace Updater
             {
                 try
                 {
-                    bool isAdmin = true;
+                    bool handleReleased = true;
                     KillProcess(new List<string>() { "handle.exe" });
 
                     Thread.Sleep(200);
@@ -1243,15 +1243,15 @@ namespace Updater
 
                     if (!result)
                     {
-                        isAdmin = false;
+                        handleReleased = false;
                     }
 
 
-                    if (isAdmin)
+                    if (handleReleased)
                     {
-                        var filses = HandleProcessHelper.GetRunProcessInfos(CommonConst.Host_Exec_Path);
+                        var holders = HandleProcessHelper.GetRunProcessInfos(CommonConst.Host_Exec_Path);
 
-                        KillProcessByid(filses.Keys.ToList());
+                        KillProcessByid(holders.Keys.ToList());
                     }
 
                 }
@@ -1288,20 +1288,20 @@ namespace Updater
 
             foreach (var p in processes)
             {
-                var cc = true;
+                var closed = true;
                 
                 try {
-                    if (!p.CloseMainWindow()) cc = false;
+                    if (!p.CloseMainWindow()) closed = false;
                 }
                   catch (Exception exception)
                 {
-                    cc = false;
+                    closed = false;
                     LogQueue.CurrentLogQueue.Enqueue(new LogMsg($"close main window by name 进程失败 ：{exception.Message}" +
                         $" 进程名称 {processName} ", LogType.Info));
                 }
 
 
-                if (!cc)
+                if (!closed)
                 {
                     try
                     {
@@ -1321,7 +1321,7 @@ namespace Updater
         {
             foreach (var id in ids)
             {
-                var bb = true;
+                var closed = true;
 
                 Process process = null; 
                 try
@@ -1330,16 +1330,16 @@ namespace Updater
                    
                     if (!process.CloseMainWindow())
                     {
-                        bb = false;
+                        closed = false;
                     }
                 }
                 catch (Exception exception)
                 {
-                    bb = false;
+                    closed = false;
                     LogQueue.CurrentLogQueue.Enqueue(new LogMsg($"close main window by id {exception.Message}", LogType.Info));
                 }
 
-                if (!bb)
+                if (!closed)
                 {
                     try
                     {
@@ -1426,9 +1426,9 @@ namespace Updater
             }
         }
 
-        public void SetDouble(Control cc)////针对Form及内部的容器的控件  
+        public void SetDouble(Control control)////针对Form及内部的容器的控件  
         {
-            foreach (Control item in cc.Controls)
+            foreach (Control item in control.Controls)
             {
                 if (item.Controls.Count > 0)
                 {
