@@ -130,7 +130,7 @@ namespace UIRobotCore
                                 return i;
                             }
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                         }
                     }
@@ -332,7 +332,7 @@ namespace UIRobotCore
                                 }
                             }
                         }
-                        catch (Exception e) { }
+                        catch (Exception) { }
                     }
 
                     if (children.Count > 0 && matchIdx >= 0)
