@@ -378,18 +378,18 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 //查询打开的网页
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
                 {
                     //获取窗口ID
-                    int winodwId = mainClient.GetWindowId(tabId);
+                    int windowId = mainClient.GetWindowId(tabId);
 
-                    mainClient.SetWindowState(winodwId, "minimized");
+                    mainClient.SetWindowState(windowId, "minimized");
                     return;
                 }
 
@@ -412,9 +412,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 return true;
             }
@@ -433,9 +433,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
@@ -464,9 +464,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
@@ -494,9 +494,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
@@ -524,9 +524,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
@@ -554,9 +554,9 @@ namespace WebBrowserPlugin
 
             string err = null;
 
-            int tmeout = 2 * 60 * 1000;
+            int iTimeout = 2 * 60 * 1000;
 
-            if (mainClient.Connect(tmeout) == true)
+            if (mainClient.Connect(iTimeout) == true)
             {
                 int tabId = mainClient.GetActiveTab();
                 if (tabId > 0)
@@ -1288,19 +1288,19 @@ namespace WebBrowserPlugin
                         //通过插件强制前置窗口
                         mainClient.ActiveTab(iTabId);
                         mainClient.SetWindowFocused(iWinId, true);
-                        IntPtr hchrome_hwnd = NativeMethods.GetForegroundWindow();
+                        IntPtr frontHwnd = NativeMethods.GetForegroundWindow();
                         // Focusing through the extension is not guaranteed to bring Chrome to the
                         // front. The capture reads screen pixels, so it is aborted unless the
                         // foreground window is one of the enumerated Chrome top-level windows.
-                        if (chromeWindow.IndexOf(hchrome_hwnd)  < 0) {
-                            StringBuilder burWndClass = new StringBuilder(512);
-                            NativeMethods.GetClassName(hchrome_hwnd, burWndClass, 512);
+                        if (chromeWindow.IndexOf(frontHwnd)  < 0) {
+                            StringBuilder wndClass = new StringBuilder(512);
+                            NativeMethods.GetClassName(frontHwnd, wndClass, 512);
 
                             throw new Exception(string.Format("the front window is not a chrome window, handle {0:X}, class {1}",
-                                hchrome_hwnd, burWndClass));
+                                frontHwnd, wndClass));
                         }
 
-                        AutomationElement element = AutomationElement.FromHandle(hchrome_hwnd);
+                        AutomationElement element = AutomationElement.FromHandle(frontHwnd);
                         if (element == null)
                         {
                             throw new Exception("Can not get AutomationElement");
@@ -1323,7 +1323,7 @@ namespace WebBrowserPlugin
                         bottom = (int)(bottom * hw96Scale / 100 + 0.5);
 
                         //截屏
-                        WindowHelper.SetForegroundWindow(hchrome_hwnd);
+                        WindowHelper.SetForegroundWindow(frontHwnd);
 
                         //截取指定矩形区域图片
                         //即选项不为空并且不为{}

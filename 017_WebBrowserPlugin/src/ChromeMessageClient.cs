@@ -322,7 +322,7 @@ namespace WebBrowserPlugin
 			{
 				return false;
 			}
-			bool pluginId = false;
+			bool ready = false;
 			EventWaitHandle wait = new AutoResetEvent(false);
 			string req = GetMessageId().ToString();
 			MessageProcess msgproc = (string message) =>
@@ -332,7 +332,7 @@ namespace WebBrowserPlugin
 				{
 					if (jobj.Value<int>("retCode") == 1)
 					{
-						pluginId = jobj.Value<bool>("ready");
+						ready = jobj.Value<bool>("ready");
 					}
 				}
 			};
@@ -341,7 +341,7 @@ namespace WebBrowserPlugin
 			jobj_data["commandName"] = "IsPluginReady";
 			jobj_data["uuid"] = req;
 			SendAndWaitEventHandler(jobj_data.ToString(), req, wait, iTimeout);
-			return pluginId;
+			return ready;
 		}
 
 		public int GetTabId(string url, int index = 1, int iTimeout = -1)

@@ -47,25 +47,25 @@ namespace WebBrowserPlugin
         {
             // Without IHTMLScreen2, the logical and device DPI stay at their 96 defaults, so every
             // ratio using them is 1.
-            if (screen is IHTMLScreen2 hTMLScreen && hTMLScreen != null)
+            if (screen is IHTMLScreen2 screen2 && screen2 != null)
             {
-                logicalXDpi = hTMLScreen.logicalXDPI;
-                logicalYDpi = hTMLScreen.logicalYDPI;
-                deviceXDpi = hTMLScreen.deviceXDPI;
-                deviceYDpi = hTMLScreen.deviceYDPI;
+                logicalXDpi = screen2.logicalXDPI;
+                logicalYDpi = screen2.logicalYDPI;
+                deviceXDpi = screen2.deviceXDPI;
+                deviceYDpi = screen2.deviceYDPI;
             }
 
             // The system DPI is read late-bound by name through reflection. On any failure it
             // stays at 96.
-            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 0 && screen is IHTMLScreen3 hTMLScreen2 && hTMLScreen2 != null)
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 0 && screen is IHTMLScreen3 screen3 && screen3 != null)
             {
-                var type = hTMLScreen2.GetType();
+                var type = screen3.GetType();
                 try
                 {
                     // A thrown exception is swallowed so that a screen lacking these properties
                     // still yields a usable adapter.
-                    systemXDpi = (int)type.InvokeMember("systemXDPI", BindingFlags.GetProperty, null, hTMLScreen2, null, null);
-                    systemYDpi = (int)type.InvokeMember("systemYDPI", BindingFlags.GetProperty, null, hTMLScreen2, null, null);
+                    systemXDpi = (int)type.InvokeMember("systemXDPI", BindingFlags.GetProperty, null, screen3, null, null);
+                    systemYDpi = (int)type.InvokeMember("systemYDPI", BindingFlags.GetProperty, null, screen3, null, null);
                 }
                 catch (Exception)
                 {
@@ -83,10 +83,10 @@ namespace WebBrowserPlugin
             // The ratio is cut to a whole percent before scaling, and adding 0.5 then truncating
             // rounds non-negative results to nearest. For example, system 144 and logical 96 give
             // 150, so x = 10 becomes 15.
-            double num = (int)((double)systemXDpi / logicalXDpi * 100.0);
-            x = (int)((x * num / 100.0) + 0.5);
-            double num2 = (int)((double)systemYDpi / logicalYDpi * 100.0);
-            y = (int)((y * num2 / 100.0) + 0.5);
+            double xPercent = (int)((double)systemXDpi / logicalXDpi * 100.0);
+            x = (int)((x * xPercent / 100.0) + 0.5);
+            double yPercent = (int)((double)systemYDpi / logicalYDpi * 100.0);
+            y = (int)((y * yPercent / 100.0) + 0.5);
         }
 
         /// <summary>
@@ -98,10 +98,10 @@ namespace WebBrowserPlugin
         {
             // Unlike the integer variant, the full ratio is kept, so results can differ slightly
             // from LogicalToSystemL.
-            double num = (double)systemXDpi / logicalXDpi;
-            x *= num;
-            num = (double)systemYDpi / logicalYDpi;
-            y *= num;
+            double ratio = (double)systemXDpi / logicalXDpi;
+            x *= ratio;
+            ratio = (double)systemYDpi / logicalYDpi;
+            y *= ratio;
         }
 
         /// <summary>
@@ -113,10 +113,10 @@ namespace WebBrowserPlugin
         {
             // The truncated percent loses precision. For example, logical 96 and system 144 give
             // 66 rather than 66.67, so x = 150 becomes 99, not 100.
-            double num = (int)((double)logicalXDpi / systemXDpi * 100.0);
-            x = (int)((x * num / 100.0) + 0.5);
-            double num2 = (int)((double)logicalYDpi / systemYDpi * 100.0);
-            y = (int)((y * num2 / 100.0) + 0.5);
+            double xPercent = (int)((double)logicalXDpi / systemXDpi * 100.0);
+            x = (int)((x * xPercent / 100.0) + 0.5);
+            double yPercent = (int)((double)logicalYDpi / systemYDpi * 100.0);
+            y = (int)((y * yPercent / 100.0) + 0.5);
         }
 
         /// <summary>
@@ -126,10 +126,10 @@ namespace WebBrowserPlugin
         /// <param name="y">Double value of pixels</param>
         public void SystemToLogicalH(ref double x, ref double y)
         {
-            double num = (double)logicalXDpi / systemXDpi;
-            x *= num;
-            num = (double)logicalYDpi / systemYDpi;
-            y *= num;
+            double ratio = (double)logicalXDpi / systemXDpi;
+            x *= ratio;
+            ratio = (double)logicalYDpi / systemYDpi;
+            y *= ratio;
         }
 
         /// <summary>
@@ -142,10 +142,10 @@ namespace WebBrowserPlugin
             // This scales by device-to-logical DPI, not system DPI, despite the method name. It
             // uses the same whole-percent truncation and rounding as the other integer
             // conversions.
-            double num = (int)((double)deviceXDpi / logicalXDpi * 100.0);
-            x = (int)((x * num / 100.0) + 0.5);
-            double num2 = (int)((double)deviceYDpi / logicalYDpi * 100.0);
-            y = (int)((y * num2 / 100.0) + 0.5);
+            double xPercent = (int)((double)deviceXDpi / logicalXDpi * 100.0);
+            x = (int)((x * xPercent / 100.0) + 0.5);
+            double yPercent = (int)((double)deviceYDpi / logicalYDpi * 100.0);
+            y = (int)((y * yPercent / 100.0) + 0.5);
         }
 
         /// <summary>
@@ -155,10 +155,10 @@ namespace WebBrowserPlugin
         /// <param name="y">Double value of pixels</param>
         public void HtmlViewToSystemH(ref double x, ref double y)
         {
-            double num = (double)deviceXDpi / logicalXDpi;
-            x *= num;
-            num = (double)deviceYDpi / logicalYDpi;
-            y *= num;
+            double ratio = (double)deviceXDpi / logicalXDpi;
+            x *= ratio;
+            ratio = (double)deviceYDpi / logicalYDpi;
+            y *= ratio;
         }
 
         /// <summary>
@@ -170,10 +170,10 @@ namespace WebBrowserPlugin
         {
             // This scales by device-to-system DPI, rounded the same way as the other integer
             // conversions.
-            double num = (int)((double)deviceXDpi / systemXDpi * 100.0);
-            x = (int)((x * num / 100.0) + 0.5);
-            double num2 = (int)((double)deviceYDpi / systemYDpi * 100.0);
-            y = (int)((y * num2 / 100.0) + 0.5);
+            double xPercent = (int)((double)deviceXDpi / systemXDpi * 100.0);
+            x = (int)((x * xPercent / 100.0) + 0.5);
+            double yPercent = (int)((double)deviceYDpi / systemYDpi * 100.0);
+            y = (int)((y * yPercent / 100.0) + 0.5);
         }
 
         /// <summary>

@@ -73,22 +73,22 @@ namespace WebBrowserPlugin
             {
                 //无指定程序
                 //先查App Paths注册项
-                List<Microsoft.Win32.RegistryKey> list1 = new List<Microsoft.Win32.RegistryKey>();
-                List<string> list2 = new List<string>();
-                List<string> list3 = new List<string>();
-                list1.Add(Microsoft.Win32.Registry.LocalMachine);
-                list2.Add(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\firefox.exe");
-                list3.Add("Path");
-                list1.Add(Microsoft.Win32.Registry.LocalMachine);
-                list2.Add(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths\firefox.exe");
-                list3.Add("Path");
-                int itemcnt = list1.Count;
+                List<Microsoft.Win32.RegistryKey> hives = new List<Microsoft.Win32.RegistryKey>();
+                List<string> keyPaths = new List<string>();
+                List<string> valueNames = new List<string>();
+                hives.Add(Microsoft.Win32.Registry.LocalMachine);
+                keyPaths.Add(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\firefox.exe");
+                valueNames.Add("Path");
+                hives.Add(Microsoft.Win32.Registry.LocalMachine);
+                keyPaths.Add(@"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths\firefox.exe");
+                valueNames.Add("Path");
+                int itemcnt = hives.Count;
                 for (int i = 0; i < itemcnt; i++)
                 {
                     try
                     {
                         object v = null;
-                        if (RegistryHelp.GetRegQueryValue(list1.ElementAt(i), list2.ElementAt(i), list3.ElementAt(i), ref v))
+                        if (RegistryHelp.GetRegQueryValue(hives.ElementAt(i), keyPaths.ElementAt(i), valueNames.ElementAt(i), ref v))
                         {
                             string path = v as string;
                             if (path != null)
@@ -135,60 +135,60 @@ namespace WebBrowserPlugin
                 if (!startOk)
                 {
                     //查注册表
-                    list1.Clear();
-                    list2.Clear();
-                    list3.Clear();
-                    list1.Add(Microsoft.Win32.Registry.LocalMachine);
-                    list2.Add(@"SOFTWARE\Mozilla\Mozilla Firefox");
-                    list1.Add(Microsoft.Win32.Registry.LocalMachine);
-                    list2.Add(@"SOFTWARE\Wow6432Node\Mozilla\Mozilla Firefox");
-                    list1.Add(Microsoft.Win32.Registry.CurrentUser);
-                    list2.Add(@"SOFTWARE\Mozilla\Mozilla Firefox");
-                    list1.Add(Microsoft.Win32.Registry.CurrentUser);
-                    list2.Add(@"SOFTWARE\Wow6432Node\Mozilla\Mozilla Firefox");
-                    itemcnt = list1.Count;
+                    hives.Clear();
+                    keyPaths.Clear();
+                    valueNames.Clear();
+                    hives.Add(Microsoft.Win32.Registry.LocalMachine);
+                    keyPaths.Add(@"SOFTWARE\Mozilla\Mozilla Firefox");
+                    hives.Add(Microsoft.Win32.Registry.LocalMachine);
+                    keyPaths.Add(@"SOFTWARE\Wow6432Node\Mozilla\Mozilla Firefox");
+                    hives.Add(Microsoft.Win32.Registry.CurrentUser);
+                    keyPaths.Add(@"SOFTWARE\Mozilla\Mozilla Firefox");
+                    hives.Add(Microsoft.Win32.Registry.CurrentUser);
+                    keyPaths.Add(@"SOFTWARE\Wow6432Node\Mozilla\Mozilla Firefox");
+                    itemcnt = hives.Count;
                     for (int i = 0; i < itemcnt; i++)
                     {
-                        Microsoft.Win32.RegistryKey k1 = null;
+                        Microsoft.Win32.RegistryKey mozillaKey = null;
                         string[] versions = null;
                         try
                         {
-                            k1 = list1.ElementAt(i).OpenSubKey(list2.ElementAt(i));
-                            versions = k1.GetSubKeyNames();
+                            mozillaKey = hives.ElementAt(i).OpenSubKey(keyPaths.ElementAt(i));
+                            versions = mozillaKey.GetSubKeyNames();
                         }
                         catch (Exception ex)
                         {
                             UdpLog.log(ex.ToString());
-                            if (k1 != null) k1.Close();
+                            if (mozillaKey != null) mozillaKey.Close();
                             // A missing Mozilla key in one hive is logged and the next hive is
                             // tried.
                             continue;
                         }
-                        Microsoft.Win32.RegistryKey k2 = null;
+                        Microsoft.Win32.RegistryKey mainKey = null;
                         string path = null;
                         try
                         {
                             foreach (string key in versions)
                             {
-                                k2 = null;
+                                mainKey = null;
                                 // Version subkeys are tried in the order returned. The first one
                                 // with a non-empty PathToExe under Main wins.
-                                k2 = k1.OpenSubKey(key + @"\Main");
-                                if (k2 == null) continue;
-                                path = k2.GetValue("PathToExe") as string;
-                                k2.Close();
-                                k2 = null;
+                                mainKey = mozillaKey.OpenSubKey(key + @"\Main");
+                                if (mainKey == null) continue;
+                                path = mainKey.GetValue("PathToExe") as string;
+                                mainKey.Close();
+                                mainKey = null;
                                 if (!string.IsNullOrEmpty(path)) break;
                             }
                         }
                         catch (Exception ex)
                         {
                             UdpLog.log(ex.ToString());
-                            if (k1 != null) k1.Close();
-                            if (k2 != null) k2.Close();
+                            if (mozillaKey != null) mozillaKey.Close();
+                            if (mainKey != null) mainKey.Close();
                             continue;
                         }
-                        if (k1 != null) k1.Close();
+                        if (mozillaKey != null) mozillaKey.Close();
                         try
                         {
                             if (File.Exists(path))
@@ -534,8 +534,8 @@ namespace WebBrowserPlugin
                             if (NativeMethods.IsStop()) break;
                             // A readiness value of 1 is taken as loaded. Any other value keeps
                             // polling every 250 ms.
-                            int readTState = mainClient.Navigation("isready", tabId);
-                            if (readTState == 1) break;
+                            int readyState = mainClient.Navigation("isready", tabId);
+                            if (readyState == 1) break;
                             System.Threading.Thread.Sleep(250);
                         }
                         if (NativeMethods.IsStop()) return 0;
@@ -643,8 +643,8 @@ namespace WebBrowserPlugin
                         if (NativeMethods.IsStop()) break;
                         // The readiness wait and the element wait share one deadline measured from
                         // dtStart, so time spent loading reduces time left for elements.
-                        int readTState = mainClient.Navigation("isready", tabId);
-                        if (readTState == 1) break;
+                        int readyState = mainClient.Navigation("isready", tabId);
+                        if (readyState == 1) break;
                         System.Threading.Thread.Sleep(250);
                     }
                     if (NativeMethods.IsStop()) return 0;
@@ -888,11 +888,11 @@ namespace WebBrowserPlugin
                             mainClient.SetElementAttr(tabId, "", "cookie", "");
                             return;
                         }
-                        var ie = jo.GetEnumerator();
-                        while (ie.MoveNext())
+                        var iter = jo.GetEnumerator();
+                        while (iter.MoveNext())
                         {
-                            string key = ie.Current.Key;
-                            string val = ie.Current.Value.ToString();
+                            string key = iter.Current.Key;
+                            string val = iter.Current.Value.ToString();
                             // Each key is written with its own call as "key=value". Non-string
                             // values use their JSON text.
                             mainClient.SetElementAttr(tabId, "", "cookie", key + "=" + val);
@@ -1107,16 +1107,16 @@ namespace WebBrowserPlugin
                     Newtonsoft.Json.Linq.JValue jv = null;
                     // Scripts follow the signature (ele, input, tabId) that ExecuteScript expects.
                     // Input is passed as a string.
-                    string str1 = "function(ele, input, tabId){return document.documentElement.scrollLeft}";
-                    jv = (Newtonsoft.Json.Linq.JValue)mainClient.ExecuteScript(tabId, "", str1, "");
+                    string scriptLeft = "function(ele, input, tabId){return document.documentElement.scrollLeft}";
+                    jv = (Newtonsoft.Json.Linq.JValue)mainClient.ExecuteScript(tabId, "", scriptLeft, "");
                     int scrlf = 0;
                     if (jv != null)
                     {
                         // A null result leaves the position at 0.
                         scrlf = Convert.ToInt32(jv.Value);
                     }
-                    string str2 = "function(ele, input, tabId){return document.documentElement.scrollTop}";
-                    jv = (Newtonsoft.Json.Linq.JValue)(mainClient.ExecuteScript(tabId, "", str2, ""));
+                    string scriptTop = "function(ele, input, tabId){return document.documentElement.scrollTop}";
+                    jv = (Newtonsoft.Json.Linq.JValue)(mainClient.ExecuteScript(tabId, "", scriptTop, ""));
                     int scrlt = 0;
                     if (jv != null)
                     {
@@ -1160,11 +1160,11 @@ namespace WebBrowserPlugin
                         }
                     }
                     catch (Exception) { }
-                    string str1 = "function(ele, input, tabId){document.documentElement.scrollLeft = input}";
-                    mainClient.ExecuteScript(tabId, "", str1, scrlf.ToString());
-                    string str2 = "function(ele, input, tabId){document.documentElement.scrollTop = input}";
+                    string scriptLeft = "function(ele, input, tabId){document.documentElement.scrollLeft = input}";
+                    mainClient.ExecuteScript(tabId, "", scriptLeft, scrlf.ToString());
+                    string scriptTop = "function(ele, input, tabId){document.documentElement.scrollTop = input}";
                     // Horizontal and vertical positions are set with two separate script calls.
-                    mainClient.ExecuteScript(tabId, "", str2, scrlt.ToString());
+                    mainClient.ExecuteScript(tabId, "", scriptTop, scrlt.ToString());
                     return;
                 }
                 else exc = "can not get firefox active tabid";

@@ -81,12 +81,12 @@ namespace WebBrowserPlugin
                                 if (node as IHTMLFrameElement != null)
                                 {
                                     IHTMLFrameElement f = node as IHTMLFrameElement;
-                                    IHTMLFrameBase f2 = f as IHTMLFrameBase;
-                                    if (f2 != null)
+                                    IHTMLFrameBase frameBase = f as IHTMLFrameBase;
+                                    if (frameBase != null)
                                     {
-                                        if (f2.src != null)
+                                        if (frameBase.src != null)
                                         {
-                                            obj["src"] = f2.src;
+                                            obj["src"] = frameBase.src;
                                         }
                                     }
                                 }
@@ -95,12 +95,12 @@ namespace WebBrowserPlugin
                                     if (node as IHTMLIFrameElement != null)
                                     {
                                         IHTMLIFrameElement ifr = node as IHTMLIFrameElement;
-                                        IHTMLFrameBase i_ifr = ifr as IHTMLFrameBase;
-                                        if (i_ifr != null)
+                                        IHTMLFrameBase iframeBase = ifr as IHTMLFrameBase;
+                                        if (iframeBase != null)
                                         {
-                                            if (i_ifr.src != null)
+                                            if (iframeBase.src != null)
                                             {
-                                                obj["src"] = i_ifr.src;
+                                                obj["src"] = iframeBase.src;
                                             }
                                         }
                                     }
@@ -256,7 +256,7 @@ namespace WebBrowserPlugin
 
                 if (doc.frames.length > 0)
                 {
-                    JArray  db = new JArray();
+                    JArray  frameList = new JArray();
 
                     JArray wnd = JArray.Parse("[{\"app\":\"iexplore.exe\",\"cls\":\"IEFrame\"},{\"cls\":\"Internet Explorer_Server\",\"title\":\"\"}]");
                     for (int i = 0; i < doc.frames.length; ++i)
@@ -290,18 +290,18 @@ namespace WebBrowserPlugin
                         {
                             continue;
                         }
-                        JObject obj1 = new JObject();
-                        obj1["tagName"] = ele.tagName;
-                        obj1["className"] = ele.className;
-                        obj1["id"] = ele.id;
+                        JObject frameInfo = new JObject();
+                        frameInfo["tagName"] = ele.tagName;
+                        frameInfo["className"] = ele.className;
+                        frameInfo["id"] = ele.id;
                         IHTMLFrameBase iframe = ele as IHTMLFrameBase;
                         if (iframe != null)
                         {
-                            obj1["src"] = iframe.src;
+                            frameInfo["src"] = iframe.src;
                         }
                         // index is the position in doc.frames. GetDocument reads it back to walk
                         // into this frame, so both places must count the same way.
-                        obj1["index"] = i;
+                        frameInfo["index"] = i;
 
                         string selector = null;
                         GetCssSelector(ele, ref selector);
@@ -310,13 +310,13 @@ namespace WebBrowserPlugin
                         htmlinfo["ie_ver"] = GetIexplorerVersion();
                         htmlinfo["url"] = doc.url;
 
-                        JObject y = new JObject();
-                        y["frame"] = obj1;
-                        y["html"] = htmlinfo;
-                        y["wnd"] = wnd;
-                        db.Add(y);
+                        JObject entry = new JObject();
+                        entry["frame"] = frameInfo;
+                        entry["html"] = htmlinfo;
+                        entry["wnd"] = wnd;
+                        frameList.Add(entry);
                     }
-                    return db;
+                    return frameList;
                 }
                 return null;
 
@@ -349,23 +349,23 @@ namespace WebBrowserPlugin
                     if (!JScriptHelper.QueryScriptMethod(doc2, cssQueryFuncName))
                     {
                         string query_func_body = ("function " + cssQueryFuncName + @"(a){return document.querySelector(a);}");
-                        string errmsg3;
-                        if (!JScriptHelper.ExecScript(doc2, query_func_body, out errmsg3))
+                        string scriptError;
+                        if (!JScriptHelper.ExecScript(doc2, query_func_body, out scriptError))
                         {
-                            throw new Exception(errmsg3);
+                            throw new Exception(scriptError);
                         }
-                        string[] pars2 = new string[1];
-                        pars2[0] = selector;
-                        object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, pars2);
+                        string[] args = new string[1];
+                        args[0] = selector;
+                        object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, args);
                         {
                             _ele = obj_ele as IHTMLElement;
                         }
                     }
                     else
                     {
-                        string[] pars2 = new string[1];
-                        pars2[0] = selector;
-                        object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, pars2);
+                        string[] args = new string[1];
+                        args[0] = selector;
+                        object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, args);
 
                         _ele = obj_ele as IHTMLElement;
                     }
@@ -411,23 +411,23 @@ namespace WebBrowserPlugin
                     if (!JScriptHelper.QueryScriptMethod(doc2, cssQueryAllFuncName))
                     {
                         string query_func_body = ("function " + cssQueryAllFuncName + @"(a){return document.querySelectorAll(a);}");
-                        string errmsg3;
-                        if (!JScriptHelper.ExecScript(doc2, query_func_body, out errmsg3))
+                        string scriptError;
+                        if (!JScriptHelper.ExecScript(doc2, query_func_body, out scriptError))
                         {
-                            throw new Exception(errmsg3);
+                            throw new Exception(scriptError);
                         }
-                        string[] pars2 = new string[1];
-                        pars2[0] = selector;
-                        object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, pars2);
+                        string[] args = new string[1];
+                        args[0] = selector;
+                        object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, args);
                         {
                             _coll = obj_coll as IHTMLDOMChildrenCollection;
                         }
                     }
                     else
                     {
-                        string[] pars2 = new string[1];
-                        pars2[0] = selector;
-                        object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, pars2);
+                        string[] args = new string[1];
+                        args[0] = selector;
+                        object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, args);
 
                         _coll = obj_coll as IHTMLDOMChildrenCollection;
                     }
@@ -711,8 +711,8 @@ namespace WebBrowserPlugin
                                 ref HtmlElementHelper.IID_IWebBrowserApp,
                                 ref HtmlElementHelper.IID_IWebBrowser2,
                                 out obj);
-                            IWebBrowser2 ssssbrowser2 = (IWebBrowser2)obj;
-                            sub_doc = ssssbrowser2.Document as IHTMLDocument2;
+                            IWebBrowser2 browser2 = (IWebBrowser2)obj;
+                            sub_doc = browser2.Document as IHTMLDocument2;
 
                         }
                         catch (Exception ex)

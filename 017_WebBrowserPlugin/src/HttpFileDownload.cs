@@ -55,7 +55,7 @@ namespace WebBrowserPlugin
                 return false;
             }
 
-            string fileNamePath1 = null;
+            string fileName = null;
 
             try
             {
@@ -74,8 +74,8 @@ namespace WebBrowserPlugin
                     // The file name is everything after the last '/' or '\\', so the query string is
                     // kept as part of it and no parent-folder part reaches the target folder. A URL
                     // ending in '/' is rejected.
-                    fileNamePath1 = url.Substring(index + 1);
-                    if (String.IsNullOrEmpty(fileNamePath1))
+                    fileName = url.Substring(index + 1);
+                    if (String.IsNullOrEmpty(fileName))
                     {
                         if (nt != null)
                         {
@@ -105,25 +105,25 @@ namespace WebBrowserPlugin
 
 
 
-            string fileNamePath2 = "";
+            string tempPath = "";
 
             if (Directory.Exists(strFileName))
             {
-                strFileName = strFileName + "\\" + fileNamePath1;
+                strFileName = strFileName + "\\" + fileName;
                 // Data is first written to a temporary file with a GUID name in the target
                 // directory. The target is replaced only after a full download, so a failure does
                 // not leave a partly written target.
-                fileNamePath2 = Path.GetDirectoryName(strFileName) + "\\" + Guid.NewGuid().ToString();
+                tempPath = Path.GetDirectoryName(strFileName) + "\\" + Guid.NewGuid().ToString();
             }
             else
             {
-                fileNamePath2 = Path.GetDirectoryName(Path.GetFullPath(strFileName)) + "\\" + Guid.NewGuid().ToString();
+                tempPath = Path.GetDirectoryName(Path.GetFullPath(strFileName)) + "\\" + Guid.NewGuid().ToString();
             }
 
             FileStream fs_store = null;
             try
             {
-                fs_store = new FileStream(fileNamePath2, System.IO.FileMode.Create);
+                fs_store = new FileStream(tempPath, System.IO.FileMode.Create);
             }
             catch (Exception ex)
             {
@@ -131,19 +131,19 @@ namespace WebBrowserPlugin
                 {
                     nt(ex.ToString(), ERROR);
                 }
-                DeleteFile(fileNamePath2);
+                DeleteFile(tempPath);
                 return false;
             }
 
 
-            bool result1 = false;
-            Stream stream1 = null;
+            bool result = false;
+            Stream responseStream = null;
             try
             {
                 byte[] buffer = new byte[4096];
-                stream1 = (System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest).GetResponse().GetResponseStream();
+                responseStream = (System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest).GetResponse().GetResponseStream();
 
-                int recvLen = stream1.Read(buffer, 0, 4096);
+                int recvLen = responseStream.Read(buffer, 0, 4096);
 
                 while (recvLen > 0)
                 {
@@ -155,10 +155,10 @@ namespace WebBrowserPlugin
                     }
                     fs_store.Write(buffer, 0, recvLen);
                     fs_store.Flush();
-                    recvLen = stream1.Read(buffer, 0, 4096);
+                    recvLen = responseStream.Read(buffer, 0, 4096);
                 }
                 fs_store.Close();
-                stream1.Close();
+                responseStream.Close();
                 if (nt != null)
                 {
                     // COMPLETE is reported before the temporary file is moved into place, so a
@@ -168,21 +168,21 @@ namespace WebBrowserPlugin
                 // File.Move will not overwrite an existing file, so any old target is deleted
                 // first.
                 DeleteFile(strFileName);
-                File.Move(fileNamePath2, strFileName);
-                result1 = true;
+                File.Move(tempPath, strFileName);
+                result = true;
             }
             catch (Exception ex)
             {
                 fs_store.Close();
-                stream1?.Close();
+                responseStream?.Close();
                 if (nt != null)
                 {
                     nt(ex.ToString(),ERROR);
                 }
-                DeleteFile(fileNamePath2);
-                result1 = false;
+                DeleteFile(tempPath);
+                result = false;
             }
-            return result1;
+            return result;
         }
     }
 }

@@ -39,22 +39,22 @@ namespace WebBrowserPlugin
                 AutomationElement aeServer = AutomationElement.FromHandle(hwnd).FindFirst(TreeScope.Subtree,
                                                                                    new PropertyCondition(AutomationElement.ClassNameProperty, "Internet Explorer_Server"));
 
-                IntPtr awnd = new IntPtr(aeServer.Current.NativeWindowHandle);
-                var accessibleObject = SystemAccessibleObject.FromWindow(awnd, AccessibleObjectID.OBJID_WINDOW);
+                IntPtr serverHwnd = new IntPtr(aeServer.Current.NativeWindowHandle);
+                var accessibleObject = SystemAccessibleObject.FromWindow(serverHwnd, AccessibleObjectID.OBJID_WINDOW);
                 IServiceProvider sp = (IServiceProvider)accessibleObject.IAccessible;
                 Guid serviceGuid = typeof(IHTMLWindow2).GUID;
                 Guid iid = typeof(IHTMLWindow2).GUID;
                 // The HTML window is fetched first because the web browser object is only
                 // reachable as a service of that window, not of the frame.
                 sp.QueryService(ref serviceGuid, ref iid, out object pObject);
-                IHTMLWindow2 w_objhtmldoc2win = pObject as IHTMLWindow2;
+                IHTMLWindow2 htmlWindow = pObject as IHTMLWindow2;
                 object browserObj = null;
 
-                IServiceProvider htmlDoc2IserviceProvider = w_objhtmldoc2win as IServiceProvider;
+                IServiceProvider windowServiceProvider = htmlWindow as IServiceProvider;
                 // Asking the HTML window for the web browser app service yields the IWebBrowser2
                 // of the tab that owns it, so the result follows whichever tab is shown in this
                 // frame.
-                htmlDoc2IserviceProvider.QueryService(ref HtmlElementHelper.IID_IWebBrowserApp, ref HtmlElementHelper.IID_IWebBrowser2, out browserObj);
+                windowServiceProvider.QueryService(ref HtmlElementHelper.IID_IWebBrowserApp, ref HtmlElementHelper.IID_IWebBrowser2, out browserObj);
                 ie = (SystemAccessibleObject.IWebBrowser2)browserObj;
             }
             catch (Exception ex)
@@ -80,10 +80,10 @@ namespace WebBrowserPlugin
                 {
                     int processId = 0;
                     NativeMethods.GetWindowThreadProcessId(hcur, ref processId);
-                    System.Diagnostics.Process pModel = System.Diagnostics.Process.GetProcessById(processId);
+                    System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
                     // Checking the process name excludes other programs that host windows of class
                     // IEFrame.
-                    if (pModel.ProcessName == "iexplore")
+                    if (process.ProcessName == "iexplore")
                     {
                         return GetWebBrowserFromHandle(hcur);
                     }
@@ -117,8 +117,8 @@ namespace WebBrowserPlugin
                 {
                     int processId = 0;
                     NativeMethods.GetWindowThreadProcessId(hcur, ref processId);
-                    System.Diagnostics.Process pModel = System.Diagnostics.Process.GetProcessById(processId);
-                    if (pModel.ProcessName == "iexplore")
+                    System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
+                    if (process.ProcessName == "iexplore")
                     {
                         lstHandles.Add(hcur);
                     }
@@ -391,8 +391,8 @@ namespace WebBrowserPlugin
                     {
                         int processId = 0;
                         NativeMethods.GetWindowThreadProcessId(hcur, ref processId);
-                        System.Diagnostics.Process pModel = System.Diagnostics.Process.GetProcessById(processId);
-                        if (pModel.ProcessName == "iexplore")
+                        System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
+                        if (process.ProcessName == "iexplore")
                         {
                             SystemAccessibleObject.IWebBrowser2 browser = GetWebBrowserFromHandle(hcur);
                             if (browser != null)
@@ -1069,8 +1069,8 @@ namespace WebBrowserPlugin
                 {
                     int processId = 0;
                     NativeMethods.GetWindowThreadProcessId(hcur, ref processId);
-                    System.Diagnostics.Process pModel = System.Diagnostics.Process.GetProcessById(processId);
-                    if (pModel.ProcessName == "iexplore")
+                    System.Diagnostics.Process process = System.Diagnostics.Process.GetProcessById(processId);
+                    if (process.ProcessName == "iexplore")
                     {
                         string errmsg = null;
                         // The capture runs on a separate STA thread and is joined at once. Errors
@@ -1092,20 +1092,20 @@ namespace WebBrowserPlugin
                                 // The bounding rectangle is in screen coordinates, so the window
                                 // must be on top for the capture to show it; hence the foreground
                                 // call before capturing.
-                                System.Windows.Rect r = (System.Windows.Rect)propertyValue;
-                                int x = (int)r.Left;
-                                int y = (int)r.Top;
-                                int r1 = (int)r.Right;
-                                int r2 = (int)r.Bottom;
+                                System.Windows.Rect bounds = (System.Windows.Rect)propertyValue;
+                                int x = (int)bounds.Left;
+                                int y = (int)bounds.Top;
+                                int right = (int)bounds.Right;
+                                int bottom = (int)bounds.Bottom;
 
 
 
                                 UiDrv.WindowHelper.SetForegroundWindow(hcur);
 
-                                int cnimg = -1;
+                                int captureCode = -1;
                                 if (rect == null || rect.Length == 0)
                                 {
-                                    cnimg = ImageHelper.CreateImg(tmppath, x, y, r1, r2);
+                                    captureCode = ImageHelper.CreateImg(tmppath, x, y, right, bottom);
                                 }
                                 else
                                 {
@@ -1127,14 +1127,14 @@ namespace WebBrowserPlugin
 
                                         if (aw == 0 || ah == 0)
                                         {
-                                            cnimg = ImageHelper.CreateImg(tmppath, x, y, r1, r2);
+                                            captureCode = ImageHelper.CreateImg(tmppath, x, y, right, bottom);
                                         }
                                         else
                                         {
                                             // The bounds passed are inclusive corners. Example:
                                             // window at (100, 50) and rect x=10, y=20, width=300,
                                             // height=200 capture from (110, 70) to (409, 269).
-                                            cnimg = ImageHelper.CreateImg(tmppath, x + ax, y + ay, x + ax + aw - 1, y + ay + ah - 1);
+                                            captureCode = ImageHelper.CreateImg(tmppath, x + ax, y + ay, x + ax + aw - 1, y + ay + ah - 1);
                                         }
                                     }
                                     else
@@ -1146,7 +1146,7 @@ namespace WebBrowserPlugin
 
                                 // A negative result from the capture means failure. The partial
                                 // temporary file is removed before reporting.
-                                if (cnimg < 0)
+                                if (captureCode < 0)
                                 {
 
                                     try

@@ -968,9 +968,9 @@ namespace WebBrowserPlugin
 
                         // Creating and deleting a throwaway file checks that the target folder is
                         // writable before capturing.
-                        string tmpDir = dir + "\\" + Guid.NewGuid().ToString() + ".txt";
-                        System.IO.File.Open(tmpDir, FileMode.CreateNew).Close();
-                        System.IO.File.Delete(tmpDir);
+                        string probeFile = dir + "\\" + Guid.NewGuid().ToString() + ".txt";
+                        System.IO.File.Open(probeFile, FileMode.CreateNew).Close();
+                        System.IO.File.Delete(probeFile);
 
                         // The image is written to a temporary name and moved onto path only after
                         // capture succeeds.
@@ -1013,18 +1013,18 @@ namespace WebBrowserPlugin
                         mainClient.ActiveTab(id);
                         mainClient.SetWindowFocused(winid, true);
                       
-                        IntPtr frontHanld = NativeMethods.GetForegroundWindow();
+                        IntPtr frontHandle = NativeMethods.GetForegroundWindow();
                         // The capture reads the screen, so it stops if another window is still in
                         // front of the browser.
-                        if (arrBrowserHandle.IndexOf(frontHanld) < 0)
+                        if (arrBrowserHandle.IndexOf(frontHandle) < 0)
                         {
                             StringBuilder sbClass = new StringBuilder(512);
-                            NativeMethods.GetClassName(frontHanld, sbClass, 512);
-                            throw new Exception(String.Format(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "BrowserNotFrontWindow") + ", handle {0:X}, class {1}", frontHanld, sbClass));
+                            NativeMethods.GetClassName(frontHandle, sbClass, 512);
+                            throw new Exception(String.Format(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "BrowserNotFrontWindow") + ", handle {0:X}, class {1}", frontHandle, sbClass));
                         }
 
 
-                        System.Windows.Automation.AutomationElement element = System.Windows.Automation.AutomationElement.FromHandle(frontHanld);
+                        System.Windows.Automation.AutomationElement element = System.Windows.Automation.AutomationElement.FromHandle(frontHandle);
                         if (element == null)
                             throw new Exception(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "GetUIAutoElementFailed"));
                         
@@ -1043,7 +1043,7 @@ namespace WebBrowserPlugin
                         int b = (int)uiAutoRect.Bottom;
                         b = (int)(b * scaleHW / 100 + 0.5);
 
-                        WindowHelper.SetForegroundWindow(frontHanld);
+                        WindowHelper.SetForegroundWindow(frontHandle);
 
                         int result = -1;
 

@@ -81,8 +81,8 @@ namespace WebBrowserPlugin
         /// </summary>
         public bool IsBrowserRunning()
         {
-            Process[] processName = Process.GetProcessesByName("pelveNex");
-            if (processName.Length != 0)
+            Process[] processes = Process.GetProcessesByName("pelveNex");
+            if (processes.Length != 0)
                 return true;
             return false;
         }
@@ -142,19 +142,19 @@ namespace WebBrowserPlugin
         {
             lock (lockclient)
             {
-                int prerd = 0;
+                int received = 0;
                 Int32 nleft = (Int32)len;
                 while (nleft > 0)
                 {
                     try
                     {
                         UdpLog.log("read 0 = " + nleft.ToString());
-                        int rd = ppclient.Read(buffer, prerd, nleft);
+                        int rd = ppclient.Read(buffer, received, nleft);
                         if (rd == 0)
                             break;
-                        prerd += rd;
+                        received += rd;
                         nleft -= rd;
-                        UdpLog.log("read recv = " + prerd.ToString() + "rd= " + rd.ToString() + "left=" + nleft.ToString());
+                        UdpLog.log("read recv = " + received.ToString() + "rd= " + rd.ToString() + "left=" + nleft.ToString());
                         if (nleft == 0)
                             break;
                     }
@@ -165,7 +165,7 @@ namespace WebBrowserPlugin
                 }
                 // True only when every requested byte arrived; with len 0 the loop is skipped and
                 // the result is true.
-                return prerd == len;
+                return received == len;
             }
         }
 
@@ -235,8 +235,8 @@ namespace WebBrowserPlugin
         /// </summary>
         public void SendAndWaitEventHandler(JObject msg, MessageProcess hdl, EventWaitHandle wait ,int iTimeout)
         {
-            string key1 = msg["uuid"].Value<string>();
-            msghandlers[key1] = hdl;
+            string key = msg["uuid"].Value<string>();
+            msghandlers[key] = hdl;
             if (AsyncSend(msg.ToString()))
             {
                 try
@@ -259,13 +259,13 @@ namespace WebBrowserPlugin
                     // The handle is closed here in every case. A reply that arrives late calls Set
                     // on a closed handle, which is why every handler wraps Set in its own
                     // try/catch.
-                    msghandlers.TryRemove(key1, out _);
+                    msghandlers.TryRemove(key, out _);
                     wait.Close();
                 }
             }
             else
             {
-                msghandlers.TryRemove(key1, out _);
+                msghandlers.TryRemove(key, out _);
                 wait.Close();
             }
         }

@@ -15,15 +15,15 @@ namespace WebBrowserPlugin
             object result;
             try
             {
-                object obj2 = null;
+                object service = null;
                 if (obj == null)
-                    return obj2;
+                    return service;
                 // The service asked for is the one of the interface asked for (riid).
                 var obj3 = obj.GetType();
                 var serviceProvider = (IServiceProvider)obj;
                 var guid = riid;
-                serviceProvider.QueryService(ref guid, ref riid, out obj2);
-                result = obj2;
+                serviceProvider.QueryService(ref guid, ref riid, out service);
+                result = service;
             }
             catch (Exception ex)
             {
