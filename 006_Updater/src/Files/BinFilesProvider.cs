@@ -15,13 +15,13 @@ namespace Updater.Files
     {
         public string RootPath { get; set; }
         IFileFeatures _fileFeatures;
-        public List<string> files = new List<string>();
+        public List<string> excludedFiles = new List<string>();
         private BinFilesProvider()
         {
 
         }
         List<string> _binFiles;
-        public List<string> dic = new List<string>();
+        public List<string> excludedDirectories = new List<string>();
         public BinFilesProvider(string rootPath, IFileFeatures fileFeatures) : this()
         {
             this.RootPath = rootPath;
@@ -45,7 +45,7 @@ namespace Updater.Files
             // Returns null, not an empty dictionary, when no files are found.
             if (fileList?.Count > 0)
             {
-                ConcurrentDictionary<string, BinHashFile> binFilesWidthHash = new ConcurrentDictionary<string, BinHashFile>();
+                ConcurrentDictionary<string, BinHashFile> binFilesWithHash = new ConcurrentDictionary<string, BinHashFile>();
                 // Entries are keyed by relative path; a duplicate key keeps the first entry and
                 // drops the rest.
                 Parallel.ForEach(fileList, o =>
@@ -55,14 +55,14 @@ namespace Updater.Files
                         string relative_path = RelativeFilePath(o, this.RootPath);
                         // The hash starts empty and size as zero; only the paths are filled in
                         // here.
-                        binFilesWidthHash.TryAdd(relative_path, new BinHashFile(o.FileName(), o, "", 0) { RelativePath = RelativeFilePath(o, this.RootPath) });
+                        binFilesWithHash.TryAdd(relative_path, new BinHashFile(o.FileName(), o, "", 0) { RelativePath = RelativeFilePath(o, this.RootPath) });
                     }
                     catch (Exception ex)
                     {
                         Logging.LogQueue.CurrentLogQueue.Enqueue(new Logging.LogMsg(ex.Message, LogType.Error, ex));
                     }
                 });
-                return binFilesWidthHash;
+                return binFilesWithHash;
             }
             return null;
 
@@ -87,21 +87,21 @@ namespace Updater.Files
                 {
                     // Exclusion names are compared with the lowercased relative path, so they must
                     // be given in lower case, relative to the root.
-                    var dDolder = directoryNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
-                    if (!dDolder)
+                    var isExcludedDirectory = directoryNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
+                    if (!isExcludedDirectory)
                     {
-                        // Excluded folders are not walked into; they are recorded in dic instead.
+                        // Excluded folders are not walked into; they are recorded in excludedDirectories instead.
                         GetAllBinFiles(fsinfo.FullName, directoryNames, fileNames);  //递归调用
                     }
                     else
                     {
-                        dic.Add(fsinfo.FullName);
+                        excludedDirectories.Add(fsinfo.FullName);
                     }
                 }
                 else
                 {
-                    var dfile = fileNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
-                    if (!dfile)
+                    var isExcludedFile = fileNames.Where(o => o == fsinfo.FullName.Replace(RootPath + Path.DirectorySeparatorChar, "").ToLower()).Any();
+                    if (!isExcludedFile)
                     {
                         _binFiles.Add(fsinfo.FullName);
 
@@ -109,8 +109,8 @@ namespace Updater.Files
                     else
                     {
                         Console.WriteLine(fsinfo.FullName);
-                        // Excluded files are recorded in files and left out of the result.
-                        files.Add(fsinfo.FullName);
+                        // Excluded files are recorded in excludedFiles and left out of the result.
+                        excludedFiles.Add(fsinfo.FullName);
                     }
                 }
 
