@@ -679,7 +679,7 @@ namespace WebBrowserPlugin
                             }
 
                             string[] bookMarkResult = new string[bookMarkEleS.Count];
-                            bool bdone = false;
+                            bool checkAgain = false;
 
                             //一直等到页面准备好为止
                             do
@@ -716,22 +716,22 @@ namespace WebBrowserPlugin
                                     }
                                 }
 
-                                // bdone is true while any element is still unresolved, which keeps
+                                // checkAgain is true while any element is still unresolved, which keeps
                                 // the loop polling. A null bookMarkS entry never resolves, so an
                                 // element without an HTML token holds the loop until timeout or
                                 // stop.
-                                bdone = false;
+                                checkAgain = false;
                                 for (int i = 0; i < bookMarkEleS.Count; i++)
                                 {
                                     if (bookMarkResult[i] == null)
                                     {
-                                        bdone = true;
+                                        checkAgain = true;
                                         break;
                                     }
                                 }
 
                                 Thread.Sleep(250);
-                            } while (bdone);
+                            } while (checkAgain);
 
                             //返回出错元素，下标
                             for (int i = 0; i < bookMarkEleS.Count; i++)
@@ -850,7 +850,7 @@ namespace WebBrowserPlugin
                         }
 
                         string[] bookMarkResult = new string[bookMarkEleS.Count];
-                        bool bdone = false;
+                        bool checkAgain = false;
 
                         //一直等到页面准备好为止
                         do
@@ -884,18 +884,18 @@ namespace WebBrowserPlugin
                                 }
                             }
 
-                            bdone = false;
+                            checkAgain = false;
                             for (int i = 0; i < bookMarkEleS.Count; i++)
                             {
                                 if (bookMarkResult[i] == null)
                                 {
-                                    bdone = true;
+                                    checkAgain = true;
                                     break;
                                 }
                             }
 
                             Thread.Sleep(250);
-                        } while (bdone);
+                        } while (checkAgain);
 
                         //返回出错元素，下标
                         for (int i = 0; i < bookMarkEleS.Count; i++)

@@ -579,17 +579,17 @@ namespace WebBrowserPlugin
                                             if (DateTime.Now.Subtract(dtStart).TotalMilliseconds > iTimeOut) break;
                                         }
                                     }
-                                    bool loop1 = false;
+                                    bool checkAgain = false;
                                     for (int i = 0; i < ja.Count; i++)
                                     {
                                         if (eidStrs[i] == null)
                                         {
-                                            loop1 = true;
+                                            checkAgain = true;
                                             break;
                                         }
                                     }
                                     System.Threading.Thread.Sleep(250);
-                                    if (!loop1) break;
+                                    if (!checkAgain) break;
                                 }
                                 // The result is the index of the first element still not found. It
                                 // is ja.Count when all were found.
@@ -677,17 +677,17 @@ namespace WebBrowserPlugin
                                         if (DateTime.Now.Subtract(dtStart).TotalMilliseconds > iTimeOut) break;
                                     }
                                 }
-                                bool loop1 = false;
+                                bool checkAgain = false;
                                 for (int i = 0; i < ja.Count; i++)
                                 {
                                     if (eidStrs[i] == null)
                                     {
-                                        loop1 = true;
+                                        checkAgain = true;
                                         break;
                                     }
                                 }
                                 System.Threading.Thread.Sleep(250);
-                                if (!loop1) break;
+                                if (!checkAgain) break;
                             }
                             // Same rule as GoURL: the index of the first missing element, ja.Count
                             // when all are present, and 0 when nothing was given or the page was

@@ -535,7 +535,7 @@ namespace WebBrowserPlugin
                                 }
                                 string[] aWebEleId = new string[eles.Count];
 
-                                bool bOver;
+                                bool checkAgain;
                                 do
                                 {
                                     if (NativeMethods.IsStop())
@@ -561,18 +561,18 @@ namespace WebBrowserPlugin
 
                                     // The loop repeats while any element is still missing, until
                                     // the deadline or a stop request.
-                                    bOver = false;
+                                    checkAgain = false;
                                     for (int i = 0; i < eles.Count; i++)
                                     {
                                         if (aWebEleId[i] == null)
                                         {
-                                            bOver = true;
+                                            checkAgain = true;
                                             break;
                                         }
                                     }
 
                                     Thread.Sleep(250);
-                                } while (bOver);
+                                } while (checkAgain);
 
                                 // Example: three elements where only index 1 is missing returns 1;
                                 // all found returns 3.
@@ -660,7 +660,7 @@ namespace WebBrowserPlugin
                             }
                             string[] aWebEleId = new string[eles.Count];
 
-                            bool bOver;
+                            bool checkAgain;
                             do
                             {
                                 if (NativeMethods.IsStop())
@@ -682,18 +682,18 @@ namespace WebBrowserPlugin
                                     }
                                 }
 
-                                bOver = false;
+                                checkAgain = false;
                                 for (int i = 0; i < eles.Count; i++)
                                 {
                                     if (aWebEleId[i] == null)
                                     {
-                                        bOver = true;
+                                        checkAgain = true;
                                         break;
                                     }
                                 }
 
                                 Thread.Sleep(250);
-                            } while (bOver);
+                            } while (checkAgain);
 
                             for (int i = 0; i < eles.Count; i++)
                             {
