@@ -486,7 +486,7 @@ namespace ServerPlugins
             get
             {
                 List<RecordObject> ancestors = new List<RecordObject>();
-                int limit = 50;
+                int limit = MAX_TREE_DEPTH;
                 var customId = _customId;
                 while (limit-- > 0)
                 {

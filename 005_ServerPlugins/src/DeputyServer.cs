@@ -153,7 +153,7 @@ namespace ServerPlugins
         }
         public void OnRecordBegin() {
             RecordStatus = RecordStatus.RecordStatusDesktop;
-            if (CurrentRecord.command == 1280) {
+            if (CurrentRecord.command == (int)RecordCommands.RecordText) {
                 GetWord.Instance.Startup();
                 _bCleanUpGetWord = true;
             }
@@ -174,7 +174,7 @@ namespace ServerPlugins
             try {
                 RecordMessage rmsg = CurrentRecord;
                 if (rmsg.OnClick(x, y, iStartX, iStartY, RecordStatus, ref msgInserted)) {
-                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != 1);
+                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != (int)RecordCommands.Record);
                 }
             } catch (System.Exception ex) {
                 Console.WriteLine(ex);
@@ -193,7 +193,7 @@ namespace ServerPlugins
             try {
                 RecordMessage rmsg = CurrentRecord;
                 if (rmsg.OnRightClick(x, y, RecordStatus, ref msgInserted)) {
-                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != 1);
+                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != (int)RecordCommands.Record);
                 }
             } catch (System.Exception ex) {
                 Console.WriteLine(ex);
@@ -209,7 +209,7 @@ namespace ServerPlugins
             try {
                 RecordMessage rmsg = CurrentRecord;
                 if (rmsg.OnKey(k, RecordStatus, ref msgInserted)) {
-                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != 1);
+                    OutputAndQuit(JsonConvert.SerializeObject(rmsg.result), rmsg.command != (int)RecordCommands.Record);
                 }
             } catch (System.Exception ex) {
                 Console.WriteLine(ex);
@@ -219,7 +219,7 @@ namespace ServerPlugins
         // Browser
         public void OnEnterSupportModules(IntPtr hWnd, string className) {
             string rootClassName = null;
-            IntPtr hRootWnd = User32.GetAncestor(hWnd, 3);
+            IntPtr hRootWnd = User32.GetAncestor(hWnd, User32.GA_ROOTOWNER);
             if (hRootWnd != hWnd) {
                 StringBuilder strRootClassName = new StringBuilder(256);
                 User32.GetClassName(hRootWnd, strRootClassName, 256);
@@ -338,7 +338,7 @@ namespace ServerPlugins
                 User32.GetClassName(hWnd, strClassName, 256);
                 string className = strClassName.ToString();
                 string rootClassName = null;
-                IntPtr hRootWnd = User32.GetAncestor(hWnd, 2);
+                IntPtr hRootWnd = User32.GetAncestor(hWnd, User32.GA_ROOT);
                 if (hRootWnd != hWnd) {
                     StringBuilder strRootClassName = new StringBuilder(256);
                     User32.GetClassName(hRootWnd, strRootClassName, 256);

@@ -939,7 +939,7 @@ namespace ServerPlugins
             get
             {
                 List<RecordObject> list = new List<RecordObject>();
-                int limit = 50;
+                int limit = MAX_TREE_DEPTH;
 
                 SystemAccessibleObject soo = _accObject;
 
@@ -961,7 +961,7 @@ namespace ServerPlugins
                             {
                                 break;
                             }
-                            if (soo2 == null || soo.Window != soo2.Window || soo2.RoleIndex == 9)
+                            if (soo2 == null || soo.Window != soo2.Window || soo2.RoleIndex == (int)AccRoles.window)
                             {
                                 break;
                             }

@@ -66,7 +66,7 @@ namespace ServerPlugins
                 }
                 try
                 {
-                    if (parent.RoleIndex == 9)
+                    if (parent.RoleIndex == (int)AccRoles.window)
                     {
                         break;
                     }
@@ -966,11 +966,11 @@ namespace ServerPlugins
                 {
                     var result = new Newtonsoft.Json.Linq.JArray();
                     var child = new SystemAccessibleObject(pAcc, (int)vChild);
-                    if (child.RoleIndex != 46 && child.RoleIndex != 33)
+                    if (child.RoleIndex != (int)AccRoles.combobox && child.RoleIndex != (int)AccRoles.list)
                     {
                         child = child.Parent;
                     }
-                    if (child != null && (child.RoleIndex == 46 || child.RoleIndex == 33))
+                    if (child != null && (child.RoleIndex == (int)AccRoles.combobox || child.RoleIndex == (int)AccRoles.list))
                     {
                         child.DoDefaultAction();
                         Queue<SystemAccessibleObject> queue = new Queue<SystemAccessibleObject>();
@@ -980,7 +980,7 @@ namespace ServerPlugins
                             var children = queue.Dequeue().Children;
                             foreach (SystemAccessibleObject curr in children)
                             {
-                                if (curr.RoleIndex == 34)
+                                if (curr.RoleIndex == (int)AccRoles.listitem)
                                 {
                                     result.Add(curr.Name);
                                 }

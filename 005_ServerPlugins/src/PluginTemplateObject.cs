@@ -36,7 +36,7 @@ namespace ServerPlugins
             this._Y = y;
 
             _currentHandle = User32.WindowFromPhysicalPoint(x, y);
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, User32.GA_ROOTOWNER);
 
             _elementIdInfo = _module.ElementCacheIdFromPoint(_currentHandle, _X, _Y, iStartX, iStartY);
 
@@ -287,7 +287,7 @@ namespace ServerPlugins
             _regionRect = System.Windows.Rect.Empty;
             _currentHandle = hWnd;
             
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, User32.GA_ROOTOWNER);
 
             if (string.IsNullOrEmpty(custId))
             {
@@ -323,7 +323,7 @@ namespace ServerPlugins
             _regionRect = System.Windows.Rect.Empty;
             _currentHandle = hWnd;
             
-            _mainWindowHandle = User32.GetAncestor(_currentHandle, 3);
+            _mainWindowHandle = User32.GetAncestor(_currentHandle, User32.GA_ROOTOWNER);
 
             
             _elementIdInfo = _module.ElementCacheIdFromSelector(hWnd, JsonConvert.SerializeObject(jSelector));
@@ -434,7 +434,7 @@ namespace ServerPlugins
             {
                 List<RecordObject> nodes = new List<RecordObject>();
 
-                int maxSearch = 50;
+                int maxSearch = MAX_TREE_DEPTH;
                 string _parentId = _elementIdInfo;
                 while(maxSearch-- > 0)
                 {

@@ -48,8 +48,8 @@ namespace ServerPlugins
         {
             JObject ext = new JObject();
 
-            if (command == 0x0100 ||
-                command == 0x0200)
+            if (command == (int)RecordCommands.RecordWindow ||
+                command == (int)RecordCommands.RecordWindowClick)
             {
                 result["Selector"] = WindowSelector;
 
@@ -76,9 +76,9 @@ namespace ServerPlugins
 
                 return true;
             }
-            if(command == 0x0600 ||
-               command == 0x0601 ||
-               command == 0x0700)
+            if(command == (int)RecordCommands.RecordRegion ||
+               command == (int)RecordCommands.RecordScreenRegion ||
+               command == (int)RecordCommands.RecordImage)
             {
                 try
                 {                    
@@ -90,7 +90,7 @@ namespace ServerPlugins
                         {
                             Console.WriteLine("rect capture");
 
-                        if (command == 0x0700 && SelectedRegion != System.Windows.Rect.Empty && this.ScreenShot(captureSavePath, SelectedRegion, true))
+                        if (command == (int)RecordCommands.RecordImage && SelectedRegion != System.Windows.Rect.Empty && this.ScreenShot(captureSavePath, SelectedRegion, true))
                             {
                                 ext["img_path"] = Path.GetFullPath(captureSavePath);
                             }
@@ -126,7 +126,7 @@ namespace ServerPlugins
                     }
                     ext["rect"] = rectangle;
 
-                    if (command == 0x0601)
+                    if (command == (int)RecordCommands.RecordScreenRegion)
                     {
                         User32.SIZE screenSize = Common.ScreenSize;
                         if (selectedRegion == System.Windows.Rect.Empty)
@@ -168,7 +168,7 @@ namespace ServerPlugins
                 }
             }
             //          鼠标单击选择，单击选择录制配置的并且有子元素就录制子元素信息
-            if (command == 0x0300)
+            if (command == (int)RecordCommands.RecordElement)
             {
                 if ((config & 0x0020) == 0x0020)
                 {
@@ -179,7 +179,7 @@ namespace ServerPlugins
                     }
                 }
             }
-            else if (command == 0x0500)
+            else if (command == (int)RecordCommands.RecordText)
             {
                 ext["rect"] = Rect;                
                 ext["text"] = Content;
@@ -200,7 +200,7 @@ namespace ServerPlugins
 
         public virtual bool BuildRightClickRecord(int command, ref JObject result)
         {
-            if (command == 1)
+            if (command == (int)RecordCommands.Record)
             {
                 JObject ext = new JObject();
                 ext["point"] = Point;
@@ -216,7 +216,7 @@ namespace ServerPlugins
 
         public virtual bool BuildKeyRecord(int command, int keyCode, ref JObject result)
         {
-            if (command == 1)
+            if (command == (int)RecordCommands.Record)
             {
                 JObject ext = new JObject();
                 ext["key_code"] = keyCode;
