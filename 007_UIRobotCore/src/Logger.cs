@@ -24,10 +24,10 @@ namespace UIRobotCore
         /// "GetWordObject[DEBUG],GetWordObject.cs(67):clear getword". Caller file and line are
         /// filled in at the call site.
         /// </summary>
-        public void D(string m, string s, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string fileName = "")
+        public void D(string module, string message, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string fileName = "")
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(m);
+            sb.Append(module);
 
             sb.Append("[DEBUG],");
             sb.Append(Path.GetFileName(fileName));
@@ -35,17 +35,17 @@ namespace UIRobotCore
             sb.Append(lineNumber);
             sb.Append(")");
             sb.Append(":");
-            sb.Append(s);
+            sb.Append(message);
             writeLog(sb.ToString());
         }
 
         /// <summary>
         /// Same format as D, with the [ERROR] tag.
         /// </summary>
-        public void E(string m, string s, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string fileName = "")
+        public void E(string module, string message, [CallerLineNumber] int lineNumber = 0, [CallerFilePath] string fileName = "")
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(m);
+            sb.Append(module);
 
             sb.Append("[ERROR],");
             sb.Append(Path.GetFileName(fileName));
@@ -53,7 +53,7 @@ namespace UIRobotCore
             sb.Append(lineNumber);
             sb.Append(")");
             sb.Append(":");
-            sb.Append(s);
+            sb.Append(message);
             writeLog(sb.ToString());
         }
     }
