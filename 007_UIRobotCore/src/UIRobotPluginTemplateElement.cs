@@ -351,12 +351,12 @@ namespace UIRobotCore
             {
                 // The module reports text as a texts array of objects, each with text and rect.
                 // Parse failures end the search quietly, like a miss.
-                string strChildren = _module.GetElementTextInfo(_currentHandle, _eleIdInfo);
-                if (!string.IsNullOrEmpty(strChildren))
+                string strTxts = _module.GetElementTextInfo(_currentHandle, _eleIdInfo);
+                if (!string.IsNullOrEmpty(strTxts))
                 {
-                    JObject ch = JObject.Parse(strChildren);
-                    JArray arrChildren = (JArray)ch["texts"];
-                    foreach (JObject child in arrChildren)
+                    JObject ch = JObject.Parse(strTxts);
+                    JArray arrTexts = (JArray)ch["texts"];
+                    foreach (JObject child in arrTexts)
                     {
                         string text = (string)child["text"];
                         // The shared counter iOccurrenceCount is advanced by TextMatchPosition
@@ -403,8 +403,8 @@ namespace UIRobotCore
                 if (!string.IsNullOrEmpty(strTxts))
                 {
                     JObject ch = JObject.Parse(strTxts);
-                    JArray arrChildren = (JArray)ch["texts"];
-                    foreach (JObject child in arrChildren)
+                    JArray arrTexts = (JArray)ch["texts"];
+                    foreach (JObject child in arrTexts)
                     {
                         string text = (string)child["text"];
                         if (TextMatchPosition(text, sText, eRule, ref iOccurrenceCount, iOccurrence).pos >= 0)
@@ -442,8 +442,8 @@ namespace UIRobotCore
                 if (!string.IsNullOrEmpty(strTxts))
                 {
                     JObject ch = JObject.Parse(strTxts);
-                    JArray arrChildren = (JArray)ch["texts"];
-                    foreach (JObject child in arrChildren)
+                    JArray arrTexts = (JArray)ch["texts"];
+                    foreach (JObject child in arrTexts)
                     {
                         string text = (string)child["text"];
                         if (TextMatchPosition(text, sText, eRule, ref iOccurrenceCount, iOccurrence).pos >= 0)
@@ -488,8 +488,8 @@ namespace UIRobotCore
                 if (!string.IsNullOrEmpty(strTxts))
                 {
                     JObject ch = JObject.Parse(strTxts);
-                    JArray arrChildren = (JArray)ch["texts"];
-                    foreach (JToken child in arrChildren)
+                    JArray arrTexts = (JArray)ch["texts"];
+                    foreach (JToken child in arrTexts)
                     {
                         string text = (string)((JObject)child)["text"];
                         if (TextMatchPosition(text, sText, eRule, ref iOccurrenceCount, iOccurrence).pos >= 0)
@@ -522,8 +522,8 @@ namespace UIRobotCore
 
                 if (!string.IsNullOrEmpty(textInfo)) {
                     JObject ch = JObject.Parse(textInfo);
-                    JArray arrChildren = (JArray)ch["texts"];
-                    foreach (JToken child in arrChildren)
+                    JArray arrTexts = (JArray)ch["texts"];
+                    foreach (JToken child in arrTexts)
                     {
                         string text = (string)((JObject)child)["text"];
                         sb.Append(text);
