@@ -296,8 +296,7 @@ namespace Updater
                                             this.Invoke(new MethodInvoker(() =>
                                             {
                                                 TitleTip titleTip = new TitleTip("还原失败，是否手动还原文件");
-                                                Point fa = new Point(Location.X, Location.Y);
-                                                titleTip.Location = fa;
+                                                titleTip.Location = new Point(Location.X, Location.Y);
                                                 DialogResult result = titleTip.ShowDialog();
                                                 if (result == DialogResult.Yes)
                                                 {
@@ -905,9 +904,7 @@ namespace Updater
                     File.Delete(innounpPath); //确保最新的文件
                 }
 
-                var b = ReleaseFile("updater.innounp.exe", innounpPath);
-
-                if (!b)
+                if (!ReleaseFile("updater.innounp.exe", innounpPath))
                 {
                     LogQueue.CurrentLogQueue.Enqueue(new LogMsg("释放innounp错误", LogType.Error));
                     Cancel();
@@ -1105,23 +1102,7 @@ namespace Updater
 
             var tmpFiles = new List<string>() { "GetWord.dll", "GetWord_x64.dll", "GetWordNT.dll", "GetWordNT_x64.dll" };
 
-            string KILL_EXE_FILES = CommonConst.KILL_EXE_FILES;
-
-            List<string> strings;
-
-            if (KILL_EXE_FILES == null)
-            {
-                strings = null;
-            }
-            else
-            {
-                var gc = KILL_EXE_FILES.Split(',');
-
-                strings = gc == null ? null : gc.ToList();
-            }
-
-
-            KillProcess(strings ??
+            KillProcess(CommonConst.KILL_EXE_FILES?.Split(',')?.ToList() ??
                         new List<string> { });
 
             buttonUpdate.Visible = false;
@@ -1362,7 +1343,6 @@ namespace Updater
             try
             {
                 Assembly assembly = Assembly.GetExecutingAssembly();
-                string[] names = assembly.GetManifestResourceNames();
                 using (System.IO.Stream stream = assembly.GetManifestResourceStream(resourceName))
                 {
                     if (stream.CanRead)

@@ -34,8 +34,7 @@ namespace Updater.Files
 
             // Strips the root and one separator, e.g. C:\app\bin\a.dll with root C:\app gives
             // bin\a.dll.
-            string fileName = str.Replace($@"{RootPath}{Path.DirectorySeparatorChar}", "");
-            return fileName;
+            return str.Replace($@"{RootPath}{Path.DirectorySeparatorChar}", "");
 
         }
         public ConcurrentDictionary<string, BinHashFile> GetAllFiles(List<string> directoryNames, List<string> fileNames)

@@ -51,8 +51,7 @@ namespace Updater.Logging
                 Directory.CreateDirectory(complete_path);
             }
             // One file per level per day, e.g. Error/2024-01-05.log, named from the local date.
-            string fileName = Path.Combine(complete_path, DateTime.Now.Date.ToString("yyyy-MM-dd") + ".log");
-            return fileName;
+            return Path.Combine(complete_path, DateTime.Now.Date.ToString("yyyy-MM-dd") + ".log");
         }
 
         private void WriteLog(LogMsg msg, LogType logType)

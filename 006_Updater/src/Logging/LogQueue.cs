@@ -68,7 +68,7 @@ namespace Updater.Logging
         /// </summary>
         private void Start()
         {
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
               {
                   while (true)
                   {

@@ -10,8 +10,7 @@ namespace Updater.DecompressionSetup.Inno
             // Quotes are stripped so the path stays one quoted argument; &exit closes the shell so
             // the output read finishes.
             string command = string.Format("innounp -x -y \"{0}\"&exit", exePath?.Replace("\"", ""));
-            string message= CmdHelper.RunCmd(command);
-            return   message;
+            return CmdHelper.RunCmd(command);
         }
     }
 }
