@@ -1170,7 +1170,7 @@ namespace Updater
                                     {
                                         File.Delete(getWordPath);
                                     }
-                                    catch (Exception v)
+                                    catch (Exception)
                                     {
                                         canRelease = false;
                                     }
@@ -1191,7 +1191,7 @@ namespace Updater
                                         $@"{CommonConst.Host_Exec_Path}{Path.DirectorySeparatorChar}{file}");
                                 }
                             }
-                            catch (Exception a)
+                            catch (Exception)
                             {
 
                             }
