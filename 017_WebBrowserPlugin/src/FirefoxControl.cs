@@ -972,7 +972,7 @@ namespace WebBrowserPlugin
                             // Only Firefox windows whose style has this bit set are brought to the
                             // foreground. The check just below then requires the resulting
                             // foreground window to be one of these handles.
-                            if ((NativeMethods.GetWindowLong(hwnd, NativeMethods.GWL.GWL_STYLE) & 0x10000000) == 0x10000000)
+                            if ((NativeMethods.GetWindowLong(hwnd, NativeMethods.GWL.GWL_STYLE) & NativeMethods.WS_VISIBLE) == NativeMethods.WS_VISIBLE)
                             {
                                 WindowHelper.SetForegroundWindow(hwnd);
                             }

@@ -1004,7 +1004,7 @@ namespace WebBrowserPlugin
                         {
                             // Brings forward only browser windows that have the visible style bit
                             // set.
-                            if ((NativeMethods.GetWindowLong(handle, NativeMethods.GWL.GWL_STYLE) & 0x10000000) == 0x10000000)
+                            if ((NativeMethods.GetWindowLong(handle, NativeMethods.GWL.GWL_STYLE) & NativeMethods.WS_VISIBLE) == NativeMethods.WS_VISIBLE)
                             {
                                 WindowHelper.SetForegroundWindow(handle);
                             }
