@@ -566,7 +566,7 @@ namespace Updater
                 labelSize.Text = $"正在解压...{progressBar.Value}%";
             }));
 
-            var decompress = DecompressFactory.CreaterDecompress(DecompressType.Inno);
+            var decompress = DecompressFactory.CreateDecompress(DecompressType.Inno);
 
             var unpackOutput = decompress.Decompress(file);
 
@@ -587,7 +587,7 @@ namespace Updater
                 if (dirs.Contains(CommonConst.Temp_APP_Path))
                 {
                     var currentDirFiles =
-                    _tempFilesProvider.GetAllFiles(Sets.Current.IgnoreDiretorys, Sets.Current.IgnoreFiles);
+                    _tempFilesProvider.GetAllFiles(Sets.Current.IgnoreDirectories, Sets.Current.IgnoreFiles);
 
                     if (currentDirFiles == null)
                     {
@@ -598,7 +598,7 @@ namespace Updater
                     Thread.Sleep(1000);
 
                     var files =
-                        _filesProvider.GetAllFiles(Sets.Current.IgnoreDiretorys, Sets.Current.IgnoreFiles);
+                        _filesProvider.GetAllFiles(Sets.Current.IgnoreDirectories, Sets.Current.IgnoreFiles);
 
                     Thread.Sleep(1000);
 

@@ -9,7 +9,7 @@ namespace Updater
         private Sets()
         {
             IgnoreFiles = new List<string>();
-            IgnoreDiretorys = new List<string>();
+            IgnoreDirectories = new List<string>();
         }
 
         private static Sets sets;
@@ -57,7 +57,7 @@ namespace Updater
                 if (lst != null && lst.Count > 0)
                 {
                     IgnoreFiles = lst.Where(o => o.ParentKey == "00001" && o.DictType == "ignore").Select(o => o.Value).ToList();
-                    IgnoreDiretorys = lst.Where(o => o.ParentKey == "00002" && o.DictType == "ignore").Select(o => o.Value).ToList();
+                    IgnoreDirectories = lst.Where(o => o.ParentKey == "00002" && o.DictType == "ignore").Select(o => o.Value).ToList();
                 }
                 _init = !_init;
             }
@@ -65,6 +65,6 @@ namespace Updater
 
         public List<string> IgnoreFiles { get; set; }
 
-        public List<string> IgnoreDiretorys { get; set; }
+        public List<string> IgnoreDirectories { get; set; }
     }
 }

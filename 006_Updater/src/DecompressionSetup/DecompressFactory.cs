@@ -8,7 +8,7 @@ namespace Updater.DecompressionSetup
         /// Only Inno and Msiexec give an instance; every other type returns null, so callers must
         /// check.
         /// </summary>
-        public static IDecompressionBase CreaterDecompress(DecompressType decompressType)
+        public static IDecompressionBase CreateDecompress(DecompressType decompressType)
         {
 
             switch (decompressType)
@@ -16,7 +16,7 @@ namespace Updater.DecompressionSetup
                 case DecompressType.Inno:
                     return new InnoDecompress();
                 case DecompressType.Msiexec:
-                    return new DefaultDecopressMsiexec();
+                    return new DefaultDecompressMsiexec();
                 case DecompressType.Vs:
                     break;
                 case DecompressType.Other:

@@ -1,6 +1,6 @@
 namespace Updater.DecompressionSetup
 {
-   public class DefaultDecopressMsiexec:IDecompressionBase
+   public class DefaultDecompressMsiexec:IDecompressionBase
     {
         /// <summary>
         /// Does nothing and always returns an empty string.
