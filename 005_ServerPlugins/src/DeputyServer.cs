@@ -250,7 +250,7 @@ namespace ServerPlugins
                     foreach (string k in PluginManager.Modules[i].KeyClasses) {
                         string pattern = "^" + Regex.Escape(k).Replace("\\*", ".*").Replace("\\?", ".");
                         if (Regex.IsMatch(className, pattern) || (rootClassName != null && Regex.IsMatch(rootClassName, pattern))) {
-                            RecordStatus = (RecordStatus)((int)RecordStatus.RecordStatusPluginBegin + i);
+                            RecordStatus = RecordStatus.RecordStatusPluginBegin + i;
                             PluginTemplateObject._hBrowserHandle = (int)hWnd;
                             return;
                         }
@@ -314,8 +314,8 @@ namespace ServerPlugins
         }
         public bool GetPluginHighLightRect(int x, int y, ref int left, ref int top, ref int width, ref int height) {
             // plugin
-            if ((int)RecordStatus >= (int)RecordStatus.RecordStatusPluginBegin) {
-                int nIndex = (int)RecordStatus - (int)RecordStatus.RecordStatusPluginBegin;
+            if (RecordStatus >= RecordStatus.RecordStatusPluginBegin) {
+                int nIndex = RecordStatus - RecordStatus.RecordStatusPluginBegin;
                 IntPtr hWnd = User32.WindowFromPhysicalPoint(x, y);
                 try {
                     string szInfo = PluginManager.Modules[nIndex].ElementRectFromPoint(hWnd, x, y);

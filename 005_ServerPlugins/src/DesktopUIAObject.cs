@@ -593,7 +593,7 @@ namespace ServerPlugins
                 return false;
             if (jSelector["ctrl"] != null)
             {
-                JArray ctrls = ((JToken)jSelector).Value<JArray>("ctrl");
+                JArray ctrls = jSelector.Value<JArray>("ctrl");
                 if (ctrls[0]["role"] == null)
                 {
                     AutomationElement curParent = null;

@@ -241,7 +241,7 @@ namespace ServerPlugins
             else
             {
                 // use SetWindowPos to move window in front of the others.
-                if ((IntPtr)User32.GetForegroundWindow() != WindowHandle)
+                if (User32.GetForegroundWindow() != WindowHandle)
                 {
                     IntPtr hWndTopMost = new IntPtr(-1);
                     IntPtr hWndNoTopMost = new IntPtr(-2);

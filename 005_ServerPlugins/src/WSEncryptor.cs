@@ -92,7 +92,7 @@ namespace ServerPlugins
                                 }
                                 JToken tmp = null;
                                 SortedJson(selectObj, ref tmp);
-                                string selector = JsonConvert.SerializeObject((JObject)tmp);
+                                string selector = JsonConvert.SerializeObject(tmp);
                                 System.Console.WriteLine(selector);
 
                                 byte[] utf8 = Encoding.UTF8.GetBytes(selector);
