@@ -1100,7 +1100,7 @@ namespace Updater
         private void ButtonUpdate_Click(object sender, EventArgs e)
         {
 
-            var tmpFiles = new List<string>() { "GetWord.dll", "GetWord_x64.dll", "GetWordNT.dll", "GetWordNT_x64.dll" };
+            var missingGetWordFiles = new List<string>() { "GetWord.dll", "GetWord_x64.dll", "GetWordNT.dll", "GetWordNT_x64.dll" };
 
             KillProcess(CommonConst.KILL_EXE_FILES?.Split(',')?.ToList() ??
                         new List<string> { });
@@ -1135,28 +1135,28 @@ namespace Updater
 
                         if (fileName.ToLower() == "GetWord.dll".ToLower())
                         {
-                            tmpFiles.Remove("GetWord.dll");
+                            missingGetWordFiles.Remove("GetWord.dll");
                         }
                         else if (fileName.ToLower() == "GetWord_x64.dll".ToLower())
                         {
-                            tmpFiles.Remove("GetWord_x64.dll");
+                            missingGetWordFiles.Remove("GetWord_x64.dll");
                         }
                         else if (fileName.ToLower() == "GetWordNT.dll".ToLower())
                         {
-                            tmpFiles.Remove("GetWordNT.dll");
+                            missingGetWordFiles.Remove("GetWordNT.dll");
                         }
                         else if (fileName.ToLower() == "GetWordNT_x64.dll".ToLower())
                         {
-                            tmpFiles.Remove("GetWordNT_x64.dll");
+                            missingGetWordFiles.Remove("GetWordNT_x64.dll");
                         }
 
                     });
 
 
-                    if (tmpFiles.Any())
+                    if (missingGetWordFiles.Any())
                     {
 
-                        foreach (var file in tmpFiles)
+                        foreach (var file in missingGetWordFiles)
                         {
                             try
                             {
