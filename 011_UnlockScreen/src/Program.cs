@@ -136,12 +136,12 @@ namespace UnlockScreen
 			short VK_DELETE = 0x2E;
 			short VK_CONTROL = 0x11;
 			short VK_ALT = 0x12;
-			short KEYEVENTF_EXTENDEDKEY = 0x0000;
+			short KEYEVENTF_KEYDOWN = 0x0000;
 			short KEYEVENTF_KEYUP = 0x0001;
 
-			KeyboardButton(VK_ALT, KEYEVENTF_EXTENDEDKEY);
-			KeyboardButton(VK_CONTROL, KEYEVENTF_EXTENDEDKEY);
-			KeyboardButton(VK_DELETE, KEYEVENTF_EXTENDEDKEY);
+			KeyboardButton(VK_ALT, KEYEVENTF_KEYDOWN);
+			KeyboardButton(VK_CONTROL, KEYEVENTF_KEYDOWN);
+			KeyboardButton(VK_DELETE, KEYEVENTF_KEYDOWN);
 			KeyboardButton(VK_DELETE, KEYEVENTF_KEYUP);
 			KeyboardButton(VK_ALT, KEYEVENTF_KEYUP);
 			KeyboardButton(VK_CONTROL, KEYEVENTF_KEYUP);
