@@ -399,10 +399,10 @@ namespace WebBrowserPlugin
                             {
                                 // SWP_NOMOVE makes the zero x and y ignored, and SWP_NOZORDER and
                                 // SWP_NOOWNERZORDER leave it and owner windows in place in the Z order.
-                                NativeMethods.SetWindowPos(hcur, (IntPtr)0, 0, 0,
-                                   width, height, (NativeMethods.SetWindowPosFlags)((uint)NativeMethods.SetWindowPosFlags.SWP_NOMOVE |
-                                   (uint)NativeMethods.SetWindowPosFlags.SWP_NOZORDER |
-                                   (uint)NativeMethods.SetWindowPosFlags.SWP_NOOWNERZORDER));
+                                NativeMethods.SetWindowPos(hcur, IntPtr.Zero, 0, 0,
+                                   width, height, NativeMethods.SetWindowPosFlags.SWP_NOMOVE |
+                                   NativeMethods.SetWindowPosFlags.SWP_NOZORDER |
+                                   NativeMethods.SetWindowPosFlags.SWP_NOOWNERZORDER);
                                 return;
                             }
                         }
@@ -608,7 +608,7 @@ namespace WebBrowserPlugin
                             {
                                 break;
                             }
-                            for (int i = 0; i < (int)arr.Count; i++)
+                            for (int i = 0; i < arr.Count; i++)
                             {
                                 if (hits[i] == true)
                                     continue;
@@ -729,7 +729,7 @@ namespace WebBrowserPlugin
                             {
                                 break;
                             }
-                            for (int i = 0; i < (int)arr.Count; i++)
+                            for (int i = 0; i < arr.Count; i++)
                             {
                                 if (hits[i] == true)
                                     continue;

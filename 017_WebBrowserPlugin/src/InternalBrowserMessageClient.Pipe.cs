@@ -143,7 +143,7 @@ namespace WebBrowserPlugin
             lock (lockclient)
             {
                 int received = 0;
-                Int32 nleft = (Int32)len;
+                Int32 nleft = len;
                 while (nleft > 0)
                 {
                     try
