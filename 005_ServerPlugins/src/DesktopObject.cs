@@ -121,8 +121,7 @@ namespace ServerPlugins
                 long wndStyle = User32.GetWindowLong(hWndActual, GWL_STYLE);
                 if ((wndStyle & WS_CHILD) == WS_CHILD)
                 {
-                    var tmpAcc = SystemAccessibleObject.FromPoint(ptScreen.x, ptScreen.y);
-                    hWndActual = tmpAcc.Window;
+                    hWndActual = SystemAccessibleObject.FromPoint(ptScreen.x, ptScreen.y).Window;
                 }
 
                 _currentHandle = hWndActual;
@@ -604,8 +603,7 @@ namespace ServerPlugins
 
                 User32.RECT rc = new User32.RECT();
                 User32.GetWindowRect(_currentHandle, ref rc);
-                Rect rect = new Rect(rc.left, rc.top, rc.Width, rc.Height);
-                return rect;
+                return new Rect(rc.left, rc.top, rc.Width, rc.Height);
             }
         }
 

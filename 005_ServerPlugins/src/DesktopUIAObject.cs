@@ -361,15 +361,13 @@ namespace ServerPlugins
                     if (_element.TryGetCurrentPattern(ValuePattern.Pattern, out patternObj))
                     {
                         ValuePattern valuePattern = patternObj as ValuePattern;
-                        ValuePattern.ValuePatternInformation info = valuePattern.Current;
-                        return info.Value;
+                        return valuePattern.Current.Value;
                     }
 
                     if (_element.TryGetCurrentPattern(TextPattern.Pattern, out patternObj))
                     {
                         TextPattern textPattern = patternObj as TextPattern;
-                        string s = textPattern.DocumentRange.GetText(-1);
-                        return s;
+                        return textPattern.DocumentRange.GetText(-1);
                     }
                     return _element.Current.Name;
                 }

@@ -584,8 +584,7 @@ namespace ServerPlugins
                 {
                     if (drive[i] == 0)
                     {
-                        string tmp = new string(drive, pos, i - pos);
-                        drivers.Add(tmp);
+                        drivers.Add(new string(drive, pos, i - pos));
                         pos = i + 1;
                     }
                 }
