@@ -30,12 +30,12 @@ namespace FenvaNix
 
 			// The limit of 6 keeps everything past the fifth slash in one piece, so only the
 			// leading segments are split apart.
-			string[] xarr = id.Split(new char[] { '/' }, 6);
+			string[] idSegments = id.Split(new char[] { '/' }, 6);
             // Parses the connection index from the third id segment, taking the digits between the
             // four-character prefix and the closing bracket. A segment like "con[0]" gives 0, used
             // as a zero-based index into Connections.
-            int idx = int.Parse(xarr[2].Substring(4, xarr[2].LastIndexOf(']') - 4));
-            int idy = int.Parse(xarr[3].Substring(4, xarr[3].LastIndexOf(']') - 4));
+            int connectionIndex = int.Parse(idSegments[2].Substring(4, idSegments[2].LastIndexOf(']') - 4));
+            int sessionIndex = int.Parse(idSegments[3].Substring(4, idSegments[3].LastIndexOf(']') - 4));
 
 			SapROTWr.CSapROTWrapper sapROTWrapper = (SapROTWr.CSapROTWrapper)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("62341062-29BC-4DCE-A87A-DC0CB19BF230")));
 			
@@ -46,8 +46,8 @@ namespace FenvaNix
 			_sapGuiAuto,null);
 
 			_application = temp as GuiApplication;
-			_connection = _application.Connections.Cast<GuiConnection>().ToList()[idx];
-			_session = _connection.Sessions.Cast<GuiSession>().ToList()[idy];
+			_connection = _application.Connections.Cast<GuiConnection>().ToList()[connectionIndex];
+			_session = _connection.Sessions.Cast<GuiSession>().ToList()[sessionIndex];
 			_component = _session.FindById(id);
         }
 
@@ -86,9 +86,9 @@ namespace FenvaNix
                 }
                 else if (_component.Type == "GuiCheckBox")
                 {
-                    GuiCheckBox gcb = (_component as GuiCheckBox);
+                    GuiCheckBox checkBox = (_component as GuiCheckBox);
                     // Toggles rather than sets, so calling Click twice leaves the box as it was.
-                    gcb.Selected = !gcb.Selected;
+                    checkBox.Selected = !checkBox.Selected;
                 }
                 else
                 {
