@@ -40,12 +40,10 @@ namespace FenvaNix
 			SapROTWr.CSapROTWrapper sapROTWrapper = (SapROTWr.CSapROTWrapper)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("62341062-29BC-4DCE-A87A-DC0CB19BF230")));
 			
 			_sapGuiAuto = sapROTWrapper.GetROTEntry("SAPGUI");
-			object temp = _sapGuiAuto.GetType().InvokeMember("GetScriptingEngine",
+			_application = _sapGuiAuto.GetType().InvokeMember("GetScriptingEngine",
 			System.Reflection.BindingFlags.InvokeMethod,
 			null,
-			_sapGuiAuto,null);
-
-			_application = temp as GuiApplication;
+			_sapGuiAuto,null) as GuiApplication;
 			_connection = _application.Connections.Cast<GuiConnection>().ToList()[connectionIndex];
 			_session = _connection.Sessions.Cast<GuiSession>().ToList()[sessionIndex];
 			_component = _session.FindById(id);
