@@ -647,7 +647,6 @@ namespace WebBrowserPlugin
 				if ((jobj != null) && (jobj.HasValues))
 				{
 					retcode = jobj.Value<int>("retCode");
-					var bSurc = (retcode == 1) ? true : false;
 				}
 			};
 			PrepareEventHandler(req, msgproc, wait);
@@ -690,7 +689,6 @@ namespace WebBrowserPlugin
 				if ((jobj != null) && (jobj.HasValues))
 				{
 					int retcode = jobj.Value<int>("retCode");
-					var bSurc = (retcode == 1) ? true : false;
 				}
 			};
 			PrepareEventHandler(req, msgproc, wait);
@@ -743,8 +741,7 @@ namespace WebBrowserPlugin
 				{
 					if (jobj.Value<int>("retCode") == 1)
 					{
-						var sv = jobj.Value<string>("attrValue");
-						attrVal = sv;
+						attrVal = jobj.Value<string>("attrValue");
 					}
 				}
 			};
@@ -1027,7 +1024,6 @@ namespace WebBrowserPlugin
 				if ((jobj != null) && (jobj.HasValues))
 				{
 					int retcode = jobj.Value<int>("retCode");
-					var bSurc = (retcode == 1) ? true : false;
 				}
 			};
 			PrepareEventHandler(req, msgproc, wait);

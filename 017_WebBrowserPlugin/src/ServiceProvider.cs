@@ -19,7 +19,6 @@ namespace WebBrowserPlugin
                 if (obj == null)
                     return service;
                 // The service asked for is the one of the interface asked for (riid).
-                var obj3 = obj.GetType();
                 var serviceProvider = (IServiceProvider)obj;
                 var guid = riid;
                 serviceProvider.QueryService(ref guid, ref riid, out service);

@@ -89,8 +89,8 @@ namespace WebBrowserPlugin
         }
 
         /// <summary>
-        /// Returns the shared handle for the browser type on success. The element argument and the
-        /// uuid/type JSON built below are not passed on to the browser controls.
+        /// Returns the shared handle for the browser type on success. The element argument is not
+        /// passed on to the browser controls.
         /// </summary>
         public string Bind(string element, string sType, Int32 iTimeout, string option = null)
         {
@@ -121,12 +121,6 @@ namespace WebBrowserPlugin
             GetDelay(option, ref delayBefore, ref delayAfter);
             try
             {
-                JObject obj = new JObject
-                {
-                    ["uuid"] = Guid.NewGuid().ToString(),
-                    ["type"] = sType
-                };
-                var ss = obj.ToString();
                 // The type match is case-insensitive: "IE", "Chrome", "FIREFOX" and "PelveNex"
                 // are accepted as written in any case.
                 if (sType.ToLower() == "ie")
