@@ -591,16 +591,16 @@ namespace ServerPlugins
                     string[] names = { "OnFindExtractPattern" };
                     Int32[] ids = new Int32[1];
                     Guid guid = Guid.Empty;
-                    bool jsFunctionDefined = false;
+                    bool jsFunctionMissing = false;
                     try
                     {
                         jsClaz.GetIDsOfNames(ref guid, names, 1, 2048, ids);
                     }
                     catch (Exception)
                     {
-                        jsFunctionDefined = true;
+                        jsFunctionMissing = true;
                     }
-                    if (jsFunctionDefined)
+                    if (jsFunctionMissing)
                     {
                         try
                         {
@@ -774,16 +774,16 @@ namespace ServerPlugins
                     string[] names = { "OnExtractDataByPattern" };
                     Int32[] ids = new Int32[1];
                     Guid guid = Guid.Empty;
-                    bool jsFunctionDefined = false;
+                    bool jsFunctionMissing = false;
                     try
                     {
                         jsClaz.GetIDsOfNames(ref guid, names, 1, 2048, ids);
                     }
                     catch(Exception)
                     {
-                        jsFunctionDefined = true;
+                        jsFunctionMissing = true;
                     }
-                    if (jsFunctionDefined)
+                    if (jsFunctionMissing)
                     {
                         try
                         {
@@ -848,11 +848,11 @@ namespace ServerPlugins
         private static mshtml.IHTMLDocument2 GetHtmlDocument(int hwnd)
         {
             object obj = new object();
-            int WM_HTML_GETOBJECT = 0;
+            int lParam = 0;
             Guid garbage = default(Guid);
 
-            var h2d = User32.RegisterWindowMessage("WM_HTML_GETOBJECT");
-            var res = User32.SendMessage(hwnd, h2d, 0, ref WM_HTML_GETOBJECT);
+            var msgHtmlGetObject = User32.RegisterWindowMessage("WM_HTML_GETOBJECT");
+            var res = User32.SendMessage(hwnd, msgHtmlGetObject, 0, ref lParam);
             Oleacc.ObjectFromLresult(res, ref garbage, 0, ref obj);
             return (mshtml.IHTMLDocument2)obj;
         }

@@ -133,12 +133,12 @@ namespace ServerPlugins
             }
             _mainWindowHandle = User32.GetAncestor(_currentHandle, User32.GA_ROOTOWNER);
 
-            System.IntPtr _rootWindow = User32.GetAncestor(_currentHandle, User32.GA_ROOT);
-            if (_rootWindow != _mainWindowHandle)
+            System.IntPtr rootWindow = User32.GetAncestor(_currentHandle, User32.GA_ROOT);
+            if (rootWindow != _mainWindowHandle)
             {
                 List<System.IntPtr> ptrRoots = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
-                if (ptrRoots.Contains(_rootWindow))
-                    _mainWindowHandle = _rootWindow;
+                if (ptrRoots.Contains(rootWindow))
+                    _mainWindowHandle = rootWindow;
             }
 
             int pid = 0;
@@ -458,12 +458,12 @@ namespace ServerPlugins
 
             _mainWindowHandle = User32.GetAncestor(_currentHandle, User32.GA_ROOTOWNER);
 
-            System.IntPtr _rootWindow = User32.GetAncestor(_currentHandle, User32.GA_ROOT);
-            if (_rootWindow != _mainWindowHandle)
+            System.IntPtr rootWindow = User32.GetAncestor(_currentHandle, User32.GA_ROOT);
+            if (rootWindow != _mainWindowHandle)
             {
                 List<System.IntPtr> ptrRoots = DesktopUtils.FindChildren(User32.GetDesktopWindow(), "*", null);
-                if (ptrRoots.Contains(_rootWindow))
-                    _mainWindowHandle = _rootWindow;
+                if (ptrRoots.Contains(rootWindow))
+                    _mainWindowHandle = rootWindow;
             }
 
             int pid = 0;
@@ -608,15 +608,15 @@ namespace ServerPlugins
 
                     for (int i = 0; i < ctrls.Count; i++)
                     {
-                        int iAutoId = (int)(ctrls[i]["cid"] ?? 0);
+                        int controlTypeId = (int)(ctrls[i]["cid"] ?? 0);
                         string autoId = Common.Decode((string)ctrls[i]["aid"]);
                         string name = Common.Decode((string)ctrls[i]["name"]);
                         string text = (string)ctrls[i]["text"];
                         int index = (int)(ctrls[i]["idx"] ?? 0);
 
-                        List<AutomationElement> eleChildren = DesktopUtils.UIAControlFindChildren(curParent, iAutoId, name, autoId);
+                        List<AutomationElement> eleChildren = DesktopUtils.UIAControlFindChildren(curParent, controlTypeId, name, autoId);
                         if (index >= eleChildren.Count)
-                            eleChildren.AddRange(DesktopUtils.UIAControlFindDescendants(curParent, iAutoId, name, autoId));
+                            eleChildren.AddRange(DesktopUtils.UIAControlFindDescendants(curParent, controlTypeId, name, autoId));
                         if (eleChildren.Count > 0 && index < eleChildren.Count)
                             curParent = eleChildren[index];
                         else

@@ -520,9 +520,9 @@ namespace ServerPlugins
         {
             try
             {
-                var procuctsSearcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
+                var searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
 
-                foreach (ManagementObject obj in procuctsSearcher.Get())
+                foreach (ManagementObject obj in searcher.Get())
                 {
                     if (obj["Name"] != null)
                     {
@@ -547,9 +547,9 @@ namespace ServerPlugins
         {
             try
             {
-                var procuctsSearcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
+                var searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ProcessID = " + processId);
 
-                foreach (ManagementObject obj in procuctsSearcher.Get())
+                foreach (ManagementObject obj in searcher.Get())
                 {
                     if (obj["ExecutablePath"] != null)
                     {

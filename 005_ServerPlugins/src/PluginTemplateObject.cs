@@ -435,17 +435,17 @@ namespace ServerPlugins
                 List<RecordObject> nodes = new List<RecordObject>();
 
                 int maxSearch = MAX_TREE_DEPTH;
-                string _parentId = _elementIdInfo;
+                string elementId = _elementIdInfo;
                 while(maxSearch-- > 0)
                 {
-                    nodes.Add(new PluginTemplateObject(_module, _currentHandle, _parentId));
+                    nodes.Add(new PluginTemplateObject(_module, _currentHandle, elementId));
 
-                    String parentId = _module.GetElementParentId(_currentHandle, _parentId);
+                    String parentId = _module.GetElementParentId(_currentHandle, elementId);
                     if(string.IsNullOrEmpty(parentId))
                     {
                         break;
                     }
-                    _parentId = parentId;
+                    elementId = parentId;
                 }
 
                 try
@@ -506,9 +506,9 @@ namespace ServerPlugins
             if (hwnd == IntPtr.Zero || hwnd != _currentHandle)
                 return false;
 
-            string _cacheId = _module.ElementCacheIdFromSelector(hwnd, JsonConvert.SerializeObject(jSelector));
+            string cacheId = _module.ElementCacheIdFromSelector(hwnd, JsonConvert.SerializeObject(jSelector));
 
-            return _module.IsSameElement(_currentHandle, _elementIdInfo, _cacheId);
+            return _module.IsSameElement(_currentHandle, _elementIdInfo, cacheId);
         }
     }
 }
