@@ -76,23 +76,23 @@ namespace WebBrowserPlugin
 
             if (mainClient.Connect(iTimeout) == true) {
                 //查询打开的网页
-                JArray stTabid = null;
+                JArray tabs = null;
                 if (type == "url")
                 {
-                    stTabid = mainClient.QueryTab(content, null);
+                    tabs = mainClient.QueryTab(content, null);
                 }
                 if (type == "title")
                 {
-                    stTabid = mainClient.QueryTab(null, content);
+                    tabs = mainClient.QueryTab(null, content);
                 }
-                if (stTabid == null || stTabid.Count == 0)
+                if (tabs == null || tabs.Count == 0)
                 {
                     err = "can not query tab by " + type;
                 }
                 else
                 {
                     // Only the first matching tab is used when several match the url or title.
-                    int tabid = (int)stTabid[0];
+                    int tabid = (int)tabs[0];
                     int winid = mainClient.GetWindowId(tabid);
 
                     mainClient.SetWindowFocused(winid, true);

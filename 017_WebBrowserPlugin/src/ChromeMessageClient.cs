@@ -410,7 +410,7 @@ namespace WebBrowserPlugin
 				return null;
 			}
 
-			string _id = null;
+			string elementId = null;
 			EventWaitHandle wait = new AutoResetEvent(false);
 			string req = GetMessageId().ToString();
 			MessageProcess msgproc = (string message) =>
@@ -428,10 +428,10 @@ namespace WebBrowserPlugin
 							int pos = strCustomDom.IndexOf('|');
 							if (pos >= 0)
 							{
-								_id = strCustomDom.Substring(pos + 1);
-								if (_id.Length == 0)
+								elementId = strCustomDom.Substring(pos + 1);
+								if (elementId.Length == 0)
 								{
-									_id = null;
+									elementId = null;
 								}
 							}
 						}
@@ -449,7 +449,7 @@ namespace WebBrowserPlugin
 			jobj_data["attrMap"] = attrmap;
 			jobj_data["uuid"] = req;
 			SendAndWaitEventHandler(jobj_data.ToString(), req, wait, iTimeout);
-			return _id;
+			return elementId;
 		}
 
 		/// <summary>
@@ -833,7 +833,7 @@ namespace WebBrowserPlugin
 				return null;
 			}
 
-			Object jexecret = null;
+			Object scriptResult = null;
 			EventWaitHandle wait = new AutoResetEvent(false);
 			string req = GetMessageId().ToString();
 			MessageProcess msgproc = (string message) =>
@@ -847,7 +847,7 @@ namespace WebBrowserPlugin
 					// no error. Otherwise null comes back, the same as when not connected.
 					if ((retcode == 1) && (isScriptErr == 0))
 					{
-						jexecret = jobj.Value<Object>("result");
+						scriptResult = jobj.Value<Object>("result");
 					}
 				}
 			};
@@ -860,7 +860,7 @@ namespace WebBrowserPlugin
 			jobj_data["input"] = input;
 			jobj_data["uuid"] = req;
 			SendAndWaitEventHandler(jobj_data.ToString(), req, wait, -1);
-			return jexecret;
+			return scriptResult;
 		}
 
 		public bool SetWindowFocused(int winId, bool focused, int iTimeout = -1)

@@ -432,7 +432,7 @@ namespace WebBrowserPlugin
             {
                 return null;
             }
-            string _id = null;
+            string elementId = null;
             EventWaitHandle wait = new AutoResetEvent(false);
             string uuid = GetMessageId().ToString();
             MessageProcess msgproc = (message) =>
@@ -452,9 +452,9 @@ namespace WebBrowserPlugin
                                     int t = cid.IndexOf('|');
                                     if (t >= 0)
                                     {
-                                        _id = cid.Substring(t+1);
-                                        if (_id.Length == 0)
-                                            _id = null;
+                                        elementId = cid.Substring(t+1);
+                                        if (elementId.Length == 0)
+                                            elementId = null;
                                     }
                                 }
                             }
@@ -477,7 +477,7 @@ namespace WebBrowserPlugin
 
             SendAndWaitEventHandler(msg.ToString(), uuid, wait,iTimeout);
 
-            return _id;
+            return elementId;
 
         }
 

@@ -939,9 +939,9 @@ namespace WebBrowserPlugin
                         if (String.IsNullOrEmpty(exten))
                             throw new Exception("must have a image extention");
                         //尝试能否创建文件
-                        string fl = dstDir + @"\" + Guid.NewGuid().ToString() + ".txt";
-                        File.Open(fl, FileMode.CreateNew).Close();
-                        File.Delete(fl);
+                        string probeFile = dstDir + @"\" + Guid.NewGuid().ToString() + ".txt";
+                        File.Open(probeFile, FileMode.CreateNew).Close();
+                        File.Delete(probeFile);
                         //临时
                         dstPath = dstDir + @"\" + Guid.NewGuid().ToString() + "." + exten;
                         UdpLog.log("temp path " + dstPath);

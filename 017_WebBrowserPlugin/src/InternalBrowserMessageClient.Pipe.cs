@@ -400,7 +400,7 @@ namespace WebBrowserPlugin
             if (tabid < 0)
                 return null;
 
-            string _id = null;
+            string elementId = null;
             EventWaitHandle _wait = new AutoResetEvent(false);
             string uid = GetMessageId().ToString();
             MessageProcess eventhandler = new MessageProcess((string message) => {
@@ -420,9 +420,9 @@ namespace WebBrowserPlugin
                                 if (splitIndex >= 0)
                                 {
 
-                                    _id = customid.Substring(splitIndex + 1);
-                                    if (_id.Length == 0)
-                                        _id = null;
+                                    elementId = customid.Substring(splitIndex + 1);
+                                    if (elementId.Length == 0)
+                                        elementId = null;
                                 }
 
                             }
@@ -454,7 +454,7 @@ namespace WebBrowserPlugin
 
             SendAndWaitEventHandler(msg, eventhandler, _wait, iTimeout);
 
-            return _id;
+            return elementId;
         }
 
         /// <summary>
