@@ -46,21 +46,21 @@ namespace ServerPlugins
         public static List<ControlDescription> GetControlAttrList(IntPtr hWnd, SystemAccessibleObject iAcc)
         {
             List<ControlDescription> list = new List<ControlDescription>();
-            List<SystemAccessibleObject> list2 = new List<SystemAccessibleObject>();
-            list2.Add(iAcc);
-            SystemAccessibleObject systemAccessibleObject = iAcc;
-            while (systemAccessibleObject != null)
+            List<SystemAccessibleObject> path = new List<SystemAccessibleObject>();
+            path.Add(iAcc);
+            SystemAccessibleObject current = iAcc;
+            while (current != null)
             {
                 SystemAccessibleObject parent = null;
                 try
                 {
-                    parent = systemAccessibleObject.Parent;
+                    parent = current.Parent;
                 }
                 catch(Exception)
                 {
                     break;
                 }
-                if (parent == null || systemAccessibleObject.Window != parent.Window)
+                if (parent == null || current.Window != parent.Window)
                 {
                     break;
                 }
@@ -80,7 +80,7 @@ namespace ServerPlugins
                 string pName = "";
                 string pText = "";
                 int pIndex = 0;
-                AAElementGetIdWapper(hWnd, parent.IAccessible, list2.Last().IAccessible, list2.Last().ChildID, 0, out pRole, out pAutoId, out pName, out pText, out pIndex);
+                AAElementGetIdWapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 0, out pRole, out pAutoId, out pName, out pText, out pIndex);
                 if (!string.IsNullOrEmpty(pAutoId))
                 {
                     ControlDescription item = new ControlDescription
@@ -92,11 +92,11 @@ namespace ServerPlugins
                         index = pIndex
                     };
                     list.Add(item);
-                    list2.Add(parent);
+                    path.Add(parent);
                 }
                 else if (!string.IsNullOrEmpty(parent.Name))
                 {
-                    AAElementGetIdWapper(hWnd, parent.IAccessible, list2.Last().IAccessible, list2.Last().ChildID, 1, out pRole, out pAutoId, out pName, out pText, out pIndex);
+                    AAElementGetIdWapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 1, out pRole, out pAutoId, out pName, out pText, out pIndex);
                     if (pIndex >= 0)
                     {
                         ControlDescription item2 = new ControlDescription
@@ -108,19 +108,19 @@ namespace ServerPlugins
                             index = pIndex
                         };
                         list.Add(item2);
-                        list2.Add(parent);
+                        path.Add(parent);
                     }
                 }
-                systemAccessibleObject = parent;
+                current = parent;
             }
-            if (list2.Count > 0)
+            if (path.Count > 0)
             {
                 object pRole2 = null;
                 string pAutoId2 = "";
                 string pName2 = "";
                 string pText2 = "";
                 int pIndex2 = 0;
-                AAElementGetIdWapper(hWnd, null, list2.Last().IAccessible, list2.Last().ChildID, 1, out pRole2, out pAutoId2, out pName2, out pText2, out pIndex2);
+                AAElementGetIdWapper(hWnd, null, path.Last().IAccessible, path.Last().ChildID, 1, out pRole2, out pAutoId2, out pName2, out pText2, out pIndex2);
                 if (pIndex2 < 0)
                 {
                     return new List<ControlDescription>();
@@ -442,38 +442,38 @@ namespace ServerPlugins
         internal static List<OldControlDescription> GetOldControlAttrList(AutomationElement element, out IntPtr hCurrent)
         {
             List<OldControlDescription> list = new List<OldControlDescription>();
-            IntPtr intPtr = (IntPtr)element.Current.NativeWindowHandle;
-            if (intPtr == IntPtr.Zero)
+            IntPtr hWnd = (IntPtr)element.Current.NativeWindowHandle;
+            if (hWnd == IntPtr.Zero)
             {
-                List<AutomationElement> list2 = new List<AutomationElement>();
-                list2.Add(element);
+                List<AutomationElement> path = new List<AutomationElement>();
+                path.Add(element);
                 try
                 {
                     TreeWalker rawViewWalker = TreeWalker.RawViewWalker;
-                    AutomationElement automationElement = element;
-                    while (automationElement.Current.NativeWindowHandle == 0)
+                    AutomationElement ancestor = element;
+                    while (ancestor.Current.NativeWindowHandle == 0)
                     {
-                        var parent = rawViewWalker.GetParent(automationElement);
-                        if(parent == null || automationElement == AutomationElement.RootElement)
+                        var parent = rawViewWalker.GetParent(ancestor);
+                        if(parent == null || ancestor == AutomationElement.RootElement)
                         {
                             break;
                         }                      
-                        if (!string.IsNullOrEmpty(list2.Last().Current.AutomationId))
+                        if (!string.IsNullOrEmpty(path.Last().Current.AutomationId))
                         {
-                            OldControlDescription item = new OldControlDescription(list2.Last());
+                            OldControlDescription item = new OldControlDescription(path.Last());
                             list.Add(item);
-                            list2.Add(parent);
+                            path.Add(parent);
                         }
                         else if (!string.IsNullOrEmpty(parent.Current.Name))
                         {
-                            OldControlDescription iw_desc = new OldControlDescription(list2.Last());
+                            OldControlDescription iw_desc = new OldControlDescription(path.Last());
                             var rl = UIAControlFindChildren(parent, iw_desc.cid, iw_desc.name,iw_desc.autoId);
-                            var idx = rl.IndexOf(list2.Last());
+                            var idx = rl.IndexOf(path.Last());
 
                             if (idx < 0)
                             {
                                 rl.AddRange(UIAControlFindDescendants(parent, iw_desc.cid, iw_desc.name, iw_desc.autoId));
-                                idx = rl.IndexOf(list2.Last());
+                                idx = rl.IndexOf(path.Last());
                             }
 
                             iw_desc.index = idx;
@@ -481,22 +481,22 @@ namespace ServerPlugins
                             if (iw_desc.index >= 0)
                             {
                                 list.Add(iw_desc);
-                                list2.Add(parent);
+                                path.Add(parent);
                             }
                         }
-                        automationElement = parent;
+                        ancestor = parent;
                     }
 
-                    if (list2.Count > 0)
+                    if (path.Count > 0)
                     {
-                        OldControlDescription item3 = new OldControlDescription(list2.Last());
-                        var rl = UIAControlFindChildren(automationElement, item3.cid, item3.name, item3.autoId);
-                        var idx = rl.IndexOf(list2.Last());
+                        OldControlDescription item3 = new OldControlDescription(path.Last());
+                        var rl = UIAControlFindChildren(ancestor, item3.cid, item3.name, item3.autoId);
+                        var idx = rl.IndexOf(path.Last());
 
                         if (idx < 0)
                         {
-                            rl.AddRange(UIAControlFindDescendants(automationElement, item3.cid, item3.name, item3.autoId));
-                            idx = rl.IndexOf(list2.Last());
+                            rl.AddRange(UIAControlFindDescendants(ancestor, item3.cid, item3.name, item3.autoId));
+                            idx = rl.IndexOf(path.Last());
                         }
 
                         item3.index = idx;
@@ -506,14 +506,14 @@ namespace ServerPlugins
                             list.Add(item3);
                         }
                     }
-                    intPtr = (IntPtr)automationElement.Current.NativeWindowHandle;
+                    hWnd = (IntPtr)ancestor.Current.NativeWindowHandle;
                 }
                 catch (Exception ex)
                 {
                     Logger.Instance.E("", "UIA!" + ex);
                 }
             }
-            hCurrent = intPtr;
+            hCurrent = hWnd;
             return list;
         }
         public static string GetProcessName(int processId)
@@ -693,26 +693,26 @@ namespace ServerPlugins
             {
                 return false;
             }
-            char[] a = new char[s1.Length + 1];
-            char[] a2 = new char[s2.Length + 1];
-            Array.Copy(s1.ToCharArray(), a, s1.Length);
-            Array.Copy(s2.ToCharArray(), a2, s2.Length);
-            int num5 = a.Length;
-            int num6 = a2.Length;
-            while (match_continuous_flag && i < num5 && j < num6)
+            char[] pattern = new char[s1.Length + 1];
+            char[] text = new char[s2.Length + 1];
+            Array.Copy(s1.ToCharArray(), pattern, s1.Length);
+            Array.Copy(s2.ToCharArray(), text, s2.Length);
+            int patternLength = pattern.Length;
+            int textLength = text.Length;
+            while (match_continuous_flag && i < patternLength && j < textLength)
             {
-                if (a[i] == '*')
+                if (pattern[i] == '*')
                 {
                     do
                     {
                     }
-                    while (a[++i] == '*');
+                    while (pattern[++i] == '*');
                     star_i = i;
                     match_star_flag = true;
                 }
                 if (match_star_flag)
                 {
-                    if (!DesktopUtils.MatchChars(a[i], a2[j]))
+                    if (!DesktopUtils.MatchChars(pattern[i], text[j]))
                     {
                         if (i == star_i)
                         {
@@ -731,7 +731,7 @@ namespace ServerPlugins
                 }
                 else
                 {
-                    if (!DesktopUtils.MatchChars(a[i], a2[j]))
+                    if (!DesktopUtils.MatchChars(pattern[i], text[j]))
                     {
                         match_continuous_flag = false;
                     }
@@ -739,7 +739,7 @@ namespace ServerPlugins
                     j++;
                 }
             }
-            return i >= num5 && !(j < num6);
+            return i >= patternLength && !(j < textLength);
         }
         private static string AAElementAttribute(SystemAccessibleObject acc, string attrName)
         {
@@ -775,21 +775,21 @@ namespace ServerPlugins
         private static int AAElementGetIndexLocal(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, Dictionary<string, string> attrMap)
         {
             var child = new SystemAccessibleObject(pAcc, (int)vChild);
-            SystemAccessibleObject systemAccessibleObject;
+            SystemAccessibleObject root;
             if (pParent == null)
             {
-                systemAccessibleObject = SystemAccessibleObject.FromWindow(hWnd, AccessibleObjectID.OBJID_WINDOW);
+                root = SystemAccessibleObject.FromWindow(hWnd, AccessibleObjectID.OBJID_WINDOW);
             }
             else
             {
-                systemAccessibleObject = new SystemAccessibleObject(pParent, 0);
+                root = new SystemAccessibleObject(pParent, 0);
             }
             Queue<SystemAccessibleObject> queue = new Queue<SystemAccessibleObject>();
-            queue.Enqueue(systemAccessibleObject);
+            queue.Enqueue(root);
             List<SystemAccessibleObject> list = new List<SystemAccessibleObject>();
             while (queue.Any())
             {
-                bool flag = false;
+                bool found = false;
                 var children = queue.Dequeue().Children;
                 foreach (SystemAccessibleObject curr in children)
                 {
@@ -798,7 +798,7 @@ namespace ServerPlugins
                         list.Add(curr);
                         if (child.QuickEquals(curr))
                         {
-                            flag = true;
+                            found = true;
                             break;
                         }
                     }
@@ -807,7 +807,7 @@ namespace ServerPlugins
                         queue.Enqueue(curr);
                     }
                 }
-                if (flag)
+                if (found)
                 {
                     break;
                 }
@@ -857,11 +857,11 @@ namespace ServerPlugins
         }
         internal static int AAElementFindByIdWapper(IntPtr hWnd, IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
-            int num;
+            int hr;
             // Mono cannot marshal the VARIANT arguments: the managed search below then does the work.
-            try { num = DesktopUtils.AAElementFindById1Stub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight); }
-            catch (MarshalDirectiveException) { num = 1; ppAcc = null; pChild = null; pLeft = pTop = pWidth = pHeight = 0; }
-            if (num != 0)
+            try { hr = DesktopUtils.AAElementFindById1Stub(hWnd, pParent, vRole, sAutoId, sName, sText, index, out ppAcc, out pChild, out pLeft, out pTop, out pWidth, out pHeight); }
+            catch (MarshalDirectiveException) { hr = 1; ppAcc = null; pChild = null; pLeft = pTop = pWidth = pHeight = 0; }
+            if (hr != 0)
             {
                 try
                 {
@@ -874,21 +874,21 @@ namespace ServerPlugins
                     {
                         propUsed.Add("text", sText);
                     }
-                    SystemAccessibleObject systemAccessibleObject;
+                    SystemAccessibleObject root;
                     if (pParent == null)
                     {
-                        systemAccessibleObject = SystemAccessibleObject.FromWindow(hWnd, AccessibleObjectID.OBJID_WINDOW);
+                        root = SystemAccessibleObject.FromWindow(hWnd, AccessibleObjectID.OBJID_WINDOW);
                     }
                     else
                     {
-                        systemAccessibleObject = new SystemAccessibleObject(pParent, 0);
+                        root = new SystemAccessibleObject(pParent, 0);
                     }
                     Queue<SystemAccessibleObject> queue = new Queue<SystemAccessibleObject>();
-                    queue.Enqueue(systemAccessibleObject);
+                    queue.Enqueue(root);
                     List<SystemAccessibleObject> list = new List<SystemAccessibleObject>();
                     while (queue.Any())
                     {
-                        bool flag = false;
+                        bool found = false;
                         var children = queue.Dequeue().Children;
                         foreach (SystemAccessibleObject currAcc in children)
                         {
@@ -897,7 +897,7 @@ namespace ServerPlugins
                                 list.Add(currAcc);
                                 if (index == list.Count - 1)
                                 {
-                                    flag = true;
+                                    found = true;
                                     break;
                                 }
                             }
@@ -906,7 +906,7 @@ namespace ServerPlugins
                                 queue.Enqueue(currAcc);
                             }
                         }
-                        if (flag)
+                        if (found)
                         {
                             break;
                         }
@@ -920,7 +920,7 @@ namespace ServerPlugins
                         pTop = (int)rect.Top;
                         pWidth = (int)rect.Width;
                         pHeight = (int)rect.Height;
-                        num = 0;
+                        hr = 0;
                     }
                     else
                     {
@@ -934,12 +934,12 @@ namespace ServerPlugins
                 }
                 catch { }
             }
-            return num;
+            return hr;
         }
         internal static int AAElementAreEqualWapper(IntPtr hWnd, IAccessible pAcc1, object vChild1, IAccessible pAcc2, object vChild2, out int pBEQ)
         {
-            int num = DesktopUtils.AAElementAreEqualStub(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
-            if (num != 0)
+            int hr = DesktopUtils.AAElementAreEqualStub(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
+            if (hr != 0)
             {
                 try
                 {
@@ -950,16 +950,16 @@ namespace ServerPlugins
                     {
                         pBEQ = 1;
                     }
-                    num = 0;
+                    hr = 0;
                 }
                 catch { }
             }
-            return num;
+            return hr;
         }
         internal static int AAElementGetAllItemsWapper(IntPtr hWnd, IAccessible pAcc, object vChild, out string items)
         {
-            int num = DesktopUtils.AAElementGetAllItemsStub(hWnd, pAcc, vChild, out items);
-            if (num != 0)
+            int hr = DesktopUtils.AAElementGetAllItemsStub(hWnd, pAcc, vChild, out items);
+            if (hr != 0)
             {
                 try
                 {
@@ -991,11 +991,11 @@ namespace ServerPlugins
                         }
                     }
                     items = Newtonsoft.Json.JsonConvert.SerializeObject(result);
-                    num = 0;
+                    hr = 0;
                 }
                 catch { }
             }
-            return num;
+            return hr;
         }
         internal static int AAElementSelectItemsWapper(IntPtr hWnd, IAccessible pAcc, object vChild, string items, int iMode)
         {
@@ -1007,8 +1007,8 @@ namespace ServerPlugins
         }
         internal static int AAElementGetIndexWapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, [MarshalAs(UnmanagedType.BStr)] string sAutoId, [MarshalAs(UnmanagedType.BStr)] string sName, [MarshalAs(UnmanagedType.BStr)] string sText, out int pIndex)
         {
-            int num = DesktopUtils.AAElementGetIndexStub(hWnd, pParent, pAcc, vChild, vRole, sAutoId, sName, sText, out pIndex);
-            if (num != 0)
+            int hr = DesktopUtils.AAElementGetIndexStub(hWnd, pParent, pAcc, vChild, vRole, sAutoId, sName, sText, out pIndex);
+            if (hr != 0)
             {
                 try
                 {
@@ -1022,11 +1022,11 @@ namespace ServerPlugins
                         propUsed.Add("text", sText);
                     }
                     pIndex = DesktopUtils.AAElementGetIndexLocal(hWnd, pParent, pAcc, vChild, vRole, propUsed);
-                    num = 0;
+                    hr = 0;
                 }
                 catch { }
             }
-            return num;
+            return hr;
         }
     }
 }
