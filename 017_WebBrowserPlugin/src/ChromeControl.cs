@@ -1191,7 +1191,7 @@ namespace WebBrowserPlugin
 
         public static void ScreenShot(string path, string rect, string option)
         {
-            float hw = 96;
+            float dpi = 96;
 
             if (ChromeMessageClient.IsChromeRunning() == false)
             {
@@ -1252,11 +1252,11 @@ namespace WebBrowserPlugin
 
                     try
                     {
-                        // hw is fixed at 96, so hw96Scale is (96 * 100) / 96 = 100 and every
+                        // dpi is fixed at 96, so dpiScale is (96 * 100) / 96 = 100 and every
                         // scaled coordinate below keeps its value. For example a left edge of 37
-                        // becomes (int)(37 * 100 / 100 + 0.5) = 37. A different hw would rescale
-                        // both the window rectangle and the caller's rect by hw / 96.
-                        double hw96Scale = (int)((hw * 100) / 96);
+                        // becomes (int)(37 * 100 / 100 + 0.5) = 37. A different dpi would rescale
+                        // both the window rectangle and the caller's rect by dpi / 96.
+                        double dpiScale = (int)((dpi * 100) / 96);
                         //必须前端操作
                         int iWinId = mainClient.GetWindowId(iTabId);
 
@@ -1314,13 +1314,13 @@ namespace WebBrowserPlugin
                         Rect objRect = (Rect)rawObj;
 
                         int left = (int)objRect.Left;
-                        left = (int)(left * hw96Scale / 100 + 0.5);
+                        left = (int)(left * dpiScale / 100 + 0.5);
                         int top = (int)objRect.Top;
-                        top = (int)(top * hw96Scale / 100 + 0.5);
+                        top = (int)(top * dpiScale / 100 + 0.5);
                         int right = (int)objRect.Right;
-                        right = (int)(right * hw96Scale / 100 + 0.5);
+                        right = (int)(right * dpiScale / 100 + 0.5);
                         int bottom = (int)objRect.Bottom;
-                        bottom = (int)(bottom * hw96Scale / 100 + 0.5);
+                        bottom = (int)(bottom * dpiScale / 100 + 0.5);
 
                         //截屏
                         WindowHelper.SetForegroundWindow(frontHwnd);
@@ -1360,10 +1360,10 @@ namespace WebBrowserPlugin
                                 else
                                 {
                                     //等比例换算
-                                    x = (int)(x* hw96Scale / 100 + 0.5);
-                                    y = (int)(y* hw96Scale / 100 + 0.5);
-                                    width = (int)(width* hw96Scale / 100 + 0.5);
-                                    height = (int)(height* hw96Scale / 100 + 0.5);
+                                    x = (int)(x* dpiScale / 100 + 0.5);
+                                    y = (int)(y* dpiScale / 100 + 0.5);
+                                    width = (int)(width* dpiScale / 100 + 0.5);
+                                    height = (int)(height* dpiScale / 100 + 0.5);
                                     
                                     // The right and bottom edges are inclusive, hence the -1. With
                                     // left 100, x 10 and width 50, the capture runs from 110 to

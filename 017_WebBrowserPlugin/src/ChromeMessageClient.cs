@@ -466,8 +466,8 @@ namespace WebBrowserPlugin
 		{
 			// This reuses the navigation request with the "checktab" command. Only a retCode of 1
 			// counts as existing, and 0 also covers not connected.
-			int bsucc = Navigation("checktab", tabid);
-			if (bsucc == 1)
+			int retcode = Navigation("checktab", tabid);
+			if (retcode == 1)
 			{
 				return true;
 			}

@@ -609,10 +609,10 @@ namespace WebBrowserPlugin
                     {
                         // Without waiting, navigation runs on a background task and 0 is returned
                         // at once. Errors from that navigation are not reported to the caller.
-                        Task doT = new Task(() => {
+                        Task task = new Task(() => {
                             mainClient.Navigation(tabId, sURL);
                         });
-                        doT.Start();
+                        task.Start();
                     }
                     return 0;
                 }
@@ -732,16 +732,16 @@ namespace WebBrowserPlugin
             bool bsuc = false;
             // The download runs on a background task. In async mode the method returns without
             // waiting and without reporting any outcome.
-            Task doW = new Task(() =>
+            Task task = new Task(() =>
             {
                 bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
-            doW.Start();
+            task.Start();
             if (bSync)
             {
                 // If the wait ends by timeout with no callback, code is still ERROR and res is
                 // null, which produces the timeout message.
-                doW.Wait(iTimeOut);
+                task.Wait(iTimeOut);
                 if (code == HttpFileDownload.ERROR)
                 {
                     if (res == null) throw new Exception("download file timeout");

@@ -337,7 +337,7 @@ namespace WebBrowserPlugin
         public static IHTMLElement QueryElement(IHTMLDocument2 doc2, string selector)
         {
             const string cssQueryFuncName = "RPAQuerySelector";
-            IHTMLElement _ele = null;
+            IHTMLElement found = null;
             string errmsg = null;
 
             System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
@@ -358,7 +358,7 @@ namespace WebBrowserPlugin
                         args[0] = selector;
                         object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, args);
                         {
-                            _ele = obj_ele as IHTMLElement;
+                            found = obj_ele as IHTMLElement;
                         }
                     }
                     else
@@ -367,7 +367,7 @@ namespace WebBrowserPlugin
                         args[0] = selector;
                         object obj_ele = JScriptHelper.InvokeScriptMethod(doc2, cssQueryFuncName, args);
 
-                        _ele = obj_ele as IHTMLElement;
+                        found = obj_ele as IHTMLElement;
                     }
                 }
                 catch (Exception ex)
@@ -389,7 +389,7 @@ namespace WebBrowserPlugin
                 return null;
             }
 
-            return _ele;
+            return found;
         }
 
         /// <summary>
@@ -400,7 +400,7 @@ namespace WebBrowserPlugin
         {
             const string cssQueryAllFuncName = "RPAQuerySelectorAll";
 
-            IHTMLDOMChildrenCollection _coll = null;
+            IHTMLDOMChildrenCollection found = null;
             string errmsg = null;
 
             System.Threading.Thread t = new System.Threading.Thread(new System.Threading.ThreadStart(delegate()
@@ -420,7 +420,7 @@ namespace WebBrowserPlugin
                         args[0] = selector;
                         object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, args);
                         {
-                            _coll = obj_coll as IHTMLDOMChildrenCollection;
+                            found = obj_coll as IHTMLDOMChildrenCollection;
                         }
                     }
                     else
@@ -429,7 +429,7 @@ namespace WebBrowserPlugin
                         args[0] = selector;
                         object obj_coll = JScriptHelper.InvokeScriptMethod(doc2, cssQueryAllFuncName, args);
 
-                        _coll = obj_coll as IHTMLDOMChildrenCollection;
+                        found = obj_coll as IHTMLDOMChildrenCollection;
                     }
                 }
                 catch (Exception ex)
@@ -447,7 +447,7 @@ namespace WebBrowserPlugin
                 return null;
             }
 
-            return _coll;
+            return found;
         }
 
         /// <summary>
@@ -486,21 +486,21 @@ namespace WebBrowserPlugin
         /// Example: html &gt; body &gt; div#main.box:nth-of-type(1). A null element leaves selector
         /// unchanged. The selector argument carries the part built so far.
         /// </summary>
-        static public void GetCssSelector(IHTMLElement _ele, ref string selector)
+        static public void GetCssSelector(IHTMLElement element, ref string selector)
         {
-            if (_ele == null)
+            if (element == null)
             {
                 return;
             }
-            else if (_ele.tagName.ToLower() == "html")
+            else if (element.tagName.ToLower() == "html")
             {
                 if (selector != null && selector.Length > 0)
                 {
-                    selector = _ele.tagName + " > " + selector;
+                    selector = element.tagName + " > " + selector;
                 }
                 else
                 {
-                    selector = _ele.tagName;
+                    selector = element.tagName;
                 }
                 return;
             }
@@ -510,17 +510,17 @@ namespace WebBrowserPlugin
             int ie_ver = GetIexplorerVersion();
 
 
-            string node = _ele.tagName;
-            if (_ele.id != null && _ele.id.Length > 0)
+            string node = element.tagName;
+            if (element.id != null && element.id.Length > 0)
             {
-                node = node + "#" + _ele.id;
+                node = node + "#" + element.id;
             }
-            if (_ele.className != null && _ele.className.Length > 0)
+            if (element.className != null && element.className.Length > 0)
             {
                 // className may hold several classes split by any whitespace. Empty pieces from
                 // repeated separators are skipped.
                 char[] ss = { ' ', '\t', '\r', '\n' };
-                string[] clsnames = _ele.className.Split(ss);
+                string[] clsnames = element.className.Split(ss);
                 for (int i = 0; i < clsnames.Length; i++)
                 {
                     if (clsnames[i] != null && clsnames[i].Length > 0)
@@ -534,7 +534,7 @@ namespace WebBrowserPlugin
             {
                 // Reading name or type can throw on some elements. A failure just leaves that part
                 // out of the selector.
-                object v = _ele.getAttribute("name", 0);
+                object v = element.getAttribute("name", 0);
                 if (v != null)
                 {
                     string s = v as string;
@@ -552,7 +552,7 @@ namespace WebBrowserPlugin
             try
             {
 
-                object v = _ele.getAttribute("type", 0);
+                object v = element.getAttribute("type", 0);
                 if (v != null)
                 {
                     string s = v as string;
@@ -568,9 +568,9 @@ namespace WebBrowserPlugin
             {
             }
 
-            if (_ele.parentElement != null)
+            if (element.parentElement != null)
             {
-                IHTMLElementCollection children = _ele.parentElement.children as IHTMLElementCollection;
+                IHTMLElementCollection children = element.parentElement.children as IHTMLElementCollection;
 
                 // Browsers newer than version 8 get :nth-of-type, counting only siblings with the
                 // same tag, case-insensitively.
@@ -581,10 +581,10 @@ namespace WebBrowserPlugin
                     for (int i = 0; i < children.length; i++)
                     {
                         IHTMLElement child = children.item(i, System.Type.Missing) as IHTMLElement;
-                        if (child.tagName.ToLower() == _ele.tagName.ToLower())
+                        if (child.tagName.ToLower() == element.tagName.ToLower())
                         {
                             index++;
-                            if (child == _ele)
+                            if (child == element)
                             {
                                 node = node + ":nth-of-type(" + index.ToString() + ")";
                                 break;
@@ -603,7 +603,7 @@ namespace WebBrowserPlugin
                     for (int i = 0; i < children.length; i++)
                     {
                         IHTMLElement child = children.item(i, System.Type.Missing) as IHTMLElement;
-                        if (child == _ele)
+                        if (child == element)
                         {
                             node = i == 0 ? node + ":first-child" : position + "+" + node;
                             break;
@@ -630,7 +630,7 @@ namespace WebBrowserPlugin
 
                 // The recursion stops at html, or at an element with no parent, without adding
                 // anything more.
-                GetCssSelector(_ele.parentElement, ref selector);
+                GetCssSelector(element.parentElement, ref selector);
             }
 
         }

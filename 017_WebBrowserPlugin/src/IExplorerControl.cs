@@ -782,18 +782,18 @@ namespace WebBrowserPlugin
                 code = state;
             };
             bool bsuc = false;
-            Task ts = new Task(() =>
+            Task task = new Task(() =>
             {
                 bsuc = HttpFileDownload.DownloadFile(sFile, sURL, nt);
             });
-            ts.Start();
+            task.Start();
             // In async mode the method returns right after starting and download errors are never
             // reported to the caller.
             if (bSync)
             {
                 // Wait returns at the timeout even if the task is still running; the task is not
                 // cancelled and keeps writing the file.
-                ts.Wait(iTimeOut);
+                task.Wait(iTimeOut);
                 if (code == HttpFileDownload.ERROR)
                 {
                     // ERROR is the starting state, so a callback that never fired is reported as a

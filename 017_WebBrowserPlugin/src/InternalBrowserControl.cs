@@ -934,8 +934,8 @@ namespace WebBrowserPlugin
         //截屏保存到图片文件
         public static void ScreenShot(string path, string rect, string option)
         {           
-            // Fixed 96 DPI, so scaleHW is 100 and the scaling below leaves coordinates unchanged.
-            float hw = 96f;
+            // Fixed 96 DPI, so dpiScale is 100 and the scaling below leaves coordinates unchanged.
+            float dpi = 96f;
 
             if (!mainClient.IsBrowserRunning())
                 throw new Exception(EltaRen.Plugin.GetString("WebBrowser/EltaRen/", "BrowserNotActive"));
@@ -984,7 +984,7 @@ namespace WebBrowserPlugin
 
                     try
                     {                       
-                        double scaleHW = (int)((((double)hw) / 96 * 100));
+                        double dpiScale = (int)((((double)dpi) / 96 * 100));
                         
                         int winid = mainClient.GetWindowId(id);
 
@@ -1034,14 +1034,14 @@ namespace WebBrowserPlugin
 
                         System.Windows.Rect uiAutoRect = (System.Windows.Rect)eleRect;
                         int l = (int)uiAutoRect.Left;
-                        // Rounds half up when scaling; with scaleHW 100, 120 stays 120.
-                        l = (int)(l * scaleHW / 100 + 0.5);
+                        // Rounds half up when scaling; with dpiScale 100, 120 stays 120.
+                        l = (int)(l * dpiScale / 100 + 0.5);
                         int t = (int)uiAutoRect.Top;
-                        t = (int)(t * scaleHW / 100 + 0.5);
+                        t = (int)(t * dpiScale / 100 + 0.5);
                         int r = (int)uiAutoRect.Right;
-                        r = (int)(r * scaleHW / 100 + 0.5);
+                        r = (int)(r * dpiScale / 100 + 0.5);
                         int b = (int)uiAutoRect.Bottom;
-                        b = (int)(b * scaleHW / 100 + 0.5);
+                        b = (int)(b * dpiScale / 100 + 0.5);
 
                         WindowHelper.SetForegroundWindow(frontHandle);
 
@@ -1076,10 +1076,10 @@ namespace WebBrowserPlugin
                                 }
                                 else
                                 {
-                                    rx = (int)((rx) * scaleHW / 100 + 0.5);
-                                    ry = (int)((ry) * scaleHW / 100 + 0.5);
-                                    rw = (int)((rw) * scaleHW / 100 + 0.5);
-                                    rh = (int)((rh) * scaleHW / 100 + 0.5);
+                                    rx = (int)((rx) * dpiScale / 100 + 0.5);
+                                    ry = (int)((ry) * dpiScale / 100 + 0.5);
+                                    rw = (int)((rw) * dpiScale / 100 + 0.5);
+                                    rh = (int)((rh) * dpiScale / 100 + 0.5);
                                     // The rect is relative to the window's top-left and the
                                     // right/bottom edges are inclusive: window left 100 with x 10,
                                     // width 50 gives 110 to 159.
