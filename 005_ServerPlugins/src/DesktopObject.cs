@@ -651,15 +651,15 @@ namespace ServerPlugins
                 {
                     if (cls == "CabinetWClass")
                     {
-                        StringBuilder temp = new StringBuilder(256);
-                        ExeFileFromExplorer(_mainWindowHandle, _X, _Y, temp, 256);
-                        target = temp.ToString();
+                        StringBuilder exeFile = new StringBuilder(256);
+                        ExeFileFromExplorer(_mainWindowHandle, _X, _Y, exeFile, 256);
+                        target = exeFile.ToString();
                     }
                     if (cls == "Progman" || cls == "WorkerW")
                     {
-                        StringBuilder temp2 = new StringBuilder(256);
-                        ExeFileFromDesktop(_mainWindowHandle, _X, _Y, temp2, 256);
-                        target = temp2.ToString();
+                        StringBuilder exeFile = new StringBuilder(256);
+                        ExeFileFromDesktop(_mainWindowHandle, _X, _Y, exeFile, 256);
+                        target = exeFile.ToString();
                     }
                     if (String.IsNullOrEmpty(target))
                     {
@@ -801,24 +801,24 @@ namespace ServerPlugins
             {
                 return false;
             }
-            DesktopObject obj2 = obj as DesktopObject;
-            if (obj2 == null)
+            DesktopObject other = obj as DesktopObject;
+            if (other == null)
             {
                 return false;
             }
-            if ((_currentHandle != obj2._currentHandle))
+            if ((_currentHandle != other._currentHandle))
             {
                 return false;
             }
             if (_accObject == null)
             {
-                if (obj2._accObject == null)
+                if (other._accObject == null)
                 {
                     return true;
                 }
                 return false;
             }
-            return _accObject.QuickEquals(obj2._accObject);
+            return _accObject.QuickEquals(other._accObject);
         }
 
         public override int GetHashCode()

@@ -321,13 +321,13 @@ namespace ServerPlugins
         {
             get
             {
-                JObject tmp = new JObject();
+                JObject point = new JObject();
 
                 System.Windows.Rect area = this.BoundingRectangleOfScreen;
-                tmp["x"] = _X - (int)area.Left;
-                tmp["y"] = _Y - (int)area.Top;
+                point["x"] = _X - (int)area.Left;
+                point["y"] = _Y - (int)area.Top;
 
-                return tmp;
+                return point;
             }
         }
 
@@ -526,12 +526,12 @@ namespace ServerPlugins
         {
             get
             {
-                List<RecordObject> Childrens = new List<RecordObject>();
+                List<RecordObject> children = new List<RecordObject>();
                 foreach (AutomationElement child in _element.FindAll(TreeScope.Children, Condition.TrueCondition))
                 {
-                    Childrens.Add(new DesktopUIAObject(child));
+                    children.Add(new DesktopUIAObject(child));
                 }
-                return Childrens;
+                return children;
             }
         }
 

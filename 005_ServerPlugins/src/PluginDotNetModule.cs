@@ -22,13 +22,13 @@ namespace ServerPlugins
             {
                 foreach (Type type in _assembly.GetExportedTypes())
                 {
-                    var v = new List<string>();
-                    foreach (Type sub in type.GetInterfaces())
+                    var interfaceNames = new List<string>();
+                    foreach (Type iface in type.GetInterfaces())
                     {
-                        v.Add(sub.Name);
+                        interfaceNames.Add(iface.Name);
                     }
 
-                    if (v.IndexOf("IEltaRenSupport") >= 0)
+                    if (interfaceNames.IndexOf("IEltaRenSupport") >= 0)
                     {
                         _modType = type;
                         break;

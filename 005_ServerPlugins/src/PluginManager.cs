@@ -213,18 +213,18 @@ namespace ServerPlugins
 
                 if (hRet.Count > 0)
                 {
-                    int rh = -1;
-                    List<int> hRain = new List<int>();
+                    int chosen = -1;
+                    List<int> matched = new List<int>();
                     for (int m = 0; m < hRet.Count; m++)
                     {
                         if (string.IsNullOrEmpty(title) || title == "*")
                         {
                             // Here logic decides which hWnd from some handles that match cls with wildcard of title
-                            hRain.Add(m);
+                            matched.Add(m);
                             if (jSelector["wnd"].Count() > 1)  // deep find logic
                             {
-                                if (MatchDescendants(hRet[m], (string)jSelector["wnd"][1]["cls"], (string)jSelector["wnd"][1]["title"]) && rh < 0)
-                                    rh = m;
+                                if (MatchDescendants(hRet[m], (string)jSelector["wnd"][1]["cls"], (string)jSelector["wnd"][1]["title"]) && chosen < 0)
+                                    chosen = m;
                             }
                         }
                         else
@@ -236,22 +236,22 @@ namespace ServerPlugins
                             string ex = "^" + Regex.Escape(title).Replace("\\*", ".*").Replace("\\?", ".");
                             if (Regex.IsMatch(sb1.ToString(), ex))
                             {
-                                hRain.Add(m);
-                                if (rh < 0)
-                                    rh = m;
+                                matched.Add(m);
+                                if (chosen < 0)
+                                    chosen = m;
                             }
                         }
                     }
 
-                    if (hRain.Count > 0)
+                    if (matched.Count > 0)
                     {
-                        if (rh < 0)
-                            rh = hRain.First();
+                        if (chosen < 0)
+                            chosen = matched.First();
                     }
                     else
                         return IntPtr.Zero;
 
-                    hWnd = hRet[rh];
+                    hWnd = hRet[chosen];
                 }
                 else
                     return IntPtr.Zero;
@@ -538,22 +538,22 @@ namespace ServerPlugins
             }
 
             string id = Modules[idx].ElementCacheIdFromSelector(hWnd, JsonConvert.SerializeObject(Root));
-            JObject r1 = (JObject)Root["html"];      //IE table object
-            if (r1 != null)
+            JObject html = (JObject)Root["html"];      //IE table object
+            if (html != null)
             {
-                string tagName = (string)r1["tagName"];
+                string tagName = (string)html["tagName"];
 
                 if (ExtractTable != 0 && !string.IsNullOrEmpty(tagName))
                 {
                     tagName = tagName.ToUpper();
-                    int tc = 0;
+                    int depth = 0;
                     while (tagName != "TABLE")
                     {
                         // find parent
-                        string id1 = Modules[idx].GetElementParentId(hWnd, id);
-                        if (string.IsNullOrEmpty(id1))
+                        string parentId = Modules[idx].GetElementParentId(hWnd, id);
+                        if (string.IsNullOrEmpty(parentId))
                             break;
-                        string info = Modules[idx].GetElementAttribute(hWnd, id1, "tag");
+                        string info = Modules[idx].GetElementAttribute(hWnd, parentId, "tag");
                         try
                         {
                             tagName = ((string)JObject.Parse(info)["attr"]).ToUpper();//tagName
@@ -564,10 +564,10 @@ namespace ServerPlugins
                         }
                         if (tagName == "BODY")    // top, break out
                             break;
-                        if (tc++ >= 3)
+                        if (depth++ >= 3)
                             break;
 
-                        id = id1;
+                        id = parentId;
                     }
                 }
             }

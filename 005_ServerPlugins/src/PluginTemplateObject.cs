@@ -98,11 +98,11 @@ namespace ServerPlugins
                 JObject jSel = this.WindowSelector;
                 if (_currentHandle != _mainWindowHandle)
                 {
-                    StringBuilder quoted = new StringBuilder(256);
-                    User32.GetClassName(_currentHandle, quoted, 256);
-                    JObject jX = new JObject();
-                    jX["cls"] = quoted.ToString();
-                    ((JArray)jSel["wnd"]).Add(jX);
+                    StringBuilder className = new StringBuilder(256);
+                    User32.GetClassName(_currentHandle, className, 256);
+                    JObject childWnd = new JObject();
+                    childWnd["cls"] = className.ToString();
+                    ((JArray)jSel["wnd"]).Add(childWnd);
                 }
 
                 return jSel;
@@ -115,15 +115,15 @@ namespace ServerPlugins
                 JArray uiSelector = new JArray();
 
                 JObject window = new JObject();
-                StringBuilder quoted = new StringBuilder(256);
-                User32.GetClassName(_mainWindowHandle, quoted, 256);
+                StringBuilder className = new StringBuilder(256);
+                User32.GetClassName(_mainWindowHandle, className, 256);
                 StringBuilder title = new StringBuilder(256);
                 User32.GetWindowText(_mainWindowHandle, title, 256);
 
                 string cls = "";
                 string windowName = "";
 
-                cls = quoted.ToString();
+                cls = className.ToString();
                 windowName = title.ToString();
 
 

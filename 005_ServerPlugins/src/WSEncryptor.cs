@@ -131,9 +131,9 @@ namespace ServerPlugins
 
                 Send(JsonConvert.SerializeObject(jsonResult));
             }
-            catch(System.Exception msg)
+            catch(System.Exception ex)
             {
-                System.Console.WriteLine(msg.Message);
+                System.Console.WriteLine(ex.Message);
             }
         }
     }

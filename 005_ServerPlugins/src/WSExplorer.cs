@@ -225,7 +225,7 @@ namespace ServerPlugins
                 {
                     if (nodeIndex < _cache.Count)
                     {
-                        JObject e = new JObject();
+                        JObject ext = new JObject();
                         string img_path = null;
                         if (message["Cap"] != null)
                         {
@@ -234,11 +234,11 @@ namespace ServerPlugins
                             {
                                 img_path = (string)message["CapSavePath"];
                                 _cache[nodeIndex].ScreenShot(img_path, _cache[nodeIndex].BoundingRectangleOfScreen, false);
-                                e["img_path"] =  Path.GetFullPath(img_path);
+                                ext["img_path"] =  Path.GetFullPath(img_path);
                             }
                         }
                         result["Selector"] = _cache[nodeIndex].Selector;
-                        result["Ext"] = e;
+                        result["Ext"] = ext;
                         result["Status"] = 0;
                     }
                 }
@@ -306,13 +306,13 @@ namespace ServerPlugins
                 int nodeIndex = (int)message["NodeId"];
                 lock (_lock)
                 {
-                    bool f = false;
+                    bool valid = false;
                     if (nodeIndex < _cache.Count)
                     {
-                        f = _cache[nodeIndex].Validate((JObject)message["Selector"]);
+                        valid = _cache[nodeIndex].Validate((JObject)message["Selector"]);
                     }
 
-                    if (f)
+                    if (valid)
                     {
                         result["Status"] = 0;
                     }
