@@ -64,9 +64,9 @@ namespace ServerPlugins
             return d as T;
         }
 
-        private static byte[] U(string s) => s == null ? null : Encoding.UTF8.GetBytes(s + "\0");
+        private static byte[] Utf8(string s) => s == null ? null : Encoding.UTF8.GetBytes(s + "\0");
 
-        private static string R(IntPtr p)
+        private static string FromUtf8(IntPtr p)
         {
             if (p == IntPtr.Zero)
             {
@@ -82,34 +82,34 @@ namespace ServerPlugins
             return Encoding.UTF8.GetString(bytes.ToArray());
         }
 
-        public override string ElementRectFromPoint(IntPtr hWnd, int x, int y) => R(Export<S_HII>("ElementRectFromPoint")(hWnd, x, y));
-        public override string ElementCacheIdFromPoint(IntPtr hWnd, int x, int y, int x0, int y0) => R(Export<S_HIIII>("ElementCacheIdFromPoint")(hWnd, x, y, x0, y0));
-        public override string ElementCacheIdFromSelector(IntPtr hWnd, string szSelector) => R(Export<S_HS>("ElementCacheIdFromSelector")(hWnd, U(szSelector)));
-        public override string GetElementSelector(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementSelector")(hWnd, U(szCacheId)));
-        public override string GetElementParentId(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementParentId")(hWnd, U(szCacheId)));
-        public override string GetElementItems(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementItems")(hWnd, U(szCacheId)));
-        public override string GetElementSelectedItems(IntPtr hWnd, string szCacheId, int iMode) => R(Export<S_HSI>("GetElementSelectedItems")(hWnd, U(szCacheId), iMode));
-        public override string GetElementTextInfo(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementTextInfo")(hWnd, U(szCacheId)));
-        public override string GetElementValue(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementValue")(hWnd, U(szCacheId)));
-        public override string GetElementChildren(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementChildren")(hWnd, U(szCacheId)));
-        public override string GetElementChecked(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementChecked")(hWnd, U(szCacheId)));
-        public override string GetRectangleFromElem(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetRectangleFromElem")(hWnd, U(szCacheId)));
-        public override string GetElementAttribute(IntPtr hWnd, string szCacheId, string attrName) => R(Export<S_HSS>("GetElementAttribute")(hWnd, U(szCacheId), U(attrName)));
-        public override void ClickElement(IntPtr hWnd, string szCacheId, bool bAsync) => Export<V_HSB>("ClickElement")(hWnd, U(szCacheId), bAsync);
-        public override void SetElementChecked(IntPtr hWnd, string szCacheId, bool bChecked, bool bAsync) => Export<V_HSBB>("SetElementChecked")(hWnd, U(szCacheId), bChecked, bAsync);
-        public override void SetElementFocus(IntPtr hWnd, string szCacheId) => Export<V_HS>("SetElementFocus")(hWnd, U(szCacheId));
-        public override void SetElementSelectedItems(IntPtr hWnd, string szCacheId, string szItemText, int iMode) => Export<V_HSSI>("SetElementSelectedItems")(hWnd, U(szCacheId), U(szItemText), iMode);
-        public override void SetElementValue(IntPtr hWnd, string szCacheId, string value, bool bAppend) => Export<V_HSSB>("SetElementValue")(hWnd, U(szCacheId), U(value), bAppend);
-        public override void SetElementAttribute(IntPtr hWnd, string szCacheId, string attrName, string attrValue) => Export<V_HSSS>("SetElementAttribute")(hWnd, U(szCacheId), U(attrName), U(attrValue));
-        public override void ScrollIntoView(IntPtr hWnd, string szCacheId) => Export<V_HS>("ScrollIntoView")(hWnd, U(szCacheId));
-        public override string GetElementCss(IntPtr hWnd, string szCacheId, string cssName) => R(Export<S_HSS>("GetElementCss")(hWnd, U(szCacheId), U(cssName)));
-        public override string OnFindExtractPattern(IntPtr hWnd, string szCacheId1, string szCacheId2) => R(Export<S_HSS>("OnFindExtractPattern")(hWnd, U(szCacheId1), U(szCacheId2)));
-        public override string OnGetTableInfo(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("OnGetTableInfo")(hWnd, U(szCacheId)));
-        public override string OnExtractDataByPattern(IntPtr hWnd, string rootCacheId, bool isTable, string sColumns) => R(Export<S_HSBS>("OnExtractDataByPattern")(hWnd, U(rootCacheId), isTable, U(sColumns)));
-        public override string GetRootElementId(IntPtr hWnd) => R(Export<S_H>("GetRootElementId")(hWnd));
-        public override string GetElementNodeName(IntPtr hWnd, string szCacheId) => R(Export<S_HS>("GetElementNodeName")(hWnd, U(szCacheId)));
-        public override string GetElementAttributeMap(IntPtr hWnd, string szCacheId, bool bGetAll) => R(Export<S_HSB>("GetElementAttributeMap")(hWnd, U(szCacheId), bGetAll));
-        public override bool IsSameElement(IntPtr hWnd, string szCacheId1, string szCacheId2) => Export<B_HSS>("IsSameElement")(hWnd, U(szCacheId1), U(szCacheId2));
-        public override string RebuildSelector(IntPtr hWnd, string szCacheId, string szSelector) => R(Export<S_HSS>("RebuildSelector")(hWnd, U(szCacheId), U(szSelector)));
+        public override string ElementRectFromPoint(IntPtr hWnd, int x, int y) => FromUtf8(Export<S_HII>("ElementRectFromPoint")(hWnd, x, y));
+        public override string ElementCacheIdFromPoint(IntPtr hWnd, int x, int y, int x0, int y0) => FromUtf8(Export<S_HIIII>("ElementCacheIdFromPoint")(hWnd, x, y, x0, y0));
+        public override string ElementCacheIdFromSelector(IntPtr hWnd, string szSelector) => FromUtf8(Export<S_HS>("ElementCacheIdFromSelector")(hWnd, Utf8(szSelector)));
+        public override string GetElementSelector(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementSelector")(hWnd, Utf8(szCacheId)));
+        public override string GetElementParentId(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementParentId")(hWnd, Utf8(szCacheId)));
+        public override string GetElementItems(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementItems")(hWnd, Utf8(szCacheId)));
+        public override string GetElementSelectedItems(IntPtr hWnd, string szCacheId, int iMode) => FromUtf8(Export<S_HSI>("GetElementSelectedItems")(hWnd, Utf8(szCacheId), iMode));
+        public override string GetElementTextInfo(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementTextInfo")(hWnd, Utf8(szCacheId)));
+        public override string GetElementValue(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementValue")(hWnd, Utf8(szCacheId)));
+        public override string GetElementChildren(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementChildren")(hWnd, Utf8(szCacheId)));
+        public override string GetElementChecked(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementChecked")(hWnd, Utf8(szCacheId)));
+        public override string GetRectangleFromElem(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetRectangleFromElem")(hWnd, Utf8(szCacheId)));
+        public override string GetElementAttribute(IntPtr hWnd, string szCacheId, string attrName) => FromUtf8(Export<S_HSS>("GetElementAttribute")(hWnd, Utf8(szCacheId), Utf8(attrName)));
+        public override void ClickElement(IntPtr hWnd, string szCacheId, bool bAsync) => Export<V_HSB>("ClickElement")(hWnd, Utf8(szCacheId), bAsync);
+        public override void SetElementChecked(IntPtr hWnd, string szCacheId, bool bChecked, bool bAsync) => Export<V_HSBB>("SetElementChecked")(hWnd, Utf8(szCacheId), bChecked, bAsync);
+        public override void SetElementFocus(IntPtr hWnd, string szCacheId) => Export<V_HS>("SetElementFocus")(hWnd, Utf8(szCacheId));
+        public override void SetElementSelectedItems(IntPtr hWnd, string szCacheId, string szItemText, int iMode) => Export<V_HSSI>("SetElementSelectedItems")(hWnd, Utf8(szCacheId), Utf8(szItemText), iMode);
+        public override void SetElementValue(IntPtr hWnd, string szCacheId, string value, bool bAppend) => Export<V_HSSB>("SetElementValue")(hWnd, Utf8(szCacheId), Utf8(value), bAppend);
+        public override void SetElementAttribute(IntPtr hWnd, string szCacheId, string attrName, string attrValue) => Export<V_HSSS>("SetElementAttribute")(hWnd, Utf8(szCacheId), Utf8(attrName), Utf8(attrValue));
+        public override void ScrollIntoView(IntPtr hWnd, string szCacheId) => Export<V_HS>("ScrollIntoView")(hWnd, Utf8(szCacheId));
+        public override string GetElementCss(IntPtr hWnd, string szCacheId, string cssName) => FromUtf8(Export<S_HSS>("GetElementCss")(hWnd, Utf8(szCacheId), Utf8(cssName)));
+        public override string OnFindExtractPattern(IntPtr hWnd, string szCacheId1, string szCacheId2) => FromUtf8(Export<S_HSS>("OnFindExtractPattern")(hWnd, Utf8(szCacheId1), Utf8(szCacheId2)));
+        public override string OnGetTableInfo(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("OnGetTableInfo")(hWnd, Utf8(szCacheId)));
+        public override string OnExtractDataByPattern(IntPtr hWnd, string rootCacheId, bool isTable, string sColumns) => FromUtf8(Export<S_HSBS>("OnExtractDataByPattern")(hWnd, Utf8(rootCacheId), isTable, Utf8(sColumns)));
+        public override string GetRootElementId(IntPtr hWnd) => FromUtf8(Export<S_H>("GetRootElementId")(hWnd));
+        public override string GetElementNodeName(IntPtr hWnd, string szCacheId) => FromUtf8(Export<S_HS>("GetElementNodeName")(hWnd, Utf8(szCacheId)));
+        public override string GetElementAttributeMap(IntPtr hWnd, string szCacheId, bool bGetAll) => FromUtf8(Export<S_HSB>("GetElementAttributeMap")(hWnd, Utf8(szCacheId), bGetAll));
+        public override bool IsSameElement(IntPtr hWnd, string szCacheId1, string szCacheId2) => Export<B_HSS>("IsSameElement")(hWnd, Utf8(szCacheId1), Utf8(szCacheId2));
+        public override string RebuildSelector(IntPtr hWnd, string szCacheId, string szSelector) => FromUtf8(Export<S_HSS>("RebuildSelector")(hWnd, Utf8(szCacheId), Utf8(szSelector)));
     }
 }
