@@ -939,7 +939,7 @@ namespace ServerPlugins
                 List<RecordObject> list = new List<RecordObject>();
                 int limit = MAX_TREE_DEPTH;
 
-                SystemAccessibleObject soo = _accObject;
+                SystemAccessibleObject current = _accObject;
 
                 IntPtr target = _currentHandle;
 
@@ -948,23 +948,23 @@ namespace ServerPlugins
                     try
                     {
                         list.Add(this);
-                        while (soo != null && limit-- > 0)
+                        while (current != null && limit-- > 0)
                         {
-                            SystemAccessibleObject soo2 = null;
+                            SystemAccessibleObject parent = null;
                             try
                             {
-                                soo2 = soo.Parent;
+                                parent = current.Parent;
                             }
                             catch (Exception)
                             {
                                 break;
                             }
-                            if (soo2 == null || soo.Window != soo2.Window || soo2.RoleIndex == (int)AccRoles.window)
+                            if (parent == null || current.Window != parent.Window || parent.RoleIndex == (int)AccRoles.window)
                             {
                                 break;
                             }
-                            list.Add(new DesktopObject(_currentHandle, soo2));
-                            soo = soo2;
+                            list.Add(new DesktopObject(_currentHandle, parent));
+                            current = parent;
                         }
                     }
                     catch (Exception)
