@@ -358,7 +358,7 @@ namespace ServerPlugins
                     object varChild;
                     int nLeft = 0, nTop = 0, nWidth = 0, nHeight = 0;
                     try {
-                        DesktopUtils.AAElementFromPointWapper(hWnd, x, y, 3, out accObj, out varChild, out nLeft, out nTop, out nWidth, out nHeight);
+                        DesktopUtils.AAElementFromPointWrapper(hWnd, x, y, 3, out accObj, out varChild, out nLeft, out nTop, out nWidth, out nHeight);
                         if (nWidth <= width && nHeight <= height) {
                             RecordStatus = RecordStatus.RecordStatusDesktop;
                             left   = nLeft;

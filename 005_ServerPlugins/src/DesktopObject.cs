@@ -144,7 +144,7 @@ namespace ServerPlugins
             object childID;
             int x1, y1, width, height;
 
-            DesktopUtils.AAElementFromPointWapper(_currentHandle, ptScreen.x, ptScreen.y, 3, out referer, out childID, out x1, out y1, out width, out height);
+            DesktopUtils.AAElementFromPointWrapper(_currentHandle, ptScreen.x, ptScreen.y, 3, out referer, out childID, out x1, out y1, out width, out height);
             _accLocation = new Rect(x1, y1, width, height);
 
             if (referer != null)
@@ -441,7 +441,7 @@ namespace ServerPlugins
                     if (_accObject != null)
                     {
                         string info = null;
-                        DesktopUtils.AAElementGetAllItemsWapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out info);
+                        DesktopUtils.AAElementGetAllItemsWrapper(_currentHandle, _accObject.IAccessible, _accObject.ChildID, out info);
 
                         if (!string.IsNullOrEmpty(info) && info.Length > 2)
                         {
@@ -770,7 +770,7 @@ namespace ServerPlugins
                     Accessibility.IAccessible res = null;
                     object resId = null;
                     int x, y, width, height;
-                    DesktopUtils.AAElementFindByIdWapper(_currentHandle, acc, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
+                    DesktopUtils.AAElementFindByIdWrapper(_currentHandle, acc, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
                     if (res != null)
                     {
                         acc = res;
@@ -1005,7 +1005,7 @@ namespace ServerPlugins
                 String name;
                 String text;
                 int idx = 0;
-                DesktopUtils.AAElementGetIdWapper(_currentHandle, null, _accObject.IAccessible, _accObject.ChildID, 0, out role, out aid, out name, out text, out idx);
+                DesktopUtils.AAElementGetIdWrapper(_currentHandle, null, _accObject.IAccessible, _accObject.ChildID, 0, out role, out aid, out name, out text, out idx);
                 obj.Add("role", DesktopUtils.Role2String(role));
                 if (!String.IsNullOrEmpty(aid))
                 {
@@ -1129,7 +1129,7 @@ namespace ServerPlugins
                         Accessibility.IAccessible res = null;
                         object resId = null;
                         int x, y, width, height;
-                        DesktopUtils.AAElementFindByIdWapper(target, acc, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
+                        DesktopUtils.AAElementFindByIdWrapper(target, acc, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
                         if (res != null)
                         {
                             acc = res;
@@ -1148,7 +1148,7 @@ namespace ServerPlugins
                 string lastName = Common.Decode((string)ctrlArr[ctrlArr.Count - 1]["name"]);
                 string lastText = (string)ctrlArr[ctrlArr.Count - 1]["text"];
                 int lastIdx = -1;
-                DesktopUtils.AAElementGetIndexWapper(target, acc, _accObject.IAccessible, _accObject.ChildID, lastRole, lastAid, lastName, lastText, out lastIdx);
+                DesktopUtils.AAElementGetIndexWrapper(target, acc, _accObject.IAccessible, _accObject.ChildID, lastRole, lastAid, lastName, lastText, out lastIdx);
                 if (lastIdx >= 0)
                 {
                     //修改路径
@@ -1183,7 +1183,7 @@ namespace ServerPlugins
                         Accessibility.IAccessible res = null;
                         object resId = null;
                         int x, y, width, height;
-                        DesktopUtils.AAElementFindByIdWapper(target, referer, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
+                        DesktopUtils.AAElementFindByIdWrapper(target, referer, role, aid, name, text, idx, out res, out resId, out x, out y, out width, out height);
                         if (res != null)
                         {
                             referer = res;

@@ -80,7 +80,7 @@ namespace ServerPlugins
                 string pName = "";
                 string pText = "";
                 int pIndex = 0;
-                AAElementGetIdWapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 0, out pRole, out pAutoId, out pName, out pText, out pIndex);
+                AAElementGetIdWrapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 0, out pRole, out pAutoId, out pName, out pText, out pIndex);
                 if (!string.IsNullOrEmpty(pAutoId))
                 {
                     ControlDescription item = new ControlDescription
@@ -96,7 +96,7 @@ namespace ServerPlugins
                 }
                 else if (!string.IsNullOrEmpty(parent.Name))
                 {
-                    AAElementGetIdWapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 1, out pRole, out pAutoId, out pName, out pText, out pIndex);
+                    AAElementGetIdWrapper(hWnd, parent.IAccessible, path.Last().IAccessible, path.Last().ChildID, 1, out pRole, out pAutoId, out pName, out pText, out pIndex);
                     if (pIndex >= 0)
                     {
                         ControlDescription item2 = new ControlDescription
@@ -120,7 +120,7 @@ namespace ServerPlugins
                 string pName2 = "";
                 string pText2 = "";
                 int pIndex2 = 0;
-                AAElementGetIdWapper(hWnd, null, path.Last().IAccessible, path.Last().ChildID, 1, out pRole2, out pAutoId2, out pName2, out pText2, out pIndex2);
+                AAElementGetIdWrapper(hWnd, null, path.Last().IAccessible, path.Last().ChildID, 1, out pRole2, out pAutoId2, out pName2, out pText2, out pIndex2);
                 if (pIndex2 < 0)
                 {
                     return new List<ControlDescription>();
@@ -642,7 +642,7 @@ namespace ServerPlugins
             return str;
         }
 
-        internal static int AAElementFromPointWapper(IntPtr hWnd, int x, int y, int findMode, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
+        internal static int AAElementFromPointWrapper(IntPtr hWnd, int x, int y, int findMode, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
             int hr;
             // Mono cannot marshal the VARIANT arguments (here or in AccessibleObjectFromPoint): the accessible object at the point then comes from SystemAccessibleObject.
@@ -818,10 +818,10 @@ namespace ServerPlugins
             }
             return -1;
         }
-        internal static int AAElementGetIdWapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
+        internal static int AAElementGetIdWrapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, int calcIndex, out object pRole, out string pAutoId, out string pName, out string pText, out int pIndex)
         {
             int result = DesktopUtils.AAElementGetIdStub(hWnd, pParent, pAcc, vChild, calcIndex, out pRole, out pAutoId, out pName, out pText, out pIndex);
-            Console.WriteLine("call=>AAElementGetIdWapper,{0}", result);
+            Console.WriteLine("call=>AAElementGetIdWrapper,{0}", result);
             if (result != 0)
             {
                 try
@@ -855,7 +855,7 @@ namespace ServerPlugins
             }
             return result;
         }
-        internal static int AAElementFindByIdWapper(IntPtr hWnd, IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
+        internal static int AAElementFindByIdWrapper(IntPtr hWnd, IAccessible pParent, object vRole, string sAutoId, string sName, string sText, int index, out IAccessible ppAcc, out object pChild, out int pLeft, out int pTop, out int pWidth, out int pHeight)
         {
             int hr;
             // Mono cannot marshal the VARIANT arguments: the managed search below then does the work.
@@ -936,7 +936,7 @@ namespace ServerPlugins
             }
             return hr;
         }
-        internal static int AAElementAreEqualWapper(IntPtr hWnd, IAccessible pAcc1, object vChild1, IAccessible pAcc2, object vChild2, out int pBEQ)
+        internal static int AAElementAreEqualWrapper(IntPtr hWnd, IAccessible pAcc1, object vChild1, IAccessible pAcc2, object vChild2, out int pBEQ)
         {
             int hr = DesktopUtils.AAElementAreEqualStub(hWnd, pAcc1, vChild1, pAcc2, vChild2, out pBEQ);
             if (hr != 0)
@@ -956,7 +956,7 @@ namespace ServerPlugins
             }
             return hr;
         }
-        internal static int AAElementGetAllItemsWapper(IntPtr hWnd, IAccessible pAcc, object vChild, out string items)
+        internal static int AAElementGetAllItemsWrapper(IntPtr hWnd, IAccessible pAcc, object vChild, out string items)
         {
             int hr = DesktopUtils.AAElementGetAllItemsStub(hWnd, pAcc, vChild, out items);
             if (hr != 0)
@@ -997,15 +997,15 @@ namespace ServerPlugins
             }
             return hr;
         }
-        internal static int AAElementSelectItemsWapper(IntPtr hWnd, IAccessible pAcc, object vChild, string items, int iMode)
+        internal static int AAElementSelectItemsWrapper(IntPtr hWnd, IAccessible pAcc, object vChild, string items, int iMode)
         {
             return DesktopUtils.AAElementSelectItemsStub(hWnd, pAcc, vChild, items, iMode);
         }
-        internal static int AAElementGetText2Wapper(IntPtr hWnd, IAccessible pAcc, object vChild, out string pText2)
+        internal static int AAElementGetText2Wrapper(IntPtr hWnd, IAccessible pAcc, object vChild, out string pText2)
         {
             return DesktopUtils.AAElementGetText2Stub(hWnd, pAcc, vChild, out pText2);
         }
-        internal static int AAElementGetIndexWapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, [MarshalAs(UnmanagedType.BStr)] string sAutoId, [MarshalAs(UnmanagedType.BStr)] string sName, [MarshalAs(UnmanagedType.BStr)] string sText, out int pIndex)
+        internal static int AAElementGetIndexWrapper(IntPtr hWnd, IAccessible pParent, IAccessible pAcc, object vChild, object vRole, [MarshalAs(UnmanagedType.BStr)] string sAutoId, [MarshalAs(UnmanagedType.BStr)] string sName, [MarshalAs(UnmanagedType.BStr)] string sText, out int pIndex)
         {
             int hr = DesktopUtils.AAElementGetIndexStub(hWnd, pParent, pAcc, vChild, vRole, sAutoId, sName, sText, out pIndex);
             if (hr != 0)

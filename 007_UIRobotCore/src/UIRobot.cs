@@ -376,7 +376,7 @@ namespace UIRobotCore
                             object pChildID = null;
                             Int32 x, y, width, height;
 
-                            DesktopUtils.AAElementFindByIdWapper(mainWnd, pAccessible, role, aid, name, text, idx, out pChild, out pChildID, out x, out y, out width, out height);
+                            DesktopUtils.AAElementFindByIdWrapper(mainWnd, pAccessible, role, aid, name, text, idx, out pChild, out pChildID, out x, out y, out width, out height);
                             if (pChild != null)
                             {
                                 pAccessible = pChild;
